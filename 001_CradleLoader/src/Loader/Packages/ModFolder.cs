@@ -60,13 +60,13 @@ namespace CradleLoader.Loader.Packages {
 				ModManifest.Load (record);
 				// A disabled package is Disabled whether or not it reads, so Invalid only ever
 				// marks enabled packages.
-				record.State = record.Enabled ? ModRecordState.Valid : ModRecordState.Disabled;
+				record.State = record.Enabled ? ModRecordState.Installed : ModRecordState.Disabled;
 			}
 			catch (Exception ex) {
 				// ModSource.Open wraps a bad zip's InvalidDataException as inner, which makes it
-				// BrokenFile; everything else is BadManifest, and messages not from
+				// BrokenFile; everything else is Manifest, and messages not from
 				// ModPackageException get the About/About.xml prefix.
-				var kind = ex.InnerException is InvalidDataException ? ModProblemKind.BrokenFile : ModProblemKind.BadManifest;
+				var kind = ex.InnerException is InvalidDataException ? ModProblemKind.BrokenFile : ModProblemKind.Manifest;
 				record.Fail (record.Enabled ? ModRecordState.Invalid : ModRecordState.Disabled,
 					kind, (ex is ModPackageException ? ex.Message : "About/About.xml: " + ex.Message));
 			}

@@ -14,6 +14,7 @@ namespace CradleLoader.Loader.Packages
         MissingDependency,
         DependencyVersion,
         DependencyNotLoaded,
-        Other
+        Other,
+        BrokenFile
     }
 }
