@@ -70,14 +70,16 @@ namespace BepInEx.Bootstrap
     public static class TypeLoader
     {
         private static DefaultAssemblyResolver resolver;
+        private static string resolverRoot;
 
         /// <summary>Resolves references from the game's Managed folder, BepInEx/core, the patchers and the plugins.</summary>
         public static DefaultAssemblyResolver CecilResolver
         {
             get
             {
-                if (resolver == null)
+                if (resolver == null || resolverRoot != Paths.GameRootPath)
                 {
+                    resolverRoot = Paths.GameRootPath;
                     resolver = new DefaultAssemblyResolver();
                     foreach (var dir in new[] { Paths.ManagedPath, Paths.BepInExAssemblyDirectory, Paths.PatcherPluginPath, Paths.PluginPath, AppContext.BaseDirectory })
                     {

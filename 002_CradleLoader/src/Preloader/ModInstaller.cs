@@ -331,8 +331,9 @@ namespace CradleLoader.Preloader
                     {
                         string fileName = Path.GetFileName(resource.Path);
                         // Name.dll.mdb or Name.pdb belongs to Name.dll: it is left out together with a skipped assembly.
-                        string owner = fileName.Split('.')[0];
-                        if (skipped.Contains(owner) || skipped.Contains(Path.GetFileNameWithoutExtension(fileName))) continue;
+                        string owner = Path.GetFileNameWithoutExtension(fileName);
+                        if (owner.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) owner = Path.GetFileNameWithoutExtension(owner);
+                        if (skipped.Contains(owner)) continue;
                         install.Files.Add(ModLayout.ToStatePath(CopyTo(resource, Path.Combine(directory, fileName))));
                     }
 
