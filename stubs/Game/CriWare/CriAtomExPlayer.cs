@@ -1,0 +1,10 @@
+/* Stand-in for CriWare's CriAtomExPlayer (the sound middleware's player): keeps a status, plays nothing. */
+namespace CriWare
+{
+    public class CriAtomExPlayer
+    {
+        public enum Status { Stop, Prep, Playing, PlayEnd, Error }
+        public Status status;
+        public Status GetStatus() => status;
+    }
+}
