@@ -1,20 +1,131 @@
-/* Stand-in for the game's XX drawing types: MeshDrawer, MImage, C32 colour helper, fonts, text and
- * mesh renderer components, effects. They keep state and draw nothing. */
+/* Stand-in for the game's XX drawing types: MeshDrawer (vertex/triangle counts and colours), C32 colour
+ * helper, MImage, fonts, text and mesh renderer components, effect items, the electric trace drawer.
+ * They keep state and draw nothing. */
 using System;
 using System.Collections.Generic;
+using PixelLiner;
 using UnityEngine;
 
 namespace XX
 {
     public enum BLEND { NORMAL, ADD, SUB, MUL }
-    public class MeshDrawer { }
-    public class MeshDrawerInfo { }
-    public class MImage { }
+
+    public class C32
+    {
+        public byte r, g, b, a = 255;
+        public static Color32 d2c(uint argb) => new Color32((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
+        public C32 Set(float r, float g, float b, float a) { this.r = (byte)Mathf.Clamp(r, 0f, 255f); this.g = (byte)Mathf.Clamp(g, 0f, 255f); this.b = (byte)Mathf.Clamp(b, 0f, 255f); this.a = (byte)Mathf.Clamp(a, 0f, 255f); return this; }
+        public C32 Set(uint argb) { Color32 c = d2c(argb); r = c.r; g = c.g; b = c.b; a = c.a; return this; }
+        public C32 Set(Color32 c) { r = c.r; g = c.g; b = c.b; a = c.a; return this; }
+        public C32 mulA(float k) { a = (byte)Mathf.Clamp(a * k, 0f, 255f); return this; }
+        public C32 setA(float v) { a = (byte)Mathf.Clamp(v, 0f, 255f); return this; }
+        public Color32 C => new Color32(r, g, b, a);
+        public uint rgba => ((uint)a << 24) | ((uint)r << 16) | ((uint)g << 8) | b;
+    }
+
+    public class MeshDrawerInfo
+    {
+        public string name; public bool use_stencil; public BLEND blend; public Material Mtr; public int layer;
+        public MeshDrawerInfo(string name, bool use_stencil, BLEND blend, Material Mtr, int layer) { this.name = name; this.use_stencil = use_stencil; this.blend = blend; this.Mtr = Mtr; this.layer = layer; }
+    }
+
+    public class MeshDrawer
+    {
+        public Color32 Col = new Color32(255, 255, 255, 255);
+        public C32 ColGrd = new C32();
+        public float base_x, base_y, base_z;
+        public bool draw_gl_only;
+        public Material Mtr;
+        private int vertices, tris;
+        public MeshDrawer(Mesh Ms = null, int vertex_max = 4, int tri_max = 6) { }
+        public bool exist_content => vertices > 0;
+        public int getVertexMax() => vertices;
+        public int getTriMax() => tris;
+        public MeshDrawer clear(bool clear_color = true) { vertices = tris = 0; return this; }
+        public MeshDrawer Identity() => this;
+        public MeshDrawer Pos(float x, float y, C32 C = null) { vertices++; return this; }
+        public MeshDrawer PosUv(float x, float y, float u, float v, C32 C = null) { vertices++; return this; }
+        public MeshDrawer Tri(int a, int b, int c, bool fix_index = false, bool no_reverse = false) { tris += 3; return this; }
+        public MeshDrawer RotaTempMeshDrawer(float x, float y, float sx, float sy, float rot, MeshDrawer Src, bool a, bool b, int v0, int v1, int t0, int t1)
+        {
+            if (Src != null) { vertices += Src.vertices; tris += Src.tris; }
+            return this;
+        }
+        public void setMaterial(Material M, bool b = false) => Mtr = M;
+        public void updateForMeshRenderer(bool b = false) { }
+        public void destruct() => clear();
+    }
+
+    public class MImage
+    {
+        public Texture Tx;
+        public MImage(Texture Tx) { this.Tx = Tx; }
+        public int width => Tx != null ? Tx.width : 0;
+        public int height => Tx != null ? Tx.height : 0;
+    }
+
     public class MTIOneImage { }
-    public class C32 { }
-    public class MFont { }
-    public class TextRenderer : MonoBehaviour { }
-    public class MultiMeshRenderer : MonoBehaviour { }
-    public class EffectItem { }
-    public class ElecTraceDrawer { }
+
+    public class MFont { public string name; }
+
+    public class TextRenderer : MonoBehaviour
+    {
+        public string text_content;
+        public bool use_valotile;
+        public float alpha = 1f, sheight_px;
+        public TextRenderer Txt(string s) { text_content = s; return this; }
+        public TextRenderer Alpha(float a) { alpha = a; return this; }
+        public void Redraw(bool force = false) { }
+        public MeshRenderer getMeshRenderer() => gameObject.GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+    }
+
+    public class MultiMeshRenderer : MonoBehaviour
+    {
+        public bool use_valotile, valotile_enabled;
+        public float base_z;
+        private readonly Dictionary<MeshDrawer, GameObject> Gobs = new Dictionary<MeshDrawer, GameObject>();
+        public void BaseZ(float z) => base_z = z;
+        public MeshDrawer Make(Material M)
+        {
+            MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M);
+            GameObject g = new GameObject("mesh" + Gobs.Count); g.transform.SetParent(transform, false);
+            Gobs[Md] = g;
+            return Md;
+        }
+        public GameObject GetGob(MeshDrawer Md) => Md != null && Gobs.TryGetValue(Md, out GameObject g) ? g : null;
+        public void DestroyOne(MeshDrawer Md) { if (Md != null && Gobs.TryGetValue(Md, out GameObject g)) { Gobs.Remove(Md); UnityEngine.Object.Destroy(g); } }
+    }
+
+    public class EffectItem
+    {
+        public float x, y, af;
+        public EffectHandler EF = new EffectHandler();
+        public MeshDrawer GetMesh(string name, Material M, bool bottom = false) { MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M); return Md; }
+    }
+
+    public class EffectHandler
+    {
+        private readonly Dictionary<string, MeshDrawer> O = new Dictionary<string, MeshDrawer>();
+        public MeshDrawer MeshInit(MeshDrawerInfo Info, float x, float y, out bool fresh)
+        {
+            string k = Info.name + "/" + Info.blend;
+            fresh = !O.TryGetValue(k, out MeshDrawer Md);
+            if (fresh) O[k] = Md = new MeshDrawer();
+            return Md;
+        }
+    }
+
+    public class ElecTraceDrawer
+    {
+        public bool need_fine_pos = true;
+        public uint out_color, out_end_color, inner_center, inner_edge;
+        public float ball_min, ball_max;
+        public readonly List<Vector2> APos = new List<Vector2>();
+        public ElecTraceDrawer OutColor(uint c) { out_color = c; return this; }
+        public ElecTraceDrawer OutEndColor(uint c) { out_end_color = c; return this; }
+        public ElecTraceDrawer InnerColor(uint center, uint edge) { inner_center = center; inner_edge = edge; return this; }
+        public ElecTraceDrawer BallRadius(float min, float max) { ball_min = min; ball_max = max; return this; }
+        public ElecTraceDrawer Add(float x, float y) { APos.Add(new Vector2(x, y)); need_fine_pos = false; return this; }
+        public void draw(MeshDrawer Md, MeshDrawer MdSub, float fcnt) { }
+    }
 }

@@ -1,5 +1,6 @@
 /* Stand-in for the game's XX UI types: the layout Designer with its rows and data records (DsnData*),
- * blocks (FillBlock, aBtn, LabeledInputField, ScrollBox), button containers and column rows. */
+ * blocks (FillBlock, aBtn, LabeledInputField, ScrollBox, CtSetter), button skins, button containers and
+ * column rows. Blocks are kept in lists; nothing is drawn. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,26 +8,300 @@ using UnityEngine;
 
 namespace XX
 {
-    public interface IDesignerBlock { }
-    public class Designer : MonoBehaviour, IDesignerBlock { }
-    public class DesignerRow { }
-    public class DesignerRowMem { public class DsnMem { } }
-    public class DsnData { }
-    public class DsnDataP : DsnData { }
-    public class DsnDataButton : DsnData { }
-    public class DsnDataImg : DsnData { }
-    public class DsnDataHr : DsnData { }
-    public class DsnDataChecks : DsnDataButton { }
-    public class FillBlock : MonoBehaviour, IDesignerBlock { }
-    public class FillImageBlock : FillBlock { }
-    public class aBtn : MonoBehaviour, IDesignerBlock { }
-    public class aBtnMeter : aBtn { }
-    public class BtnContainer<T> where T : aBtn { }
-    public class BtnContainerRadio<T> : BtnContainer<T> where T : aBtn { }
-    public class ObjCarrierCon { }
-    public class ColumnRow : BtnContainerRadio<aBtn> { }
-    public class ScrollBox : MonoBehaviour, IDesignerBlock { }
-    public class LabeledInputField : MonoBehaviour, IDesignerBlock { }
-    public static class CtSetter { }
-    public static class ButtonSkinDesc { }
+    public delegate bool FnBtnBindings(aBtn B);
+    public delegate bool FnFldBindings(LabeledInputField F);
+
+    public interface IDesignerBlock
+    {
+        Transform getTransform();
+        void AddSelectableItems(List<aBtn> Into);
+    }
+
+    public class DsnData { public string name = ""; }
+    public class DsnDataP : DsnData
+    {
+        public string text;
+        public bool html, text_auto_wrap, text_auto_condense, do_not_error_unknown_tag;
+        public ALIGN alignx = ALIGN.LEFT;
+        public ALIGNY aligny = ALIGNY.TOP;
+        public float swidth, sheight, size = 16f, lineSpacing = -1f, letterSpacing = -1f, radius, text_margin_x;
+        public Color32 TxCol, Col, TxBorderCol;
+        public MFont TargetFont;
+        public DsnDataP(string text = "", bool html = false) { this.text = text; this.html = html; }
+    }
+    public class DsnDataButton : DsnData
+    {
+        public string title, skin = "normal", skin_title, click_snd;
+        public float w, h;
+        public FnBtnBindings fnClick, fnHover;
+    }
+    public class DsnDataChecks : DsnDataButton { public string[] keys; }
+    public class DsnDataImg : DsnData
+    {
+        public float swidth, sheight, scale = 1f;
+        public bool stencil_lessequal;
+        public MImage MI;
+        public Rect UvRect;
+    }
+    public class DsnDataHr : DsnData
+    {
+        public float swidth, line_height = 1f, margin_t, margin_b, dashed_oneline_lgt, draw_width_rate = 1f;
+        public bool vertical;
+        public Color32 Col;
+    }
+    public class DsnDataInput : DsnData
+    {
+        public string label, def;
+        public float w, h, size = 16f, changed_delay_maxt;
+    }
+
+    public abstract class DesignerBlockBehaviour : MonoBehaviour, IDesignerBlock
+    {
+        public Transform getTransform() => transform;
+        public virtual void AddSelectableItems(List<aBtn> Into) { }
+    }
+
+    public class DesignerRow
+    {
+        public Transform Trs;
+        public float bounds_w_px, putted_w, putted_h;
+        public readonly List<IDesignerBlock> ABlk = new List<IDesignerBlock>();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public DesignerRow Add(IDesignerBlock Blk, float swidth, float sheight)
+        {
+            ABlk.Add(Blk);
+            putted_w += swidth; putted_h = Mathf.Max(putted_h, sheight);
+            return this;
+        }
+    }
+
+    public class DesignerRowMem
+    {
+        public class DsnMem { public IDesignerBlock Blk; public bool active = true; public DsnMem(IDesignerBlock Blk) { this.Blk = Blk; } }
+        public readonly List<DsnMem> ABlk = new List<DsnMem>();
+        public int block_count => ABlk.Count;
+        public DsnMem getBlockMemory(IDesignerBlock Blk) => ABlk.Find(m => m.Blk == Blk);
+        public DsnMem Add(IDesignerBlock Blk) { DsnMem m = new DsnMem(Blk); ABlk.Add(m); return m; }
+    }
+
+    public class Designer : DesignerBlockBehaviour
+    {
+        public float swidth_px, sheight_px, margin_in_lr, margin_in_tb, item_margin_x_px, item_margin_y_px, maxh_pixel, alpha = 1f;
+        public ALIGN alignx = ALIGN.CENTER;
+        public Color32 bgcol;
+        public bool use_scroll, row_remake_flag, inh;
+        public DesignerRowMem Row = new DesignerRowMem();
+        public Designer CurTab, TabParentDesigner;
+        public BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();
+        private bool active, initted;
+        private DesignerRow CurRow = new DesignerRow();
+        public float use_w => swidth_px - margin_in_lr * 2f;
+        public Designer CurrentAttachTarget => CurTab ?? this;
+        public Designer Smallest() { swidth_px = sheight_px = 0f; return this; }
+        public Designer WH(float w, float h) { swidth_px = w; sheight_px = h; return this; }
+        public Designer init() { initted = true; return this; }
+        public void checkInit() { if (!initted) init(); }
+        public Designer activate() { active = true; return this; }
+        public Designer deactivate() { active = false; return this; }
+        public bool isActive() => active;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void bind() { foreach (aBtn b in BCon.ABtn) b.bind(); }
+        public Designer Br() { CurRow = new DesignerRow(); return this; }
+        public DesignerRowMem getRowManager() => Row;
+        public void rowRemakeCheck(bool force = false) => row_remake_flag = false;
+        public void fineNaviConnection() { }
+        public void ConnectVertical(IDesignerBlock Other, bool a = true, bool b = true, bool c = true) { }
+        public bool isContainElement(IDesignerBlock Blk) => Blk != null && (Row.getBlockMemory(Blk) != null || (CurTab != null && CurTab.isContainElement(Blk)));
+        protected T Put<T>(T Blk, float w, float h) where T : IDesignerBlock
+        {
+            Designer at = CurrentAttachTarget;
+            at.Row.Add(Blk); at.CurRow.Add(Blk, w, h);
+            return Blk;
+        }
+        private T Make<T>(string name) where T : Component
+        {
+            GameObject g = new GameObject(name ?? "");
+            g.transform.SetParent(transform, false);
+            return g.AddComponent<T>();
+        }
+        public FillBlock addP(DsnDataP D, bool in_new_row = false)
+        {
+            FillBlock B = Make<FillBlock>(D.name);
+            B.text_content = D.text; B.TxCol = D.TxCol; B.lineSpacing = D.lineSpacing;
+            return Put(B, D.swidth, D.sheight);
+        }
+        public FillImageBlock addImg(DsnDataImg D, bool in_new_row = false)
+        {
+            FillImageBlock B = Make<FillImageBlock>(D.name);
+            B.MI = D.MI;
+            return Put(B, D.swidth, D.sheight);
+        }
+        public FillBlock addHr(DsnDataHr D) => Put(Make<FillBlock>(D.name), D.swidth, D.line_height + D.margin_t + D.margin_b);
+        public aBtn addButton(DsnDataButton D) => addButtonT<aBtn>(D);
+        public T addButtonT<T>(DsnDataButton D) where T : aBtn
+        {
+            T B = Make<T>(D.name);
+            B.title = D.title ?? D.name; B.skin_title = D.skin_title ?? B.title;
+            if (D.fnClick != null) B.addClickFn(D.fnClick);
+            if (D.fnHover != null) B.addHoverFn(D.fnHover);
+            CurrentAttachTarget.BCon.Add(B);
+            return Put(B, D.w, D.h);
+        }
+        public LabeledInputField addInput(DsnDataInput D)
+        {
+            LabeledInputField F = Make<LabeledInputField>(D.name);
+            F.text = D.def ?? "";
+            return Put(F, D.w, D.h);
+        }
+        public Designer addTab(string name, float w, float h, float inner_w, float inner_h, bool scroll = false)
+        {
+            Designer D = Make<Designer>(name);
+            D.WH(w, h); D.TabParentDesigner = this; D.use_scroll = scroll;
+            Put(D, w, h);
+            CurTab = D;
+            return D;
+        }
+        public Designer endTab(bool do_br = true) { CurTab = null; if (do_br) Br(); return this; }
+        public aBtn getBtn(string title) => BCon.ABtn.Find(b => b.title == title);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public aBtn getBtn(int index) => BCon.Get(index);
+        public override void AddSelectableItems(List<aBtn> Into) => Into.AddRange(BCon.ABtn);
+    }
+
+    public class FillBlock : DesignerBlockBehaviour
+    {
+        public TextRenderer Tm;
+        public float margin_y, lineSpacing = -1f;
+        public Color32 TxCol;
+        public string text_content;
+        public FillBlock Txt(string s) { text_content = s; if (Tm != null) Tm.Txt(s); return this; }
+    }
+    public class FillImageBlock : FillBlock { public MImage MI; }
+
+    public class ButtonSkin
+    {
+        public aBtn B;
+        public string title;
+        public virtual Vector3 getLocalPosFromContainer() => B != null ? B.transform.localPosition : Vector3.zero;
+    }
+
+    public class aBtn : DesignerBlockBehaviour
+    {
+        public static aBtn PreSelected;
+        public string title, skin_title;
+        public bool locked_click, destructed, isChecked, hidden;
+        public int carr_index = -1;
+        public ButtonSkin Skin;
+        private bool locked;
+        private readonly List<FnBtnBindings> AFnClick = new List<FnBtnBindings>(), AFnHover = new List<FnBtnBindings>();
+        public readonly aBtn[] ANavi = new aBtn[4];
+        public bool isLocked() => locked;
+        public aBtn SetLocked(bool f, bool fine = true, bool force = false) { locked = f; return this; }
+        public aBtn SetChecked(bool f, bool fine = true) { isChecked = f; return this; }
+        public aBtn setSkinTitle(string t) { skin_title = t; if (Skin != null) Skin.title = t; return this; }
+        public void addClickFn(FnBtnBindings Fn) => AFnClick.Add(Fn);
+        public void addHoverFn(FnBtnBindings Fn) => AFnHover.Add(Fn);
+        public bool executeClick() { if (locked && !locked_click) return false; foreach (FnBtnBindings f in AFnClick.ToArray()) f(this); return true; }
+        public void executeHover() { foreach (FnBtnBindings f in AFnHover.ToArray()) f(this); }
+        public aBtn Select(bool force = false) { PreSelected = this; executeHover(); return this; }
+        public void hide() => hidden = true;
+        public void bind() => hidden = false;
+        public aBtn setNaviAim(int aim, aBtn Dest, bool both = false, bool force = true) { if (aim >= 0 && aim < 4) ANavi[aim] = Dest; return this; }
+        public aBtn setNaviR(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.R, Dest, both, force);
+        public aBtn setNaviB(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.B, Dest, both, force);
+        public override void AddSelectableItems(List<aBtn> Into) => Into.Add(this);
+    }
+
+    public class CtSetter : DesignerBlockBehaviour
+    {
+        public static CtSetter Focused;
+        public static bool hasFocus() => Focused != null;
+        public void fineAlpha() { }
+    }
+
+    public class aBtnMeter : aBtn
+    {
+        public delegate bool FnMeterBindings(aBtnMeter B, float pre_value, float cur_value);
+        public CtSetter Setter;
+        private float value;
+        private readonly List<FnMeterBindings> AFn = new List<FnMeterBindings>();
+        public CtSetter getCtSetter() => Setter;
+        public float getValue() => value;
+        public void setValue(float v, bool call_fn = true)
+        {
+            float pre = value; value = v;
+            if (call_fn) foreach (FnMeterBindings f in AFn.ToArray()) f(this, pre, v);
+        }
+        public void addChangedFn(FnMeterBindings Fn) => AFn.Add(Fn);
+    }
+
+    public class ObjCarrierCon
+    {
+        public int carr_len = -1, set_clmn;
+        public float conbase_x, conbase_y, bounds_w, bounds_h, intv_x, intv_y;
+    }
+
+    public class BtnContainer<T> where T : aBtn
+    {
+        public readonly List<T> ABtn = new List<T>();
+        public ObjCarrierCon Carr;
+        public int carr_fix_length = -1;
+        public int Length => ABtn.Count;
+        public T Get(int i) => i >= 0 && i < ABtn.Count ? ABtn[i] : null;
+        public T Add(T B) { B.carr_index = ABtn.Count; ABtn.Add(B); return B; }
+    }
+
+    public class BtnContainerRadio<T> : BtnContainer<T> where T : aBtn
+    {
+        public delegate bool FnRadioBindings(BtnContainerRadio<T> BCon, int pre_value, int cur_value);
+        private int value = -1;
+        private readonly List<FnRadioBindings> AFn = new List<FnRadioBindings>();
+        public int getValue() => value;
+        public void setValue(int v, bool call_fn = true)
+        {
+            int pre = value; value = v;
+            for (int i = 0; i < ABtn.Count; i++) ABtn[i].SetChecked(i == v);
+            if (call_fn) foreach (FnRadioBindings f in AFn.ToArray()) f(this, pre, v);
+        }
+        public void addChangedFn(FnRadioBindings Fn) => AFn.Add(Fn);
+    }
+
+    public class ColumnRow : BtnContainerRadio<aBtn>
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool fnSlided(ref int move)
+        {
+            if (Length == 0) return false;
+            setValue(Mathf.Clamp(getValue() + move, 0, Length - 1));
+            return true;
+        }
+    }
+
+    public class ScrollBox : DesignerBlockBehaviour
+    {
+        public GameObject GobView;
+        public float moveable_x, moveable_y, scroll_x, scroll_y, view_w, view_h;
+    }
+
+    public class LabeledInputField : DesignerBlockBehaviour
+    {
+        public static LabeledInputField CurFocused;
+        public static float focus_exist_t;
+        public static bool focus_exist => CurFocused != null || focus_exist_t > 0f;
+        public string text = "";
+        private readonly List<FnFldBindings> AFn = new List<FnFldBindings>();
+        public LabeledInputField setValue(string v, bool call_fn = true, bool delay = false)
+        {
+            text = v ?? "";
+            if (call_fn) foreach (FnFldBindings f in AFn.ToArray()) f(this);
+            return this;
+        }
+        public void addChangedDelayFn(FnFldBindings Fn) => AFn.Add(Fn);
+    }
+
+    public static class ButtonSkinDesc
+    {
+        public static string desc_text;
+        public static void showDescBlockInner(object Target, string text, int lines, bool a, bool b, float x, float y) => desc_text = text;
+    }
 }
