@@ -425,7 +425,7 @@ namespace CradleLoader.Loader
                 ZipNoteKind.NotAZip => "&&cl_manager_note_not_zip",
                 ZipNoteKind.NoPackage => "&&cl_manager_note_no_package",
                 ZipNoteKind.LoaderFiles => "&&cl_manager_note_loader_files",
-                ZipNoteKind.PluginFiles => "&&cl_manager_note_plugin_files",
+                ZipNoteKind.LooseAssembly => "&&cl_manager_note_plugin_files",
                 ZipNoteKind.OtherGameVersion => "&&cl_manager_note_other_game_version",
                 ZipNoteKind.InvalidPackage => "&&cl_manager_note_invalid_package",
                 ZipNoteKind.DuplicateId => "&&cl_manager_note_duplicate_id",

@@ -10,6 +10,97 @@ using BepInEx.Configuration;
 
 namespace CradleLoader.Settings
 {
+    /// <summary>
+    /// The untyped side of an option: its texts, the box its value sits in and its config entry.
+    /// </summary>
+    internal abstract class SettingDefinition
+    {
+        private object value;
+
+        private protected SettingDefinition(string id, string label, object defaultValue)
+        {
+            Id = id;
+            Label = label;
+            DefaultValue = defaultValue;
+            value = defaultValue;
+        }
+
+        /// <summary>Config key of the option.</summary>
+        public string Id { get; }
+
+        /// <summary>Display label; may be "&&key" for localization.</summary>
+        public string Label { get; }
+
+        /// <summary>Description shown with the option; may be "&&key" for localization.</summary>
+        public string Description { get; internal set; }
+
+        /// <summary>Comment written with the option's entry in the config file.</summary>
+        public string Comment { get; internal set; }
+
+        public object DefaultValue { get; }
+
+        /// <summary>
+        /// The stored value. Setting it goes through Apply and so announces a change like any edit.
+        /// </summary>
+        public object BoxedValue
+        {
+            get { return value; }
+            set { Apply(value, true); }
+        }
+
+        /// <summary>The config entry, null until SettingsStore.Bind has bound the option.</summary>
+        internal ConfigEntryBase Entry { get; set; }
+
+        /// <summary>"modId.Id", naming the option's row and the option in log lines.</summary>
+        internal string RowKey { get; set; }
+
+        internal string DisplayLabel => CLAPI.Localization.Text(Label);
+
+        internal string DisplayDescription => CLAPI.Localization.Text(Description);
+
+        /// <summary>
+        /// Raised after the value changed; the flag tells whether the change is announced to the
+        /// owning mod (false while the stored value is being loaded).
+        /// </summary>
+        internal event Action<bool> Changed;
+
+        internal abstract ConfigEntryBase BindTo(ConfigFile file, string section);
+
+        /// <summary>Takes the entry's value, quietly.</summary>
+        internal void LoadFromConfig()
+        {
+            if (Entry != null) Apply(Entry.BoxedValue, false);
+        }
+
+        internal void SaveToConfig()
+        {
+            if (Entry != null) Entry.BoxedValue = value;
+        }
+
+        /// <summary>
+        /// Stores the coerced value; an unchanged value raises nothing.
+        /// </summary>
+        internal void Apply(object newValue, bool notify)
+        {
+            newValue = Coerce(newValue);
+            if (Equals(newValue, value)) return;
+            value = newValue;
+            Changed?.Invoke(notify);
+        }
+
+        /// <summary>Narrows a value before it is stored; the base keeps it as it is.</summary>
+        private protected virtual object Coerce(object value) => value;
+    }
+
+    /// <summary>An option that offers its values as a list of choices, picked by index.</summary>
+    internal interface IChoiceSetting
+    {
+        /// <summary>The choices, localized.</summary>
+        string[] DisplayChoices { get; }
+
+        int SelectedIndex { get; set; }
+    }
+
     /// <summary>A typed option definition; Value reads the stored value with proper typing.</summary>
     internal abstract class SettingDefinition<T> : SettingDefinition
     {

@@ -67,6 +67,6 @@ namespace CradleLoader.Settings
         internal IEnumerable<SettingDefinition> AllSettings => groups.SelectMany(g => g.Settings);
 
         /// <summary>Writes all settings to the config file now.</summary>
-        public void Save() => SettingsStore.Commit(apply: false);
+        public void Save() => SettingsStore.Commit(retakeSnapshot: false);
     }
 }

@@ -11,7 +11,6 @@ using System;
 using System.IO;
 using BepInEx.Configuration;
 using CradleLoader.Localization;
-using CradleLoader.Logging;
 using UnityEngine;
 using XX;
 

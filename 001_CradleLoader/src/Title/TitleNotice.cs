@@ -224,18 +224,19 @@ namespace CradleLoader.Title
 		}
 
 		/// <summary>
-		/// Adds a word-wrapped paragraph (border-outlined when asked). `html` only styles intact
-		/// literals; never pass user text that could break the markup.
+		/// Adds a word-wrapped paragraph (`bold` outlines it with a border). `hint` reads the text as
+		/// markup, for the key-hint tags; it only styles intact literals, so never pass user text
+		/// that could break the markup.
 		/// </summary>
-		protected void Paragraph(string text, float size, Color32 color, float height = 0f, bool border = false, bool html = false, MFont font = null)
+		protected void Paragraph(string text, float size, Color32 color, float height = 0f, bool bold = false, bool hint = false, MFont font = null)
 		{
 			// Null text becomes an empty paragraph instead of failing.
-			var d = new DsnDataP(text ?? "", html);
+			var d = new DsnDataP(text ?? "", hint);
 			d.size = size;
 			d.alignx = ALIGN.LEFT;
 			d.aligny = ALIGNY.TOP;
 			d.TxCol = color;
-			d.TxBorderCol = border ? BorderColor : default(Color32);
+			d.TxBorderCol = bold ? BorderColor : default(Color32);
 			d.TargetFont = font ?? TX.getDefaultFont();
 			d.swidth = this.Page.use_w;
 			d.sheight = height;  // 0: one game-sized row per visual line (wrapped inside the label).

@@ -787,7 +787,7 @@ internal static class ModSettingsPage
 	internal static void BeforeDeactivate(UiCFG cfg) => Close(cfg);
 
 	/// <summary>Drops the page's state; no-op on a UI other than the page's owner.</summary>
-	internal static void Forget(UiCFG? cfg)
+	internal static void Forget(UiCFG? cfg = null)
 	{
 		// Null always clears; a given screen clears only the page it owns.
 		if (cfg != null && owner != cfg)
