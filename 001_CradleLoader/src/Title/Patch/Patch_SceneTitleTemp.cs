@@ -43,6 +43,8 @@ namespace CradleLoader.Title.Patch
         [HarmonyPostfix]
         static void Postfix(SceneTitleTemp __instance)
         {
+            // The scene whose state the main menu's windows switch.
+            CLAPI.MainMenu.Current = __instance;
             global::CradleLoader.API.TemporaryWorldRuntime.TitleFrame(__instance);
             TitleMenuLayout.CenterTopRow(__instance);
             TitleOverlays.AdvanceFade(UnityEngine.Time.deltaTime);
