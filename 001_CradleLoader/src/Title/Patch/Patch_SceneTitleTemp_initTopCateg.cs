@@ -17,9 +17,7 @@ namespace CradleLoader.Title.Patch
 		[HarmonyPrefix]
 		private static void Prefix(SceneTitleTemp __instance)
 		{
-			var mainMenu = CLAPI.MainMenu;
-			mainMenu.Current = __instance;
-			__instance.Atop_categ_keys = mainMenu.BuildButtonKeys();
+			__instance.Atop_categ_keys = CLAPI.MainMenu.BuildButtonKeys();
 		}
 	}
 }
