@@ -140,6 +140,26 @@ namespace CradleLoader.UI
             return To(current, text);
         }
 
+        /// <summary>Block value to a visibility or check flag; what does not convert reads false.</summary>
+        public static bool ToBool<T>(T value)
+        {
+            return To(false, value);
+        }
+
+        /// <summary>
+        /// Block value to a color: a Color32 as is, anything else through its text as
+        /// "#RRGGBB[AA]"; null when unparseable.
+        /// </summary>
+        public static UnityEngine.Color32? ToColor<T>(T value)
+        {
+            if (value is UnityEngine.Color32 color)
+            {
+                return color;
+            }
+
+            return ParseColor(ToText(value));
+        }
+
         /// <summary>
         /// "#RRGGBB" or "#RRGGBBAA" to a color; null when unparseable.
         /// </summary>
