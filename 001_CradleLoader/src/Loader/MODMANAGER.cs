@@ -56,11 +56,11 @@ namespace CradleLoader.Loader
                 // The field is updated before any rebuild, so the rebuild binds to the new value.
                 // Assigning null is accepted here, but BuildUI rejects a null view model.
                 __viewModel = value;
-                // Of may return null; in that case, or when the runtime is in any state other than
-                // Built or Updated, nothing rebuilds, and the new view model takes effect at the
-                // next BuildUI.
+                // Of may return null; in that case, or when the runtime is neither Shown nor
+                // Hidden (that is, not built), nothing rebuilds, and the new view model takes
+                // effect at the next BuildUI.
                 CUIRuntime __runtime = CUIRuntime.Of(this);
-                if (__runtime != null && (__runtime.State == CUIState.Built || __runtime.State == CUIState.Updated))
+                if (__runtime != null && (__runtime.State == CUIState.Shown || __runtime.State == CUIState.Hidden))
                 {
                     __runtime.Rebuild();
                 }
