@@ -19,7 +19,7 @@ using UnityEngine;
 using XX;
 using aBtn = XX.aBtn;
 using aBtnMeter = XX.aBtnMeter;
-using BtnContainer = XX.BtnContainer;
+using BtnContainer = XX.BtnContainer<XX.aBtn>;
 using Designer = XX.Designer;
 using FillBlock = XX.FillBlock;
 using UiBoxDesigner = nel.UiBoxDesigner;
