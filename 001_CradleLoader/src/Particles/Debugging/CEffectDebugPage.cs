@@ -31,7 +31,6 @@ namespace CradleLoader.Particles.Debugging
                 GUILayout.Label(ParticlesModule.Initialized
                     ? "Particles module: started"
                     : "Particles module: not started");
-                GUILayout.Label("Registered effects: 0");
             }
         }
     }
