@@ -14,7 +14,7 @@ namespace CradleLoader.Map.Scripts
     /// <summary>
     /// Registers code for specific points of a map's own event mechanism.
     /// </summary>
-    internal static class MapScripts
+    public static class MapScripts
     {
         /// <summary>
         /// Registers <paramref name="handler"/> to run when <paramref name="trigger"/> fires
