@@ -117,7 +117,8 @@ internal static class MapReplaceRegistry
             // over. A at 5, then B at 5 gives B, and C at 7 would beat both.
             if (winner == null || rule.Priority >= winner.Priority) { winner = rule; }
         }
-        return winner;
+        // Without a live rule, a [CLCmap] map installed in this world is served by its own rule.
+        return winner ?? MapRuntime.InstalledRuleOf(key);
     }
 
     /// <summary>

@@ -2,7 +2,8 @@
  * Counts binding changes in a revision number and records, for each map, the number in force when
  * its event container was built. A Harmony prefix on Map2d.open clears the EVC of a map whose
  * recorded number is out of date, so open rebuilds it. A map never passed to MarkBuilt is never
- * stale.
+ * stale. A Harmony postfix on M2DBase.readMapEventContent, which builds that container's script,
+ * appends the map's bindings from MapScriptRegistry.BuildScript and marks the map built.
  */
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -51,6 +52,24 @@ namespace CradleLoader.Map.Scripts
         {
             // EVC is cleared only when a container exists and is stale.
             if (__instance.EVC != null && MapScriptRevision.IsStale(__instance)) __instance.EVC = null;
+        }
+    }
+
+    /// <summary>
+    /// Appends the map's registered events to the script its event container is built from, and
+    /// records the revision it was built under.
+    /// </summary>
+    [HarmonyPatch(typeof(M2DBase), "readMapEventContent", new[] { typeof(string) })]
+    internal static class Patch_M2DBase_readMapEventContent_MapScripts
+    {
+        [HarmonyPostfix]
+        private static void Postfix(M2DBase __instance, string key, ref string __result)
+        {
+            Map2d map = __instance.getMapObject().Get(key);
+            if (map == null) return;
+            string script = MapScriptRegistry.BuildScript(map);
+            if (script != null) __result = (__result ?? "") + "\n" + script;
+            MapScriptRevision.MarkBuilt(map);
         }
     }
 }
