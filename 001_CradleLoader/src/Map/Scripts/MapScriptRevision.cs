@@ -5,6 +5,7 @@
  * stale. A Harmony postfix on M2DBase.readMapEventContent, which builds that container's script,
  * appends the map's bindings from MapScriptRegistry.BuildScript and marks the map built.
  */
+using System;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using m2d;
@@ -65,11 +66,15 @@ namespace CradleLoader.Map.Scripts
         [HarmonyPostfix]
         private static void Postfix(M2DBase __instance, string key, ref string __result)
         {
-            Map2d map = __instance.getMapObject().Get(key);
-            if (map == null) return;
-            string script = MapScriptRegistry.BuildScript(map);
-            if (script != null) __result = (__result ?? "") + "\n" + script;
-            MapScriptRevision.MarkBuilt(map);
+            try
+            {
+                Map2d map = __instance.getMapObject().Get(key);
+                if (map == null) return;
+                string script = MapScriptRegistry.BuildScript(map);
+                if (script != null) __result = (__result ?? "") + "\n" + script;
+                MapScriptRevision.MarkBuilt(map);
+            }
+            catch (Exception e) { CLAPI.Errors.Report(e, "CradleLoader.Map events of '" + key + "'"); }
         }
     }
 }
