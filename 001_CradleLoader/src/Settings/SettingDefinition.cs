@@ -15,14 +15,14 @@ namespace CradleLoader.Settings
     /// </summary>
     internal abstract class SettingDefinition
     {
-        private object value;
+        private object boxed;
 
         private protected SettingDefinition(string id, string label, object defaultValue)
         {
             Id = id;
             Label = label;
             DefaultValue = defaultValue;
-            value = defaultValue;
+            boxed = defaultValue;
         }
 
         /// <summary>Config key of the option.</summary>
@@ -44,7 +44,7 @@ namespace CradleLoader.Settings
         /// </summary>
         public object BoxedValue
         {
-            get { return value; }
+            get { return boxed; }
             set { Apply(value, true); }
         }
 
@@ -74,7 +74,7 @@ namespace CradleLoader.Settings
 
         internal void SaveToConfig()
         {
-            if (Entry != null) Entry.BoxedValue = value;
+            if (Entry != null) Entry.BoxedValue = boxed;
         }
 
         /// <summary>
@@ -83,8 +83,8 @@ namespace CradleLoader.Settings
         internal void Apply(object newValue, bool notify)
         {
             newValue = Coerce(newValue);
-            if (Equals(newValue, value)) return;
-            value = newValue;
+            if (Equals(newValue, boxed)) return;
+            boxed = newValue;
             Changed?.Invoke(notify);
         }
 

@@ -68,7 +68,7 @@ internal static class SettingsSearchWindow
 	private static void Remove()
 	{
 		if (host != null)
-			Object.Destroy(host);
+			UnityEngine.Object.Destroy(host);
 		host = null;
 		family = null;
 	}
