@@ -80,7 +80,7 @@ namespace CradleLoader.Title
 			{
 				size = 14f,
 				alignx = ALIGN.CENTER,
-				aligny = ALIGNY.MID,
+				aligny = ALIGNY.MIDDLE,
 				Col = MTRX.ColTrnsp,
 				TxCol = C32.d2c(HintColor),
 				swidth = hintW,

@@ -122,7 +122,7 @@ internal static class CLSettingsScreen
 		{
 			size = size,
 			alignx = ALIGN.LEFT,
-			aligny = ALIGNY.MID,
+			aligny = ALIGNY.MIDDLE,
 			Col = MTRX.ColTrnsp,
 			TxCol = C32.d2c(TextColor),
 			swidth = width,
