@@ -2,8 +2,9 @@
  * The settings search box of the in-game menu: a CuiSearchBar built into the one-cell bottom
  * subarea the settings category asks for. Typing applies the query to the settings filter, and
  * the status note shows the hint, "no match" or the match count. Wire does the same for the title
- * screen's search window. Reset empties the box and the query whenever the settings designer
- * closes; Forget drops the box with its screen.
+ * screen's search window; either way the box is the one of the open settings screen. Reset
+ * empties the box and the query whenever the settings designer closes; Forget drops the box with
+ * its screen.
  */
 using CradleLoader.UI;
 using nel;
@@ -26,19 +27,19 @@ internal static class SettingsSearchBox
 	/// <summary>Builds the box into the settings category's bottom subarea.</summary>
 	internal static void Build(UiBoxDesigner Ds)
 	{
-		bar = Wire(CuiSearchBar.Add(Ds, Name, Hint, 0f));
+		Wire(CuiSearchBar.Add(Ds, Name, Hint, 0f));
 	}
 
-	/// <summary>Makes a search bar drive the settings filter and show its outcome.</summary>
-	internal static CuiSearchBar Wire(CuiSearchBar search)
+	/// <summary>Makes a search bar the screen's box: it drives the settings filter and shows its outcome.</summary>
+	internal static void Wire(CuiSearchBar search)
 	{
+		bar = search;
 		search.Field.addChangedDelayFn(new FnFldBindings(changed =>
 		{
 			SettingsSearchFilter.Apply(changed.text);
 			ShowStatus(search);
 			return true;
 		}));
-		return search;
 	}
 
 	/// <summary>Empties the box and lifts the query.</summary>
