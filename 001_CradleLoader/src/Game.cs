@@ -89,6 +89,10 @@ namespace CradleLoader
         public static CradleLoader.DevConsole.DevConsoleAPI DevConsole { get; }
             = new CradleLoader.DevConsole.DevConsoleAPI();
 
+        /// <summary>AI API: allies, factions, NPC bodies and replace rules.</summary>
+        public static CradleLoader.AI.AIAPI AI { get; }
+            = new CradleLoader.AI.AIAPI();
+
         /// <summary>
         /// Runtime access to the base game's systems.
         /// </summary>

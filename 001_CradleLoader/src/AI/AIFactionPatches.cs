@@ -313,7 +313,7 @@ namespace CradleLoader.AI
                 // A candidate must be another living body that has a faction hostile to this
                 // enemy's.
                 if (candidate != null && candidate != En && !candidate.destructed && candidate.is_alive
-                    && AiFactions.TryGetFaction(candidate, out other) && AiFactions.RelationOf(faction, other) == AiRelation.Hostile)
+                    && AiFactions.TryGetFaction(candidate, out other) && AiFactions.RelationOf(faction, other) == AIFactionRelation.Hostile)
                 {
                     float power = NAI.getSeachPrPow(En, candidate, fix_awake_length, nearcheck_thresh, mpf_front, len_add_switching, len_add_switching_od);
                     // Strict less-than means a tie keeps the native target or the earlier

@@ -16,10 +16,11 @@ using nel;
 using PixelLiner;
 using UnityEngine;
 using XX;
-using static CLAPI;
 
 namespace CradleLoader.AI
 {
+    using static CLAPI;
+
     /// <summary>
     /// Creates a Nel enemy from the game's own data and registers it as an ally.
     /// </summary>

@@ -23,7 +23,7 @@ namespace CradleLoader.AI
             NpcBodyVisibility.Set(mover, false);
             // Despawn calls the caster's own destruct. Visibility goes through renderer toggling.
             return new NpcSpawnResult(mover, mover.destruct, visible => NpcBodyVisibility.Set(mover, visible),
-                "cl-cnpc-caster", CradleLoader.Logging.FactionNid);
+                "cl-cnpc-caster", CradleLoader.Logging.Defaults.FactionNid);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace CradleLoader.AI
             {
                 if (!NpcScenarioFactRegistry.TryFreezeBody(sub.BodySpecification, out state))
                 {
-                    CradleLoader.Logger.LogWarning($"[NPC] CNPC {definition.Id} declaration did not freeze.");
+                    Plugin.Logger.LogWarning($"[NPC] CNPC {definition.Id} declaration did not freeze.");
                     return null;
                 }
             }
@@ -43,7 +43,7 @@ namespace CradleLoader.AI
                 if (reuse == null)
                     NpcScenarioFactRegistry.RollbackBody(state);
                 body.destruct();
-                CradleLoader.Logger.LogWarning($"[NPC] CNPC {definition.Id} rejected invalid definition data.");
+                Plugin.Logger.LogWarning($"[NPC] CNPC {definition.Id} rejected invalid definition data.");
                 return null;
             }
             // Bodies start hidden. The result's visibility callback goes through the body's own

@@ -37,7 +37,7 @@ namespace CradleLoader.AI
             // Starts hidden and reports "cl-cnpc-mortal" with the logging faction nid as its
             // defaults.
             return new NpcSpawnResult(body, body.destruct, visible => NpcBodyVisibility.Set(body, visible),
-                "cl-cnpc-mortal", CradleLoader.Logging.FactionNid);
+                "cl-cnpc-mortal", CradleLoader.Logging.Defaults.FactionNid);
         }
     }
 }
