@@ -99,6 +99,6 @@ namespace CradleLoader.AI.Authoring
     public static class CaiBuiltInBehaviors
     {
         /// <summary>The built-in behavior IDs.</summary>
-        public static IReadOnlyList<string> Ids { get; } = new[] { "cl.helper_combat" };
+        public static IReadOnlyList<string> Ids { get; } = new[] { "cl.helper_combat", "cl-cnpc-mortal", "cl-cnpc-caster" };
     }
 }
