@@ -8,7 +8,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using CLAPI;
+using static CradleLoader.CLAPI;
 
 namespace CradleLoader.Infra
 {

@@ -35,7 +35,7 @@ namespace CradleLoader.Infra
         /// The locale code is the argument, or <see cref="Locales.Current"/> when it
         /// is null. A code this table has no bucket for uses the Japanese bucket.
         /// </remarks>
-        internal static string Notes(string locale)
+        internal static string Notes(string locale = null)
         {
             locale = locale ?? Locales.Current;
             string key = locale?.ToLowerInvariant();
