@@ -297,7 +297,7 @@ namespace CradleLoader
 
                 /// <summary>Test one native weather flag in temporary or base state.</summary>
                 public static bool HasWeather(GameWeather weather)
-                    => GameBinding.Night?.hasWeather(weather) ?? false;
+                    => GameBinding.Night?.hasWeather((WeatherItem.WEATHER)weather) ?? false;
 
                 /// <summary>
                 /// Reports whether two weather states use the same native slot.

@@ -51,11 +51,11 @@ namespace CradleLoader.API
         internal static bool Conflicts(GameWeather first, GameWeather second)
         {
             Validate(first); Validate(second);
-            // NONE never conflicts, nor does a weather with itself; otherwise it is enough that
+            // Normal never conflicts, nor does a weather with itself; otherwise it is enough that
             // either description's conflict mask holds the other's bit.
-            return first != GameWeather.NONE && second != GameWeather.NONE && first != second &&
-                ((NelWeather.getDescription(first).conflict & (1 << (int)second)) != 0 ||
-                 (NelWeather.getDescription(second).conflict & (1 << (int)first)) != 0);
+            return first != GameWeather.Normal && second != GameWeather.Normal && first != second &&
+                ((NelWeather.getDescription((NelWeather.WEATHER)first).conflict & (1 << (int)second)) != 0 ||
+                 (NelWeather.getDescription((NelWeather.WEATHER)second).conflict & (1 << (int)first)) != 0);
         }
 
         internal static IDisposable Begin(GameWeather[] weather)
@@ -65,8 +65,8 @@ namespace CradleLoader.API
             foreach (GameWeather item in weather)
             {
                 Validate(item);
-                // NONE empties the mask, so only later entries count.
-                if (item == GameWeather.NONE) { mask = 0; continue; }
+                // Normal empties the mask, so only later entries count.
+                if (item == GameWeather.Normal) { mask = 0; continue; }
                 for (int presetBit = 1; presetBit <= 6; presetBit++)
                     if ((mask & (1 << presetBit)) != 0 && Conflicts((GameWeather)presetBit, item)) mask &= ~(1 << presetBit);
                 mask |= 1 << (int)item;
