@@ -57,7 +57,7 @@ namespace CradleLoader.DevConsole {
 		[CLCommand("echo", Description = "Print the text.")]
 		private static string Echo(params string[] text) => string.Join(" ", text);
 
-		[CLCommand("log", Description = "Which BepInEx log messages show up here: Off, Errors, Warnings or All (for this session; the default is in the settings).")]
+		[CLCommand("log", Description = "Which BepInEx log messages show up here: Off, Errors, Warnings or Full (for this session; the default is in the settings).")]
 		private static string Log(ConsoleLogLevel? level = null) {
 			// With no level given, the setting stays as it is and is only reported.
 			if (level.HasValue)
@@ -109,7 +109,7 @@ namespace CradleLoader.DevConsole {
 					// The line runs at once, and Execute is handed the list that is stepped
 					// through below. A false result only adds to the failure count, so the script
 					// carries on.
-					if (!CommandRegistry.Execute(line, runNow: true, coroutines))
+					if (!CommandRegistry.Execute(line, echo: true, coroutines))
 						failed++;
 					// Each coroutine is finished through ConsoleRuntime.Guard before the next
 					// line, and one more frame passes after every command line.
@@ -118,9 +118,9 @@ namespace CradleLoader.DevConsole {
 					yield return null;
 				}
 			}
-			// The summary line is marked Good only when no line failed.
+			// The summary line is marked Success only when no line failed.
 			ConsoleLog.Add("Done: " + path + (failed == 0 ? "" : " (" + failed + " failed)"),
-				failed == 0 ? ConsoleLineKind.Good : ConsoleLineKind.Error);
+				failed == 0 ? ConsoleLineKind.Success : ConsoleLineKind.Error);
 		}
 
 		// ------------------------------------------------------------------

@@ -158,3 +158,25 @@ internal static class Patch_KEY_UpdatePressing_DevConsole
             __instance.clearPress();
     }
 }
+
+/// <summary>
+/// The keys the console can open on. The values pair by index with the setting's choices, and
+/// F1–F12 are 1–12 because <see cref="ConsoleRuntime.KeyOf"/> counts them from F1.
+/// </summary>
+internal enum ConsoleHotkey
+{
+    BackQuote,
+    F1,
+    F2,
+    F3,
+    F4,
+    F5,
+    F6,
+    F7,
+    F8,
+    F9,
+    F10,
+    F11,
+    F12,
+    Insert
+}

@@ -10,6 +10,10 @@
  */
 namespace CradleLoader.DevConsole;
 
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using CradleLoader;

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using CradleLoader.CLAPI;
 using CradleLoader.Loader;
 using CradleLoader.Particles.Debugging;
 using CradleLoader.AI.Debugging;
@@ -157,7 +156,7 @@ namespace CradleLoader.DevConsole
                     if (pendingError == null)
                     {
                         pendingError = selected.Title + " tab failed: " + e.Message;
-                        Errors.Report(e, "Drawing the " + selected.Title + " debug tab");
+                        CLAPI.Errors.Report(e, "Drawing the " + selected.Title + " debug tab");
                     }
                 }
             }
@@ -214,7 +213,7 @@ namespace CradleLoader.DevConsole
             // next Layout; Errors.Guard wraps each action separately.
             var due = later.ToArray();
             later.Clear();
-            foreach (var action in due) Errors.Guard(action, "Running a debug window action");
+            foreach (var action in due) CLAPI.Errors.Guard(action, "Running a debug window action");
         }
 
         private static void SetVisible(IDebugTab tab)
@@ -224,8 +223,8 @@ namespace CradleLoader.DevConsole
             if (visible == tab) return;
             var old = visible;
             visible = tab;
-            if (old != null) Errors.Guard(old.Hidden, "Hiding the " + old.Title + " debug tab");
-            if (tab != null) Errors.Guard(tab.Shown, "Showing the " + tab.Title + " debug tab");
+            if (old != null) CLAPI.Errors.Guard(old.Hidden, "Hiding the " + old.Title + " debug tab");
+            if (tab != null) CLAPI.Errors.Guard(tab.Shown, "Showing the " + tab.Title + " debug tab");
         }
 
         private static IDebugTab FirstAvailable()

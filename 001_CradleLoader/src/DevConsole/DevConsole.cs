@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using CradleLoader.CLAPI;
 using CradleLoader.Loader;
 
 namespace CradleLoader.DevConsole
