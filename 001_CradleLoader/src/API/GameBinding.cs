@@ -2,7 +2,7 @@
  * Hands the facade, the watches and the console the live world's objects: the game runtime
  * (NelM2DBase), its current map, player, night controller, item manager and storages, game menu
  * and quest tracker. Every member is read from the runtime on each call and is null outside a
- * world, that is before GameSessionRuntime has seen a world start or after it ended.
+ * world, where the game has no NelM2DBase instance.
  */
 using m2d;
 using nel;
@@ -14,7 +14,7 @@ namespace CradleLoader.API
 	{
 		/// <summary>The world's game runtime, or null outside a world.</summary>
 		internal static NelM2DBase NelM2D
-			=> GameSessionRuntime.IsWorldActive ? M2DBase.Instance as NelM2DBase : null;
+			=> M2DBase.Instance as NelM2DBase;
 
 		internal static Map2d CurrentMap => NelM2D?.curMap;
 
