@@ -15,7 +15,7 @@ using CradleLoader.Addons.Runtime;
 using HarmonyLib;
 using m2d;
 using nel;
-using nel.RCP;
+using static nel.RCP;
 using PixelLiner.PixelLinerLib;
 using UnityEngine;
 
