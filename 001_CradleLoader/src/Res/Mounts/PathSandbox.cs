@@ -29,10 +29,11 @@ namespace CradleLoader.Res.Mounts
 
             // Adding one separator stops sibling folders passing: root C:\mods\a accepts
             // C:\mods\a\x.png but rejects C:\mods\ab\x.png. The root itself matches exactly, and
-            // case is ignored.
+            // case is ignored only where the file system ignores it (Windows).
+            StringComparison comparison = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             string rootWithSep = rootFull.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (full.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(full, rootFull, StringComparison.OrdinalIgnoreCase))
+            if (full.StartsWith(rootWithSep, comparison) ||
+                string.Equals(full, rootFull, comparison))
                 return full;
             return null;
         }

@@ -1,0 +1,115 @@
+/*
+ * The mod-facing entry of Res. For names the owner of a set of mounts; Mount adds a folder to it
+ * and returns it, and Texture looks a path up through the mounts, highest priority first, loading
+ * the first file found. Every path is checked with PathSandbox against its mount root, so a path
+ * that leaves the root is refused rather than read. Failures throw; nothing is read on a later
+ * frame.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using CradleLoader.Res.Mounts;
+using UnityEngine;
+
+namespace CradleLoader.Res
+{
+    /// <summary>
+    /// Mod resources, reached through <c>CLAPI.Res</c>.
+    /// </summary>
+    public sealed class ResAPI
+    {
+        internal ResAPI() { }
+
+        /// <summary>A new, empty set of mounts owned by <paramref name="owner"/>.</summary>
+        public ModResources For(string owner)
+        {
+            if (string.IsNullOrEmpty(owner)) throw new ArgumentException("An owner is required.", nameof(owner));
+            return new ModResources(owner);
+        }
+    }
+
+    /// <summary>
+    /// A loaded resource that stays alive until <see cref="IDisposable.Dispose"/>.
+    /// </summary>
+    public interface IResourceLease<out T> : IDisposable
+    {
+        T Value { get; }
+    }
+
+    /// <summary>
+    /// One owner's mounted folders.
+    /// </summary>
+    public sealed class ModResources
+    {
+        private readonly List<KeyValuePair<string, int>> mounts = new List<KeyValuePair<string, int>>();
+
+        internal ModResources(string owner)
+        {
+            Owner = owner;
+        }
+
+        public string Owner { get; }
+
+        /// <summary>
+        /// Adds <paramref name="root"/>; a higher priority is searched earlier, and equal
+        /// priorities keep the order they were mounted in.
+        /// </summary>
+        public ModResources Mount(string root, int priority)
+        {
+            if (string.IsNullOrEmpty(root)) throw new ArgumentException("A root folder is required.", nameof(root));
+            int at = mounts.FindIndex(m => m.Value < priority);
+            mounts.Insert(at < 0 ? mounts.Count : at, new KeyValuePair<string, int>(root, priority));
+            return this;
+        }
+
+        /// <summary>
+        /// Loads the image file at <paramref name="path"/> (relative to a mount root) into a new
+        /// texture named after its resource id. Throws when the path leaves a root, when no mount
+        /// holds the file, or when the file is not an image.
+        /// </summary>
+        public IResourceLease<Texture2D> Texture(string path)
+        {
+            if (string.IsNullOrEmpty(path)) throw new ArgumentException("A path is required.", nameof(path));
+            var id = new Pxls.ResourceId(Owner, path);
+            foreach (KeyValuePair<string, int> mount in mounts)
+            {
+                string full = PathSandbox.Sanitize(mount.Key, Path.Combine(mount.Key, path));
+                if (full == null)
+                    throw new UnauthorizedAccessException(id + ": the path leaves the mounted folder " + mount.Key + ".");
+                if (!File.Exists(full)) continue;
+
+                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false) { name = id.ToString() };
+                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(full)))
+                {
+                    UnityEngine.Object.Destroy(texture);
+                    throw new InvalidDataException(id + ": " + full + " is not a PNG or JPEG image.");
+                }
+                return new Lease<Texture2D>(texture, UnityEngine.Object.Destroy);
+            }
+            throw new FileNotFoundException(id + ": no mounted folder holds this file (" + mounts.Count + " mounted).", path);
+        }
+    }
+
+    /// <summary>
+    /// Runs its release once, on the first Dispose.
+    /// </summary>
+    internal sealed class Lease<T> : IResourceLease<T>
+    {
+        private Action<T> release;
+
+        internal Lease(T value, Action<T> release)
+        {
+            Value = value;
+            this.release = release;
+        }
+
+        public T Value { get; }
+
+        public void Dispose()
+        {
+            Action<T> r = release;
+            release = null;
+            r?.Invoke(Value);
+        }
+    }
+}
