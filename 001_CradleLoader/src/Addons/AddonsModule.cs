@@ -2,7 +2,7 @@
  * Start-up of Addons. Initialize reads every loaded mod package's add-on documents, *.citem for
  * items and *.cskill for skills, from the package's Addons data folder (Data/Addons/ in the
  * package, installed to content/Addons/<id>), builds the one catalog from them, and registers the
- * skills' trigger keys. A document that cannot be read is reported against its mod and left out;
+ * trigger keys of its skills. A document that cannot be read is reported against its mod and left out;
  * the rest load. When a document sets its callback, the mod must have a type whose full name is
  * the document's Id; the callback is that type's method of the callback's name.
  * The game items are made later, just before the game builds its recipe table (RCP.initScript), by
@@ -61,7 +61,7 @@ namespace CradleLoader.Addons
                         {
                             ItemDefinitionDocument document = ItemDefinitionDocument.Parse(File.ReadAllText(file));
                             Claim(ids, document.Id);
-                            Type behavior = BehaviorTypeOf(package, document.Id, document.HasCallback);
+                            Type behavior = document.HasCallback ? BehaviorTypeOf(package, document.Id, true) : null;
                             ItemDefinition definition = AddonDefinitionBuilder.Item(document, behavior, ProviderOf(package, behavior), resources, package.Id);
                             items.Add(new ItemRegistration(definition, AliceItemCatalogAdapter.KeyPrefix + document.Id));
                             if (document.HasCallback) callbacks[definition] = document.CallbackName;
@@ -71,10 +71,12 @@ namespace CradleLoader.Addons
                             SkillDefinitionDocument document = SkillDefinitionDocument.Parse(File.ReadAllText(file));
                             Claim(ids, document.Id);
                             // A skill with a trigger key uses its type for OnTrigger even when OnEnable is not set.
-                            Type behavior = BehaviorTypeOf(package, document.Id, document.HasCallback) ?? (document.HasTrigger ? BehaviorTypeOf(package, document.Id, false) : null);
+                            Type behavior = document.HasCallback || document.HasTrigger ? BehaviorTypeOf(package, document.Id, document.HasCallback) : null;
                             SkillDefinition definition = AddonDefinitionBuilder.Skill(document, behavior, ProviderOf(package, behavior), resources, package.Id);
                             skills.Add(definition);
                             if (document.HasCallback) callbacks[definition] = document.CallbackName;
+                            if (document.HasTrigger && !AliceSkillTriggers.Register(document.Id, document.TriggerKey))
+                                ErrorLog.ReportContent(package.Id, Tag + " Skill " + document.Id + " of " + package.Id + " has a trigger key that can't be used: '" + document.TriggerKey + "'.");
                         }
                     }
                     catch (Exception e)
@@ -85,11 +87,6 @@ namespace CradleLoader.Addons
             }
 
             AddonRuntime.Catalog = new AddonCatalog(items, Array.Empty<PluginDefinition>(), skills, callbacks);
-            foreach (SkillDefinition skill in skills)
-            {
-                if (!string.IsNullOrWhiteSpace(skill.TriggerKey) && !AliceSkillTriggers.Register(skill.Id, skill.TriggerKey))
-                    ErrorLog.ReportContent(skill.Id, Tag + " Skill " + skill.Id + " has a trigger key that can't be used: '" + skill.TriggerKey + "'.");
-            }
             Plugin.Logger.LogInfo($"{Tag} Read {items.Count} item(s) and {skills.Count} skill(s).");
         }
 
@@ -143,8 +140,8 @@ namespace CradleLoader.Addons
         }
 
         /// <summary>
-        /// The package's type whose full name is the id; null when none is needed and none
-        /// exists, and an error when the document set its callback without one.
+        /// The package's type whose full name is the id, or null; an error when required and there
+        /// is none.
         /// </summary>
         private static Type BehaviorTypeOf(ModPackage package, string id, bool required)
         {
