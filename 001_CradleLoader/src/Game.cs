@@ -89,6 +89,10 @@ namespace CradleLoader
         public static CradleLoader.DevConsole.DevConsoleAPI DevConsole { get; }
             = new CradleLoader.DevConsole.DevConsoleAPI();
 
+        /// <summary>AI API: allies, factions, NPC bodies and replace rules.</summary>
+        public static CradleLoader.AI.AIAPI AI { get; }
+            = new CradleLoader.AI.AIAPI();
+
         /// <summary>
         /// Runtime access to the base game's systems.
         /// </summary>
@@ -297,7 +301,7 @@ namespace CradleLoader
 
                 /// <summary>Test one native weather flag in temporary or base state.</summary>
                 public static bool HasWeather(GameWeather weather)
-                    => GameBinding.Night?.hasWeather(weather) ?? false;
+                    => GameBinding.Night?.hasWeather((WeatherItem.WEATHER)weather) ?? false;
 
                 /// <summary>
                 /// Reports whether two weather states use the same native slot.
