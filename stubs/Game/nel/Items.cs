@@ -133,15 +133,17 @@ namespace nel
             O.changeGradeForPrecious(grade, count); return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public AddInfo addInfo(NelItem Itm, int count) => new AddInfo { Itm = Itm, count = count };
-        public class AddInfo { public NelItem Itm; public int count; }
+        public void AddInfo(NelItem Itm, int count, int grade) => Add(Itm, count, grade);
     }
 
     public partial class NelItemManager
     {
         public class NelItemDrop { public NelItem Itm; public int count, grade; public float x, y; }
-        public ItemStorage StInventory = new ItemStorage("Inventory", 32), StPrecious = new ItemStorage("Precious", 999), StEnhancer = new ItemStorage("Enhancer", 999);
+        private readonly ItemStorage StInventory = new ItemStorage("Inventory", 32), StPrecious = new ItemStorage("Precious", 999), StEnhancer = new ItemStorage("Enhancer", 999);
         public Stomach StmNoel = new Stomach();
+        public ItemStorage getInventory() => StInventory;
+        public ItemStorage getInventoryPrecious() => StPrecious;
+        public ItemStorage getInventoryEnhancer() => StEnhancer;
         public ItemStorage getStorageFor(NelItem Itm) => Itm == null ? null : Itm.key.StartsWith("Enhancer_") ? StEnhancer : Itm.key.StartsWith("Recipe_") ? StPrecious : StInventory;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int getItem(NelItem Itm, int count, int grade = 0, bool show_log = true, bool no_drop = false, bool precious_only = false, bool fine_rows = true)

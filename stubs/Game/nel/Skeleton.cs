@@ -11,13 +11,9 @@ namespace nel
     [System.Flags] public enum MGHIT { NONE = 0, EN = 1, PR = 2, STAMP = 4, ENEMY = EN, HIT_ENEMY = EN, HIT_PLAYER = PR, CRADLE_TARGETED = 1 << 30 }
     public partial class CaneManager { public enum ANGLE { } public partial class CaneItem { } }
     public partial class ENHA { public partial class Enhancer { } }
-    public partial class QuestTracker { public partial class Quest { } public partial class QuestProgress { } }
-    public partial class SVD { public partial class sFile { } }
     public partial class NAI { public enum TYPE { } [System.Flags] public enum FLAG { } public delegate M2Attackable FnSearchPlayer(NelEnemy En); }
     public partial class UiCFG { public enum CATEG { } public enum STATE { } public delegate void FnCfgTabCreateAfter(Designer Tab, CATEG categ); }
-    public partial class WholeMapItem { public partial class WMTransferPoint { } }
     public partial class PrPoseContainer { public partial class NFrame { } }
-    public partial class WeatherItem { public enum WEATHER { } }
     public partial class NOD { public partial class BasicData { } }
     public partial class UiBoxDesignerFamily : MonoBehaviour { public enum MASKTYPE { FULL, CONTENT } }
     public partial class UiBoxDesigner : Designer { }
@@ -31,7 +27,6 @@ namespace nel
     public partial class NelEnemy : M2Attackable, NelM2Attacker { public enum STATE { } }
     public partial class PR : M2MoverPr, NelM2Attacker, M2MagicCaster, NelItem.IItemUser { public enum STATE { } }
     public partial class PRMain : PR { }
-    public partial class NelM2DBase : M2DBase { }
     public partial class NAI { }
     public partial class NaTicket { }
     public partial class NDAT { }
@@ -40,15 +35,6 @@ namespace nel
     public partial class EnemyAnimatorPxl { }
     public partial class PrAnimator { }
     public partial class PrNoelAnimator : PrAnimator { }
-    public partial class COOK { }
-    public partial class GF { }
-    public partial class MTR { }
-    public partial class SceneGame : MonoBehaviour { }
-    public partial class NightController { }
-    public partial class M2LpSummon : M2LabelPoint { }
-    public partial class EnemySummoner { }
-    public partial class NelM2DEventListener { }
-    public partial class UILogRow { }
     public partial class UiCFG { }
     public partial class CfgEntry { }
     public partial class CFGSP { }
@@ -66,5 +52,3 @@ namespace nel.gm
     public partial class UiGMC { }
 }
 namespace nel.title { public partial class SceneTitleTemp : MonoBehaviour { public enum STATE { } } }
-namespace nel.smnp { public partial class SummonerPlayer { } public enum SmnEnemyKind { } }
-namespace nel.mgm.dojo { }

@@ -1,0 +1,238 @@
+/* Stand-in for the game's world types (nel): the runtime NelM2DBase, saves and flags (COOK, GF, SVD), the game scene,
+ * night and weather (NightController, WeatherItem), quests (QuestTracker), summoner battles (EnemySummoner, M2LpSummon,
+ * nel.smnp.SummonerPlayer), the event listener, the log row, the whole map, the dojo and asset tables (MTR). Plain state. */
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using XX;
+using m2d;
+using evt;
+using PixelLiner;
+using PixelLiner.PixelLinerLib;
+using nel.gm;
+
+namespace nel
+{
+    public class MGContainer
+    {
+        public readonly List<MagicItem> AMg = new List<MagicItem>();
+        public MagicItem setMagic(M2MagicCaster Caster, MGKIND kind, MGHIT hit)
+        {
+            MagicItem Mg = new MagicItem { Caster = Caster, kind = kind, hittype = hit, id = AMg.Count + 1 };
+            AMg.Add(Mg); return Mg;
+        }
+    }
+    public class M2Freezer { public bool pausing; public bool isPausing() => pausing; }
+
+    public partial class NelM2DBase : M2DBase
+    {
+        public enum MENU_OPEN { NONE, GAMEOPEN }
+        public M2LabelPoint.FnCreateLp FnCreateLp;
+        public readonly M2Freezer Freezer = new M2Freezer();
+        public UiGameMenu GM;
+        public MGContainer MGC = new MGContainer();
+        public PRNoel PlayerNoel;
+        public NightController NightCon = new NightController();
+        public NelItemManager IMNG = new NelItemManager();
+        public QuestTracker QUEST = new QuestTracker();
+        public Map2d curMap;
+        public bool can_open_gamemenu = true, pre_map_active = true, transferring_game_stopping;
+        public MENU_OPEN menu_open_;
+        public MENU_OPEN menu_open { get => menu_open_; set { if (value != MENU_OPEN.GAMEOPEN || can_open_gamemenu) menu_open_ = value; } }
+        [MethodImpl(MethodImplOptions.NoInlining)] public NelM2DBase(M2ImageContainer IMGS, bool _is_temp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void LoadAfter() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void mapActionInitted(Map2d Mp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void mapActionClosed(Map2d Mp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void restartGame(bool clear_gameover) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void destruct(bool destroy_obj) { }
+        public void quitGame(string scene_name) => transferring_game_stopping = true;
+    }
+
+    public class SceneGame : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroy() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool restartGameSceneASync(bool from_save = false) => from_save;
+    }
+
+    public class UILogRow { public string text; public UILogRow(string _text) { text = _text; } }
+
+    public class SVD
+    {
+        public class sFile { public int index; public sFile(int _index) { index = _index; } }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string saveBinary(sFile Sf, ByteArray Ba) => "";
+    }
+
+    public class COOK
+    {
+        public static string first_map_key, load_failure_announce = "", save_failure_announce = "";
+        public static Dictionary<string, int> Osf = new Dictionary<string, int>();
+        public static int getSF(string key) => key != null && Osf != null && Osf.TryGetValue(key, out int v) ? v : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void setSF(string key, int value) { (Osf ??= new Dictionary<string, int>())[key] = value; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void clear(bool clear_sf) { if (clear_sf) Osf?.Clear(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool canSave() => true;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void initGameScene(NelM2DBase M2D) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame(NelM2DBase M2D, bool is_temp) => Osf = new Dictionary<string, int>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool readBinaryContent(ByteArray Ba, SVD.sFile Sf, NelM2DBase M2D) => Ba != null;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool createNewSave(SVD.sFile Sf, NelM2DBase M2D, bool is_auto) => canSave();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static UILogRow autoSave(NelM2DBase M2D, bool is_bench, bool force)
+        {
+            save_failure_announce = "";
+            return canSave() || force ? new UILogRow("autosave") : null;
+        }
+    }
+
+    public class GF
+    {
+        public static bool initted;
+        public static Dictionary<string, bool> Onamed_b = new Dictionary<string, bool>();
+        public static Dictionary<string, int> Onamed_c = new Dictionary<string, int>();
+        public static int pvv;
+        public static bool getB(string key) => Onamed_b.TryGetValue(key, out bool v) && v;
+        public static int getC(string key) => Onamed_c.TryGetValue(key, out int v) ? v : 0;
+        public static void setB(string key, bool value) => Onamed_b[key] = value;
+        public static void setC(string key, int value) => Onamed_c[key] = value;
+        public static void setPVV(int value, bool fine_flag) => pvv = value;
+    }
+
+    public class WeatherItem
+    {
+        public enum WEATHER { NORMAL, THUNDER, FOG, MIST, WIND, PLAGUE, DROUGHT, _MAX }
+        public class WeatherDescription { public int conflict; }
+        private static readonly WeatherDescription[] ADesc = new WeatherDescription[(int)WEATHER._MAX];
+        public static WeatherDescription getDescription(WEATHER w) => ADesc[(int)w] ??= new WeatherDescription();
+    }
+
+    public class NightController
+    {
+        public int night_level, current_weather_bit, additional_danger;
+        private readonly Dictionary<string, int> OTempWeather = new Dictionary<string, int>();
+        public bool isNight() => night_level > 0;
+        public float getDangerLevel() => night_level + additional_danger;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void clearWithoutNightLevel() { current_weather_bit = 0; additional_danger = 0; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void clearWeather() => current_weather_bit = 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void clear() { clearWithoutNightLevel(); night_level = 0; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SummonerDefeated(EnemySummoner Smn) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void weatherShuffle() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void addAdditionalDangerLevel(int v) => additional_danger += v;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void setAdditionalDangerLevelManual(int v) => additional_danger = v;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void readBinaryFrom(ByteReader Ba) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void initTemporaryWeather(string key, int weather_bit)
+        {
+            if (weather_bit < 0) { OTempWeather.Remove(key); return; }
+            OTempWeather[key] = weather_bit; current_weather_bit = weather_bit;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void applyWeatherDebug(string s)
+        {
+            if (s != null && Enum.TryParse(s.TrimStart('!'), out WeatherItem.WEATHER w)) current_weather_bit = 1 << (int)w;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void applyDangerousFromEvent(int v) => additional_danger = v;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void changeTo(int level) => night_level = level;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void fineLevel() { }
+    }
+
+    public partial class QuestTracker
+    {
+        public class Quest { public string key; public int end_phase; public Quest(string _key, int _end_phase) { key = _key; end_phase = _end_phase; } }
+        public class QuestProgress { public Quest Q; public int phase; public QuestProgress(Quest _Q) { Q = _Q; } }
+        public readonly Dictionary<string, Quest> OQuest = new Dictionary<string, Quest>();
+        public List<QuestProgress> AProg = new List<QuestProgress>(), AProgFinished = new List<QuestProgress>();
+        public QuestProgress Focused;
+        public Quest Get(string key, bool no_error = false) => key != null && OQuest.TryGetValue(key, out Quest Q) ? Q : null;
+        public QuestProgress getProgressObject(Quest Q, bool consider_finished)
+        {
+            QuestProgress P = AProg.Find(p => p.Q == Q);
+            return P ?? (consider_finished ? AProgFinished.Find(p => p.Q == Q) : null);
+        }
+        public QuestProgress getHeadQuest() => Focused ?? (AProg.Count > 0 ? AProg[0] : null);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void newGame() { AProg.Clear(); AProgFinished.Clear(); Focused = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void readBinaryFrom(ByteReader Ba) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool updateQuest(string k, int phase, bool show_announce = true)
+        {
+            Quest Q = Get(k);
+            if (Q == null) return false;
+            QuestProgress P = getProgressObject(Q, false);
+            if (P == null) AProg.Add(P = new QuestProgress(Q));
+            P.phase = phase;
+            if (phase >= Q.end_phase) { AProg.Remove(P); AProgFinished.Add(P); }
+            return true;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool remove(string k, bool consider_finished)
+        {
+            int n = AProg.RemoveAll(p => p.Q?.key == k);
+            if (consider_finished) n += AProgFinished.RemoveAll(p => p.Q?.key == k);
+            return n > 0;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProgressAnounce(QuestProgress P, int phase) { if (P != null) P.phase = phase; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void setFocusedQuest(QuestProgress P) => Focused = P;
+    }
+
+    public class UiQuestCard { [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickTrackingStart(aBtn B) => true; }
+
+    public class M2LpSummon : M2LabelPoint
+    {
+        public Map2d Mp; public EvReader Reader; public bool type_no_effect;
+        public EnemySummoner openSummoner(EvReader ER, string key, bool force) => EnemySummoner.ActiveScript = new EnemySummoner(this);
+    }
+
+    public class EnemySummoner
+    {
+        public static EnemySummoner ActiveScript;
+        private readonly M2LpSummon Lp;
+        public EnemySummoner(M2LpSummon _Lp) { Lp = _Lp; }
+        public M2LpSummon getSummonedArea() => Lp;
+        public static bool isActiveBorder() => ActiveScript != null;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void close(bool defeated, bool immediate) { if (ActiveScript == this) ActiveScript = null; }
+    }
+
+    public class NelM2DEventListener
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool EvtRead(StringHolder rER) => false;
+        [MethodImpl(MethodImplOptions.NoInlining)] public int EvtCacheRead(CsvReader rER) => 0;
+    }
+
+    public partial class WholeMapItem
+    {
+        public class WMTransferPoint { public class WMRectItem { public string key; public int aim; public Map2d Mp; public WMRectItem(string _key, int _aim, Map2d _Mp) { key = _key; aim = _aim; Mp = _Mp; } } }
+        [MethodImpl(MethodImplOptions.NoInlining)] public WMTransferPoint.WMRectItem getDepertureRect(Map2d SrcMp, int aim, string jump_key) => null;
+    }
+
+    public class MTR
+    {
+        public static PxlSequence AItemIcon, AMagicIconL, AMagicIconS;
+        public static PxlCharacter PConNoelAnim;
+        public static string VcNoelSource = "noel";
+    }
+}
+
+namespace nel.smnp
+{
+    public enum SmnEnemyKind { NORMAL }
+    public class SummonerPlayer
+    {
+        public EnemySummoner Summoner;
+        public SummonerPlayer(EnemySummoner _Summoner) { Summoner = _Summoner; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual bool run(float fcnt) => Summoner != null;
+        [MethodImpl(MethodImplOptions.NoInlining)] protected virtual void prepareEnemyConentFromScript(List<SmnEnemyKind> AKindL) { }
+    }
+    public class SummonerPlayerDefault : SummonerPlayer
+    {
+        public SummonerPlayerDefault(EnemySummoner _Summoner) : base(_Summoner) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override bool run(float fcnt) => base.run(fcnt);
+        [MethodImpl(MethodImplOptions.NoInlining)] protected override void prepareEnemyConentFromScript(List<SmnEnemyKind> AKindL) => AKindL.Add(SmnEnemyKind.NORMAL);
+    }
+}
+
+namespace nel.mgm.dojo
+{
+    public class MgmDojo { [MethodImpl(MethodImplOptions.NoInlining)] public bool learnSkill(PrSkill Sk) { Sk?.Obtain(false); return Sk != null; } }
+}
