@@ -82,10 +82,10 @@ internal static class BehaviorRepository
             // Reject duplicate ownership before the first insertion: a registry conflict must not erase
             // an unrelated tree or orphan source mapping.
             if (IsOwnedByAnotherFile(compiled.Id, path)) { throw new System.InvalidOperationException("Behavior id '" + compiled.Id + "' is already defined by another file in this layer."); }
+            Behaviors.TryRegister(compiled.Id, compiled, path);
             // If this file used to publish a different id, that id is removed, so renaming a tree
             // in its file leaves no stale entry.
             if (SourceIds.TryGetValue(path, out var oldId) && oldId != compiled.Id) { Behaviors.Remove(oldId); }
-            Behaviors.TryRegister(compiled.Id, compiled, path);
             // The mapping is recorded only after registration has returned.
             SourceIds[path] = compiled.Id;
             // DependentsOf includes the id itself. Every tree that uses it, directly or through
