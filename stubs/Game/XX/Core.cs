@@ -19,6 +19,7 @@ namespace XX
     {
         private readonly StringBuilder sb = new StringBuilder();
         public STB Add(string s) { sb.Append(s); return this; }
+        public STB AddTxA(string title) => Add(TX.Get(title));
         public void Dispose() => sb.Clear();
         public override string ToString() => sb.ToString();
     }
@@ -237,7 +238,7 @@ namespace XX
         }
     }
 
-    public class NDic<T> : Dictionary<string, T> { }
+    public class NDic<T> : Dictionary<string, T> { public T Get(string key) => key != null && TryGetValue(key, out T v) ? v : default; }
 
     public class StringHolder
     {

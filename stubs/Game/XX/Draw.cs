@@ -118,12 +118,13 @@ namespace XX
     public class ElecTraceDrawer
     {
         public bool need_fine_pos = true;
-        public uint out_color, out_end_color, inner_center, inner_edge;
+        public uint out_color, out_end_color, inner_center, inner_edge, inner_end;
         public float ball_min, ball_max;
         public readonly List<Vector2> APos = new List<Vector2>();
         public ElecTraceDrawer OutColor(uint c) { out_color = c; return this; }
         public ElecTraceDrawer OutEndColor(uint c) { out_end_color = c; return this; }
         public ElecTraceDrawer InnerColor(uint center, uint edge) { inner_center = center; inner_edge = edge; return this; }
+        public ElecTraceDrawer InnerEndColor(uint c) { inner_end = c; return this; }
         public ElecTraceDrawer BallRadius(float min, float max) { ball_min = min; ball_max = max; return this; }
         public ElecTraceDrawer Add(float x, float y) { APos.Add(new Vector2(x, y)); need_fine_pos = false; return this; }
         public void draw(MeshDrawer Md, MeshDrawer MdSub, float fcnt) { }

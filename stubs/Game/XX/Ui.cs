@@ -65,23 +65,23 @@ namespace XX
     {
         public Transform Trs;
         public float bounds_w_px, putted_w, putted_h;
-        public readonly List<IDesignerBlock> ABlk = new List<IDesignerBlock>();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public DesignerRow Add(IDesignerBlock Blk, float swidth, float sheight)
         {
-            ABlk.Add(Blk);
+            Remember(Blk);
             putted_w += swidth; putted_h = Mathf.Max(putted_h, sheight);
             return this;
         }
+        protected virtual void Remember(IDesignerBlock Blk) { }
     }
 
-    public class DesignerRowMem
+    public class DesignerRowMem : DesignerRow
     {
         public class DsnMem { public IDesignerBlock Blk; public bool active = true; public DsnMem(IDesignerBlock Blk) { this.Blk = Blk; } }
         public readonly List<DsnMem> ABlk = new List<DsnMem>();
         public int block_count => ABlk.Count;
         public DsnMem getBlockMemory(IDesignerBlock Blk) => ABlk.Find(m => m.Blk == Blk);
-        public DsnMem Add(IDesignerBlock Blk) { DsnMem m = new DsnMem(Blk); ABlk.Add(m); return m; }
+        protected override void Remember(IDesignerBlock Blk) => ABlk.Add(new DsnMem(Blk));
     }
 
     public class Designer : DesignerBlockBehaviour
@@ -89,12 +89,13 @@ namespace XX
         public float swidth_px, sheight_px, margin_in_lr, margin_in_tb, item_margin_x_px, item_margin_y_px, maxh_pixel, alpha = 1f;
         public ALIGN alignx = ALIGN.CENTER;
         public Color32 bgcol;
-        public bool use_scroll, row_remake_flag, inh;
+        public float scrolling_margin_in_lr, scrolling_margin_in_tb;
+        public int stencil_ref = -1, selectable_loop;
+        public bool use_scroll, row_remake_flag, inh, use_button_connection;
         public DesignerRowMem Row = new DesignerRowMem();
         public Designer CurTab, TabParentDesigner;
         public BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();
         private bool active, initted;
-        private DesignerRow CurRow = new DesignerRow();
         public float use_w => swidth_px - margin_in_lr * 2f;
         public Designer CurrentAttachTarget => CurTab ?? this;
         public Designer Smallest() { swidth_px = sheight_px = 0f; return this; }
@@ -106,7 +107,7 @@ namespace XX
         public bool isActive() => active;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void bind() { foreach (aBtn b in BCon.ABtn) b.bind(); }
-        public Designer Br() { CurRow = new DesignerRow(); return this; }
+        public Designer Br() => this;
         public DesignerRowMem getRowManager() => Row;
         public void rowRemakeCheck(bool force = false) => row_remake_flag = false;
         public void fineNaviConnection() { }
@@ -115,7 +116,7 @@ namespace XX
         protected T Put<T>(T Blk, float w, float h) where T : IDesignerBlock
         {
             Designer at = CurrentAttachTarget;
-            at.Row.Add(Blk); at.CurRow.Add(Blk, w, h);
+            at.Row.Add(Blk, w, h);
             return Blk;
         }
         private T Make<T>(string name) where T : Component
@@ -189,7 +190,8 @@ namespace XX
     {
         public static aBtn PreSelected;
         public string title, skin_title;
-        public bool locked_click, destructed, isChecked, hidden;
+        public bool locked_click, destructed, hidden;
+        private bool checked_;
         public int carr_index = -1;
         public ButtonSkin Skin;
         private bool locked;
@@ -197,7 +199,8 @@ namespace XX
         public readonly aBtn[] ANavi = new aBtn[4];
         public bool isLocked() => locked;
         public aBtn SetLocked(bool f, bool fine = true, bool force = false) { locked = f; return this; }
-        public aBtn SetChecked(bool f, bool fine = true) { isChecked = f; return this; }
+        public aBtn SetChecked(bool f, bool fine = true) { checked_ = f; return this; }
+        public bool isChecked() => checked_;
         public aBtn setSkinTitle(string t) { skin_title = t; if (Skin != null) Skin.title = t; return this; }
         public void addClickFn(FnBtnBindings Fn) => AFnClick.Add(Fn);
         public void addHoverFn(FnBtnBindings Fn) => AFnHover.Add(Fn);
