@@ -28,7 +28,6 @@ namespace nel
     public partial class NelM2DBase : M2DBase
     {
         public enum MENU_OPEN { NONE, GAMEOPEN }
-        public M2LabelPoint.FnCreateLp FnCreateLp;
         public readonly M2Freezer Freezer = new M2Freezer();
         public UiGameMenu GM;
         public MGContainer MGC = new MGContainer();
@@ -209,7 +208,7 @@ namespace nel
     public class MTR
     {
         public static PxlSequence AItemIcon, AMagicIconL, AMagicIconS;
-        public static PxlCharacter PConNoelAnim;
+        public static PrPoseContainer PConNoelAnim;
         public static string VcNoelSource = "noel";
     }
 }
