@@ -49,6 +49,8 @@ namespace PixelLiner
         private PxlFrame[] AFrm = new PxlFrame[0];
         public PxlSequence(PxlPose pPose, int aim, PxlSequence Src) { this.pPose = pPose; this.aim = aim; }
         public int countFrames() => AFrm.Length;
+        public int Length => AFrm.Length;
+        public PxlFrame getFrameByName(string name) => Array.Find(AFrm, f => f.name == name);
         public PxlFrame getFrame(int i) => i >= 0 && i < AFrm.Length ? AFrm[i] : null;
         public void ListupFrames(List<PxlFrame> Into, int start = 0) { for (int i = start; i < AFrm.Length; i++) Into.Add(AFrm[i]); }
         public void replaceFrameArray(List<PxlFrame> A) => AFrm = A.ToArray();

@@ -51,6 +51,11 @@ namespace XX
             if (Src != null) { vertices += Src.vertices; tris += Src.tris; }
             return this;
         }
+        public MeshDrawer RotaPF(float x, float y, float sx, float sy, float rot, PxlFrame F, bool flip = false, bool a = false, bool b = false, uint mask = uint.MaxValue)
+        {
+            if (F != null) { vertices += 4 * F.ALay.Length; tris += 6 * F.ALay.Length; }
+            return this;
+        }
         public void setMaterial(Material M, bool b = false) => Mtr = M;
         public void updateForMeshRenderer(bool b = false) { }
         public void destruct() => clear();
@@ -72,7 +77,8 @@ namespace XX
     {
         public string text_content;
         public bool use_valotile;
-        public float alpha = 1f, sheight_px;
+        public float alpha = 1f, sheight_px, size = 16f;
+        public Color32 TextColor;
         public TextRenderer Txt(string s) { text_content = s; return this; }
         public TextRenderer Alpha(float a) { alpha = a; return this; }
         public void Redraw(bool force = false) { }

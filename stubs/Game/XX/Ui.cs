@@ -86,6 +86,7 @@ namespace XX
 
     public class Designer : DesignerBlockBehaviour
     {
+        public ScrollBox AttachScroll;
         public float swidth_px, sheight_px, margin_in_lr, margin_in_tb, item_margin_x_px, item_margin_y_px, maxh_pixel, alpha = 1f;
         public ALIGN alignx = ALIGN.CENTER;
         public Color32 bgcol;
@@ -97,6 +98,7 @@ namespace XX
         public BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();
         private bool active, initted;
         public float use_w => swidth_px - margin_in_lr * 2f;
+        public float h => sheight_px;
         public Designer CurrentAttachTarget => CurTab ?? this;
         public Designer Smallest() { swidth_px = sheight_px = 0f; return this; }
         public Designer WH(float w, float h) { swidth_px = w; sheight_px = h; return this; }
@@ -244,9 +246,12 @@ namespace XX
         public float conbase_x, conbase_y, bounds_w, bounds_h, intv_x, intv_y;
     }
 
-    public class BtnContainer<T> where T : aBtn
+    public class BtnContainer<T> : IDesignerBlock where T : aBtn
     {
         public readonly List<T> ABtn = new List<T>();
+        public Transform Trs;
+        public Transform getTransform() => Trs;
+        public void AddSelectableItems(List<aBtn> Into) { foreach (T B in ABtn) Into.Add(B); }
         public ObjCarrierCon Carr;
         public int carr_fix_length = -1;
         public int Length => ABtn.Count;
@@ -267,6 +272,22 @@ namespace XX
             if (call_fn) foreach (FnRadioBindings f in AFn.ToArray()) f(this, pre, v);
         }
         public void addChangedFn(FnRadioBindings Fn) => AFn.Add(Fn);
+    }
+
+    public class ObjCarrierConBlockBtnContainer<T> : IDesignerBlock where T : aBtn
+    {
+        public BtnContainer<T> BCon;
+        public ObjCarrierConBlockBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
+        public Transform getTransform() => BCon?.getTransform();
+        public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
+    }
+
+    public class ScrollAppendBtnContainer<T> : IDesignerBlock where T : aBtn
+    {
+        public BtnContainer<T> BCon;
+        public ScrollAppendBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
+        public Transform getTransform() => BCon?.getTransform();
+        public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
     }
 
     public class ColumnRow : BtnContainerRadio<aBtn>

@@ -61,6 +61,7 @@ namespace m2d
         private readonly List<IRunAndDestroy> ARunner = new List<IRunAndDestroy>();
         public Map2d(M2DBase M2D, string key) { this.M2D = M2D; this.key = key; if (M2D != null && key != null) M2D.getMapObject()[key] = this; }
         public M2MoverPr pr => Pr;
+        public float rCLENB => 1f / CLEN;
         public bool closed => mode == MAPMODE.DESTRUCTED;
         public int count_movers => AMv.Count;
         public M2Mover getMv(int i) => i >= 0 && i < AMv.Count ? AMv[i] : null;
@@ -120,6 +121,7 @@ namespace m2d
         public M2MapLayer Lay;
         public Map2d Mp;
         public float x, y, w, h;
+        public M2LabelPoint() { }
         public M2LabelPoint(string key, int index, M2MapLayer Lay) { this.key = unique_key = key; this.index = index; this.Lay = Lay; Mp = Lay?.Mp; }
         public float right => x + w;
         public float bottom => y + h;
@@ -138,18 +140,6 @@ namespace m2d
         public virtual void deactivate() => active = false;
         public virtual bool fnDrawOnEffect(EffectItem Ef, M2DrawBinder Ed) => false;
         public EffectItem setEffect() => new EffectItem();
-    }
-
-    public class M2LpSummon : M2LabelPoint
-    {
-        public bool type_no_effect;
-        public evt.EvReader Reader;
-        public M2LpSummon(string key, int index, M2MapLayer Lay) : base(key, index, Lay) { }
-        public bool openSummoner(object Smn = null, evt.EvReader Reader = null, bool force = false)
-        {
-            this.Reader = Reader ?? evt.EV.stack("summon_" + key);
-            return true;
-        }
     }
 
     public class M2EventContainer

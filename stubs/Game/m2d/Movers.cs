@@ -35,6 +35,10 @@ namespace m2d
         public string key;
         public Map2d Mp;
         public float x, y, vx, vy, sizex = 0.5f, sizey = 0.5f, TS = 1f, baseTS = 1f, CLENM = 1f;
+        public float mleft => x - sizex;
+        public float mright => x + sizex;
+        public float mtop => y - sizey;
+        public float mbottom => y + sizey;
         public bool destructed, divide_clen_size, move_script_active;
         public AIM aim = AIM.R;
         public string pose_title;
@@ -82,7 +86,6 @@ namespace m2d
 
     public class M2MoverPr : M2AttackableP
     {
-        public float mleft, mright, mtop, mbottom;
         public virtual void refineMoveKey(bool ignore_keypushdown = false) { }
         public virtual bool isRO(int press = 0, bool ignore_lockmove = false) => false;
         public virtual bool isLO(int press = 0, bool ignore_lockmove = false) => false;
@@ -205,7 +208,7 @@ namespace m2d
         public M2Mover Mv;
         public long ser_bits;
         private readonly Dictionary<SER, M2SerItem> O = new Dictionary<SER, M2SerItem>();
-        public M2Ser(M2Mover Mv) { this.Mv = Mv; }
+        public M2Ser(M2Mover Mv = null) { this.Mv = Mv; }
         public bool has(SER ser) => (ser_bits & (1L << (int)ser)) != 0L;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public M2SerItem Add(SER ser, float maxt = -1f)
