@@ -16,7 +16,6 @@ namespace m2d
     public class M2MapLayer { }
     public class M2LabelPoint { }
     public class M2LabelPointEffect : M2LabelPoint { }
-    public class M2LpSummon : M2LabelPoint { }
     public class M2EventContainer { }
     public class M2DrawBinder { }
     public class M2ImageContainer { }

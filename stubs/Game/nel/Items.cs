@@ -47,7 +47,8 @@ namespace nel
         public static string fnGetDescRecipe(NelItem Itm, int grade, int count) => "";
         public static string fnGetDetailRecipe(NelItem Itm, int grade, int count) => "";
         public string getLocalizedName(int grade) => FnGetName != null ? FnGetName(this, grade, 1) : key;
-        public int Use(IItemUser Usr, ItemStorage Storage, int grade, IItemUser Target) => Storage != null ? Storage.Reduce(this, 1, grade) : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int Use(PR Pr, ItemStorage Storage, int grade, IItemUser Usr) => Storage != null ? Storage.Reduce(this, 1, grade) : 0;
     }
 
     public partial class ItemStorage

@@ -27,7 +27,7 @@ namespace nel
     public class NelAttackInfo : AttackInfo
     {
         public M2Attackable AttackFrom;
-        public int hpdmg0;
+        public int hpdmg0, mpdmg0;
         public MGATTR attr;
         public NDMG ndmg;
         public float burst_vx, burst_vy, knockback_len, knockback_ratio_p = 1f, hit_x, hit_y;
@@ -41,6 +41,7 @@ namespace nel
         public MGKIND kind;
         public MGHIT hittype;
         public int id, phase;
+        public NelAttackInfo Atk0 = new NelAttackInfo();
         public bool killed, isPreparingCircle, is_normal_attack;
         public float sx, sy;
         public object Other;
@@ -126,6 +127,7 @@ namespace nel
     {
         public CaneManager.CaneItem Src; public int grade;
         public CaneManager.CaneItem getSrcCane() => Src;
+        public void setSrcCane(CaneManager.CaneItem _Src, int _grade) { Src = _Src; grade = _grade; }
     }
 
     public class MagicSelector
@@ -235,6 +237,8 @@ namespace nel
         public float getCastableMp() => 0f;
         public bool canHoldMagic(MagicItem Mg) => Mg != null && Mg.isPreparingCircle;
         public virtual void newGame() => current_state = state = STATE.NORMAL;
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void appear(Map2d Mp) { }
+        public void setToDefaultPosition(bool immediate, Map2d Mp) { }
         public virtual void createAnimator(ref PrAnimator animator) { }
         public virtual void refineMoveKey(bool ignore_keypushdown = false) { }
         public virtual void PadVib(string vib_key, float level = 1f) { }

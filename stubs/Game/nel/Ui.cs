@@ -17,6 +17,7 @@ namespace nel
         public enum FRAMETYPE { NORMAL, GRAMOIRE, NONE }
         public static UiBox CurFocus;
         public FRAMETYPE frametype;
+        public void wh_animZero(bool w, bool h, int t) { }
         public float deperture_x, deperture_y;
         public static void FocusTo(UiBox Bx) => CurFocus = Bx;
         public static void BlurFrom(UiBox Bx) { if (CurFocus == Bx) CurFocus = null; }
@@ -25,7 +26,7 @@ namespace nel
     public class UiBoxDesigner : Designer
     {
         public UiBox Box;
-        public float h, swidth, use_h;
+        public float w, h, swidth, use_h;
         public bool focusable;
         public Designer CurrentAttachTarget => CurTab != null ? CurTab : this;
         public UiBox getBox() => Box ??= gameObject.AddComponent<UiBox>();
@@ -46,10 +47,10 @@ namespace nel
         public bool auto_deactive_gameobject = true, active;
         public readonly Dictionary<string, UiBoxDesigner> ODesigner = new Dictionary<string, UiBoxDesigner>();
         private readonly HashSet<UiBoxDesigner> NoAutoActivate = new HashSet<UiBoxDesigner>();
-        public UiBoxDesigner Create(string name, float x, float y, float w, float h, int aim, float appear_len, MASKTYPE mask)
+        public UiBoxDesigner Create(string name, float x, float y, float w, float h, int aim, float appear_len, MASKTYPE mask = MASKTYPE.FULL)
         {
             UiBoxDesigner Ds = new GameObject(name).AddComponent<UiBoxDesigner>();
-            Ds.WH(w, h); Ds.h = h; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
+            Ds.WH(w, h); Ds.w = w; Ds.h = h; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
             ODesigner[name] = Ds; return Ds;
         }
         public void setAutoActivate(UiBoxDesigner Ds, bool f) { if (f) NoAutoActivate.Remove(Ds); else NoAutoActivate.Add(Ds); }
@@ -183,6 +184,7 @@ namespace nel.gm
         public UiGMC[] AGmcCache = new UiGMC[(int)CATEG._MAX];
         public UiGMC AppearC;
         public UiBoxDesigner BxR;
+        public Designer DsCateg;
         public aBtn EditFocusInitTo;
         public CATEG appear_categ = CATEG.NONE, waiting_categ_for_ = CATEG.NONE;
         public float af;
@@ -193,7 +195,8 @@ namespace nel.gm
         [MethodImpl(MethodImplOptions.NoInlining)] public void activate() => active = true;
         [MethodImpl(MethodImplOptions.NoInlining)] public void deactivate() { active = false; quitAppearCategory(); }
         public void quitAppearCategory() { AppearC?.quitAppear(); AppearC = null; }
-        public void BxRRemake(bool force) { BxR?.Clear(); BxR?.getBtn(0); }
+        public void BxRRemake(bool force) => BxR?.Clear();
+        [MethodImpl(MethodImplOptions.NoInlining)] protected void createCategoryBtn(Designer Ds) => DsCateg = Ds;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void appearCategory(CATEG ct, bool force = false)
         {
@@ -201,6 +204,7 @@ namespace nel.gm
             quitAppearCategory();
             appear_categ = ct;
             BxRRemake(force);
+            DsCateg?.getBtn((int)ct)?.SetChecked(true);
             if (ct >= 0 && (int)ct < AGmcCache.Length) AppearC = AGmcCache[(int)ct] ??= ct == CATEG.SETTINGS ? new UiGMCCfg(this) : new UiGMC(this, ct, true, 0, 0, 0, 0);
             AppearC?.initAppearWhole();
         }
@@ -216,7 +220,16 @@ namespace nel.title
         public Designer DsLang, DsLink;
         public TextRenderer TxOnePoint, TxVer;
         public MeshDrawer MdLogo;
-        private BtnContainerRadio<aBtn> BConTop;
+        public string[] Atop_categ_keys = { "start", "config", "quit" };
+        public BtnContainerRadio<aBtn> RTopCateg;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void initTopCateg()
+        {
+            RTopCateg = new BtnContainerRadio<aBtn>();
+            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; RTopCateg.Add(B); }
+            RTopCateg.addChangedFn(fnChangedTopCateg);
+        }
+        public void Start() => initTopCateg();
         public void changeState(STATE st) { state = st; if (st == STATE.TOP) errorAnnounceBox(true); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
         [MethodImpl(MethodImplOptions.NoInlining)] public void fineTexts() { }

@@ -109,6 +109,7 @@ namespace nel
         public int night_level, current_weather_bit, additional_danger;
         private readonly Dictionary<string, int> OTempWeather = new Dictionary<string, int>();
         public bool isNight() => night_level > 0;
+        public bool hasWeather(WeatherItem.WEATHER w) => (current_weather_bit & (1 << (int)w)) != 0;
         public float getDangerLevel() => night_level + additional_danger;
         [MethodImpl(MethodImplOptions.NoInlining)] public void clearWithoutNightLevel() { current_weather_bit = 0; additional_danger = 0; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void clearWeather() => current_weather_bit = 0;
