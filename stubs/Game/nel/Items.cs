@@ -199,6 +199,7 @@ namespace nel
             public Recipe(string _key, RP_CATEG _categ) { key = _key; categ = _categ; }
         }
         public static List<Recipe> ARp = new List<Recipe>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void initScript() => ARp = new List<Recipe>();
         public static Recipe Get(string key) => ARp?.Find(R => R.key == key);
         public static RPI_CATEG calcCateg(string s, ref RPI_CATEG categ)
         {

@@ -114,8 +114,17 @@ namespace nel
             DsnDataChecks D = new DsnDataChecks();
             D.keys = new string[] { "Config_reset_all", "Config_reset_keys" };
             float h = 270f;
-            BConResetChecks = new BtnContainer<aBtn>();
-            ui_state = h > 0f && D.keys.Length > 0 ? STATE.RESET : ui_state;
+            BConResetChecks = MakeButtons(D.keys);
+            BConResetU = MakeButtons(new string[] { "&&Submit", "&&Cancel" });
+            BConResetTab = MakeButtons(new string[] { "reset_tab_0", "reset_tab_1" });
+            BxDesc?.WH(BxDesc.use_w, h);
+            ui_state = STATE.RESET;
+        }
+        private static BtnContainer<aBtn> MakeButtons(string[] keys)
+        {
+            BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();
+            foreach (string key in keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; BCon.Add(B); }
+            return BCon;
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickResetPrompt(aBtn B) { ui_state = STATE.NORMAL; return true; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void deactivateDesigner() => DsFamily?.deactivate();
