@@ -47,7 +47,8 @@ namespace nel
         public static string fnGetDescRecipe(NelItem Itm, int grade, int count) => "";
         public static string fnGetDetailRecipe(NelItem Itm, int grade, int count) => "";
         public string getLocalizedName(int grade) => FnGetName != null ? FnGetName(this, grade, 1) : key;
-        public int Use(IItemUser Usr, ItemStorage Storage, int grade, IItemUser Target) => Storage != null ? Storage.Reduce(this, 1, grade) : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int Use(PR Pr, ItemStorage Storage, int grade, IItemUser Usr) => Storage != null ? Storage.Reduce(this, 1, grade) : 0;
     }
 
     public partial class ItemStorage
@@ -198,6 +199,7 @@ namespace nel
             public Recipe(string _key, RP_CATEG _categ) { key = _key; categ = _categ; }
         }
         public static List<Recipe> ARp = new List<Recipe>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void initScript() => ARp = new List<Recipe>();
         public static Recipe Get(string key) => ARp?.Find(R => R.key == key);
         public static RPI_CATEG calcCateg(string s, ref RPI_CATEG categ)
         {
