@@ -81,6 +81,9 @@ namespace XX
         public readonly List<DsnMem> ABlk = new List<DsnMem>();
         public int block_count => ABlk.Count;
         public DsnMem getBlockMemory(IDesignerBlock Blk) => ABlk.Find(m => m.Blk == Blk);
+        public DsnMem getBlockMemoryByIndex(int i) => i >= 0 && i < ABlk.Count ? ABlk[i] : null;
+        public bool has_content => ABlk.Count > 0;
+        public void Clear() { ABlk.Clear(); putted_w = putted_h = 0f; }
         protected override void Remember(IDesignerBlock Blk) => ABlk.Add(new DsnMem(Blk));
     }
 
@@ -107,6 +110,13 @@ namespace XX
         public Designer activate() { active = true; return this; }
         public Designer deactivate() { active = false; return this; }
         public bool isActive() => active;
+        public void hide() => active = false;
+        public Designer Clear()
+        {
+            foreach (DesignerRowMem.DsnMem m in Row.ABlk) if (m.Blk is Component C && C != null) Destroy(C.gameObject);
+            Row.Clear(); BCon.ABtn.Clear(); CurTab = null;
+            return this;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void bind() { foreach (aBtn b in BCon.ABtn) b.bind(); }
         public Designer Br() => this;
@@ -213,6 +223,8 @@ namespace XX
         public void bind() => hidden = false;
         public aBtn setNaviAim(int aim, aBtn Dest, bool both = false, bool force = true) { if (aim >= 0 && aim < 4) ANavi[aim] = Dest; return this; }
         public aBtn setNaviR(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.R, Dest, both, force);
+        public aBtn setNaviL(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.L, Dest, both, force);
+        public aBtn setNaviT(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.T, Dest, both, force);
         public aBtn setNaviB(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.B, Dest, both, force);
         public override void AddSelectableItems(List<aBtn> Into) => Into.Add(this);
     }
@@ -292,6 +304,7 @@ namespace XX
 
     public class ColumnRow : BtnContainerRadio<aBtn>
     {
+        public bool lr_input = true;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool fnSlided(ref int move)
         {
