@@ -52,8 +52,8 @@ namespace PixelLiner
         public int Length => AFrm.Length;
         public PxlFrame getFrameByName(string name) => Array.Find(AFrm, f => f.name == name);
         public PxlFrame getFrame(int i) => i >= 0 && i < AFrm.Length ? AFrm[i] : null;
-        public void ListupFrames(List<PxlFrame> Into, int start = 0) { for (int i = start; i < AFrm.Length; i++) Into.Add(AFrm[i]); }
-        public void replaceFrameArray(List<PxlFrame> A) => AFrm = A.ToArray();
+        public void ListupFrames(PxlFrame[] Into, int start = 0) => Array.Copy(AFrm, 0, Into, start, Math.Min(AFrm.Length, Into.Length - start));
+        public void replaceFrameArray(PxlFrame[] A) => AFrm = A ?? new PxlFrame[0];
     }
 
     public class PxlFrame

@@ -15,6 +15,11 @@ namespace XX
     public enum AIM { L, T, R, B }
     public enum MGATTR { NORMAL }
 
+    public static class CAim
+    {
+        public static int _XD(AIM a, int len = 1) => a == AIM.L ? -len : a == AIM.R ? len : 0;
+    }
+
     public sealed class STB : IDisposable
     {
         private readonly StringBuilder sb = new StringBuilder();

@@ -95,7 +95,8 @@ namespace XX
         public Color32 bgcol;
         public float scrolling_margin_in_lr, scrolling_margin_in_tb;
         public int stencil_ref = -1, selectable_loop;
-        public bool use_scroll, row_remake_flag, inh, use_button_connection;
+        public float inh;
+        public bool use_scroll, row_remake_flag, use_button_connection;
         public DesignerRowMem Row = new DesignerRowMem();
         public Designer CurTab, TabParentDesigner;
         public BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();

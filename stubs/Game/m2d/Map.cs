@@ -121,13 +121,18 @@ namespace m2d
         public M2MapLayer Lay;
         public Map2d Mp;
         public float x, y, w, h;
+        public NDic<string[]> Meta;
         public M2LabelPoint() { }
         public M2LabelPoint(string key, int index, M2MapLayer Lay) { this.key = unique_key = key; this.index = index; this.Lay = Lay; Mp = Lay?.Mp; }
         public float right => x + w;
         public float bottom => y + h;
-        public float mapfocx => (x + w * 0.5f) / (Mp?.CLEN ?? 1f);
-        public float mapfocy => (y + h * 0.5f) / (Mp?.CLEN ?? 1f);
+        public float mapfocx => (x + w * 0.5f) / CLEN;
+        public float mapfocy => (y + h * 0.5f) / CLEN;
         public float CLEN => Mp?.CLEN ?? 1f;
+        public float mapx => x / CLEN;
+        public float mapy => y / CLEN;
+        public float mapw => w / CLEN;
+        public float maph => h / CLEN;
         public virtual void initAction(bool normal_map) { }
         public virtual void closeAction(bool when_map_close) { }
     }
@@ -156,6 +161,8 @@ namespace m2d
         }
         public void remove(M2EventItem Ev) => AEv.Remove(Ev);
     }
+
+    public static class M2EventCommand { public static M2EventItem Ev0; }
 
     public class M2DrawBinder { public bool isinCamera(float x, float y, float marginx, float marginy) => true; }
 
