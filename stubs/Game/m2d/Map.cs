@@ -86,9 +86,10 @@ namespace m2d
         public M2LabelPoint getLabelPoint(string key) => getPoint(key, true);
         public M2EventContainer getEventContainer() => EVC ??= new M2EventContainer(this);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void open(GameObject Gob, MAPMODE mode, M2SubMap SubMap)
+        public void open(GameObject Gob, MAPMODE _mode, M2SubMap SubMap)
         {
-            this.mode = mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : mode;
+            mode = _mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : _mode;
+            getEventContainer();
             prepared = point_prepared = true;
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.initAction(true);
         }

@@ -11,7 +11,7 @@ namespace m2d
 {
     [Flags] public enum HITTYPE { UNKNOWN = 0, EN = 1, PN = 2, EX = 4, ALL = 7 }
     [Flags] public enum RAYHIT { NONE = 0, HIT = 1 }
-    public enum FOCTYPE { NONE, KNOCKBACK }
+    public enum FOCTYPE { NONE }
     public enum SER { NONE }
     public enum DRAW_ORDER { NONE, CHARACTER }
 
@@ -76,8 +76,11 @@ namespace m2d
         public virtual void cureHp(int val) => hp = Math.Min(maxhp, hp + val);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void cureMp(int val) => mp = Math.Min(maxmp, mp + val);
-        public virtual void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) { vx += is_right ? -v0 : v0; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void runPre() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual RAYHIT can_hit(M2Ray Ray) => is_alive ? RAYHIT.HIT : RAYHIT.NONE;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual HITTYPE getHitType(M2Ray ray) => hittype;
         public Vector2 getTargetPos() => new Vector2(x, y);
     }
@@ -156,6 +159,7 @@ namespace m2d
         public M2LabelPoint Area;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void appear(Map2d Mp) => base.appear(Mp);
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void runPre() => MPat?.run(TS);
         public void setMovePattern(string pattern) => M2MovePat.createMovePattern(null, pattern, this, ref MPat);
         public void setMovePattern(StringHolder Line) => M2MovePat.createMovePattern(Line, Line?.getIndex(1), this, ref MPat);
