@@ -22,6 +22,12 @@ namespace m2d
         private readonly NDic<Map2d> OMap = new NDic<Map2d>();
         public M2DBase() { Instance = this; IMGS = new M2ImageContainer(this); }
         public NDic<Map2d> getMapObject() => OMap;
+        private void Update()
+        {
+            if (curMap == null || curMap.closed) return;
+            curMap.mvRunPre();
+            curMap.runRunners(1f);
+        }
         public Map2d changeMap(Map2d M)
         {
             if (M == null || M == curMap) return null;
