@@ -224,13 +224,17 @@ namespace nel.title
 {
     public class SceneTitleTemp : MonoBehaviour
     {
-        public enum STATE { TOP = 0, TOP_LEVEL, ABOUTME, TITLE, LOADING_GAME, GAME, WAIT_FOR_START_GAME_DESTROY, QUIT }
-        public STATE state = STATE.TITLE;
+        public enum STATE { LOGO = 0, TITLE, TOP, ABOUTME, LOADING_GAME, GAME, WAIT_FOR_START_GAME_DESTROY, QUIT, TOP_LEVEL = TOP }
+        public STATE state = STATE.LOGO;
         public Designer DsLang, DsLink;
         public TextRenderer TxOnePoint, TxVer;
         public MeshDrawer MdLogo;
         public string[] Atop_categ_keys = { "start", "config", "quit" };
         public BtnContainerRadio<aBtn> RTopCateg;
+        public void Start() { initTitleLogo(); initTopCateg(); fineTexts(); changeState(STATE.TOP); }
+        public void Update() => runIRD();
+        public void changeState(STATE st) => state = st;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initTopCateg()
         {
@@ -238,14 +242,17 @@ namespace nel.title
             foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; RTopCateg.Add(B); }
             RTopCateg.addChangedFn(fnChangedTopCateg);
         }
-        public void Start() => initTopCateg();
-        public void changeState(STATE st) { state = st; if (st == STATE.TOP) errorAnnounceBox(true); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
-        [MethodImpl(MethodImplOptions.NoInlining)] public void fineTexts() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void fineTexts() { (TxVer ??= new GameObject("TxVer").AddComponent<TextRenderer>()).Txt("ver " + Application.version); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void languageShift() => fineTexts();
-        [MethodImpl(MethodImplOptions.NoInlining)] public void errorAnnounceBox(bool switch_to_top_state) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool errorAnnounceBox(bool switch_to_top_state)
+        {
+            bool shown = XX.Logger.error_occur_path != null && XX.Logger.loaded_file_error_flag != XX.Logger.ERRORFLAG.NONE;
+            if (switch_to_top_state && !shown) changeState(STATE.TOP);
+            return shown;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void runIRD() { if (state == STATE.TOP) errorAnnounceBox(false); }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool fnChangedTopCateg(BtnContainerRadio<aBtn> _B, int pre_value, int cur_value) => true;
-        public void Update() => runIRD();
     }
 }
