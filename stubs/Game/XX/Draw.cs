@@ -51,6 +51,11 @@ namespace XX
             if (Src != null) { vertices += Src.vertices; tris += Src.tris; }
             return this;
         }
+        public MeshDrawer RotaPF(float x, float y, float sx, float sy, float rot, PxlFrame F, bool flip = false, bool a = false, bool b = false, uint mask = uint.MaxValue)
+        {
+            if (F != null) { vertices += 4 * F.ALay.Length; tris += 6 * F.ALay.Length; }
+            return this;
+        }
         public void setMaterial(Material M, bool b = false) => Mtr = M;
         public void updateForMeshRenderer(bool b = false) { }
         public void destruct() => clear();
@@ -72,7 +77,8 @@ namespace XX
     {
         public string text_content;
         public bool use_valotile;
-        public float alpha = 1f, sheight_px;
+        public float alpha = 1f, sheight_px, size = 16f;
+        public Color32 TextColor;
         public TextRenderer Txt(string s) { text_content = s; return this; }
         public TextRenderer Alpha(float a) { alpha = a; return this; }
         public void Redraw(bool force = false) { }
@@ -118,12 +124,13 @@ namespace XX
     public class ElecTraceDrawer
     {
         public bool need_fine_pos = true;
-        public uint out_color, out_end_color, inner_center, inner_edge;
+        public uint out_color, out_end_color, inner_center, inner_edge, inner_end;
         public float ball_min, ball_max;
         public readonly List<Vector2> APos = new List<Vector2>();
         public ElecTraceDrawer OutColor(uint c) { out_color = c; return this; }
         public ElecTraceDrawer OutEndColor(uint c) { out_end_color = c; return this; }
         public ElecTraceDrawer InnerColor(uint center, uint edge) { inner_center = center; inner_edge = edge; return this; }
+        public ElecTraceDrawer InnerEndColor(uint c) { inner_end = c; return this; }
         public ElecTraceDrawer BallRadius(float min, float max) { ball_min = min; ball_max = max; return this; }
         public ElecTraceDrawer Add(float x, float y) { APos.Add(new Vector2(x, y)); need_fine_pos = false; return this; }
         public void draw(MeshDrawer Md, MeshDrawer MdSub, float fcnt) { }
