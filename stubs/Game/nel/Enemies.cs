@@ -20,8 +20,10 @@ namespace nel
         public static NelEnemy createByKey(Map2d Mp, string key, string name_suffix)
         {
             if (!getTypeAndId(key).valid) return null;
-            GameObject Gob = new GameObject(key + name_suffix);
-            return Gob.AddComponent<NelEnemy>();
+            NelEnemy En = new GameObject(key + name_suffix).AddComponent<NelEnemy>();
+            En.key = key + name_suffix;
+            Mp?.assignMover(En, false);
+            return En;
         }
     }
 
@@ -69,7 +71,7 @@ namespace nel
         public M2Attackable SearchPlayerDefault(NelEnemy En, float fix_awake_length) => SearchPlayerDefaultS(En, fix_awake_length, 0f, 0f, 0f, 0f);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static M2Attackable SearchPlayerDefaultS(NelEnemy En, float fix_awake_length, float nearcheck_thresh, float mpf_front, float len_add_switching, float len_add_switching_od)
-            => En?.getAI().AimPr;
+            => (M2DBase.Instance as NelM2DBase)?.PlayerNoel;
         public static float getSeachPrPow(NelEnemy En, M2Attackable Target, float fix_awake_length, float nearcheck_thresh, float mpf_front, float len_add_switching, float len_add_switching_od)
             => Target == null ? 1000f : 1f;
     }
@@ -86,16 +88,16 @@ namespace nel
         public MGHIT mg_hit { [MethodImpl(MethodImplOptions.NoInlining)] get => mg_hit_; }
         public NAI getAI() => Nai ??= new NAI(this);
         public bool isNormalState() => state == STATE.STAND || state == STATE.WALK;
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void appear(Map2d Mp, NOD.BasicData Nod) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk != null ? Atk.hpdmg0 : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void appear(Map2d Mp, NOD.BasicData Nod) => appear(Mp);
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk == null ? 0 : applyHpDamage(Atk.hpdmg0, force, Atk);
         [MethodImpl(MethodImplOptions.NoInlining)] public void changeState(STATE st) => state = st;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void changeStateToDie() => state = STATE.DIE;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void changeStateToDie() { state = STATE.DIE; hp = 0; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void prepareVanish() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void initDeathEffect() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void cureHp(int val) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public int addHpWithAbsorbing(int val) => val;
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void cureHp(int val) => base.cureHp(val);
+        [MethodImpl(MethodImplOptions.NoInlining)] public int addHpWithAbsorbing(int val) { int pre = hp; cureHp(val); return hp - pre; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void quitOverDrive() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => base.addKnockbackVelocity(v0, Atk, Another, foc_type);
         public void quitSummonAndAppear(bool immediate) => state = STATE.STAND;
     }
 

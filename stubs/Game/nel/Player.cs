@@ -66,9 +66,9 @@ namespace nel
         public M2PxlAnimatorRT Anm;
         public ElecTraceDrawer HoldMagicElec;
         public PrAnimator(PR _Pr, M2PxlAnimatorRT _Anm, PrPoseContainer _PCon) { Pr = _Pr; Anm = _Anm; PCon = _PCon; }
-        public Map2d Mp;
+        public Map2d Mp => Pr?.Mp;
         public void initS(M2PxlAnimatorRT _Anm) => Anm = _Anm;
-        public Vector2 FD_ElecGetPos() => Vector2.zero;
+        public Vector2 FD_ElecGetPos() => Pr != null ? new Vector2(Pr.x, Pr.y) : Vector2.zero;
         [MethodImpl(MethodImplOptions.NoInlining)] protected bool drawEffectMagicElecInner(EffectItem E, M2DrawBinder Ed) => HoldMagicElec != null;
     }
     public class PrNoelAnimator : PrAnimator
@@ -226,32 +226,31 @@ namespace nel
         public float ep;
         public string snd_key = "noel";
         public int manip;
-        public NelM2DBase NM2D;
+        public NelM2DBase NM2D => M2DBase.Instance as NelM2DBase;
         public M2PrSkill Skill;
         public EpManager EpCon; public PrVoiceController VO; public BetobetoManager BetoMng; public AbsorbManagerContainer AbsorbCon;
         public AnimationShuffler SfPose; public EggController EggCon = new EggController(); public GaugeBreaker GaugeBrk = new GaugeBreaker();
-        public UiPrStatus UP; public M2Ser Ser = new M2Ser();
-        public PR() { Skill = new M2PrSkill(this); }
-        public bool disappearing => false;
-        public Vector2 getCenter() => Vector2.zero;
-        public float getCastableMp() => 0f;
+        public UiPrStatus UP;
+        public PR() { Skill = new M2PrSkill(this); Ser = new M2Ser(this); }
+        public bool disappearing => destructed || !is_alive;
+        public Vector2 getCenter() => new Vector2(x, y);
+        public float getCastableMp() => mp;
         public bool canHoldMagic(MagicItem Mg) => Mg != null && Mg.isPreparingCircle;
         public virtual void newGame() => current_state = state = STATE.NORMAL;
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void appear(Map2d Mp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void appear(Map2d Mp) => base.appear(Mp);
         public void setToDefaultPosition(bool immediate, Map2d Mp) { }
         public virtual void createAnimator(ref PrAnimator animator) { }
-        public virtual void refineMoveKey(bool ignore_keypushdown = false) { }
         public virtual void PadVib(string vib_key, float level = 1f) { }
         public virtual bool runUi() => false;
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk != null ? Atk.hpdmg0 : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk == null ? 0 : applyHpDamage(Atk.hpdmg0, force, Atk);
         [MethodImpl(MethodImplOptions.NoInlining)] public void changeState(STATE st) => current_state = state = st;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void cureHp(int val) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void cureHp(int val) => base.cureHp(val);
         [MethodImpl(MethodImplOptions.NoInlining)] public void cureFull(bool show_effect = true, bool hp = true, bool mp = true, bool ep = true, bool duration = true)
-        { if (ep) this.ep = 0f; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void recoverFromGameOver() => changeState(STATE.NORMAL);
-        [MethodImpl(MethodImplOptions.NoInlining)] public void executeScapecatRespawn() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc) { }
+        { if (hp) this.hp = maxhp; if (mp) this.mp = maxmp; if (ep) this.ep = 0f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void recoverFromGameOver() { hp = maxhp; changeState(STATE.NORMAL); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void executeScapecatRespawn() => hp = Math.Max(1, hp);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) => hp = Math.Clamp(val, 0, maxhp);
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => base.addKnockbackVelocity(v0, Atk, Another, foc_type);
     }
     public class PRNoel : PR
     {

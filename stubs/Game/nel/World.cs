@@ -35,8 +35,8 @@ namespace nel
         public NightController NightCon = new NightController();
         public NelItemManager IMNG = new NelItemManager();
         public QuestTracker QUEST = new QuestTracker();
-        public Map2d curMap;
-        public bool can_open_gamemenu = true, pre_map_active = true, transferring_game_stopping;
+        public M2LabelPoint.FnCreateLp FnCreateLp;
+        public bool can_open_gamemenu = true, pre_map_active = true;
         public MENU_OPEN menu_open_;
         public MENU_OPEN menu_open { get => menu_open_; set { if (value != MENU_OPEN.GAMEOPEN || can_open_gamemenu) menu_open_ = value; } }
         [MethodImpl(MethodImplOptions.NoInlining)] public NelM2DBase(M2ImageContainer IMGS, bool _is_temp) { }
@@ -179,7 +179,7 @@ namespace nel
 
     public class M2LpSummon : M2LabelPoint
     {
-        public Map2d Mp; public EvReader Reader; public bool type_no_effect;
+        public EvReader Reader; public bool type_no_effect;
         public EnemySummoner openSummoner(EvReader ER, string key, bool force) => EnemySummoner.ActiveScript = new EnemySummoner(this);
     }
 
