@@ -33,7 +33,6 @@ namespace nel
         public float burst_vx, burst_vy, knockback_len, knockback_ratio_p = 1f, hit_x, hit_y;
         public NelAttackInfo HitXy(float x, float y, bool fix) { hit_x = x; hit_y = y; return this; }
     }
-    public enum NDMG { DEFAULT, NORMAL }
 
     public class MagicItem
     {
@@ -88,18 +87,13 @@ namespace nel
             public readonly string key;
             public string item_key;
             public bool is_default, prepared, pxl_loaded;
-            public float near_power, far_power, near_reach, near_punch_speed, castspeed, lockon_power, stability, mp_use_ratio, neutral,
-                near_shotgun_power, mana_splash_ratio, drain_after_lock, castspeed_overhold, magic_prepare_speed, cane_target_x = -48f;
+            public float[] near_power, far_power, near_reach, near_punch_speed, castspeed, lockon_power, stability, mp_use_ratio, neutral,
+                near_shotgun_power, mana_splash_ratio, drain_after_lock, castspeed_overhold, magic_prepare_speed;
+            public float cane_target_x = -48f;
             public Color32 ColSphere = new Color32(247, 175, 200, 255);
             public PxlLayer[][] AAImg;
             public CaneItem(string _key) { key = _key; item_key = _key; }
-            public void copyFromDefaultAlreadyDefined(CaneItem Src)
-            {
-                near_power = Src.near_power; far_power = Src.far_power; near_reach = Src.near_reach; near_punch_speed = Src.near_punch_speed;
-                castspeed = Src.castspeed; lockon_power = Src.lockon_power; stability = Src.stability; mp_use_ratio = Src.mp_use_ratio; neutral = Src.neutral;
-                near_shotgun_power = Src.near_shotgun_power; mana_splash_ratio = Src.mana_splash_ratio; drain_after_lock = Src.drain_after_lock;
-                castspeed_overhold = Src.castspeed_overhold; magic_prepare_speed = Src.magic_prepare_speed;
-            }
+            public void copyFromDefaultAlreadyDefined(CaneItem Src) { AAImg = Src.AAImg; prepared = Src.prepared; }
             [MethodImpl(MethodImplOptions.NoInlining)] public float grab_shift_level(ANGLE t) => 0f;
             [MethodImpl(MethodImplOptions.NoInlining)] public bool preparePxl() => prepared = pxl_loaded = true;
             [MethodImpl(MethodImplOptions.NoInlining)] public void releasePxl() => prepared = false;
@@ -258,4 +252,10 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void readBinaryFrom(ByteReader Ba) { }
     }
     public class PRMain : PRNoel { }
+}
+
+namespace m2d
+{
+    // Named by AI/AiHit.cs with only m2d imported, so it lives in m2d; declared here because NelAttackInfo needs it.
+    public enum NDMG { DEFAULT, NORMAL }
 }

@@ -87,12 +87,12 @@ namespace nel
     {
         public static bool initted;
         public static Dictionary<string, bool> Onamed_b = new Dictionary<string, bool>();
-        public static Dictionary<string, int> Onamed_c = new Dictionary<string, int>();
+        public static Dictionary<string, uint> Onamed_c = new Dictionary<string, uint>();
         public static int pvv;
         public static bool getB(string key) => Onamed_b.TryGetValue(key, out bool v) && v;
-        public static int getC(string key) => Onamed_c.TryGetValue(key, out int v) ? v : 0;
+        public static uint getC(string key) => Onamed_c.TryGetValue(key, out uint v) ? v : 0u;
         public static void setB(string key, bool value) => Onamed_b[key] = value;
-        public static void setC(string key, int value) => Onamed_c[key] = value;
+        public static void setC(string key, uint value) => Onamed_c[key] = value;
         public static void setPVV(int value, bool fine_flag) => pvv = value;
     }
 
