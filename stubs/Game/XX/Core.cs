@@ -15,10 +15,16 @@ namespace XX
     public enum AIM { L, T, R, B }
     public enum MGATTR { NORMAL }
 
+    public static class CAim
+    {
+        public static int _XD(AIM a, int len = 1) => a == AIM.L ? -len : a == AIM.R ? len : 0;
+    }
+
     public sealed class STB : IDisposable
     {
         private readonly StringBuilder sb = new StringBuilder();
         public STB Add(string s) { sb.Append(s); return this; }
+        public STB AddTxA(string title) => Add(TX.Get(title));
         public void Dispose() => sb.Clear();
         public override string ToString() => sb.ToString();
     }
@@ -237,7 +243,7 @@ namespace XX
         }
     }
 
-    public class NDic<T> : Dictionary<string, T> { }
+    public class NDic<T> : Dictionary<string, T> { public T Get(string key) => key != null && TryGetValue(key, out T v) ? v : default; }
 
     public class StringHolder
     {

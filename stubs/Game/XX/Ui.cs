@@ -65,37 +65,44 @@ namespace XX
     {
         public Transform Trs;
         public float bounds_w_px, putted_w, putted_h;
-        public readonly List<IDesignerBlock> ABlk = new List<IDesignerBlock>();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public DesignerRow Add(IDesignerBlock Blk, float swidth, float sheight)
         {
-            ABlk.Add(Blk);
+            Remember(Blk);
             putted_w += swidth; putted_h = Mathf.Max(putted_h, sheight);
             return this;
         }
+        protected virtual void Remember(IDesignerBlock Blk) { }
     }
 
-    public class DesignerRowMem
+    public class DesignerRowMem : DesignerRow
     {
         public class DsnMem { public IDesignerBlock Blk; public bool active = true; public DsnMem(IDesignerBlock Blk) { this.Blk = Blk; } }
         public readonly List<DsnMem> ABlk = new List<DsnMem>();
         public int block_count => ABlk.Count;
         public DsnMem getBlockMemory(IDesignerBlock Blk) => ABlk.Find(m => m.Blk == Blk);
-        public DsnMem Add(IDesignerBlock Blk) { DsnMem m = new DsnMem(Blk); ABlk.Add(m); return m; }
+        public DsnMem getBlockMemoryByIndex(int i) => i >= 0 && i < ABlk.Count ? ABlk[i] : null;
+        public bool has_content => ABlk.Count > 0;
+        public void Clear() { ABlk.Clear(); putted_w = putted_h = 0f; }
+        protected override void Remember(IDesignerBlock Blk) => ABlk.Add(new DsnMem(Blk));
     }
 
     public class Designer : DesignerBlockBehaviour
     {
+        public ScrollBox AttachScroll;
         public float swidth_px, sheight_px, margin_in_lr, margin_in_tb, item_margin_x_px, item_margin_y_px, maxh_pixel, alpha = 1f;
         public ALIGN alignx = ALIGN.CENTER;
         public Color32 bgcol;
-        public bool use_scroll, row_remake_flag, inh;
+        public float scrolling_margin_in_lr, scrolling_margin_in_tb;
+        public int stencil_ref = -1, selectable_loop;
+        public float inh;
+        public bool use_scroll, row_remake_flag, use_button_connection;
         public DesignerRowMem Row = new DesignerRowMem();
         public Designer CurTab, TabParentDesigner;
         public BtnContainer<aBtn> BCon = new BtnContainer<aBtn>();
         private bool active, initted;
-        private DesignerRow CurRow = new DesignerRow();
         public float use_w => swidth_px - margin_in_lr * 2f;
+        public float h => sheight_px;
         public Designer CurrentAttachTarget => CurTab ?? this;
         public Designer Smallest() { swidth_px = sheight_px = 0f; return this; }
         public Designer WH(float w, float h) { swidth_px = w; sheight_px = h; return this; }
@@ -104,9 +111,16 @@ namespace XX
         public Designer activate() { active = true; return this; }
         public Designer deactivate() { active = false; return this; }
         public bool isActive() => active;
+        public void hide() => active = false;
+        public Designer Clear()
+        {
+            foreach (DesignerRowMem.DsnMem m in Row.ABlk) if (m.Blk is Component C && C != null) Destroy(C.gameObject);
+            Row.Clear(); BCon.ABtn.Clear(); CurTab = null;
+            return this;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void bind() { foreach (aBtn b in BCon.ABtn) b.bind(); }
-        public Designer Br() { CurRow = new DesignerRow(); return this; }
+        public Designer Br() => this;
         public DesignerRowMem getRowManager() => Row;
         public void rowRemakeCheck(bool force = false) => row_remake_flag = false;
         public void fineNaviConnection() { }
@@ -115,7 +129,7 @@ namespace XX
         protected T Put<T>(T Blk, float w, float h) where T : IDesignerBlock
         {
             Designer at = CurrentAttachTarget;
-            at.Row.Add(Blk); at.CurRow.Add(Blk, w, h);
+            at.Row.Add(Blk, w, h);
             return Blk;
         }
         private T Make<T>(string name) where T : Component
@@ -189,7 +203,8 @@ namespace XX
     {
         public static aBtn PreSelected;
         public string title, skin_title;
-        public bool locked_click, destructed, isChecked, hidden;
+        public bool locked_click, destructed, hidden;
+        private bool checked_;
         public int carr_index = -1;
         public ButtonSkin Skin;
         private bool locked;
@@ -197,7 +212,8 @@ namespace XX
         public readonly aBtn[] ANavi = new aBtn[4];
         public bool isLocked() => locked;
         public aBtn SetLocked(bool f, bool fine = true, bool force = false) { locked = f; return this; }
-        public aBtn SetChecked(bool f, bool fine = true) { isChecked = f; return this; }
+        public aBtn SetChecked(bool f, bool fine = true) { checked_ = f; return this; }
+        public bool isChecked() => checked_;
         public aBtn setSkinTitle(string t) { skin_title = t; if (Skin != null) Skin.title = t; return this; }
         public void addClickFn(FnBtnBindings Fn) => AFnClick.Add(Fn);
         public void addHoverFn(FnBtnBindings Fn) => AFnHover.Add(Fn);
@@ -208,6 +224,8 @@ namespace XX
         public void bind() => hidden = false;
         public aBtn setNaviAim(int aim, aBtn Dest, bool both = false, bool force = true) { if (aim >= 0 && aim < 4) ANavi[aim] = Dest; return this; }
         public aBtn setNaviR(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.R, Dest, both, force);
+        public aBtn setNaviL(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.L, Dest, both, force);
+        public aBtn setNaviT(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.T, Dest, both, force);
         public aBtn setNaviB(aBtn Dest, bool both = false, bool force = true) => setNaviAim((int)AIM.B, Dest, both, force);
         public override void AddSelectableItems(List<aBtn> Into) => Into.Add(this);
     }
@@ -241,9 +259,12 @@ namespace XX
         public float conbase_x, conbase_y, bounds_w, bounds_h, intv_x, intv_y;
     }
 
-    public class BtnContainer<T> where T : aBtn
+    public class BtnContainer<T> : IDesignerBlock where T : aBtn
     {
         public readonly List<T> ABtn = new List<T>();
+        public Transform Trs;
+        public Transform getTransform() => Trs;
+        public void AddSelectableItems(List<aBtn> Into) { foreach (T B in ABtn) Into.Add(B); }
         public ObjCarrierCon Carr;
         public int carr_fix_length = -1;
         public int Length => ABtn.Count;
@@ -266,8 +287,25 @@ namespace XX
         public void addChangedFn(FnRadioBindings Fn) => AFn.Add(Fn);
     }
 
+    public class ObjCarrierConBlockBtnContainer<T> : IDesignerBlock where T : aBtn
+    {
+        public BtnContainer<T> BCon;
+        public ObjCarrierConBlockBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
+        public Transform getTransform() => BCon?.getTransform();
+        public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
+    }
+
+    public class ScrollAppendBtnContainer<T> : IDesignerBlock where T : aBtn
+    {
+        public BtnContainer<T> BCon;
+        public ScrollAppendBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
+        public Transform getTransform() => BCon?.getTransform();
+        public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
+    }
+
     public class ColumnRow : BtnContainerRadio<aBtn>
     {
+        public bool lr_input = true;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool fnSlided(ref int move)
         {

@@ -28,7 +28,6 @@ namespace nel
     public partial class NelM2DBase : M2DBase
     {
         public enum MENU_OPEN { NONE, GAMEOPEN }
-        public M2LabelPoint.FnCreateLp FnCreateLp;
         public readonly M2Freezer Freezer = new M2Freezer();
         public UiGameMenu GM;
         public MGContainer MGC = new MGContainer();
@@ -36,8 +35,8 @@ namespace nel
         public NightController NightCon = new NightController();
         public NelItemManager IMNG = new NelItemManager();
         public QuestTracker QUEST = new QuestTracker();
-        public Map2d curMap;
-        public bool can_open_gamemenu = true, pre_map_active = true, transferring_game_stopping;
+        public M2LabelPoint.FnCreateLp FnCreateLp;
+        public bool can_open_gamemenu = true, pre_map_active = true;
         public MENU_OPEN menu_open_;
         public MENU_OPEN menu_open { get => menu_open_; set { if (value != MENU_OPEN.GAMEOPEN || can_open_gamemenu) menu_open_ = value; } }
         [MethodImpl(MethodImplOptions.NoInlining)] public NelM2DBase(M2ImageContainer IMGS, bool _is_temp) { }
@@ -88,12 +87,12 @@ namespace nel
     {
         public static bool initted;
         public static Dictionary<string, bool> Onamed_b = new Dictionary<string, bool>();
-        public static Dictionary<string, int> Onamed_c = new Dictionary<string, int>();
+        public static Dictionary<string, uint> Onamed_c = new Dictionary<string, uint>();
         public static int pvv;
         public static bool getB(string key) => Onamed_b.TryGetValue(key, out bool v) && v;
-        public static int getC(string key) => Onamed_c.TryGetValue(key, out int v) ? v : 0;
+        public static uint getC(string key) => Onamed_c.TryGetValue(key, out uint v) ? v : 0u;
         public static void setB(string key, bool value) => Onamed_b[key] = value;
-        public static void setC(string key, int value) => Onamed_c[key] = value;
+        public static void setC(string key, uint value) => Onamed_c[key] = value;
         public static void setPVV(int value, bool fine_flag) => pvv = value;
     }
 
@@ -110,6 +109,7 @@ namespace nel
         public int night_level, current_weather_bit, additional_danger;
         private readonly Dictionary<string, int> OTempWeather = new Dictionary<string, int>();
         public bool isNight() => night_level > 0;
+        public bool hasWeather(WeatherItem.WEATHER w) => (current_weather_bit & (1 << (int)w)) != 0;
         public float getDangerLevel() => night_level + additional_danger;
         [MethodImpl(MethodImplOptions.NoInlining)] public void clearWithoutNightLevel() { current_weather_bit = 0; additional_danger = 0; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void clearWeather() => current_weather_bit = 0;
@@ -179,7 +179,7 @@ namespace nel
 
     public class M2LpSummon : M2LabelPoint
     {
-        public Map2d Mp; public EvReader Reader; public bool type_no_effect;
+        public EvReader Reader; public bool type_no_effect;
         public EnemySummoner openSummoner(EvReader ER, string key, bool force) => EnemySummoner.ActiveScript = new EnemySummoner(this);
     }
 
@@ -209,7 +209,7 @@ namespace nel
     public class MTR
     {
         public static PxlSequence AItemIcon, AMagicIconL, AMagicIconS;
-        public static PxlCharacter PConNoelAnim;
+        public static PrPoseContainer PConNoelAnim;
         public static string VcNoelSource = "noel";
     }
 }
