@@ -77,6 +77,7 @@ namespace nel
             foreach (KeyValuePair<NelItem, ObtainInfo> kv in OInfo) D[kv.Key.key] = kv.Value;
             return D;
         }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int Add(NelItem Itm, int count, int grade = 0, bool execute = true, bool fine_rows = true) => Add(Itm, count, grade, out IRow _, execute, fine_rows);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int Add(NelItem Itm, int count, int grade, out IRow Row, bool execute, bool fine_rows)
