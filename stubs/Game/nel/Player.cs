@@ -33,7 +33,6 @@ namespace nel
         public float burst_vx, burst_vy, knockback_len, knockback_ratio_p = 1f, hit_x, hit_y;
         public NelAttackInfo HitXy(float x, float y, bool fix) { hit_x = x; hit_y = y; return this; }
     }
-    public enum NDMG { DEFAULT, NORMAL }
 
     public class MagicItem
     {
@@ -66,9 +65,9 @@ namespace nel
         public M2PxlAnimatorRT Anm;
         public ElecTraceDrawer HoldMagicElec;
         public PrAnimator(PR _Pr, M2PxlAnimatorRT _Anm, PrPoseContainer _PCon) { Pr = _Pr; Anm = _Anm; PCon = _PCon; }
-        public Map2d Mp;
+        public Map2d Mp => Pr?.Mp;
         public void initS(M2PxlAnimatorRT _Anm) => Anm = _Anm;
-        public Vector2 FD_ElecGetPos() => Vector2.zero;
+        public Vector2 FD_ElecGetPos() => Pr != null ? new Vector2(Pr.x, Pr.y) : Vector2.zero;
         [MethodImpl(MethodImplOptions.NoInlining)] protected bool drawEffectMagicElecInner(EffectItem E, M2DrawBinder Ed) => HoldMagicElec != null;
     }
     public class PrNoelAnimator : PrAnimator
@@ -88,18 +87,13 @@ namespace nel
             public readonly string key;
             public string item_key;
             public bool is_default, prepared, pxl_loaded;
-            public float near_power, far_power, near_reach, near_punch_speed, castspeed, lockon_power, stability, mp_use_ratio, neutral,
-                near_shotgun_power, mana_splash_ratio, drain_after_lock, castspeed_overhold, magic_prepare_speed, cane_target_x = -48f;
+            public float[] near_power, far_power, near_reach, near_punch_speed, castspeed, lockon_power, stability, mp_use_ratio, neutral,
+                near_shotgun_power, mana_splash_ratio, drain_after_lock, castspeed_overhold, magic_prepare_speed;
+            public float cane_target_x = -48f;
             public Color32 ColSphere = new Color32(247, 175, 200, 255);
             public PxlLayer[][] AAImg;
             public CaneItem(string _key) { key = _key; item_key = _key; }
-            public void copyFromDefaultAlreadyDefined(CaneItem Src)
-            {
-                near_power = Src.near_power; far_power = Src.far_power; near_reach = Src.near_reach; near_punch_speed = Src.near_punch_speed;
-                castspeed = Src.castspeed; lockon_power = Src.lockon_power; stability = Src.stability; mp_use_ratio = Src.mp_use_ratio; neutral = Src.neutral;
-                near_shotgun_power = Src.near_shotgun_power; mana_splash_ratio = Src.mana_splash_ratio; drain_after_lock = Src.drain_after_lock;
-                castspeed_overhold = Src.castspeed_overhold; magic_prepare_speed = Src.magic_prepare_speed;
-            }
+            public void copyFromDefaultAlreadyDefined(CaneItem Src) { AAImg = Src.AAImg; prepared = Src.prepared; }
             [MethodImpl(MethodImplOptions.NoInlining)] public float grab_shift_level(ANGLE t) => 0f;
             [MethodImpl(MethodImplOptions.NoInlining)] public bool preparePxl() => prepared = pxl_loaded = true;
             [MethodImpl(MethodImplOptions.NoInlining)] public void releasePxl() => prepared = false;
@@ -226,32 +220,31 @@ namespace nel
         public float ep;
         public string snd_key = "noel";
         public int manip;
-        public NelM2DBase NM2D;
+        public NelM2DBase NM2D => M2DBase.Instance as NelM2DBase;
         public M2PrSkill Skill;
         public EpManager EpCon; public PrVoiceController VO; public BetobetoManager BetoMng; public AbsorbManagerContainer AbsorbCon;
         public AnimationShuffler SfPose; public EggController EggCon = new EggController(); public GaugeBreaker GaugeBrk = new GaugeBreaker();
-        public UiPrStatus UP; public M2Ser Ser = new M2Ser();
-        public PR() { Skill = new M2PrSkill(this); }
-        public bool disappearing => false;
-        public Vector2 getCenter() => Vector2.zero;
-        public float getCastableMp() => 0f;
+        public UiPrStatus UP;
+        public PR() { Skill = new M2PrSkill(this); Ser = new M2Ser(this); }
+        public bool disappearing => destructed || !is_alive;
+        public Vector2 getCenter() => new Vector2(x, y);
+        public float getCastableMp() => mp;
         public bool canHoldMagic(MagicItem Mg) => Mg != null && Mg.isPreparingCircle;
         public virtual void newGame() => current_state = state = STATE.NORMAL;
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void appear(Map2d Mp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void appear(Map2d Mp) => base.appear(Mp);
         public void setToDefaultPosition(bool immediate, Map2d Mp) { }
         public virtual void createAnimator(ref PrAnimator animator) { }
-        public virtual void refineMoveKey(bool ignore_keypushdown = false) { }
         public virtual void PadVib(string vib_key, float level = 1f) { }
         public virtual bool runUi() => false;
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk != null ? Atk.hpdmg0 : 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public virtual int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force) => Atk == null ? 0 : applyHpDamage(Atk.hpdmg0, force, Atk);
         [MethodImpl(MethodImplOptions.NoInlining)] public void changeState(STATE st) => current_state = state = st;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void cureHp(int val) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void cureHp(int val) => base.cureHp(val);
         [MethodImpl(MethodImplOptions.NoInlining)] public void cureFull(bool show_effect = true, bool hp = true, bool mp = true, bool ep = true, bool duration = true)
-        { if (ep) this.ep = 0f; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void recoverFromGameOver() => changeState(STATE.NORMAL);
-        [MethodImpl(MethodImplOptions.NoInlining)] public void executeScapecatRespawn() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc) { }
+        { if (hp) this.hp = maxhp; if (mp) this.mp = maxmp; if (ep) this.ep = 0f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void recoverFromGameOver() { hp = maxhp; changeState(STATE.NORMAL); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void executeScapecatRespawn() => hp = Math.Max(1, hp);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) => hp = Math.Clamp(val, 0, maxhp);
+        [MethodImpl(MethodImplOptions.NoInlining)] public override void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => base.addKnockbackVelocity(v0, Atk, Another, foc_type);
     }
     public class PRNoel : PR
     {
@@ -259,4 +252,10 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void readBinaryFrom(ByteReader Ba) { }
     }
     public class PRMain : PRNoel { }
+}
+
+namespace m2d
+{
+    // Named by AI/AiHit.cs with only m2d imported, so it lives in m2d; declared here because NelAttackInfo needs it.
+    public enum NDMG { DEFAULT, NORMAL }
 }
