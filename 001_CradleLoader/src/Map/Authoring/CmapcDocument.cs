@@ -222,7 +222,7 @@ namespace CradleLoader.Map.Authoring
                 // Links that failed the blank or same-map checks are skipped here, because they
                 // have already been reported. Links that failed the lookup checks still get the
                 // exit-kind checks.
-                if (string.IsNullOrWhiteSpace(route.Map) || string.IsNullOrWhiteSpace(route.Lp)) continue;
+                if (string.IsNullOrWhiteSpace(route.Map) || string.IsNullOrWhiteSpace(route.Lp) || string.IsNullOrWhiteSpace(route.ToMap) || string.IsNullOrWhiteSpace(route.ToLp)) continue;
                 if (link.Map == link.ToMap) continue;
 
                 string name = link.Describe();
