@@ -97,7 +97,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public override void cureHp(int val) => base.cureHp(val);
         [MethodImpl(MethodImplOptions.NoInlining)] public int addHpWithAbsorbing(int val) { int pre = hp; cureHp(val); return hp - pre; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void quitOverDrive() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public override void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => base.addKnockbackVelocity(v0, Atk, Another, foc_type);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => vx += Another != null && Another.x > x ? -v0 : v0;
         public void quitSummonAndAppear(bool immediate) => state = STATE.STAND;
     }
 

@@ -244,7 +244,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void recoverFromGameOver() { hp = maxhp; changeState(STATE.NORMAL); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void executeScapecatRespawn() => hp = Math.Max(1, hp);
         [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) => hp = Math.Clamp(val, 0, maxhp);
-        [MethodImpl(MethodImplOptions.NoInlining)] public override void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => base.addKnockbackVelocity(v0, Atk, Another, foc_type);
+        [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => vx += Another != null && Another.x > x ? -v0 : v0;
     }
     public class PRNoel : PR
     {
