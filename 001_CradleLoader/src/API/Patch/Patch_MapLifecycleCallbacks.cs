@@ -8,6 +8,7 @@ using CradleLoader.API;
 using CradleLoader.API.Events;
 using HarmonyLib;
 using m2d;
+using nel;
 using UnityEngine;
 
 namespace CradleLoader.API.Patch;
