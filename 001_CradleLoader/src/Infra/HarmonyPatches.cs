@@ -35,6 +35,9 @@ namespace CradleLoader.Infra
             List<HarmonyPatchFailure> failures = new List<HarmonyPatchFailure>();
             foreach (Type t in Types.Of(assembly))
             {
+                // Only a class carrying a Harmony attribute is a patch class; Harmony would run a
+                // Prepare method of any other class as a patch hook.
+                if (!t.IsDefined(typeof(HarmonyAttribute), false)) continue;
                 try
                 {
                     // A class counts only when Patch returns a non-null list with at least one
