@@ -3,7 +3,7 @@ namespace CriWare
 {
     public class CriAtomExPlayer
     {
-        public enum Status { Stop, Prep, Playing, PlayEnd, Error }
+        public enum Status { Stop, Prep, Playing }
         public Status status;
         public Status GetStatus() => status;
     }

@@ -12,7 +12,7 @@ namespace PixelLiner
 {
     public class PxlCharacter
     {
-        public enum LOAD_PHASE { NONE = 0, LOADING = 1, ERROR = 64, COMPLETE = 128 }
+        public enum LOAD_PHASE { NONE = 0, ERROR = 64, COMPLETE = 128 }
         public string title;
         internal LOAD_PHASE load_phase;
         private PxlPose[] APose = new PxlPose[0];
@@ -63,7 +63,6 @@ namespace PixelLiner
         public int crf60 = 1;
         public PxlLayer[] ALay = new PxlLayer[0];
         public PxlFrame(PxlSequence pSq, PxlFrame Src) { this.pSq = pSq; }
-        public int countLayers() => ALay.Length;
         public PxlLayer getLayer(int i) => i >= 0 && i < ALay.Length ? ALay[i] : null;
     }
 
@@ -117,7 +116,6 @@ namespace PixelLiner.PixelLinerLib
         protected byte[] Abuf;
         public ulong position;
         public ByteArray(byte[] A = null) { Abuf = A ?? new byte[0]; }
-        public ulong Length => (ulong)Abuf.Length;
         public byte readByte() => Abuf[position++];
         public uint readUInt() { uint v = 0; for (int i = 0; i < 4; i++) v = (v << 8) | readByte(); return v; }
     }

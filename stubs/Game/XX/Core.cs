@@ -10,8 +10,8 @@ using UnityEngine;
 
 namespace XX
 {
-    public enum ALIGN { LEFT, CENTER, RIGHT, NONE }
-    public enum ALIGNY { TOP, MIDDLE, BOTTOM }
+    public enum ALIGN { LEFT, CENTER, NONE }
+    public enum ALIGNY { TOP, MIDDLE }
     public enum AIM { L, T, R, B }
     public enum MGATTR { NORMAL }
 
@@ -153,7 +153,7 @@ namespace XX
 
     public class SndPlayer : IDisposable
     {
-        public enum SNDTYPE { SE, VOICE, BGM, UI }
+        public enum SNDTYPE { SE, UI }
         public string key, cue;
         public SNDTYPE type;
         public bool playing;
@@ -216,7 +216,7 @@ namespace XX
 
     public static class Logger
     {
-        public enum ERRORFLAG { NONE, ERROR }
+        public enum ERRORFLAG { NONE }
         public static string error_occur_path;
         public static ERRORFLAG loaded_file_error_flag;
     }
@@ -254,7 +254,6 @@ namespace XX
         public string cmd => getIndex(0);
         public string _1 => getIndex(1);
         public string getIndex(int i) => i >= 0 && i < Acell.Length ? Acell[i] : null;
-        public void setCells(params string[] cells) => Acell = cells ?? Array.Empty<string>();
     }
 
     public class CsvReader : StringHolder
@@ -263,17 +262,6 @@ namespace XX
         public int cur_line = -1;
         public CsvReader() { }
         public void parseText(string text) { Alines = (text ?? "").Replace("\r", "").Split('\n'); cur_line = -1; }
-        public bool read()
-        {
-            while (++cur_line < Alines.Length)
-            {
-                string l = Alines[cur_line].Trim();
-                if (l.Length == 0 || l.StartsWith("//")) continue;
-                setCells(l.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
-                return true;
-            }
-            return false;
-        }
     }
 
     public interface IRunAndDestroy { bool run(float fcnt); void destruct(); }

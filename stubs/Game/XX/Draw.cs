@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace XX
 {
-    public enum BLEND { NORMAL, ADD, SUB, MUL }
+    public enum BLEND { NORMAL, ADD, SUB }
 
     public class C32
     {
@@ -16,7 +16,6 @@ namespace XX
         public static Color32 d2c(uint argb) => new Color32((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
         public C32 Set(float r, float g, float b, float a) { this.r = (byte)Mathf.Clamp(r, 0f, 255f); this.g = (byte)Mathf.Clamp(g, 0f, 255f); this.b = (byte)Mathf.Clamp(b, 0f, 255f); this.a = (byte)Mathf.Clamp(a, 0f, 255f); return this; }
         public C32 Set(uint argb) { Color32 c = d2c(argb); r = c.r; g = c.g; b = c.b; a = c.a; return this; }
-        public C32 Set(Color32 c) { r = c.r; g = c.g; b = c.b; a = c.a; return this; }
         public C32 mulA(float k) { a = (byte)Mathf.Clamp(a * k, 0f, 255f); return this; }
         public C32 setA(float v) { a = (byte)Mathf.Clamp(v, 0f, 255f); return this; }
         public Color32 C => new Color32(r, g, b, a);
@@ -71,7 +70,7 @@ namespace XX
 
     public class MTIOneImage { }
 
-    public class MFont { public string name; }
+    public class MFont { }
 
     public class TextRenderer : MonoBehaviour
     {

@@ -217,7 +217,6 @@ namespace XX
         public aBtn setSkinTitle(string t) { skin_title = t; if (Skin != null) Skin.title = t; return this; }
         public void addClickFn(FnBtnBindings Fn) => AFnClick.Add(Fn);
         public void addHoverFn(FnBtnBindings Fn) => AFnHover.Add(Fn);
-        public bool executeClick() { if (locked && !locked_click) return false; foreach (FnBtnBindings f in AFnClick.ToArray()) f(this); return true; }
         public void executeHover() { foreach (FnBtnBindings f in AFnHover.ToArray()) f(this); }
         public aBtn Select(bool force = false) { PreSelected = this; executeHover(); return this; }
         public void hide() => hidden = true;

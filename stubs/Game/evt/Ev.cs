@@ -21,7 +21,6 @@ namespace evt
     {
         public static EvReader curEv;
         private static readonly List<EvReader> AStack = new List<EvReader>();
-        private static readonly List<IEventWaitListener> AWait = new List<IEventWaitListener>();
         public static EvReader stack(string name, int load_flag = 0, int insert_at = -1, string[] Avariables = null, EvReader Parent = null)
         {
             EvReader R = new EvReader(name, load_flag, Avariables, Parent);
@@ -45,7 +44,6 @@ namespace evt
         public static bool isActive(bool including_stack = false) => curEv != null || (including_stack && AStack.Count > 0);
         public static bool isStacked(EvReader R) => AStack.Contains(R);
         public static bool isStoppingGameHandle() => curEv != null;
-        public static void initWaitFn(IEventWaitListener L, int t = 0) { if (L != null && !L.EvtWait(true)) AWait.Add(L); }
-        public static void runWait() => AWait.RemoveAll(L => !L.EvtWait(false));
+        public static void initWaitFn(IEventWaitListener L, int t = 0) => L?.EvtWait(true);
     }
 }

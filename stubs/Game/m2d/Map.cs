@@ -10,7 +10,7 @@ using PixelLiner;
 
 namespace m2d
 {
-    public enum MAPMODE { NORMAL, SUBMAP, DESTRUCTED }
+    public enum MAPMODE { NORMAL, DESTRUCTED }
 
     public class M2DBase : MonoBehaviour
     {

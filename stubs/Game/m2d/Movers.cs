@@ -13,7 +13,7 @@ namespace m2d
     [Flags] public enum RAYHIT { NONE = 0, HIT = 1 }
     public enum FOCTYPE { NONE }
     public enum SER { NONE }
-    public enum DRAW_ORDER { NONE, CHARACTER }
+    public enum DRAW_ORDER { CHARACTER }
 
     public interface IM2RayHitAble
     {
