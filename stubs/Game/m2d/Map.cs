@@ -10,7 +10,7 @@ using PixelLiner;
 
 namespace m2d
 {
-    public enum MAPMODE { NORMAL, SUBMAP, DESTRUCTED }
+    public enum MAPMODE { NORMAL, DESTRUCTED }
 
     public class M2DBase : MonoBehaviour
     {
@@ -22,6 +22,12 @@ namespace m2d
         private readonly NDic<Map2d> OMap = new NDic<Map2d>();
         public M2DBase() { Instance = this; IMGS = new M2ImageContainer(this); }
         public NDic<Map2d> getMapObject() => OMap;
+        private void Update()
+        {
+            if (curMap == null || curMap.closed) return;
+            curMap.mvRunPre();
+            curMap.runRunners(1f);
+        }
         public Map2d changeMap(Map2d M)
         {
             if (M == null || M == curMap) return null;
@@ -86,9 +92,10 @@ namespace m2d
         public M2LabelPoint getLabelPoint(string key) => getPoint(key, true);
         public M2EventContainer getEventContainer() => EVC ??= new M2EventContainer(this);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void open(GameObject Gob, MAPMODE mode, M2SubMap SubMap)
+        public void open(GameObject Gob, MAPMODE _mode, M2SubMap SubMap)
         {
-            this.mode = mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : mode;
+            mode = _mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : _mode;
+            getEventContainer();
             prepared = point_prepared = true;
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.initAction(true);
         }
