@@ -37,7 +37,7 @@ namespace CradleLoader.Localization
                 try { total += Register(package, directory); }
                 catch (Exception ex) { CLAPI.Errors.Report(ex, "reading the .clang texts of " + package.Id); }
             }
-            if (total > 0) Plugin.Logger.LogInfo($"[CradleLoader] Registered {total} text(s) from .clang files.");
+            if (total > 0) Plugin.Logger.LogInfo($"[CradleLoader] Read {total} text(s) from .clang files.");
         }
 
         private static int Register(ModPackage package, string directory)
