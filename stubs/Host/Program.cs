@@ -122,11 +122,32 @@ namespace Host
             }
         }
 
-        /// <summary>Runs one frame.</summary>
+        /// <summary>Runs one frame, then shows what the developer console printed during it.</summary>
         public void Frame()
         {
             EngineLoop.Frame();
+            ShowConsole();
         }
+
+        private long consoleShown;
+
+        // Prints the console's new lines (CradleLoader.DevConsole.ConsoleLog, read as its panel reads it).
+        private void ShowConsole()
+        {
+            var log = Loader?.GetType("CradleLoader.DevConsole.ConsoleLog");
+            var read = log?.GetMethod("ReadFrom", BindingFlags.NonPublic | BindingFlags.Static);
+            if (read == null) return;
+            var args = new object[] { consoleShown, 0L, 0 };
+            foreach (var line in (Array)read.Invoke(null, args))
+            {
+                Console.WriteLine("| " + line.GetType().GetProperty("Text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(line));
+                consoleShown++;
+            }
+            consoleShown = Math.Max(consoleShown, (long)args[1]);
+        }
+
+        /// <summary>The loaded loader plugin assembly, if any.</summary>
+        private static Assembly Loader => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "CradleLoader");
 
         /// <summary>Pumps frames, handing each input line to the developer console, until input ends.</summary>
         public void Run(TextReader reader)
@@ -152,7 +173,7 @@ namespace Host
         /// <summary>Hands a line to the developer console (CLAPI.DevConsole.Execute) of the loaded loader.</summary>
         public void Execute(string line)
         {
-            var api = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "CradleLoader")?.GetType("CradleLoader.CLAPI");
+            var api = Loader?.GetType("CradleLoader.CLAPI");
             var console = api?.GetProperty("DevConsole", BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
             var execute = console?.GetType().GetMethod("Execute", new[] { typeof(string) });
             if (execute == null)
