@@ -1,6 +1,7 @@
 /* Stand-in for the game's core XX types: text tables (TX), input (IN, KEY), sound state (SND, SndPlayer,
  * BGM), resources (MTRX), helpers (X, FEnum, NDic, Flagger, STB), script rows (StringHolder, CsvReader),
- * the error logger and shared enums. Plain state, no device. */
+ * the error logger and shared enums. Plain state, no device. Once a frame (after LateUpdate) the game
+ * loop counts the frame, updates key presses and steps the current map's movers. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -18,6 +19,20 @@ namespace XX
     public static class CAim
     {
         public static int _XD(AIM a, int len = 1) => a == AIM.L ? -len : a == AIM.R ? len : 0;
+    }
+
+    internal static class GameLoop
+    {
+#pragma warning disable CA2255 // the stand-in game hooks its own frame onto the engine loop
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Hook() => EngineLoop.GuiPass += Frame;
+        private static void Frame()
+        {
+            IN.totalframe++;
+            IN.KA.updatePressing();
+            m2d.M2DBase.Instance?.runFrame();
+        }
     }
 
     public sealed class STB : IDisposable

@@ -22,7 +22,7 @@ namespace m2d
         private readonly NDic<Map2d> OMap = new NDic<Map2d>();
         public M2DBase() { Instance = this; IMGS = new M2ImageContainer(this); }
         public NDic<Map2d> getMapObject() => OMap;
-        private void Update()
+        internal void runFrame()
         {
             if (curMap == null || curMap.closed) return;
             curMap.mvRunPre();
