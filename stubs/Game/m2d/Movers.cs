@@ -76,7 +76,6 @@ namespace m2d
         public virtual void cureHp(int val) => hp = Math.Min(maxhp, hp + val);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void cureMp(int val) => mp = Math.Min(maxmp, mp + val);
-        public virtual void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) { vx += is_right ? -v0 : v0; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void runPre() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
