@@ -30,9 +30,9 @@ namespace nel
     public class NaTicket
     {
         public NAI.TYPE type; public int priority; public float t;
-        private bool quitted, finalized, error;
+        private bool quitted, finalized;
         public NaTicket(NAI.TYPE _type, int _priority) { type = _type; priority = _priority; }
-        public bool isError() => error;
+        public bool isError() => false;
         public bool isQuit() => quitted;
         public bool isQuitFinlized() => finalized;
         public void quit() { quitted = true; finalized = true; }

@@ -26,11 +26,9 @@ namespace nel
     public class UiBoxDesigner : Designer
     {
         public UiBox Box;
-        public float w, h, swidth, use_h;
+        public float w, swidth, use_h;
         public bool focusable;
-        public Designer CurrentAttachTarget => CurTab != null ? CurTab : this;
         public UiBox getBox() => Box ??= gameObject.AddComponent<UiBox>();
-        public void Clear() { Row = new DesignerRowMem(); BCon = new BtnContainer<aBtn>(); CurTab = null; }
         public UiBoxDesigner Focusable(bool f, bool use_cancel, aBtn Default) { focusable = f; return this; }
         public void Focus() { if (focusable) UiBox.FocusTo(getBox()); }
         public bool isFocused() => Box != null && UiBox.CurFocus == Box;
@@ -50,7 +48,7 @@ namespace nel
         public UiBoxDesigner Create(string name, float x, float y, float w, float h, int aim, float appear_len, MASKTYPE mask = MASKTYPE.FULL)
         {
             UiBoxDesigner Ds = new GameObject(name).AddComponent<UiBoxDesigner>();
-            Ds.WH(w, h); Ds.w = w; Ds.h = h; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
+            Ds.WH(w, h); Ds.w = w; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
             ODesigner[name] = Ds; return Ds;
         }
         public void setAutoActivate(UiBoxDesigner Ds, bool f) { if (f) NoAutoActivate.Remove(Ds); else NoAutoActivate.Add(Ds); }
@@ -59,7 +57,7 @@ namespace nel
         public void destruct() { deactivate(true); ODesigner.Clear(); }
     }
 
-    public class aBtnNel : aBtn { public aBtnNel Select(bool immediate) { PreSelected = this; return this; } }
+    public class aBtnNel : aBtn { }
     public class ColumnRowNel : ColumnRow { }
     public class ButtonSkinNelUi : ButtonSkin { public bool hilighted; }
 
