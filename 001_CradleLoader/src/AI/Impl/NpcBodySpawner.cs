@@ -36,7 +36,7 @@ namespace CradleLoader.AI.Impl
                 return null;
             var character = result.Character;
             if (character.Mp == null)
-                map.assignMover(character, false);
+                map.assignMover(character);
             var npc = AIActorRegistry.Add(new AINpc(new AttackableBody(character, character.Mp), "npc", id,
                 result.DefaultFaction, result.Despawn, result.SetVisible));
             if (result.DefaultBehavior != null && !npc.AttachBehavior(result.DefaultBehavior, null))
