@@ -31,17 +31,35 @@ namespace CradleLoader.Tests
         public string StateDir => Path.Combine(Root, "BepInEx", "CradleLoader");
         public string Output { get; private set; }
 
+        /// <summary>The repository's root folder.</summary>
+        public static string Repo
+        {
+            get
+            {
+                var repo = new DirectoryInfo(AppContext.BaseDirectory);
+                while (!File.Exists(Path.Combine(repo.FullName, "CradleLoader.sln"))) repo = repo.Parent;
+                return repo.FullName;
+            }
+        }
+
         /// <summary>The built host, beside this test assembly's own build folder.</summary>
         public static string HostDll
         {
             get
             {
                 var here = new DirectoryInfo(AppContext.BaseDirectory);
-                var configuration = here.Parent.Name;
-                var repo = here;
-                while (!File.Exists(Path.Combine(repo.FullName, "CradleLoader.sln"))) repo = repo.Parent;
-                return Path.Combine(repo.FullName, "stubs", "Host", "bin", configuration, here.Name, "Host.dll");
+                return Path.Combine(Repo, "stubs", "Host", "bin", here.Parent.Name, here.Name, "Host.dll");
             }
+        }
+
+        /// <summary>Packs the sample mod (tests/SampleMod: its Package/ files and built assembly) as Mods/sample.cmod.</summary>
+        public string PackSampleMod()
+        {
+            var package = Path.Combine(Repo, "tests", "SampleMod", "Package");
+            var files = Directory.GetFiles(package, "*", SearchOption.AllDirectories)
+                .ToDictionary(f => Path.GetRelativePath(package, f).Replace('\\', '/'), File.ReadAllBytes);
+            files["Assemblies/SampleMod.dll"] = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "samplemod", "SampleMod.dll"));
+            return Pack("sample.cmod", files);
         }
 
         /// <summary>Starts the game, feeds it the lines, and returns everything it printed once it quits.</summary>
