@@ -1,7 +1,7 @@
 /* Stand-in for CriWare's CriAtomExPlayer (the sound middleware's player): keeps a status, plays nothing. */
 namespace CriWare
 {
-    public class CriAtomExPlayer
+    public partial class CriAtomExPlayer
     {
         public enum Status { Stop, Prep, Playing }
         public Status status;

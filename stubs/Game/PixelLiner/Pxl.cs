@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace PixelLiner
 {
-    public class PxlCharacter
+    public partial class PxlCharacter
     {
         public enum LOAD_PHASE { NONE = 0, ERROR = 64, COMPLETE = 128 }
         public string title;
@@ -30,7 +30,7 @@ namespace PixelLiner
         }
     }
 
-    public class PxlPose
+    public partial class PxlPose
     {
         public PxlCharacter pChar;
         public string title;
@@ -42,7 +42,7 @@ namespace PixelLiner
         public bool isFlipped(int aim) => false;
     }
 
-    public class PxlSequence
+    public partial class PxlSequence
     {
         public PxlPose pPose;
         public int aim, width, height, loop_to;
@@ -56,7 +56,7 @@ namespace PixelLiner
         public void replaceFrameArray(PxlFrame[] A) => AFrm = A ?? new PxlFrame[0];
     }
 
-    public class PxlFrame
+    public partial class PxlFrame
     {
         public PxlSequence pSq;
         public string name;
@@ -66,7 +66,7 @@ namespace PixelLiner
         public PxlLayer getLayer(int i) => i >= 0 && i < ALay.Length ? ALay[i] : null;
     }
 
-    public class PxlLayer
+    public partial class PxlLayer
     {
         public PxlFrame pFrm;
         public string name;
@@ -76,9 +76,9 @@ namespace PixelLiner
         public PxlLayer(PxlFrame pFrm) { this.pFrm = pFrm; }
     }
 
-    public class PxlImage
+    public partial class PxlImage
     {
-        public class PxlImageId { public readonly int id; public PxlImageId(int id) { this.id = id; } }
+        public partial class PxlImageId { public readonly int id; public PxlImageId(int id) { this.id = id; } }
         private static int next_id;
         public PxlCharacter pChar;
         public PxlImageId idkey;
@@ -96,9 +96,9 @@ namespace PixelLiner
         }
     }
 
-    public class PxlsImgAtlasUv { public int x, y, width, height; }
+    public partial class PxlsImgAtlasUv { public int x, y, width, height; }
 
-    public class PxlsImgAtlas
+    public partial class PxlsImgAtlas
     {
         public PxlCharacter pChar;
         public int input_width, input_height;
@@ -111,7 +111,7 @@ namespace PixelLiner
 
 namespace PixelLiner.PixelLinerLib
 {
-    public class ByteArray
+    public partial class ByteArray
     {
         protected byte[] Abuf;
         public ulong position;
@@ -119,5 +119,5 @@ namespace PixelLiner.PixelLinerLib
         public byte readByte() => Abuf[position++];
         public uint readUInt() { uint v = 0; for (int i = 0; i < 4; i++) v = (v << 8) | readByte(); return v; }
     }
-    public class ByteReader : ByteArray { public ByteReader(byte[] A = null) : base(A) { } }
+    public partial class ByteReader : ByteArray { public ByteReader(byte[] A = null) : base(A) { } }
 }

@@ -16,7 +16,7 @@ namespace XX
     public enum AIM { L, T, R, B }
     public enum MGATTR { NORMAL }
 
-    public static class CAim
+    public static partial class CAim
     {
         public static int _XD(AIM a, int len = 1) => a == AIM.L ? -len : a == AIM.R ? len : 0;
     }
@@ -35,7 +35,7 @@ namespace XX
         }
     }
 
-    public sealed class STB : IDisposable
+    public sealed partial class STB : IDisposable
     {
         private readonly StringBuilder sb = new StringBuilder();
         public STB Add(string s) { sb.Append(s); return this; }
@@ -44,7 +44,7 @@ namespace XX
         public override string ToString() => sb.ToString();
     }
 
-    public class Flagger
+    public partial class Flagger
     {
         private readonly HashSet<string> keys = new HashSet<string>();
         public void Add(string key) => keys.Add(key);
@@ -52,9 +52,9 @@ namespace XX
         public bool isActive() => keys.Count > 0;
     }
 
-    public class TX
+    public partial class TX
     {
-        public class TXFamily
+        public partial class TXFamily
         {
             public string key;
             public MFont Font;
@@ -97,7 +97,7 @@ namespace XX
         public static void reloadTx() { }
     }
 
-    public class KEY
+    public partial class KEY
     {
         public float mvZ, mvX, mvC, mvA, mvS, mvD, mvLSH, mvTA, mvBA, mvLA, mvRA;
         [MethodImpl(MethodImplOptions.NoInlining)] public void updatePressing() { }
@@ -111,7 +111,7 @@ namespace XX
         [MethodImpl(MethodImplOptions.NoInlining)] public void clearCancelPushDown() { }
     }
 
-    public static class IN
+    public static partial class IN
     {
         public static KEY KA = new KEY();
         public static readonly Flagger FlgUiUse = new Flagger();
@@ -139,7 +139,7 @@ namespace XX
         public static void PosP2(Transform T, float x, float y) => T.localPosition = new Vector3(x, y, T.localPosition.z);
     }
 
-    public static class X
+    public static partial class X
     {
         public static bool ENG_MODE;
         public static float AF_EF = 1f;
@@ -151,7 +151,7 @@ namespace XX
         public static Vector2 ROTV2e(Vector2 v, float r) => new Vector2(v.x * Mathf.Cos(r) - v.y * Mathf.Sin(r), v.x * Mathf.Sin(r) + v.y * Mathf.Cos(r));
     }
 
-    public static class MTRX
+    public static partial class MTRX
     {
         public static int loaded;
         public static Color32 ColTrnsp = new Color32(0, 0, 0, 0);
@@ -166,7 +166,7 @@ namespace XX
         public static void releaseMI(PxlCharacter Pc, bool release_texture = true, bool release_material = false) { }
     }
 
-    public class SndPlayer : IDisposable
+    public partial class SndPlayer : IDisposable
     {
         public enum SNDTYPE { SE, UI }
         public string key, cue;
@@ -185,7 +185,7 @@ namespace XX
         public void Dispose() => Stop();
     }
 
-    public static class SND
+    public static partial class SND
     {
         public static readonly SndPlayer Ui = new SndPlayer("ui", SndPlayer.SNDTYPE.UI);
         private static int master = 100, se = 100, voice = 100, bgm = 100;
@@ -195,9 +195,9 @@ namespace XX
         public static int bgm_volume { get => bgm; [MethodImpl(MethodImplOptions.NoInlining)] set => bgm = value; }
     }
 
-    public static class BGM
+    public static partial class BGM
     {
-        public class BgmPlayer
+        public partial class BgmPlayer
         {
             public string timing, cue;
             public bool playing;
@@ -229,14 +229,14 @@ namespace XX
         public static void getFrontBgm(out string timing, out string cue) { timing = CurPl?.timing; cue = CurPl?.cue; }
     }
 
-    public static class Logger
+    public static partial class Logger
     {
         public enum ERRORFLAG { NONE }
         public static string error_occur_path;
         public static ERRORFLAG loaded_file_error_flag;
     }
 
-    public static class FEnum<T> where T : struct, Enum
+    public static partial class FEnum<T> where T : struct, Enum
     {
         public static Dictionary<string, T> Ostr;
         private static readonly Dictionary<T, string> Pre = new Dictionary<T, string>();
@@ -258,9 +258,9 @@ namespace XX
         }
     }
 
-    public class NDic<T> : Dictionary<string, T> { public T Get(string key) => key != null && TryGetValue(key, out T v) ? v : default; }
+    public partial class NDic<T> : Dictionary<string, T> { public T Get(string key) => key != null && TryGetValue(key, out T v) ? v : default; }
 
-    public class StringHolder
+    public partial class StringHolder
     {
         protected string[] Acell = Array.Empty<string>();
         public StringHolder() { }
@@ -271,7 +271,7 @@ namespace XX
         public string getIndex(int i) => i >= 0 && i < Acell.Length ? Acell[i] : null;
     }
 
-    public class CsvReader : StringHolder
+    public partial class CsvReader : StringHolder
     {
         protected string[] Alines = Array.Empty<string>();
         public int cur_line = -1;

@@ -10,7 +10,7 @@ namespace XX
 {
     public enum BLEND { NORMAL, ADD, SUB }
 
-    public class C32
+    public partial class C32
     {
         public byte r, g, b, a = 255;
         public static Color32 d2c(uint argb) => new Color32((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
@@ -22,13 +22,13 @@ namespace XX
         public uint rgba => ((uint)a << 24) | ((uint)r << 16) | ((uint)g << 8) | b;
     }
 
-    public class MeshDrawerInfo
+    public partial class MeshDrawerInfo
     {
         public string name; public bool use_stencil; public BLEND blend; public Material Mtr; public int layer;
         public MeshDrawerInfo(string name, bool use_stencil, BLEND blend, Material Mtr, int layer) { this.name = name; this.use_stencil = use_stencil; this.blend = blend; this.Mtr = Mtr; this.layer = layer; }
     }
 
-    public class MeshDrawer
+    public partial class MeshDrawer
     {
         public Color32 Col = new Color32(255, 255, 255, 255);
         public C32 ColGrd = new C32();
@@ -60,7 +60,7 @@ namespace XX
         public void destruct() => clear();
     }
 
-    public class MImage
+    public partial class MImage
     {
         public Texture Tx;
         public MImage(Texture Tx) { this.Tx = Tx; }
@@ -68,11 +68,11 @@ namespace XX
         public int height => Tx != null ? Tx.height : 0;
     }
 
-    public class MTIOneImage { }
+    public partial class MTIOneImage { }
 
-    public class MFont { }
+    public partial class MFont { }
 
-    public class TextRenderer : MonoBehaviour
+    public partial class TextRenderer : MonoBehaviour
     {
         public string text_content;
         public bool use_valotile;
@@ -84,7 +84,7 @@ namespace XX
         public MeshRenderer getMeshRenderer() => gameObject.GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
     }
 
-    public class MultiMeshRenderer : MonoBehaviour
+    public partial class MultiMeshRenderer : MonoBehaviour
     {
         public bool use_valotile, valotile_enabled;
         public float base_z;
@@ -101,14 +101,14 @@ namespace XX
         public void DestroyOne(MeshDrawer Md) { if (Md != null && Gobs.TryGetValue(Md, out GameObject g)) { Gobs.Remove(Md); UnityEngine.Object.Destroy(g); } }
     }
 
-    public class EffectItem
+    public partial class EffectItem
     {
         public float x, y, af;
         public EffectHandler EF = new EffectHandler();
         public MeshDrawer GetMesh(string name, Material M, bool bottom = false) { MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M); return Md; }
     }
 
-    public class EffectHandler
+    public partial class EffectHandler
     {
         private readonly Dictionary<string, MeshDrawer> O = new Dictionary<string, MeshDrawer>();
         public MeshDrawer MeshInit(MeshDrawerInfo Info, float x, float y, out bool fresh)
@@ -120,7 +120,7 @@ namespace XX
         }
     }
 
-    public class ElecTraceDrawer
+    public partial class ElecTraceDrawer
     {
         public bool need_fine_pos = true;
         public uint out_color, out_end_color, inner_center, inner_edge, inner_end;

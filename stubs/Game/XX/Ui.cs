@@ -17,8 +17,8 @@ namespace XX
         void AddSelectableItems(List<aBtn> Into);
     }
 
-    public class DsnData { public string name = ""; }
-    public class DsnDataP : DsnData
+    public partial class DsnData { public string name = ""; }
+    public partial class DsnDataP : DsnData
     {
         public string text;
         public bool html, text_auto_wrap, text_auto_condense, do_not_error_unknown_tag;
@@ -29,39 +29,39 @@ namespace XX
         public MFont TargetFont;
         public DsnDataP(string text = "", bool html = false) { this.text = text; this.html = html; }
     }
-    public class DsnDataButton : DsnData
+    public partial class DsnDataButton : DsnData
     {
         public string title, skin = "normal", skin_title, click_snd;
         public float w, h;
         public FnBtnBindings fnClick, fnHover;
     }
-    public class DsnDataChecks : DsnDataButton { public string[] keys; }
-    public class DsnDataImg : DsnData
+    public partial class DsnDataChecks : DsnDataButton { public string[] keys; }
+    public partial class DsnDataImg : DsnData
     {
         public float swidth, sheight, scale = 1f;
         public bool stencil_lessequal;
         public MImage MI;
         public Rect UvRect;
     }
-    public class DsnDataHr : DsnData
+    public partial class DsnDataHr : DsnData
     {
         public float swidth, line_height = 1f, margin_t, margin_b, dashed_oneline_lgt, draw_width_rate = 1f;
         public bool vertical;
         public Color32 Col;
     }
-    public class DsnDataInput : DsnData
+    public partial class DsnDataInput : DsnData
     {
         public string label, def;
         public float w, h, size = 16f, changed_delay_maxt;
     }
 
-    public abstract class DesignerBlockBehaviour : MonoBehaviour, IDesignerBlock
+    public abstract partial class DesignerBlockBehaviour : MonoBehaviour, IDesignerBlock
     {
         public Transform getTransform() => transform;
         public virtual void AddSelectableItems(List<aBtn> Into) { }
     }
 
-    public class DesignerRow
+    public partial class DesignerRow
     {
         public Transform Trs;
         public float bounds_w_px, putted_w, putted_h;
@@ -75,9 +75,9 @@ namespace XX
         protected virtual void Remember(IDesignerBlock Blk) { }
     }
 
-    public class DesignerRowMem : DesignerRow
+    public partial class DesignerRowMem : DesignerRow
     {
-        public class DsnMem { public IDesignerBlock Blk; public bool active = true; public DsnMem(IDesignerBlock Blk) { this.Blk = Blk; } }
+        public partial class DsnMem { public IDesignerBlock Blk; public bool active = true; public DsnMem(IDesignerBlock Blk) { this.Blk = Blk; } }
         public readonly List<DsnMem> ABlk = new List<DsnMem>();
         public int block_count => ABlk.Count;
         public DsnMem getBlockMemory(IDesignerBlock Blk) => ABlk.Find(m => m.Blk == Blk);
@@ -87,7 +87,7 @@ namespace XX
         protected override void Remember(IDesignerBlock Blk) => ABlk.Add(new DsnMem(Blk));
     }
 
-    public class Designer : DesignerBlockBehaviour
+    public partial class Designer : DesignerBlockBehaviour
     {
         public ScrollBox AttachScroll;
         public float swidth_px, sheight_px, margin_in_lr, margin_in_tb, item_margin_x_px, item_margin_y_px, maxh_pixel, alpha = 1f;
@@ -182,7 +182,7 @@ namespace XX
         public override void AddSelectableItems(List<aBtn> Into) => Into.AddRange(BCon.ABtn);
     }
 
-    public class FillBlock : DesignerBlockBehaviour
+    public partial class FillBlock : DesignerBlockBehaviour
     {
         public TextRenderer Tm;
         public float margin_y, lineSpacing = -1f;
@@ -190,16 +190,16 @@ namespace XX
         public string text_content;
         public FillBlock Txt(string s) { text_content = s; if (Tm != null) Tm.Txt(s); return this; }
     }
-    public class FillImageBlock : FillBlock { public MImage MI; }
+    public partial class FillImageBlock : FillBlock { public MImage MI; }
 
-    public class ButtonSkin
+    public partial class ButtonSkin
     {
         public aBtn B;
         public string title;
         public virtual Vector3 getLocalPosFromContainer() => B != null ? B.transform.localPosition : Vector3.zero;
     }
 
-    public class aBtn : DesignerBlockBehaviour
+    public partial class aBtn : DesignerBlockBehaviour
     {
         public static aBtn PreSelected;
         public string title, skin_title;
@@ -229,14 +229,14 @@ namespace XX
         public override void AddSelectableItems(List<aBtn> Into) => Into.Add(this);
     }
 
-    public class CtSetter : DesignerBlockBehaviour
+    public partial class CtSetter : DesignerBlockBehaviour
     {
         public static CtSetter Focused;
         public static bool hasFocus() => Focused != null;
         public void fineAlpha() { }
     }
 
-    public class aBtnMeter : aBtn
+    public partial class aBtnMeter : aBtn
     {
         public delegate bool FnMeterBindings(aBtnMeter B, float pre_value, float cur_value);
         public CtSetter Setter;
@@ -252,13 +252,13 @@ namespace XX
         public void addChangedFn(FnMeterBindings Fn) => AFn.Add(Fn);
     }
 
-    public class ObjCarrierCon
+    public partial class ObjCarrierCon
     {
         public int carr_len = -1, set_clmn;
         public float conbase_x, conbase_y, bounds_w, bounds_h, intv_x, intv_y;
     }
 
-    public class BtnContainer<T> : IDesignerBlock where T : aBtn
+    public partial class BtnContainer<T> : IDesignerBlock where T : aBtn
     {
         public readonly List<T> ABtn = new List<T>();
         public Transform Trs;
@@ -271,7 +271,7 @@ namespace XX
         public T Add(T B) { B.carr_index = ABtn.Count; ABtn.Add(B); return B; }
     }
 
-    public class BtnContainerRadio<T> : BtnContainer<T> where T : aBtn
+    public partial class BtnContainerRadio<T> : BtnContainer<T> where T : aBtn
     {
         public delegate bool FnRadioBindings(BtnContainerRadio<T> BCon, int pre_value, int cur_value);
         private int value = -1;
@@ -286,7 +286,7 @@ namespace XX
         public void addChangedFn(FnRadioBindings Fn) => AFn.Add(Fn);
     }
 
-    public class ObjCarrierConBlockBtnContainer<T> : IDesignerBlock where T : aBtn
+    public partial class ObjCarrierConBlockBtnContainer<T> : IDesignerBlock where T : aBtn
     {
         public BtnContainer<T> BCon;
         public ObjCarrierConBlockBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
@@ -294,7 +294,7 @@ namespace XX
         public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
     }
 
-    public class ScrollAppendBtnContainer<T> : IDesignerBlock where T : aBtn
+    public partial class ScrollAppendBtnContainer<T> : IDesignerBlock where T : aBtn
     {
         public BtnContainer<T> BCon;
         public ScrollAppendBtnContainer(BtnContainer<T> BCon) { this.BCon = BCon; }
@@ -302,7 +302,7 @@ namespace XX
         public void AddSelectableItems(List<aBtn> Into) => BCon?.AddSelectableItems(Into);
     }
 
-    public class ColumnRow : BtnContainerRadio<aBtn>
+    public partial class ColumnRow : BtnContainerRadio<aBtn>
     {
         public bool lr_input = true;
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -314,13 +314,13 @@ namespace XX
         }
     }
 
-    public class ScrollBox : DesignerBlockBehaviour
+    public partial class ScrollBox : DesignerBlockBehaviour
     {
         public GameObject GobView;
         public float moveable_x, moveable_y, scroll_x, scroll_y, view_w, view_h;
     }
 
-    public class LabeledInputField : DesignerBlockBehaviour
+    public partial class LabeledInputField : DesignerBlockBehaviour
     {
         public static LabeledInputField CurFocused;
         public static float focus_exist_t;
@@ -336,7 +336,7 @@ namespace XX
         public void addChangedDelayFn(FnFldBindings Fn) => AFn.Add(Fn);
     }
 
-    public static class ButtonSkinDesc
+    public static partial class ButtonSkinDesc
     {
         public static string desc_text;
         public static void showDescBlockInner(object Target, string text, int lines, bool a, bool b, float x, float y) => desc_text = text;

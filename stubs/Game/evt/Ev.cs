@@ -9,7 +9,7 @@ namespace evt
 {
     public interface IEventWaitListener { bool EvtWait(bool is_first = false); }
 
-    public class EvReader : CsvReader
+    public partial class EvReader : CsvReader
     {
         public string name;
         public EvReader Parent;
@@ -17,7 +17,7 @@ namespace evt
         public bool isActive() => EV.curEv == this || EV.isStacked(this);
     }
 
-    public static class EV
+    public static partial class EV
     {
         public static EvReader curEv;
         private static readonly List<EvReader> AStack = new List<EvReader>();

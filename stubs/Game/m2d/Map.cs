@@ -12,7 +12,7 @@ namespace m2d
 {
     public enum MAPMODE { NORMAL, DESTRUCTED }
 
-    public class M2DBase : MonoBehaviour
+    public partial class M2DBase : MonoBehaviour
     {
         public static M2DBase Instance;
         public Map2d curMap;
@@ -49,9 +49,9 @@ namespace m2d
         public string readMapEventContent(string key) => null;
     }
 
-    public class M2SubMap { public Map2d Mp; }
+    public partial class M2SubMap { public Map2d Mp; }
 
-    public class Map2d
+    public partial class Map2d
     {
         public string key;
         public M2DBase M2D;
@@ -113,14 +113,14 @@ namespace m2d
         public bool isinCamera(float x, float y, float w, float h, float margin_px = 0f) => !closed;
     }
 
-    public class M2Dungeon
+    public partial class M2Dungeon
     {
         public Material getWithLightTextureMaterial(MImage Img, object a = null, int b = -1) => new Material((Shader)null) { mainTexture = Img?.Tx };
     }
 
-    public class M2MapLayer { public Map2d Mp; public string name; public M2MapLayer(Map2d Mp, string name = "") { this.Mp = Mp; this.name = name; } }
+    public partial class M2MapLayer { public Map2d Mp; public string name; public M2MapLayer(Map2d Mp, string name = "") { this.Mp = Mp; this.name = name; } }
 
-    public class M2LabelPoint
+    public partial class M2LabelPoint
     {
         public delegate M2LabelPoint FnCreateLp(string cmd, M2MapLayer lay);
         public string key, unique_key;
@@ -144,7 +144,7 @@ namespace m2d
         public virtual void closeAction(bool when_map_close) { }
     }
 
-    public class M2LabelPointEffect : M2LabelPoint
+    public partial class M2LabelPointEffect : M2LabelPoint
     {
         public bool set_effect_on_initaction, active;
         public M2LabelPointEffect(string key, int index, M2MapLayer Lay) : base(key, index, Lay) { }
@@ -154,7 +154,7 @@ namespace m2d
         public EffectItem setEffect() => new EffectItem();
     }
 
-    public class M2EventContainer
+    public partial class M2EventContainer
     {
         public Map2d Mp;
         private readonly List<M2EventItem> AEv = new List<M2EventItem>();
@@ -169,11 +169,11 @@ namespace m2d
         public void remove(M2EventItem Ev) => AEv.Remove(Ev);
     }
 
-    public static class M2EventCommand { public static M2EventItem Ev0; }
+    public static partial class M2EventCommand { public static M2EventItem Ev0; }
 
-    public class M2DrawBinder { public bool isinCamera(float x, float y, float marginx, float marginy) => true; }
+    public partial class M2DrawBinder { public bool isinCamera(float x, float y, float marginx, float marginy) => true; }
 
-    public class M2ImageContainer
+    public partial class M2ImageContainer
     {
         public M2DBase M2D;
         public M2ImageAtlas Atlas;
@@ -184,9 +184,9 @@ namespace m2d
         public void FixId(M2ChipImage Img, bool a = false, bool b = false) { }
     }
 
-    public class M2ImageAtlas
+    public partial class M2ImageAtlas
     {
-        public class AtlasPxcEntry
+        public partial class AtlasPxcEntry
         {
             public PxlCharacter Pc; public string dir, key; public MImage MI; public object Src;
             public AtlasPxcEntry(PxlCharacter Pc, string dir, string key, MImage MI, object Src) { this.Pc = Pc; this.dir = dir; this.key = key; this.MI = MI; this.Src = Src; }
@@ -198,7 +198,7 @@ namespace m2d
         public void prepareChipImageDirectory(string dirname, bool force = false) { }
     }
 
-    public class M2ChipImage
+    public partial class M2ChipImage
     {
         public M2ImageContainer IMGS;
         public string dirname, title;
@@ -212,7 +212,7 @@ namespace m2d
         public void refineConfig() { }
     }
 
-    public class M2RebagachaAnnounce
+    public partial class M2RebagachaAnnounce
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initG() { }

@@ -21,16 +21,16 @@ namespace m2d
         Vector2 getTargetPos();
     }
 
-    public class AttackInfo { }
+    public partial class AttackInfo { }
 
-    public class M2Phys
+    public partial class M2Phys
     {
         public M2Mover Mv;
         public M2Phys(M2Mover Mv) { this.Mv = Mv; }
         public void setWalkXSpeed(float v, bool a = false, bool b = false) => Mv.vx = v;
     }
 
-    public class M2Mover : MonoBehaviour
+    public partial class M2Mover : MonoBehaviour
     {
         public string key;
         public Map2d Mp;
@@ -62,7 +62,7 @@ namespace m2d
         public virtual void destruct() { destructed = true; Mp?.removeMover(this); }
     }
 
-    public class M2Attackable : M2Mover, IM2RayHitAble
+    public partial class M2Attackable : M2Mover, IM2RayHitAble
     {
         public int hp = 1, maxhp = 1, mp, maxmp;
         public HITTYPE hittype = HITTYPE.EN;
@@ -85,9 +85,9 @@ namespace m2d
         public Vector2 getTargetPos() => new Vector2(x, y);
     }
 
-    public class M2AttackableP : M2Attackable { }
+    public partial class M2AttackableP : M2Attackable { }
 
-    public class M2MoverPr : M2AttackableP
+    public partial class M2MoverPr : M2AttackableP
     {
         public virtual void refineMoveKey(bool ignore_keypushdown = false) { }
         public virtual bool isRO(int press = 0, bool ignore_lockmove = false) => false;
@@ -150,7 +150,7 @@ namespace m2d
         [MethodImpl(MethodImplOptions.NoInlining)] public bool isMagicBPD() => false;
     }
 
-    public class M2EventItem : M2Mover
+    public partial class M2EventItem : M2Mover
     {
         public enum MOV_PAT { NONE, WALK_ABS }
         public M2MovePat MPat;
@@ -167,7 +167,7 @@ namespace m2d
         public void assign(string type, string command, bool overwrite = false) { if (overwrite || !OCmd.ContainsKey(type)) OCmd[type] = command; }
     }
 
-    public class M2MovePat
+    public partial class M2MovePat
     {
         public M2EventItem Mv;
         public M2EventItem.MOV_PAT type;
@@ -181,9 +181,9 @@ namespace m2d
         }
     }
 
-    public class M2Ray
+    public partial class M2Ray
     {
-        public class M2RayHittedItem { public IM2RayHitAble Mv; public HITTYPE type; }
+        public partial class M2RayHittedItem { public IM2RayHitAble Mv; public HITTYPE type; }
         public M2Mover Caster;
         public Map2d Mp;
         public HITTYPE hittype;
@@ -203,11 +203,11 @@ namespace m2d
         }
     }
 
-    public class M2PxlAnimatorRT { public M2Mover Mv; public string pose_title; }
+    public partial class M2PxlAnimatorRT { public M2Mover Mv; public string pose_title; }
 
-    public class M2SerItem { public SER ser; public float maxt; public M2SerItem(SER ser, float maxt) { this.ser = ser; this.maxt = maxt; } }
+    public partial class M2SerItem { public SER ser; public float maxt; public M2SerItem(SER ser, float maxt) { this.ser = ser; this.maxt = maxt; } }
 
-    public class M2Ser
+    public partial class M2Ser
     {
         public M2Mover Mv;
         public long ser_bits;
@@ -226,7 +226,7 @@ namespace m2d
         public void clear() { ser_bits = 0L; O.Clear(); }
     }
 
-    public class M2CityCaster : M2Attackable
+    public partial class M2CityCaster : M2Attackable
     {
         public M2CityCaster(float x, float y) { this.x = x; this.y = y; }
     }

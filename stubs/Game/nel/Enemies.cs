@@ -9,11 +9,11 @@ using m2d;
 
 namespace nel
 {
-    public class NOD { public class BasicData { public string key; } }
+    public partial class NOD { public class BasicData { public string key; } }
 
-    public class NDAT
+    public partial class NDAT
     {
-        public struct TypeAndId { public bool valid; public string type; public int id; }
+        public partial struct TypeAndId { public bool valid; public string type; public int id; }
         public static readonly Dictionary<string, NOD.BasicData> OData = new Dictionary<string, NOD.BasicData>();
         public static TypeAndId getTypeAndId(string key) => new TypeAndId { valid = key != null && OData.ContainsKey(key), type = key };
         public static bool getResources(NelM2DBase M2D, string key) => getTypeAndId(key).valid;
@@ -27,7 +27,7 @@ namespace nel
         }
     }
 
-    public class NaTicket
+    public partial class NaTicket
     {
         public NAI.TYPE type; public int priority; public float t;
         private bool quitted, finalized;
@@ -38,7 +38,7 @@ namespace nel
         public void quit() { quitted = true; finalized = true; }
     }
 
-    public class NAI
+    public partial class NAI
     {
         public enum TYPE { NONE, WAIT, WALK, BACK_STEP, DISCOVERED, PUNCH, MAG }
         [Flags] public enum FLAG { NONE = 0, LOOKAT_PC = 1, AWAKEN = 2 }
@@ -76,7 +76,7 @@ namespace nel
             => Target == null ? 1000f : 1f;
     }
 
-    public class NelEnemy : M2Attackable, NelM2Attacker
+    public partial class NelEnemy : M2Attackable, NelM2Attacker
     {
         public enum STATE { STAND, WALK, ATTACK, DAMAGE, DIE, SUMMONED }
         public STATE state;
@@ -101,25 +101,25 @@ namespace nel
         public void quitSummonAndAppear(bool immediate) => state = STATE.STAND;
     }
 
-    public class EnemyMeshDrawer
+    public partial class EnemyMeshDrawer
     {
         public MeshDrawer MdNormal;
         [MethodImpl(MethodImplOptions.NoInlining)] protected void BasicColorInit(MeshDrawer Md) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void setBorderColor(C32 C) { }
     }
-    public class EnemyAnimatorBase : EnemyMeshDrawer
+    public partial class EnemyAnimatorBase : EnemyMeshDrawer
     {
         public NelEnemy Mv;
         public bool need_fine_mesh;
     }
-    public class EnemyAnimatorPxl : EnemyAnimatorBase
+    public partial class EnemyAnimatorPxl : EnemyAnimatorBase
     {
         [MethodImpl(MethodImplOptions.NoInlining)] protected void clearBaseMd() { }
     }
 
-    public class CityCasterAITD
+    public partial class CityCasterAITD
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public string consider() => "";
     }
-    public class CityCasterAssister : CityCasterAITD { public M2Mover Mv; }
+    public partial class CityCasterAssister : CityCasterAITD { public M2Mover Mv; }
 }

@@ -54,7 +54,7 @@ namespace nel
     public partial class ItemStorage
     {
         public interface IRow { NelItem Data { get; } }
-        public class ObtainInfo
+        public partial class ObtainInfo
         {
             public readonly int[] Agrade = new int[5];
             public int top_grade;
@@ -63,7 +63,7 @@ namespace nel
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void changeGradeForPrecious(int grade, int count) { int n = total; Array.Clear(Agrade); top_grade = grade; Agrade[Math.Clamp(grade, 0, 4)] = Math.Max(n, count); }
         }
-        public class Row : IRow { public NelItem Data { get; set; } }
+        public partial class Row : IRow { public NelItem Data { get; set; } }
         public readonly string key;
         public int row_max;
         public List<IRow> ARow = new List<IRow>();
@@ -140,7 +140,7 @@ namespace nel
 
     public partial class NelItemManager
     {
-        public class NelItemDrop { public NelItem Itm; public int count, grade; public float x, y; }
+        public partial class NelItemDrop { public NelItem Itm; public int count, grade; public float x, y; }
         private readonly ItemStorage StInventory = new ItemStorage("Inventory", 32), StPrecious = new ItemStorage("Precious", 999), StEnhancer = new ItemStorage("Enhancer", 999);
         public Stomach StmNoel = new Stomach();
         public ItemStorage getInventory() => StInventory;
@@ -155,7 +155,7 @@ namespace nel
             => Itm == null || count <= 0 ? null : new NelItemDrop { Itm = Itm, count = count, grade = grade, x = mapx, y = mapy };
     }
 
-    public class CoinEntry
+    public partial class CoinEntry
     {
         public uint count;
         [MethodImpl(MethodImplOptions.NoInlining)] public void newGame() => count = 0;
@@ -181,14 +181,14 @@ namespace nel
 
     public partial class RCP
     {
-        public class RecipeIngredient
+        public partial class RecipeIngredient
         {
             public NelItem Target; public Recipe TargetRecipe; public RPI_CATEG target_category; public NelItem.CATEG target_ni_category;
             public float power; public int need, max, grade, index, name_id; public bool alloc_over_quantity;
             public RecipeIngredient(NelItem _Target, Recipe _TargetRecipe, RPI_CATEG _target_category, NelItem.CATEG _target_ni_category, float _power, int _need, int _max, int _grade, int _index, int _name_id, bool _alloc_over_quantity)
             { Target = _Target; TargetRecipe = _TargetRecipe; target_category = _target_category; target_ni_category = _target_ni_category; power = _power; need = _need; max = _max; grade = _grade; index = _index; name_id = _name_id; alloc_over_quantity = _alloc_over_quantity; }
         }
-        public class Recipe
+        public partial class Recipe
         {
             public readonly string key; public readonly RP_CATEG categ;
             public List<RecipeIngredient> AIng = new List<RecipeIngredient>();
@@ -210,7 +210,7 @@ namespace nel
         public static int ctg2iconId(RP_CATEG categ) => (int)categ;
     }
 
-    public class RecipeDish
+    public partial class RecipeDish
     {
         public RCP.Recipe Rcp; public NelItem ItemData;
         public int cost, price, calced_grade, referred;
@@ -223,7 +223,7 @@ namespace nel
         public void finalizeDish() { }
     }
 
-    public class RecipeItemInfo
+    public partial class RecipeItemInfo
     {
         public NelItem Itm; public RecipeDish Dish;
         public RecipeItemInfo(NelItem _Itm, RecipeDish _Dish) { Itm = _Itm; Dish = _Dish; }
@@ -231,7 +231,7 @@ namespace nel
 
     public partial class Stomach
     {
-        public class DishInStomach
+        public partial class DishInStomach
         {
             public readonly RecipeDish Dh;
             public DishInStomach(RecipeDish _Dh) { Dh = _Dh; }

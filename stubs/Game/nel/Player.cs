@@ -24,7 +24,7 @@ namespace nel
     }
     public interface NelM2Attacker { int applyDamage(NelAttackInfo Atk, ref HITTYPE hittype, bool force); }
 
-    public class NelAttackInfo : AttackInfo
+    public partial class NelAttackInfo : AttackInfo
     {
         public M2Attackable AttackFrom;
         public int hpdmg0, mpdmg0;
@@ -34,7 +34,7 @@ namespace nel
         public NelAttackInfo HitXy(float x, float y, bool fix) { hit_x = x; hit_y = y; return this; }
     }
 
-    public class MagicItem
+    public partial class MagicItem
     {
         public M2MagicCaster Caster;
         public MGKIND kind;
@@ -45,21 +45,21 @@ namespace nel
         public float sx, sy;
         public object Other;
         public MagicNotice Mn = new MagicNotice();
-        public class MagicNotice { public MnHit _1 = new MnHit(); }
-        public class MnHit { public float thick = 1f; }
+        public partial class MagicNotice { public MnHit _1 = new MnHit(); }
+        public partial class MnHit { public float thick = 1f; }
     }
 
-    public class MgItemBomb
+    public partial class MgItemBomb
     {
-        public class MgBombMem { public NelItem Data; public int grade; public MgBombMem InitItem(NelItem Itm, int _grade) { Data = Itm; grade = _grade; return this; } }
+        public partial class MgBombMem { public NelItem Data; public int grade; public MgBombMem InitItem(NelItem Itm, int _grade) { Data = Itm; grade = _grade; return this; } }
         public uint col_stroke_add0 = 0xFFFFFFFF, col_stroke_add1 = 0xFFFFFFFF, col_stroke_sub0 = 0xFF000000, col_stroke_sub1 = 0xFF000000, col_explode_sub_circle = 0x77000000;
         [MethodImpl(MethodImplOptions.NoInlining)] public bool run(MagicItem Mg, float fcnt) { if (Mg != null) Mg.phase++; return Mg != null && !Mg.killed; }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool draw(MagicItem Mg, float fcnt) => Mg != null;
     }
 
-    public class PrPoseContainer { public class NFrame { public int rod_layer = -1; } }
+    public partial class PrPoseContainer { public class NFrame { public int rod_layer = -1; } }
 
-    public class PrAnimator
+    public partial class PrAnimator
     {
         public readonly PR Pr; public readonly PrPoseContainer PCon;
         public M2PxlAnimatorRT Anm;
@@ -70,7 +70,7 @@ namespace nel
         public Vector2 FD_ElecGetPos() => Pr != null ? new Vector2(Pr.x, Pr.y) : Vector2.zero;
         [MethodImpl(MethodImplOptions.NoInlining)] protected bool drawEffectMagicElecInner(EffectItem E, M2DrawBinder Ed) => HoldMagicElec != null;
     }
-    public class PrNoelAnimator : PrAnimator
+    public partial class PrNoelAnimator : PrAnimator
     {
         public CaneManager.CaneItem CurCane;
         public float cane_target_x, cane_target_y;
@@ -79,10 +79,10 @@ namespace nel
         protected void reentryMainMeshFrameInnerEnableLayer(PrPoseContainer.NFrame CurFrame, int i, PxlLayer L) { }
     }
 
-    public class CaneManager
+    public partial class CaneManager
     {
         public enum ANGLE { NORMAL, UP, DOWN }
-        public class CaneItem
+        public partial class CaneItem
         {
             public readonly string key;
             public string item_key;
@@ -117,20 +117,20 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public static void writeBinaryTo(ByteArray Ba) { }
     }
 
-    public class PrCaneEquip
+    public partial class PrCaneEquip
     {
         public CaneManager.CaneItem Src; public int grade;
         public CaneManager.CaneItem getSrcCane() => Src;
         public void setSrcCane(CaneManager.CaneItem _Src, int _grade) { Src = _Src; grade = _grade; }
     }
 
-    public class MagicSelector
+    public partial class MagicSelector
     {
         public MGKIND cur = MGKIND.NONE;
         public MGKIND GetCurent(bool consider_lock) => cur;
     }
 
-    public class PrSkill
+    public partial class PrSkill
     {
         public readonly string key;
         public ushort id;
@@ -145,7 +145,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void Show() => visible = true;
     }
 
-    public class SkillManager
+    public partial class SkillManager
     {
         private static NDic<PrSkill> OSkill = new NDic<PrSkill>();
         public static PxlPose PPose;
@@ -155,7 +155,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public static void readBinaryFrom(ByteReader Ba) { }
     }
 
-    public class UiSkillManageBox
+    public partial class UiSkillManageBox
     {
         public static PrSkill[] ASelected;
         [MethodImpl(MethodImplOptions.NoInlining)] public static void writeBinaryTo(ByteArray Ba) { }
@@ -165,7 +165,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void deactivateManip() { }
     }
 
-    public class M2PrSkill
+    public partial class M2PrSkill
     {
         public readonly PR Pr;
         public MagicSelector MagicSel = new MagicSelector();
@@ -186,9 +186,9 @@ namespace nel
         public bool switchCane(CaneManager.CaneItem Cane, int grade, bool binary_loading) { CaneEquip.Src = Cane; CaneEquip.grade = grade; return true; }
     }
 
-    public class ENHA
+    public partial class ENHA
     {
-        public class Enhancer { public readonly string key; public int cost; public Enhancer(string _key, int _cost) { key = _key; cost = _cost; } }
+        public partial class Enhancer { public readonly string key; public int cost; public Enhancer(string _key, int _cost) { key = _key; cost = _cost; } }
         public static List<Enhancer> AEh = new List<Enhancer>();
         public static PxlSequence SqImgIcon;
         public static int max_slot = 4, using_slot;
@@ -204,14 +204,14 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame() => using_slot = 0;
     }
 
-    public class EpManager { public readonly PR Pr; public EpManager(PR _Pr) { Pr = _Pr; } public void newGame() { } }
-    public class PrVoiceController { public readonly PR Pr; public readonly string src, key; public PrVoiceController(PR _Pr, string _src, string _key) { Pr = _Pr; src = _src; key = _key; } }
-    public class BetobetoManager { public readonly string key; public BetobetoManager(string _key) { key = _key; } }
-    public class AbsorbManagerContainer { public readonly int max; public readonly PR Pr; public AbsorbManagerContainer(int _max, PR _Pr) { max = _max; Pr = _Pr; } }
-    public class AnimationShuffler { public readonly PR Pr; public AnimationShuffler(PR _Pr) { Pr = _Pr; } }
-    public class EggController { public void newGame(bool clear_all) { } }
-    public class GaugeBreaker { public void reset() { } }
-    public class UiPrStatus { public void destruct() { } }
+    public partial class EpManager { public readonly PR Pr; public EpManager(PR _Pr) { Pr = _Pr; } public void newGame() { } }
+    public partial class PrVoiceController { public readonly PR Pr; public readonly string src, key; public PrVoiceController(PR _Pr, string _src, string _key) { Pr = _Pr; src = _src; key = _key; } }
+    public partial class BetobetoManager { public readonly string key; public BetobetoManager(string _key) { key = _key; } }
+    public partial class AbsorbManagerContainer { public readonly int max; public readonly PR Pr; public AbsorbManagerContainer(int _max, PR _Pr) { max = _max; Pr = _Pr; } }
+    public partial class AnimationShuffler { public readonly PR Pr; public AnimationShuffler(PR _Pr) { Pr = _Pr; } }
+    public partial class EggController { public void newGame(bool clear_all) { } }
+    public partial class GaugeBreaker { public void reset() { } }
+    public partial class UiPrStatus { public void destruct() { } }
 
     public partial class PR : M2MoverPr, NelM2Attacker, M2MagicCaster, NelItem.IItemUser
     {
@@ -246,12 +246,12 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void debugSetHp(int val) => hp = Math.Clamp(val, 0, maxhp);
         [MethodImpl(MethodImplOptions.NoInlining)] public void addKnockbackVelocity(float v0, AttackInfo Atk, M2Attackable Another, FOCTYPE foc_type) => vx += Another != null && Another.x > x ? -v0 : v0;
     }
-    public class PRNoel : PR
+    public partial class PRNoel : PR
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public override void newGame() => base.newGame();
         [MethodImpl(MethodImplOptions.NoInlining)] public void readBinaryFrom(ByteReader Ba) { }
     }
-    public class PRMain : PRNoel { }
+    public partial class PRMain : PRNoel { }
 }
 
 namespace m2d

@@ -12,7 +12,7 @@ using nel.gm;
 
 namespace nel
 {
-    public class UiBox : MonoBehaviour
+    public partial class UiBox : MonoBehaviour
     {
         public enum FRAMETYPE { NORMAL, GRAMOIRE, NONE }
         public static UiBox CurFocus;
@@ -23,7 +23,7 @@ namespace nel
         public static void BlurFrom(UiBox Bx) { if (CurFocus == Bx) CurFocus = null; }
     }
 
-    public class UiBoxDesigner : Designer
+    public partial class UiBoxDesigner : Designer
     {
         public UiBox Box;
         public float w, swidth, use_h;
@@ -39,7 +39,7 @@ namespace nel
         public UiBoxDesigner posSetA(float x, float y, float dx, float dy, bool immediate = true) => position(x, y);
     }
 
-    public class UiBoxDesignerFamily : MonoBehaviour
+    public partial class UiBoxDesignerFamily : MonoBehaviour
     {
         public enum MASKTYPE { FULL, CONTENT, NONE }
         public bool auto_deactive_gameobject = true, active;
@@ -57,11 +57,11 @@ namespace nel
         public void destruct() { deactivate(true); ODesigner.Clear(); }
     }
 
-    public class aBtnNel : aBtn { }
-    public class ColumnRowNel : ColumnRow { }
-    public class ButtonSkinNelUi : ButtonSkin { public bool hilighted; }
+    public partial class aBtnNel : aBtn { }
+    public partial class ColumnRowNel : ColumnRow { }
+    public partial class ButtonSkinNelUi : ButtonSkin { public bool hilighted; }
 
-    public class CfgEntry
+    public partial class CfgEntry
     {
         public readonly string key;
         public FillBlock ElemP;
@@ -69,10 +69,10 @@ namespace nel
         public CfgEntry(string _key) { key = _key; }
         public void getTextContentTo(STB Stb) => Stb.Add(key);
     }
-    public class CFGSP { public static bool getSpecialDesc(string key, STB Stb) => false; }
-    public class CFG { [MethodImpl(MethodImplOptions.NoInlining)] public static void readBinary(ByteReader Ba) { } }
+    public partial class CFGSP { public static bool getSpecialDesc(string key, STB Stb) => false; }
+    public partial class CFG { [MethodImpl(MethodImplOptions.NoInlining)] public static void readBinary(ByteReader Ba) { } }
 
-    public class UiCFG
+    public partial class UiCFG
     {
         public enum CATEG { GAME, SOUND, GRAPHICS, KEYCONFIG, SNEAK_DIFFICULTY, _MAX }
         public enum STATE { NORMAL, GAME, RESET, DESC }
@@ -144,7 +144,7 @@ namespace nel
         }
     }
 
-    public class UiGMCCfg : UiGMC
+    public partial class UiGMCCfg : UiGMC
     {
         public UiCFG EditCfg;
         public UiGMCCfg(UiGameMenu _Con) : base(_Con, CATEG.SETTINGS, true, 0, 0, 0, 0) { }
@@ -152,7 +152,7 @@ namespace nel
         public void releaseEvac() { }
     }
 
-    public class M2MvColliderCreatorNoelCane
+    public partial class M2MvColliderCreatorNoelCane
     {
         private PxlImage BaseImg_;
         public PxlImage BaseImg { get => BaseImg_; [MethodImpl(MethodImplOptions.NoInlining)] set => BaseImg_ = value; }
@@ -163,7 +163,7 @@ namespace nel.gm
 {
     public enum CATEG { NONE = -1, TOP, ITEM, MAGIC, MAP, QUEST, SETTINGS, _MAX }
 
-    public class UiGMC
+    public partial class UiGMC
     {
         public readonly UiGameMenu Con;
         public readonly CATEG categ;
@@ -186,7 +186,7 @@ namespace nel.gm
         public virtual void quitEdit() { }
     }
 
-    public class UiGameMenu : MonoBehaviour
+    public partial class UiGameMenu : MonoBehaviour
     {
         public UiGMC[] AGmcCache = new UiGMC[(int)CATEG._MAX];
         public UiGMC AppearC;
@@ -220,7 +220,7 @@ namespace nel.gm
 
 namespace nel.title
 {
-    public class SceneTitleTemp : MonoBehaviour
+    public partial class SceneTitleTemp : MonoBehaviour
     {
         public enum STATE { LOGO = 0, TITLE, TOP, ABOUTME, LOADING_GAME, GAME, WAIT_FOR_START_GAME_DESTROY, QUIT, TOP_LEVEL = TOP }
         public STATE state = STATE.LOGO;

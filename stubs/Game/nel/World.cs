@@ -14,7 +14,7 @@ using nel.gm;
 
 namespace nel
 {
-    public class MGContainer
+    public partial class MGContainer
     {
         public readonly List<MagicItem> AMg = new List<MagicItem>();
         public MagicItem setMagic(M2MagicCaster Caster, MGKIND kind, MGHIT hit)
@@ -23,7 +23,7 @@ namespace nel
             AMg.Add(Mg); return Mg;
         }
     }
-    public class M2Freezer { public bool pausing; public bool isPausing() => pausing; }
+    public partial class M2Freezer { public bool pausing; public bool isPausing() => pausing; }
 
     public partial class NelM2DBase : M2DBase
     {
@@ -48,22 +48,22 @@ namespace nel
         public void quitGame(string scene_name) => transferring_game_stopping = true;
     }
 
-    public class SceneGame : MonoBehaviour
+    public partial class SceneGame : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroy() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool restartGameSceneASync(bool from_save = false) => from_save;
     }
 
-    public class UILogRow { public string text; public UILogRow(string _text) { text = _text; } }
+    public partial class UILogRow { public string text; public UILogRow(string _text) { text = _text; } }
 
-    public class SVD
+    public partial class SVD
     {
-        public class sFile { public int index; public sFile(int _index) { index = _index; } }
+        public partial class sFile { public int index; public sFile(int _index) { index = _index; } }
         [MethodImpl(MethodImplOptions.NoInlining)] public static string saveBinary(sFile Sf, ByteArray Ba) => "";
     }
 
-    public class COOK
+    public partial class COOK
     {
         public static string first_map_key, load_failure_announce = "", save_failure_announce = "";
         public static Dictionary<string, int> Osf = new Dictionary<string, int>();
@@ -83,7 +83,7 @@ namespace nel
         }
     }
 
-    public class GF
+    public partial class GF
     {
         public static bool initted;
         public static Dictionary<string, bool> Onamed_b = new Dictionary<string, bool>();
@@ -96,15 +96,15 @@ namespace nel
         public static void setPVV(int value, bool fine_flag) => pvv = value;
     }
 
-    public class WeatherItem
+    public partial class WeatherItem
     {
         public enum WEATHER { NORMAL, THUNDER, FOG, MIST, WIND, PLAGUE, DROUGHT, _MAX }
-        public class WeatherDescription { public int conflict; }
+        public partial class WeatherDescription { public int conflict; }
         private static readonly WeatherDescription[] ADesc = new WeatherDescription[(int)WEATHER._MAX];
         public static WeatherDescription getDescription(WEATHER w) => ADesc[(int)w] ??= new WeatherDescription();
     }
 
-    public class NightController
+    public partial class NightController
     {
         public int night_level, current_weather_bit, additional_danger;
         private readonly Dictionary<string, int> OTempWeather = new Dictionary<string, int>();
@@ -137,8 +137,8 @@ namespace nel
 
     public partial class QuestTracker
     {
-        public class Quest { public string key; public int end_phase; public Quest(string _key, int _end_phase) { key = _key; end_phase = _end_phase; } }
-        public class QuestProgress { public Quest Q; public int phase; public QuestProgress(Quest _Q) { Q = _Q; } }
+        public partial class Quest { public string key; public int end_phase; public Quest(string _key, int _end_phase) { key = _key; end_phase = _end_phase; } }
+        public partial class QuestProgress { public Quest Q; public int phase; public QuestProgress(Quest _Q) { Q = _Q; } }
         public readonly Dictionary<string, Quest> OQuest = new Dictionary<string, Quest>();
         public List<QuestProgress> AProg = new List<QuestProgress>(), AProgFinished = new List<QuestProgress>();
         public QuestProgress Focused;
@@ -175,15 +175,15 @@ namespace nel
         public void setFocusedQuest(QuestProgress P) => Focused = P;
     }
 
-    public class UiQuestCard { [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickTrackingStart(aBtn B) => true; }
+    public partial class UiQuestCard { [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickTrackingStart(aBtn B) => true; }
 
-    public class M2LpSummon : M2LabelPoint
+    public partial class M2LpSummon : M2LabelPoint
     {
         public EvReader Reader; public bool type_no_effect;
         public EnemySummoner openSummoner(EvReader ER, string key, bool force) => EnemySummoner.ActiveScript = new EnemySummoner(this);
     }
 
-    public class EnemySummoner
+    public partial class EnemySummoner
     {
         public static EnemySummoner ActiveScript;
         private readonly M2LpSummon Lp;
@@ -194,7 +194,7 @@ namespace nel
         public void close(bool defeated, bool immediate) { if (ActiveScript == this) ActiveScript = null; }
     }
 
-    public class NelM2DEventListener
+    public partial class NelM2DEventListener
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public bool EvtRead(StringHolder rER) => false;
         [MethodImpl(MethodImplOptions.NoInlining)] public int EvtCacheRead(CsvReader rER) => 0;
@@ -202,11 +202,11 @@ namespace nel
 
     public partial class WholeMapItem
     {
-        public class WMTransferPoint { public class WMRectItem { public string key; public int aim; public Map2d Mp; public WMRectItem(string _key, int _aim, Map2d _Mp) { key = _key; aim = _aim; Mp = _Mp; } } }
+        public partial class WMTransferPoint { public class WMRectItem { public string key; public int aim; public Map2d Mp; public WMRectItem(string _key, int _aim, Map2d _Mp) { key = _key; aim = _aim; Mp = _Mp; } } }
         [MethodImpl(MethodImplOptions.NoInlining)] public WMTransferPoint.WMRectItem getDepertureRect(Map2d SrcMp, int aim, string jump_key) => null;
     }
 
-    public class MTR
+    public partial class MTR
     {
         public static PxlSequence AItemIcon, AMagicIconL, AMagicIconS;
         public static PrPoseContainer PConNoelAnim;
@@ -217,14 +217,14 @@ namespace nel
 namespace nel.smnp
 {
     public enum SmnEnemyKind { NORMAL }
-    public class SummonerPlayer
+    public partial class SummonerPlayer
     {
         public EnemySummoner Summoner;
         public SummonerPlayer(EnemySummoner _Summoner) { Summoner = _Summoner; }
         [MethodImpl(MethodImplOptions.NoInlining)] public virtual bool run(float fcnt) => Summoner != null;
         [MethodImpl(MethodImplOptions.NoInlining)] protected virtual void prepareEnemyConentFromScript(List<SmnEnemyKind> AKindL) { }
     }
-    public class SummonerPlayerDefault : SummonerPlayer
+    public partial class SummonerPlayerDefault : SummonerPlayer
     {
         public SummonerPlayerDefault(EnemySummoner _Summoner) : base(_Summoner) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public override bool run(float fcnt) => base.run(fcnt);
@@ -234,5 +234,5 @@ namespace nel.smnp
 
 namespace nel.mgm.dojo
 {
-    public class MgmDojo { [MethodImpl(MethodImplOptions.NoInlining)] public bool learnSkill(PrSkill Sk) { Sk?.Obtain(false); return Sk != null; } }
+    public partial class MgmDojo { [MethodImpl(MethodImplOptions.NoInlining)] public bool learnSkill(PrSkill Sk) { Sk?.Obtain(false); return Sk != null; } }
 }
