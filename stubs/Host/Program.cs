@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's executable with BepInEx: the start of this project. It lays out a game
  * folder, installs the built loader into it as a user would, runs the patchers, then the
- * chainloader, and pumps Unity frames. Each line of standard input goes to the developer console;
+ * chainloader, loads the game's first scene (the game's own title, which the game then runs), and pumps
+ * Unity frames. Each line of standard input goes to the developer console;
  * the end of input quits.
  *
  *   dotnet run --project stubs/Host -- <game folder> [--game-version 0.31a]
@@ -11,12 +12,14 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Preloader.Core.Patching;
 using BepInEx.Unity.Mono.Bootstrap;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Host
 {
@@ -52,6 +55,7 @@ namespace Host
         public Game(string root)
         {
             Paths.SetGameRoot(root);
+            UnityEngine.Application.dataPath = Paths.GameDataPath;
             if (!BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any())
             {
                 BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
@@ -70,6 +74,9 @@ namespace Host
             Install("CradleLoader", Path.Combine(Paths.PluginPath, "CradleLoader"));
             RunPatchers();
             new UnityChainloader().Execute();
+            // As the player does after loading the game's scripts: the first scene of the build (the game's title).
+            RuntimeHelpers.RunModuleConstructor(typeof(nel.SceneGame).Module.ModuleHandle);
+            SceneManager.LoadScene(0);
         }
 
         /// <summary>Creates the game folder's layout where it is missing.</summary>

@@ -31,9 +31,13 @@ namespace m2d
         public Map2d changeMap(Map2d M)
         {
             if (M == null || M == curMap) return null;
-            curMap?.close();
+            Map2d Pre = curMap;
+            M2MoverPr Pr = Pre?.Pr;
+            if (Pre != null) { mapClosing(Pre); Pre.close(); Pre.removeMover(Pr); Pre.Pr = null; }
             curMap = M; M.M2D = this;
             M.open(null, MAPMODE.NORMAL, null);
+            if (Pr != null) M.assignCenterPlayer(Pr);
+            mapOpened(M);
             return M;
         }
         public M2PxlAnimatorRT createBasicPxlAnimatorForRenderTicket(M2Mover Mv, string pchr_name, string pose, bool flip, DRAW_ORDER order) => new M2PxlAnimatorRT { Mv = Mv, pose_title = pose };

@@ -1,6 +1,6 @@
 /* Stand-in for the game's nel UI types: box designers (UiBox, UiBoxDesigner, UiBoxDesignerFamily), the config screen (UiCFG,
  * CfgEntry, CFGSP, CFG), nel buttons and rows (aBtnNel, ColumnRowNel, ButtonSkinNelUi), the game menu (nel.gm UiGameMenu,
- * UiGMC, CATEG; UiGMCCfg), the title scene (nel.title SceneTitleTemp) and the cane collider image holder. Plain state. */
+ * UiGMC, CATEG; UiGMCCfg) and the cane collider image holder. Plain state. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -215,42 +215,5 @@ namespace nel.gm
             if (ct >= 0 && (int)ct < AGmcCache.Length) AppearC = AGmcCache[(int)ct] ??= ct == CATEG.SETTINGS ? new UiGMCCfg(this) : new UiGMC(this, ct, true, 0, 0, 0, 0);
             AppearC?.initAppearWhole();
         }
-    }
-}
-
-namespace nel.title
-{
-    public partial class SceneTitleTemp : MonoBehaviour
-    {
-        public enum STATE { LOGO = 0, TITLE, TOP, ABOUTME, LOADING_GAME, GAME, WAIT_FOR_START_GAME_DESTROY, QUIT, TOP_LEVEL = TOP }
-        public STATE state = STATE.LOGO;
-        public Designer DsLang, DsLink;
-        public TextRenderer TxOnePoint, TxVer;
-        public MeshDrawer MdLogo;
-        public string[] Atop_categ_keys = { "start", "config", "quit" };
-        public BtnContainerRadio<aBtn> RTopCateg;
-        public void Start() { initTitleLogo(); initTopCateg(); fineTexts(); changeState(STATE.TOP); }
-        public void Update() => runIRD();
-        public void changeState(STATE st) => state = st;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void initTopCateg()
-        {
-            RTopCateg = new BtnContainerRadio<aBtn>();
-            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; RTopCateg.Add(B); }
-            RTopCateg.addChangedFn(fnChangedTopCateg);
-        }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void fineTexts() { (TxVer ??= new GameObject("TxVer").AddComponent<TextRenderer>()).Txt("ver " + Application.version); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void languageShift() => fineTexts();
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool errorAnnounceBox(bool switch_to_top_state)
-        {
-            bool shown = XX.Logger.error_occur_path != null && XX.Logger.loaded_file_error_flag != XX.Logger.ERRORFLAG.NONE;
-            if (switch_to_top_state && !shown) changeState(STATE.TOP);
-            return shown;
-        }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void runIRD() { if (state == STATE.TOP) errorAnnounceBox(false); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool fnChangedTopCateg(BtnContainerRadio<aBtn> _B, int pre_value, int cur_value) => true;
     }
 }

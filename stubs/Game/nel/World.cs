@@ -3,6 +3,7 @@
  * nel.smnp.SummonerPlayer), the event listener, the log row, the whole map, the dojo and asset tables (MTR). Plain state. */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using XX;
@@ -39,20 +40,26 @@ namespace nel
         public bool can_open_gamemenu = true, pre_map_active = true;
         public MENU_OPEN menu_open_;
         public MENU_OPEN menu_open { get => menu_open_; set { if (value != MENU_OPEN.GAMEOPEN || can_open_gamemenu) menu_open_ = value; } }
-        [MethodImpl(MethodImplOptions.NoInlining)] public NelM2DBase(M2ImageContainer IMGS, bool _is_temp) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public NelM2DBase(M2ImageContainer IMGS, bool _is_temp) { FnCreateLp = createLabelPoint; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void LoadAfter() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void mapActionInitted(Map2d Mp) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void mapActionClosed(Map2d Mp) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void restartGame(bool clear_gameover) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void destruct(bool destroy_obj) { }
-        public void quitGame(string scene_name) => transferring_game_stopping = true;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void destruct(bool destroy_obj)
+        {
+            if (curMap != null) { mapClosing(curMap); curMap.close(); curMap = null; }
+            foreach (Component C in new Component[] { PlayerNoel, GM }) if (C != null) UnityEngine.Object.Destroy(C.gameObject);
+            if (Instance == this) Instance = null;
+        }
+        public void quitGame(string scene_name) { transferring_game_stopping = true; destruct(true); UnityEngine.SceneManagement.SceneManager.LoadScene(scene_name); }
     }
 
     public partial class SceneGame : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroy() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool restartGameSceneASync(bool from_save = false) => from_save;
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool restartGameSceneASync(bool from_save = false) { M2D?.startWorld(); return from_save; }
     }
 
     public partial class UILogRow { public string text; public UILogRow(string _text) { text = _text; } }
@@ -60,7 +67,11 @@ namespace nel
     public partial class SVD
     {
         public partial class sFile { public int index; public sFile(int _index) { index = _index; } }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string saveBinary(sFile Sf, ByteArray Ba) => "";
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string saveBinary(sFile Sf, ByteArray Ba)
+        {
+            try { Directory.CreateDirectory(Path.GetDirectoryName(pathOf(Sf))); File.WriteAllBytes(pathOf(Sf), Ba.getBytes()); return null; }
+            catch (Exception e) { return e.Message; }
+        }
     }
 
     public partial class COOK
@@ -71,15 +82,17 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public static void setSF(string key, int value) { (Osf ??= new Dictionary<string, int>())[key] = value; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void clear(bool clear_sf) { if (clear_sf) Osf?.Clear(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool canSave() => true;
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void initGameScene(NelM2DBase M2D) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame(NelM2DBase M2D, bool is_temp) => Osf = new Dictionary<string, int>();
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool readBinaryContent(ByteArray Ba, SVD.sFile Sf, NelM2DBase M2D) => Ba != null;
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool createNewSave(SVD.sFile Sf, NelM2DBase M2D, bool is_auto) => canSave();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void initGameScene(NelM2DBase M2D) { loaded_from_save = loadGame(M2D); if (!loaded_from_save) newGame(M2D, false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame(NelM2DBase M2D, bool is_temp) { Osf = new Dictionary<string, int>(); M2D?.newGame(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool readBinaryContent(ByteArray Ba, SVD.sFile Sf, NelM2DBase M2D) => Ba != null && M2D != null && M2D.readSave(Ba.getBytes());
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool createNewSave(SVD.sFile Sf, NelM2DBase M2D, bool is_auto) => canSave() && M2D != null && SVD.saveBinary(Sf, new ByteArray(M2D.writeSave())) == null;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static UILogRow autoSave(NelM2DBase M2D, bool is_bench, bool force)
         {
             save_failure_announce = "";
-            return canSave() || force ? new UILogRow("autosave") : null;
+            if (!canSave() && !force) return null;
+            if (M2D != null) save_failure_announce = SVD.saveBinary(new SVD.sFile(0), new ByteArray(M2D.writeSave())) ?? "";
+            return new UILogRow("autosave");
         }
     }
 
