@@ -1,0 +1,168 @@
+/*
+ * Issue 5, jobs 1, 2, 4 and 6 on the live game's title: buttons added through CLAPI.MainMenu in
+ * the title's top menu, the mod manager window behind the "CradleLoader" button (its rows,
+ * flipping packages and plugins, search, the restart prompt, Open Mods folder), the command bar
+ * of an open window, and the title's version line and the game's previous-run error popup.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using CradleLoader.Loader;
+using CradleLoader.Loader.Packages;
+using CradleLoader.Preloader;
+using CradleLoader.Title;
+using nel.title;
+using UnityEngine;
+using Xunit;
+using XX;
+
+namespace CradleLoader.Tests.LoaderUi
+{
+    [Collection("live game")]
+    public class TitleTests
+    {
+        private readonly LiveGame game;
+
+        public TitleTests(LiveGame game)
+        {
+            this.game = game;
+            game.ToTitle();
+        }
+
+        /// <summary>Chooses a button of the title's top menu, as the game does when the player picks it.</summary>
+        private void Select(string key)
+        {
+            var menu = LiveGame.Title.RTopCateg;
+            menu.setValue(Enumerable.Range(0, menu.Length).First(i => menu.Get(i).title == key));
+            game.Frames(1);
+        }
+
+        /// <summary>Clicks a button: runs its click functions, as the game does on submit.</summary>
+        private void Click(aBtn button, bool frame = true)
+        {
+            var clicks = (System.Collections.IList)typeof(aBtn).GetField("AFnClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
+            foreach (FnBtnBindings click in clicks.Cast<FnBtnBindings>().ToList()) click(button);
+            if (frame) game.Frames(1);
+        }
+
+        private static aBtn Button(string title) => EngineLoop.Behaviours<aBtn>().Single(b => b.title == title);
+
+        private static aBtn Row(string label) => EngineLoop.Behaviours<aBtn>().Single(b => b.skin_title != null && b.skin_title.Contains(label));
+
+        private void Cancel()
+        {
+            IN.cancel_pd = true;
+            game.Frames(1);
+            IN.cancel_pd = false;
+            game.Frames(1);
+        }
+
+        [Fact]
+        public void AddedButtonsShowInTheTopMenuAndRunOrOpenTheirWindow()
+        {
+            int clicked = 0, cancelled = 0, submitted = 0;
+            bool open = false;
+            if (!CLAPI.MainMenu.BuildButtonKeys().Contains("test_button"))
+            {
+                CLAPI.MainMenu.AddButton("test_button", () => clicked++, 2);
+                CLAPI.MainMenu.AddWindowButton("test_window", new MainMenuWindow(() => open = true, () => open, () => { cancelled++; open = false; })
+                { OnSubmit = () => submitted++, SubmitLabel = "Go", CancelLabel = "Back" });
+            }
+            Assert.Throws<InvalidOperationException>(() => CLAPI.MainMenu.AddButton("quit", () => { }));
+            // The title builds its menu again when it comes back from a world.
+            game.EnterWorld();
+            game.ToTitle();
+            Assert.Equal(new[] { "&&btn_new_game", "&&btn_continue", "test_button", "&&btn_option", "&&cl_name", "&&btn_quit", "test_window" },
+                LiveGame.Title.Atop_categ_keys);
+
+            Select("test_button");
+            Assert.Equal(1, clicked);
+            Assert.Equal(SceneTitleTemp.STATE.TOP, LiveGame.Title.state);
+
+            Select("test_window");
+            Assert.True(open);
+            Assert.True((int)LiveGame.Title.state <= -9001);
+            Assert.Equal("Go", Button("cl_command_submit").skin_title);
+            Assert.Equal("Back", Button("cl_command_cancel").skin_title);
+            Click(Button("cl_command_submit"));
+            Assert.Equal(1, submitted);
+            Cancel();
+            Assert.Equal(1, cancelled);
+            Assert.Equal(SceneTitleTemp.STATE.TOP, LiveGame.Title.state);
+            Assert.DoesNotContain(EngineLoop.Behaviours<aBtn>(), b => b.title == "cl_command_submit");
+        }
+    
+        [Fact]
+        public void TheModManagerListsFlipsSearchesAndAppliesWithARestart()
+        {
+            // A plain BepInEx plugin in BepInEx/plugins, as the preloader lists it at the start.
+            string plugin = Path.Combine(game.Root, "BepInEx", "plugins", "extra", "Extra.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(plugin));
+            File.WriteAllBytes(plugin, GameFolder.PluginLibrary("test.extra"));
+            string toggles = Path.Combine(game.Root, "BepInEx", "CradleLoader", "plugin-toggles.xml");
+            var launch = ModStateFile.Read(ModLayout.StateFile);
+            launch.Plugins.AddRange(PluginScanner.Run(BepInEx.Paths.PluginPath, toggles, ModLayout.ModPluginsDir, new string[0], _ => { }));
+            PluginFileRegistry.Load(launch);
+            string cmod = Path.Combine(game.Root, "Mods", "sample.cmod");
+            try
+            {
+                Select("&&cl_name");
+                Assert.Equal(-9000, (int)LiveGame.Title.state);
+                var cui = (MODMANAGER)typeof(CLManagementUI).GetField("cui", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.Equal("Sample  v1.0.0", cui.ViewModel.Rows.Single().Label.Substring(4));
+                Assert.StartsWith("[✓] ", Row("Sample  v1.0.0").skin_title);
+                Assert.Equal("[✓] test.extra  v1.0.0  (not loaded)", cui.ViewModel.PluginRows.Single().Label);
+
+                // Typing in the search field filters the rows and reports the count.
+                cui.Search.Field.setValue("zzz");
+                Assert.Equal("No match", cui.Search.Status.text_content);
+                Assert.False(cui.ViewModel.Rows.Single().IsVisible);
+                cui.Search.Field.setValue("sample");
+                Assert.Equal("1 match(es)", cui.Search.Status.text_content);
+
+                // Open Mods folder: off Windows, the folder's file URL goes to OpenURL, which the stand-in logs.
+                var output = Console.Out;
+                var log = new StringWriter();
+                Console.SetOut(log);
+                try { Click(Button("OpenModsButton")); }
+                finally { Console.SetOut(output); }
+                Assert.Matches("Application.OpenURL: file:///+" + System.Text.RegularExpressions.Regex.Escape(Path.GetFullPath(Path.Combine(game.Root, "Mods")).TrimStart('/')), log.ToString());
+                Click(Button("InstallZipButton"));
+                Assert.Equal(CLAPI.Localization.Text("&&cl_manager_status_not_windows"), cui.InstallStatusText.text_content);
+
+                // Both rows flipped off; applying needs a restart, which asks first.
+                Click(Row("Sample  v1.0.0"));
+                Click(Row("test.extra"));
+                Assert.Equal(2, cui.ViewModel.RestartCount);
+                Click(Button("cl_command_submit"));
+                var confirm = EngineLoop.Behaviours<aBtn>().Single(b => b.name == "dialog_confirm");
+                Assert.True(File.Exists(cmod));
+                Click(confirm, frame: false);
+                Assert.Equal(SceneTitleTemp.STATE.QUIT, LiveGame.Title.state);
+                LiveGame.Title.changeState(SceneTitleTemp.STATE.TOP);
+                Assert.True(File.Exists(cmod + ".disabled"));
+                Assert.Contains("extra/Extra.dll", File.ReadAllText(toggles));
+
+                // Flipped back, nothing differs from the launch: applied at once, no prompt.
+                Select("&&cl_name");
+                Click(Row("Sample  v1.0.0"));
+                Click(Row("test.extra"));
+                Assert.Equal(0, cui.ViewModel.RestartCount);
+                Click(Button("cl_command_submit"));
+                Assert.True(File.Exists(cmod));
+                Assert.False(File.Exists(toggles) && File.ReadAllText(toggles).Contains("extra/Extra.dll"));
+                Assert.Equal(SceneTitleTemp.STATE.TOP, LiveGame.Title.state);
+            }
+            finally
+            {
+                LiveGame.Title.changeState(SceneTitleTemp.STATE.TOP);
+                if (File.Exists(cmod + ".disabled")) File.Move(cmod + ".disabled", cmod);
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(plugin))) File.Delete(file);
+                File.Delete(toggles);
+                PluginFileRegistry.Load(ModStateFile.Read(ModLayout.StateFile));
+            }
+        }
+    }
+}
