@@ -1,7 +1,7 @@
 /* Stand-in for the game's own flow: its scenes (SceneTitle with the title SceneTitleTemp, SceneGame), the title moving from
  * its logo (while the assets load) to its top menu, a new game or a saved one building the world (NelM2DBase with three
  * maps joined by exits, the player, a couple of enemies, storages, night, quests, the game menu), map changes, the save
- * file in the game folder and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
+ * file in the game folder, the world's frame (game menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +15,7 @@ using m2d;
 using nel.gm;
 using nel.title;
 using PixelLiner.PixelLinerLib;
+using evt;
 
 namespace nel
 {
@@ -53,6 +54,23 @@ namespace nel
             M2D.loadWorld();
             COOK.initGameScene(M2D);
             restartGameSceneASync(COOK.loaded_from_save);
+            SceneManager.UnloadScene("SceneTitle");
+        }
+
+        /// <summary>The world's frame: the game menu opens on request and closes on cancel; the next stacked event opens
+        /// and the listener reads its script line by line, then it ends; the BGM runs.</summary>
+        public void Update()
+        {
+            if (M2D == null || M2DBase.Instance != M2D) return;
+            if (M2D.menu_open_ == NelM2DBase.MENU_OPEN.GAMEOPEN) { M2D.menu_open_ = NelM2DBase.MENU_OPEN.NONE; if (!M2D.GM.isActive()) M2D.GM.activate(); }
+            else if (M2D.GM.isActive() && IN.isCancelPD()) M2D.GM.deactivate();
+            if (EV.curEv != null || EV.listenerOpen())
+            {
+                EvReader R = EV.curEv;
+                while (R.read()) M2D.EvListener.EvtRead(R);
+                EV.evEnd();
+            }
+            BGM.runBGM(1f);
         }
     }
 
@@ -65,6 +83,8 @@ namespace nel
             ("forest", new[] { "town", "cave" }, new[] { "slime", "slime" }),
             ("cave", new[] { "forest" }, new[] { "golem" }),
         };
+
+        internal readonly NelM2DEventListener EvListener = new NelM2DEventListener();
 
         private M2LabelPoint createLabelPoint(string cmd, M2MapLayer Lay) => new M2LabelPoint(cmd, 0, Lay);
 
@@ -95,9 +115,11 @@ namespace nel
             PlayerNoel.maxhp = PlayerNoel.hp = 150; PlayerNoel.maxmp = PlayerNoel.mp = 100;
             PlayerNoel.newGame();
             IMNG.getInventory().clearAllItems(32); IMNG.getInventoryPrecious().clearAllItems(999); IMNG.getInventoryEnhancer().clearAllItems(999);
-            foreach (CoinStorage.CTYPE t in Enum.GetValues(typeof(CoinStorage.CTYPE))) CoinStorage.reduceCount((int)CoinStorage.getCount(t), t, false);
+            CoinStorage.newGame();
             NightCon.clear();
             QUEST.newGame();
+            SkillManager.newGame();
+            ENHA.newGame();
             COOK.first_map_key = AWorldMap[0].key;
         }
 
@@ -122,6 +144,8 @@ namespace nel
                 En.appear(Mp, NDAT.OData[key]);
                 En.setTo(Lp.mapfocx, Lp.mapfocy);
             }
+            BGM.load("field", "bgm_" + Mp.key);
+            BGM.replace(0f, 0f);
             mapActionInitted(Mp);
         }
 
@@ -156,6 +180,8 @@ namespace nel
             return true;
         }
     }
+
+    public partial class CoinStorage { internal static void newGame() { foreach (CoinEntry E in AEntry) E.newGame(); } }
 
     public partial class NelEnemy
     {
@@ -203,6 +229,24 @@ namespace m2d
     }
 }
 
+namespace XX
+{
+    public partial class CsvReader
+    {
+        /// <summary>Steps to the next script line that holds a command (blank lines and "//" comments skipped); false at the end.</summary>
+        public bool read()
+        {
+            while (++cur_line < Alines.Length)
+            {
+                Acell = Alines[cur_line].Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (Acell.Length > 0 && !Acell[0].StartsWith("//")) return true;
+            }
+            Acell = Array.Empty<string>();
+            return false;
+        }
+    }
+}
+
 namespace PixelLiner.PixelLinerLib
 {
     public partial class ByteArray { internal byte[] getBytes() => Abuf; }
@@ -219,9 +263,9 @@ namespace nel.title
         public MeshDrawer MdLogo;
         public string[] Atop_categ_keys = { "&&btn_new_game", "&&btn_continue", "&&btn_option", "&&btn_quit" };
         public BtnContainerRadio<aBtn> RTopCateg;
-        public void Start() => initTitleLogo();
+        public void Start() { initTitleLogo(); BGM.load("title", "bgm_title"); BGM.replace(0f, 0f); }
 
-        /// <summary>The logo stays while the assets load; then the title shows its top menu. A started game loads its scene.</summary>
+        /// <summary>The logo stays while the assets load; then the title shows its top menu.</summary>
         public void Update()
         {
             if (state == STATE.LOGO)
@@ -231,13 +275,17 @@ namespace nel.title
                 changeState(STATE.TITLE);
             }
             if (state == STATE.TITLE) { initTopCateg(); fineTexts(); changeState(STATE.TOP); }
-            else if (state == STATE.WAIT_FOR_START_GAME_DESTROY) { SceneManager.LoadScene("SceneGame"); return; }
             else if (state == STATE.QUIT) IN.quitGame();
             runIRD();
+            BGM.runBGM(1f);
         }
 
-        /// <summary>Starting a game goes on to wait for the game scene, which destroys the title.</summary>
-        public void changeState(STATE st) => state = st == STATE.GAME ? STATE.WAIT_FOR_START_GAME_DESTROY : st;
+        /// <summary>Starting a game loads the game scene beside the title, which waits for the started game to destroy it.</summary>
+        public void changeState(STATE st)
+        {
+            if (st == STATE.GAME && state != STATE.WAIT_FOR_START_GAME_DESTROY) SceneManager.LoadScene("SceneGame", LoadSceneMode.Additive);
+            state = st == STATE.GAME ? STATE.WAIT_FOR_START_GAME_DESTROY : st;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initTopCateg()
