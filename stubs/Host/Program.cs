@@ -1,9 +1,10 @@
 /*
  * Stand-in for the game's executable with BepInEx: the start of this project. It lays out a game
  * folder, installs the built loader into it as a user would, runs the patchers, then the
- * chainloader, loads the game's first scene (the game's own title, which the game then runs), and pumps
- * Unity frames. Each line of standard input goes to the developer console;
- * the end of input quits.
+ * chainloader, and pumps Unity frames. Each line of standard input goes to the developer console;
+ * the end of input quits. Of the game itself the host does only what the Unity player does: it
+ * loads the first scene of the build (SceneManager.LoadScene(0)); the game's own stand-in runs
+ * from there (its title, new game, world, save and quit).
  *
  *   dotnet run --project stubs/Host -- <game folder> [--game-version 0.31a]
  */

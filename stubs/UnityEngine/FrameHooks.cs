@@ -1,6 +1,7 @@
 /*
- * Stand-in glue: hooks the IMGUI passes and the end of the Input System's frame onto the
- * stand-in player loop (EngineLoop.GuiPass) as soon as this assembly loads.
+ * Stand-in for Unity's player loop wiring of its modules: hooks the IMGUI passes and the end of
+ * the Input System's frame onto the stand-in player loop (EngineLoop.GuiPass) as soon as this
+ * assembly loads.
  */
 using System.Runtime.CompilerServices;
 

@@ -1,6 +1,7 @@
 /* Stand-in for the game's m2d map types: the map base M2DBase (maps by key, current map), maps (Map2d)
  * holding movers, label points and an event container, layers, label points, chip images and their
- * atlas, drawing binders. Plain data; open/close switch modes, nothing is rendered. */
+ * atlas, drawing binders. Plain data; open/close switch modes, a map change carries the player over,
+ * nothing is rendered. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

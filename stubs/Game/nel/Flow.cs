@@ -263,14 +263,15 @@ namespace nel.title
         public MeshDrawer MdLogo;
         public string[] Atop_categ_keys = { "&&btn_new_game", "&&btn_continue", "&&btn_option", "&&btn_quit" };
         public BtnContainerRadio<aBtn> RTopCateg;
-        public void Start() { initTitleLogo(); BGM.load("title", "bgm_title"); BGM.replace(0f, 0f); }
+        /// <summary>The logo shows while the game loads its assets (its three asset groups, MTRX.loaded bits).</summary>
+        public void Start() { initTitleLogo(); MTRX.loaded = 7; BGM.load("title", "bgm_title"); BGM.replace(0f, 0f); }
 
-        /// <summary>The logo stays while the assets load; then the title shows its top menu.</summary>
+        /// <summary>Once the assets are loaded, the title reads the game's data and shows its top menu.</summary>
         public void Update()
         {
             if (state == STATE.LOGO)
             {
-                if (!MTRX.prepared) { MTRX.loaded = MTRX.loaded * 2 + 1; return; }
+                if (!MTRX.prepared) return;
                 GameScenes.LoadData();
                 changeState(STATE.TITLE);
             }
