@@ -47,7 +47,7 @@ namespace nel
         private readonly HashSet<UiBoxDesigner> NoAutoActivate = new HashSet<UiBoxDesigner>();
         public UiBoxDesigner Create(string name, float x, float y, float w, float h, int aim, float appear_len, MASKTYPE mask = MASKTYPE.FULL)
         {
-            UiBoxDesigner Ds = new GameObject(name).AddComponent<UiBoxDesigner>();
+            UiBoxDesigner Ds = IN.CreateGob(gameObject, name).AddComponent<UiBoxDesigner>();
             Ds.WH(w, h); Ds.w = w; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
             ODesigner[name] = Ds; return Ds;
         }
@@ -98,14 +98,19 @@ namespace nel
             for (int i = 0; i < (int)CATEG._MAX; i++)
             {
                 Designer Tab = ATabCateg[i] = BxOut?.addTab(Atab_keys[i], BxOut.use_w, 100f, BxOut.use_w, 100f);
-                BxOut?.endTab();
                 AAEntry[i] = new CfgEntry[0];
                 if (_create_all && Tab != null) createBoxDesignerContentMain(Tab, (CATEG)i);
+                BxOut?.endTab();
             }
             CurShowingTab = ATabCateg[0];
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void createBoxDesignerContentMain(Designer CurTab, CATEG categ) => FnDesignerCreateAfter?.Invoke(CurTab, categ);
+        public void createBoxDesignerContentMain(Designer CurTab, CATEG categ)
+        {
+            // The tab's rows go into the tab: it is the output's current tab while they are made.
+            if (BxOut != null) BxOut.CurTab = CurTab;
+            FnDesignerCreateAfter?.Invoke(CurTab, categ);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initResetPrompt()
         {
