@@ -1,7 +1,8 @@
 /* Stand-in for the game's own flow: its scenes (SceneTitle with the title SceneTitleTemp, SceneGame), the title moving from
- * its logo (while the assets load) to its top menu, a new game or a saved one building the world (NelM2DBase with three
- * maps joined by exits, the player, a couple of enemies, storages, night, quests, the game menu), map changes, the save
- * file in the game folder, the world's frame (game menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
+ * its logo (while the assets load) to its top menu, the game's tables (items, enemies, enhancers, skills, a store), a new
+ * game or a saved one building the world (NelM2DBase with three maps joined by exits, the player, a couple of enemies,
+ * storages, night, quests, flags, the game menu), map changes, the save file in the game folder, the world's frame (game
+ * menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +20,7 @@ using evt;
 
 namespace nel
 {
-    internal static class GameScenes
+    internal static partial class GameScenes
     {
 #pragma warning disable CA2255 // the game lists its scenes in the player's build as soon as it loads
         [ModuleInitializer]
@@ -34,7 +35,7 @@ namespace nel
         internal static void LoadData()
         {
             int id = 1;
-            foreach (string key in new[] { "fruit_apple", "fruit_mushroom", "mtr_water", "tool_bomb", "Recipe_cl_food_apple", "Enhancer_hp" })
+            foreach (string key in new[] { "fruit_apple", "fruit_mushroom", "mtr_water", "tool_bomb", "Recipe_cl_food_apple", "Enhancer_hp", "Enhancer_atk", "enhancer_slot" })
             {
                 if (NelItem.GetById(key) == null) NelItem.CreateItemEntry(key, new NelItem(key, 10, 20, 99) { category = key.StartsWith("fruit_") ? NelItem.CATEG.FOOD_EATTABLE : NelItem.CATEG.ETC }, id, false);
                 id++;
@@ -45,6 +46,7 @@ namespace nel
 
     public partial class SceneGame
     {
+
         private NelM2DBase M2D;
 
         /// <summary>Builds the world: a new game, or the save the title chose (COOK.load_file).</summary>
@@ -71,6 +73,19 @@ namespace nel
                 EV.evEnd();
             }
             BGM.runBGM(1f);
+        }
+    }
+
+    internal static partial class GameScenes
+    {
+        /// <summary>The game's tables beside its items, read once: enhancers, skills and a store.</summary>
+        internal static void LoadTables()
+        {
+            if (ENHA.AEh.Count > 0) return;
+            ENHA.AEh.Add(new ENHA.Enhancer("hp", 1));
+            ENHA.AEh.Add(new ENHA.Enhancer("atk", 2));
+            SkillManager.define(new PrSkill("dash", 1), new PrSkill("slide", 2));
+            StoreManager.Get("town_store");
         }
     }
 
@@ -103,15 +118,21 @@ namespace nel
                     Mp.addPoint(Lp);
                 }
             }
+            QUEST.OQuest["q_mushroom"] = new QuestTracker.Quest("q_mushroom", 2);
+            QUEST.OQuest["q_cave"] = new QuestTracker.Quest("q_cave", 3);
             PlayerNoel = new GameObject("noel").AddComponent<PRNoel>();
             PlayerNoel.key = "noel";
             GM = new GameObject("UiGameMenu").AddComponent<UiGameMenu>();
             LoadAfter();
         }
 
-        /// <summary>A new game: full player, empty storages and coins, day, no quest, the first map.</summary>
+        /// <summary>A new game: full player, empty storages and coins, day, no quest, the flags at their start, the first map.</summary>
         internal void newGame()
         {
+            GF.initted = true;
+            GF.Onamed_b["cave_opened"] = false;
+            GF.Onamed_c["slimes_defeated"] = 0;
+            GF.pvv = 0;
             PlayerNoel.maxhp = PlayerNoel.hp = 150; PlayerNoel.maxmp = PlayerNoel.mp = 100;
             PlayerNoel.newGame();
             IMNG.getInventory().clearAllItems(32); IMNG.getInventoryPrecious().clearAllItems(999); IMNG.getInventoryEnhancer().clearAllItems(999);
@@ -180,6 +201,8 @@ namespace nel
             return true;
         }
     }
+
+    public partial class SkillManager { internal static void define(params PrSkill[] ASk) { foreach (PrSkill S in ASk) OSkill[S.key] = S; } }
 
     public partial class CoinStorage { internal static void newGame() { foreach (CoinEntry E in AEntry) E.newGame(); } }
 
@@ -273,6 +296,7 @@ namespace nel.title
             {
                 if (!MTRX.prepared) return;
                 GameScenes.LoadData();
+                GameScenes.LoadTables();
                 changeState(STATE.TITLE);
             }
             if (state == STATE.TITLE) { initTopCateg(); fineTexts(); changeState(STATE.TOP); }
