@@ -66,11 +66,14 @@ namespace CradleLoader.Tests
             Until(() => GameSessionRuntime.IsWorldActive && GameBinding.NelM2D != null && GameBinding.Player?.Mp == GameBinding.CurrentMap, "a world");
         }
 
-        /// <summary>Quits a world to the title and pumps frames until the title shows its top menu; at the title, only waits for that.</summary>
+        /// <summary>Quits a world (also one still starting) to the title and pumps frames until the title shows its top menu; at the title, only waits for that.</summary>
         public void ToTitle()
         {
-            GameBinding.NelM2D?.quitGame("SceneTitle");
-            Until(() => Title is { state: SceneTitleTemp.STATE.TOP } && !GameSessionRuntime.IsWorldActive, "the title's top menu");
+            Until(() =>
+            {
+                GameBinding.NelM2D?.quitGame("SceneTitle");
+                return Title is { state: SceneTitleTemp.STATE.TOP } && !GameSessionRuntime.IsWorldActive;
+            }, "the title's top menu");
         }
 
         /// <summary>Pumps frames until the condition holds (at most 600).</summary>
