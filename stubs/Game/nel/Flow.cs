@@ -311,16 +311,23 @@ namespace nel.title
             if (st == STATE.GAME && state != STATE.WAIT_FOR_START_GAME_DESTROY) SceneManager.LoadScene("SceneGame", LoadSceneMode.Additive);
             state = st == STATE.GAME ? STATE.WAIT_FOR_START_GAME_DESTROY : st;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
+        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() { MdLogo = new MeshDrawer(); writeVersion(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initTopCateg()
         {
             RTopCateg = new BtnContainerRadio<aBtn>();
-            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; RTopCateg.Add(B); }
+            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.transform.SetParent(transform); B.title = key; RTopCateg.Add(B); }
             RTopCateg.addChangedFn(fnChangedTopCateg);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void fineTexts() { (TxVer ??= new GameObject("TxVer").AddComponent<TextRenderer>()).Txt("ver " + Application.version); }
+        public void fineTexts() => writeVersion();
+
+        /// <summary>The logo and each text refresh write the version line.</summary>
+        private void writeVersion()
+        {
+            if (TxVer == null) { TxVer = new GameObject("TxVer").AddComponent<TextRenderer>(); TxVer.transform.SetParent(transform); }
+            TxVer.Txt("ver " + Application.version);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void languageShift() => fineTexts();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool errorAnnounceBox(bool switch_to_top_state)

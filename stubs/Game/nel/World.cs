@@ -49,7 +49,7 @@ namespace nel
         public void destruct(bool destroy_obj)
         {
             if (curMap != null) { mapClosing(curMap); curMap.close(); curMap = null; }
-            foreach (Component C in new Component[] { PlayerNoel, GM }) if (C != null) UnityEngine.Object.Destroy(C.gameObject);
+            foreach (Component C in new Component[] { PlayerNoel, GM, GM?.BxR }) if (C != null) UnityEngine.Object.Destroy(C.gameObject);
             if (Instance == this) Instance = null;
         }
         public void quitGame(string scene_name) { transferring_game_stopping = true; destruct(true); UnityEngine.SceneManagement.SceneManager.LoadScene(scene_name); }
