@@ -69,12 +69,13 @@ namespace CradleLoader.Tests.LoaderUi
                 CLAPI.MainMenu.AddButton("test_button", () => clicked++, 2);
                 CLAPI.MainMenu.AddWindowButton("test_window", new MainMenuWindow(() => open = true, () => open, () => { cancelled++; open = false; })
                 { OnSubmit = () => submitted++, SubmitLabel = "Go", CancelLabel = "Back" });
+                CradleLoader.UI.UIAPI.MainMenu.AddButton("test_cui", "sample_window");
             }
             Assert.Throws<InvalidOperationException>(() => CLAPI.MainMenu.AddButton("quit", () => { }));
             // The title builds its menu again when it comes back from a world.
             game.EnterWorld();
             game.ToTitle();
-            Assert.Equal(new[] { "&&btn_new_game", "&&btn_continue", "test_button", "&&btn_option", "&&cl_name", "&&btn_quit", "test_window" },
+            Assert.Equal(new[] { "&&btn_new_game", "&&btn_continue", "test_button", "&&btn_option", "&&cl_name", "&&btn_quit", "test_window", "test_cui" },
                 LiveGame.Title.Atop_categ_keys);
 
             Select("test_button");
@@ -92,6 +93,14 @@ namespace CradleLoader.Tests.LoaderUi
             Assert.Equal(1, cancelled);
             Assert.Equal(SceneTitleTemp.STATE.TOP, LiveGame.Title.state);
             Assert.DoesNotContain(EngineLoop.Behaviours<aBtn>(), b => b.title == "cl_command_submit");
+
+            // A CUI window behind a button added through UIAPI.MainMenu shows, and cancel hides it.
+            Select("test_cui");
+            var window = CradleLoader.UI.CUIManager.Get("sample_window");
+            Assert.Equal(CradleLoader.UI.CUIState.Shown, window.State);
+            Cancel();
+            Assert.NotEqual(CradleLoader.UI.CUIState.Shown, window.State);
+            Assert.Equal(SceneTitleTemp.STATE.TOP, LiveGame.Title.state);
         }
     
         [Fact]
