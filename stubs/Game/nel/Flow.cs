@@ -46,7 +46,6 @@ namespace nel
 
     public partial class SceneGame
     {
-
         private NelM2DBase M2D;
 
         /// <summary>Builds the world: a new game, or the save the title chose (COOK.load_file).</summary>
@@ -81,12 +80,15 @@ namespace nel
         /// <summary>The game's tables beside its items, read once: enhancers, skills and a store.</summary>
         internal static void LoadTables()
         {
-            if (ENHA.AEh.Count > 0) return;
+            if (tables_read) return;
+            tables_read = true;
             ENHA.AEh.Add(new ENHA.Enhancer("hp", 1));
             ENHA.AEh.Add(new ENHA.Enhancer("atk", 2));
             SkillManager.define(new PrSkill("dash", 1), new PrSkill("slide", 2));
             StoreManager.Get("town_store");
         }
+
+        private static bool tables_read;
     }
 
     public partial class NelM2DBase
