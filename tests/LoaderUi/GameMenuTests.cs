@@ -33,7 +33,12 @@ namespace CradleLoader.Tests.LoaderUi
             Assert.True(menu.isActive());
             try
             {
-                menu.appearCategory((CATEG)value);
+                // The category has its row in the menu's category list; the cursor on it shows it.
+                var row = System.Linq.Enumerable.Single(UnityEngine.EngineLoop.Behaviours<XX.aBtn>(), b => b.name == "categ_" + value);
+                Assert.Equal("Sample page", row.skin_title);
+                row.Select();
+                game.Frames(1);
+                Assert.Equal((CATEG)value, menu.appear_categ);
                 var page = Assert.IsType<GameMenuCategoryController>(menu.AppearC);
                 Assert.Equal(new[] { menu.BxR }, built);
                 Assert.False(page.canInitEdit());

@@ -166,7 +166,8 @@ namespace nel
 
 namespace nel.gm
 {
-    public enum CATEG { NONE = -1, TOP, ITEM, MAGIC, MAP, QUEST, SETTINGS, _MAX }
+    // The game menu has ten categories (the loader counts them as GameMenuCategories.VanillaCategoryCount).
+    public enum CATEG { NONE = -1, TOP, ITEM, MAGIC, MAP, QUEST, SETTINGS, _MAX = 10 }
 
     public partial class UiGMC
     {
