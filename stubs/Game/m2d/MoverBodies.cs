@@ -1,0 +1,35 @@
+/* Stand-in for the game's m2d movers, the parts the AI's bodies rest on: a mover made with `new` (a city caster,
+ * a scripted heroine, a loader NPC body) stands on a game object of its own, as one made by AddComponent does, and
+ * once a frame every mover of the current map moves by its velocity, scaled by its time scale. */
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace m2d
+{
+    public partial class M2Mover
+    {
+        /// <summary>AddComponent moves the mover onto the game object it is added to.</summary>
+        public M2Mover()
+        {
+            GameObject Gob = new GameObject(GetType().Name);
+            Attach(Gob);
+            Gob.components.Add(this);
+        }
+    }
+
+    internal static class M2Physics
+    {
+#pragma warning disable CA2255 // the game steps its physics once a frame, as soon as it runs
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Hook() => EngineLoop.GuiPass += Step;
+
+        private static void Step()
+        {
+            Map2d Mp = M2DBase.Instance?.curMap;
+            if (Mp == null || Mp.closed) return;
+            foreach (M2Mover Mv in Mp.getVectorMover())
+                if (!Mv.destructed) { Mv.x += Mv.vx * Mv.TS; Mv.y += Mv.vy * Mv.TS; }
+        }
+    }
+}
