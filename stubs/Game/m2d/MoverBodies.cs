@@ -1,5 +1,6 @@
 /* Stand-in for the game's m2d movers, the parts the AI's bodies rest on: a mover made with `new` (a city caster,
- * a scripted heroine, a loader NPC body) stands on a game object of its own, as one made by AddComponent does, and
+ * a scripted heroine, a loader NPC body) stands on a game object of its own with a renderer that draws it, as one
+ * made by AddComponent stands on the object it is added to, and
  * once a frame every mover of the current map moves by its velocity, scaled by its time scale. */
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -14,6 +15,7 @@ namespace m2d
             GameObject Gob = new GameObject(GetType().Name);
             Attach(Gob);
             Gob.components.Add(this);
+            Gob.AddComponent<MeshRenderer>();
         }
     }
 
