@@ -3,6 +3,7 @@
  * replace rules, factions, allies and NPC bodies, through CLAPI.AI and the game's own calls.
  */
 using System;
+using System.IO;
 using System.Linq;
 using CradleLoader.AI;
 using CradleLoader.API;
@@ -75,6 +76,36 @@ namespace CradleLoader.Tests.Ai
             {
                 Player.hp = hp;
                 Remove(enemy);
+            }
+        }
+
+        [Fact]
+        public void ReloadGivesActorsRunningTheBehaviourOrUsingItThroughASubTreeItsNewVersion()
+        {
+            var inner = Cai.Write(game.Root, "picked/inner.cai", Cai.Waiting("test.inner"));
+            Cai.Write(game.Root, "picked/outer.cai", Cai.Waiting("test.outer", subTree: "test.inner"));
+            Assert.Equal("Reloaded 2 .cai files.", game.Console("ai reload"));
+            var first = Enemy(30f);
+            var second = Enemy(35f);
+            try
+            {
+                var direct = AIActorRegistry.Attach(first);
+                var nested = AIActorRegistry.Attach(second);
+                Assert.True(direct.AttachBehavior("test.inner", null) && nested.AttachBehavior("test.outer", null));
+                var (directBefore, nestedBefore) = (direct.DebugRuntime, nested.DebugRuntime);
+                Assert.Equal("Wait", direct.DebugRuntime.Root.TypeName);
+
+                File.WriteAllText(inner, Cai.Waiting("test.inner", subTree: "cl.helper_combat"));
+                Assert.Equal("Reloaded 1 .cai file.", game.Console("ai reload inner"));
+                Assert.NotSame(directBefore, direct.DebugRuntime);
+                Assert.Equal("Sequence", direct.DebugRuntime.Root.TypeName);
+                Assert.NotSame(nestedBefore, nested.DebugRuntime);
+                Assert.Equal("test.outer", nested.BehaviorId);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(inner), true);
+                Remove(first, second);
             }
         }
 
