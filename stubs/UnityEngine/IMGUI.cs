@@ -1,14 +1,14 @@
 /*
  * Stand-in for Unity's immediate-mode GUI (UnityEngine.IMGUIModule): GUI, GUILayout, GUIStyle,
  * GUISkin, GUIContent, GUIUtility, Event and TextEditor. Nothing is drawn and there is no layout:
- * controls keep their state, labels and boxes do nothing, and layout rectangles are the sizes
- * asked for. Once a frame (EngineLoop.GuiPass) OnGUI runs for each queued input event, each
+ * controls keep their state, labels keep their text, boxes do nothing, and layout rectangles are
+ * the sizes asked for. Once a frame (EngineLoop.GuiPass) OnGUI runs for each queued input event, each
  * preceded by a Layout pass, then for Layout and Repaint. Control ids, names and keyboard focus
  * work as callers expect; a focused TextField takes typed characters and Backspace.
  *
  * Hooks for the host and tests: Event.Enqueue / EnqueueKey / EnqueueText queue keyboard events
- * for the next frame, and GUI.Click(text) makes the Button with that text report a click on the
- * next frame.
+ * for the next frame, GUI.Click(text) makes the Button with that text report a click on the
+ * next frame, and GUI.DrawnLabels holds the texts of the labels the last Repaint pass drew.
  */
 using System;
 using System.Collections.Generic;
@@ -254,6 +254,7 @@ namespace UnityEngine
         private static void Pass(Event e)
         {
             nextControlId = 0;
+            if (e.type == EventType.Repaint) GUI.drawnLabels.Clear();
             GUI.BeginPass();
             Event.current = e;
             try { EngineLoop.SendOnGUI(); }
@@ -306,9 +307,14 @@ namespace UnityEngine
             Event.Enqueue(new Event { type = EventType.MouseUp, clickText = buttonText ?? "" });
         }
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        /// <summary>Host/test hook: the texts of the labels drawn in the last Repaint pass, in order.</summary>
+        public static IReadOnlyList<string> DrawnLabels => drawnLabels;
+        internal static readonly List<string> drawnLabels = new List<string>();
+        internal static void DrawLabel(string text) { if (Event.current?.type == EventType.Repaint) drawnLabels.Add(text ?? ""); }
+
+        public static void Label(Rect position, string text) { DrawLabel(text); }
+        public static void Label(Rect position, string text, GUIStyle style) { DrawLabel(text); }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) { DrawLabel(content?.text); }
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, GUIContent content) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }
@@ -388,9 +394,9 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f); }
         public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f); }
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) { GUI.DrawLabel(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.DrawLabel(text); }
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GUI.DrawLabel(content?.text); }
 
         public static bool Button(string text, params GUILayoutOption[] options) { return GUI.DoButton(text); }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return GUI.DoButton(text); }
