@@ -24,6 +24,16 @@ namespace CradleLoader.Tests.DevConsole
         internal static void SetConsoleEnabled(bool on) =>
             CLAPI.Settings.AllSettings.Single(s => s.RowKey == "cl.DevConsole").Apply(on, true);
 
+        /// <summary>Presses and releases the console's hotkey, once the game's text fields have let go of the keyboard.</summary>
+        internal static void PressHotkey(LiveGame game)
+        {
+            game.Frames(4);
+            Keyboard.current.Press(Key.Backquote);
+            game.Frames(1);
+            Keyboard.current.Release(Key.Backquote);
+            game.Frames(2);
+        }
+
         /// <summary>Queues IMGUI key events for the next frame, pumps it, and returns what the console printed.</summary>
         private string Keys(params (KeyCode Key, char Character)[] keys)
         {
@@ -43,18 +53,13 @@ namespace CradleLoader.Tests.DevConsole
         public void HotkeyOpensTheWindowWhoseLinesRunWithHistoryCompletionAndBlockedGameKeys()
         {
             var history = Path.Combine(Paths.ConfigPath, "CradleLoader", "console_history.txt");
-            Keyboard.current.Press(Key.Backquote);
-            Keyboard.current.Release(Key.Backquote);
-            game.Frames(2);
+            PressHotkey(game);
             Assert.False(ConsoleView.IsOpen); // the setting is off by default
 
             SetConsoleEnabled(true);
             try
             {
-                Keyboard.current.Press(Key.Backquote);
-                game.Frames(1);
-                Keyboard.current.Release(Key.Backquote);
-                game.Frames(2);
+                PressHotkey(game);
                 Assert.True(ConsoleView.IsOpen);
                 Assert.True(XX.IN.FlgUiUse.isActive());
 

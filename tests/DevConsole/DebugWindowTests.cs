@@ -8,7 +8,6 @@ using CradleLoader.Crafting;
 using CradleLoader.DevConsole;
 using CradleLoader.Magic.Game;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace CradleLoader.Tests.DevConsole
@@ -33,9 +32,7 @@ namespace CradleLoader.Tests.DevConsole
             ConsoleWindowTests.SetConsoleEnabled(true);
             try
             {
-                Keyboard.current.Press(Key.Backquote);
-                Keyboard.current.Release(Key.Backquote);
-                game.Frames(2);
+                ConsoleWindowTests.PressHotkey(game);
                 Assert.True(ConsoleView.IsOpen);
 
                 var map = CLAPI.Game.World.CurrentMap;
