@@ -1,0 +1,115 @@
+/*
+ * Res and Magic as the booted plugin serves them: the sample package's textures through CLAPI.Res
+ * (a path leaving the mount refused, a missing file reported), a Pxls character's frames written
+ * into the game's frame table and put back, magic names the AI casts by, and scripted waits the
+ * per-frame Magic step settles.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CradleLoader.Magic;
+using CradleLoader.Magic.Game;
+using CradleLoader.Magic.Runtime;
+using CradleLoader.Res.Pxls;
+using PixelLiner;
+using Xunit;
+
+namespace CradleLoader.Tests.Addons
+{
+    [Collection("live game")]
+    public class ResMagicTests
+    {
+        private readonly LiveGame game;
+
+        public ResMagicTests(LiveGame game) => this.game = game;
+
+        [Fact]
+        public void ModResourcesServeTexturesByPathInsideTheirMountOnly()
+        {
+            var package = CLAPI.Modules.Packages.Single(p => p.Id == "sample");
+            var resources = CLAPI.Res.For("sample").Mount(package.ResDirectory, 0);
+
+            using (var lease = resources.Texture("icons/berry.png"))
+            {
+                Assert.Equal(16, lease.Value.width);
+                Assert.Equal("sample:icons/berry.png", lease.Value.name);
+            }
+            Assert.Throws<UnauthorizedAccessException>(() => resources.Texture("../About/About.xml"));
+            var missing = Assert.Throws<FileNotFoundException>(() => resources.Texture("icons/none.png"));
+            Assert.Contains("sample:icons/none.png", missing.Message);
+        }
+
+        [Fact]
+        public void PxlsCharacterWritesItsFramesIntoTheFrameTableAndPutsThemBack()
+        {
+            var original = new PxlFrame(null, null) { name = "game" };
+            XX.MTRX.assignPxlImages("s_walk0", original);
+            var first = Character("walk0", null);
+            var second = Character("walk0", null);
+            var a = new PxlsCharacterHandle(new ResourceId("sample", "chars/a.pxls"));
+            var b = new PxlsCharacterHandle(new ResourceId("sample", "chars/b.pxls"));
+
+            a.Complete(first.Character, null, FrameNamePolicy.Prefixed, "s_");
+            var heard = 0;
+            a.Ready += _ => heard++;
+            Assert.Equal(1, heard);
+            Assert.Same(first.Frames[0], XX.MTRX.getPF("s_walk0"));
+            Assert.Same(first.Frames[1], XX.MTRX.getPF("s_walk.1"));
+            Assert.Same(first.Character.getPose(0), a.GetPose("walk"));
+
+            // b writes over a; releasing a first must not wipe b's frame, and b's release then
+            // restores the game's own.
+            b.Complete(second.Character, null, FrameNamePolicy.Prefixed, "s_");
+            a.Release();
+            Assert.Same(second.Frames[0], XX.MTRX.getPF("s_walk0"));
+            b.Release();
+            Assert.Same(original, XX.MTRX.getPF("s_walk0"));
+            Assert.Null(XX.MTRX.getPF("s_walk.1"));
+
+            var failed = new PxlsCharacterHandle(new ResourceId("sample", "chars/c.pxls"));
+            failed.Fail(new InvalidDataException("bad"));
+            Exception error = null;
+            failed.Faulted += h => error = h.Error;
+            Assert.IsType<InvalidDataException>(error);
+            XX.MTRX.assignPxlImages("s_walk0", null);
+        }
+
+        private static (PxlCharacter Character, PxlFrame[] Frames) Character(string firstName, string secondName)
+        {
+            var character = new PxlCharacter("sample");
+            var pose = new PxlPose(character) { title = "walk" };
+            var sequence = new PxlSequence(pose, 0, null);
+            var frames = new[] { new PxlFrame(sequence, null) { name = firstName }, new PxlFrame(sequence, null) { name = secondName } };
+            sequence.replaceFrameArray(frames);
+            pose.ASq[0] = sequence;
+            character.createFromOther(new[] { pose }, null);
+            return (character, frames);
+        }
+
+        [Fact]
+        public void MagicNamesResolveToTheGameNumbersAndWaitsSettleFrameByFrame()
+        {
+            Assert.True(MagicRegistry.IsReady);
+            Assert.Empty(MagicRegistry.All);
+            Assert.Equal((int)nel.MGKIND.BOMB_MAGIC, MagicAPI.GetNumericId("bomb_magic"));
+            Assert.Equal(0, MagicAPI.GetNumericId("no_such_magic"));
+            Assert.Equal(0, MagicAPI.GetNumericId("2"));
+
+            var clock = MagicModule.Clock.ElapsedFrames;
+            var frames = new MagicWaiter(MagicWaitKind.Frames, clock + 3, null, CancellationToken.None);
+            var predicate = new MagicWaiter(MagicWaitKind.Predicate, 0, () => throw new InvalidOperationException("predicate"), CancellationToken.None);
+            using var cancel = new CancellationTokenSource();
+            var cancelled = new MagicWaiter(MagicWaitKind.NextTick, 0, null, cancel.Token);
+            cancel.Cancel();
+            foreach (var waiter in new[] { frames, predicate, cancelled }) MagicModule.Enqueue(waiter);
+
+            game.Frames(1);
+            Assert.False(frames.Task.IsCompleted);
+            Assert.True(predicate.Task.IsFaulted);
+            Assert.True(cancelled.Task.IsCanceled);
+            game.Frames(2);
+            Assert.True(frames.Task.IsCompletedSuccessfully);
+        }
+    }
+}
