@@ -1,6 +1,6 @@
 /*
  * The sample mod's recipe tables: one good table whose recipes reach every kind of ingredient
- * (an add-on item, food categories, an item category, another recipe of the mod), a "Start"
+ * (a game item, an add-on item, food categories, an item category, another recipe of the mod), a "Start"
  * recipe, an alchemy recipe whose result is an add-on item, a recipe the game can't resolve, one
  * that depends on it and one the scan rejects; and a second table that does not parse.
  */
@@ -16,9 +16,10 @@ namespace SampleMod
     <Ingredient Category=""VEGI"" Need=""2"" />
   </Recipe>
   <Recipe Id=""stew"" Kind=""Cook"" Unlock=""Start"" Title=""Sample stew"" BookPrice=""60"">
+    <Ingredient Item=""fruit_apple"" />
     <Ingredient Item=""sample.berry"" Need=""2"" Extra=""1"" />
     <Ingredient Recipe=""broth"" />
-    <Choice><Ingredient Category=""MEAT|FISH"" /><Ingredient ItemCategory=""MATERIAL"" /></Choice>
+    <Choice><Ingredient Category=""MEAT|FISH"" /><Ingredient ItemCategory=""TOOL"" /></Choice>
   </Recipe>
   <Recipe Id=""elixir"" Kind=""Alchemy"">
     <Result Item=""sample.berry"" Count=""2"" />
