@@ -22,7 +22,6 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void RecipeTablesInstallWithResolvedIngredientsAndBooks()
         {
-            TemporaryWorld.Load(game);
             var stew = RCP.Get("sample__stew");
             var broth = RCP.Get("sample__broth");
             Assert.Equal(RP_CATEG.COOK, stew.categ);
@@ -58,7 +57,7 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void StartRecipesAreGrantedInANewWorldAndOthersUnlockOnce()
         {
-            TemporaryWorld.Enter(game);
+            game.EnterWorld();
             Assert.True(CLAPI.Crafting.IsUnlocked("sample__stew"));
             Assert.False(CLAPI.Crafting.IsUnlocked("sample__broth"));
             Assert.True(CLAPI.Crafting.Unlock("sample__broth"));

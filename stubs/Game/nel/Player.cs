@@ -54,7 +54,7 @@ namespace nel
         public partial class MgBombMem { public NelItem Data; public int grade; public MgBombMem InitItem(NelItem Itm, int _grade) { Data = Itm; grade = _grade; return this; } }
         public uint col_stroke_add0 = 0xFFFFFFFF, col_stroke_add1 = 0xFFFFFFFF, col_stroke_sub0 = 0xFF000000, col_stroke_sub1 = 0xFF000000, col_explode_sub_circle = 0x77000000;
         [MethodImpl(MethodImplOptions.NoInlining)] public bool run(MagicItem Mg, float fcnt) { if (Mg != null) Mg.phase++; return Mg != null && !Mg.killed; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool draw(MagicItem Mg, float fcnt) => Mg != null;
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool draw(MagicItem Mg, float fcnt) { if (Mg != null) drawn_stroke_add0 = col_stroke_add0; return Mg != null; }
     }
 
     public partial class PrPoseContainer { public class NFrame { public int rod_layer = -1; } }
@@ -158,7 +158,7 @@ namespace nel
     public partial class UiSkillManageBox
     {
         public static PrSkill[] ASelected;
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void writeBinaryTo(ByteArray Ba) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void writeBinaryTo(ByteArray Ba) { if (ASelected != null) foreach (PrSkill Sk in ASelected) Ba.writeUInt(Sk?.id ?? 0u); }
         [MethodImpl(MethodImplOptions.NoInlining)] public void fnSkillEnableChanged(PrSkill Sk) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickCheckboxEnable(aBtn B) { return true; }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool fnClickManipRow(aBtn B) { return true; }

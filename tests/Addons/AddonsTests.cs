@@ -1,0 +1,143 @@
+/*
+ * The sample mod's add-on documents (Package/Data/Addons/*.citem, *.cskill) in the booted game:
+ * each item kind a game item with its icon, price, stack limit and category; a food eaten, a
+ * grenade thrown and a staff equipped through the game's own calls reach the mod's callbacks;
+ * add-on ids resolve in "give" and Game.Items.Find; skills learned, turned on and triggered by
+ * their keys, and kept out of the game's skill save.
+ */
+using System;
+using System.Linq;
+using System.Reflection;
+using CradleLoader.API;
+using CradleLoader.Addons;
+using CradleLoader.Addons.Runtime;
+using CradleLoader.Errors;
+using nel;
+using PixelLiner.PixelLinerLib;
+using UnityEngine;
+using XX;
+using Xunit;
+
+namespace CradleLoader.Tests.Addons
+{
+    [Collection("live game")]
+    public class AddonsTests
+    {
+        private readonly LiveGame game;
+
+        public AddonsTests(LiveGame game) => this.game = game;
+
+        private static Type SampleType(string name)
+            => CLAPI.Modules.Packages.Single(p => p.Id == "sample").Assemblies.Select(a => a.GetType(name)).First(t => t != null);
+
+        private static T Field<T>(string type, string name) => (T)SampleType(type).GetField(name).GetValue(null);
+
+        [Fact]
+        public void EveryItemKindBecomesAGameItemAndAddonIdsResolve()
+        {
+            Assert.Equal(new[] { "SampleMod.Bomb", "SampleMod.Cake", "sample.berry", "sample.box", "sample.wand" },
+                CLAddonsAPI.Catalog.Items.Select(i => i.Item.Id).OrderBy(id => id, StringComparer.Ordinal));
+            Assert.Contains(ErrorLog.Entries, e => e.Message.Contains("broken.citem of sample was not loaded"));
+
+            var berry = NelItem.GetById("cl_item_sample.berry");
+            Assert.Equal((35, 9, NelItem.CATEG.TOOL), (berry.price, berry.stock, berry.category));
+            Assert.Equal(new Color32(0x20, 0x50, 0xA0, 0xFF), berry.SpecificColor);
+            Assert.Equal(1, berry.specific_icon_id);
+            Assert.Same(MTR.AItemIcon.getFrame(1), MTRX.getPF("itemrow_category.1"));
+            var box = NelItem.GetById("cl_item_sample.box");
+            Assert.Equal((50, 2), (box.price, box.stock));
+            Assert.Equal(NelItem.CATEG.FOOD_EATTABLE, NelItem.GetById("cl_item_SampleMod.Cake").category);
+            Assert.Equal(900, NelItem.GetById("cl_item_sample.wand").price);
+
+            game.EnterWorld();
+            Assert.Same(berry, CLAPI.Game.Items.Find("sample.berry"));
+            Assert.Contains("Got 2×", game.Console("give sample.berry 2"));
+            Assert.Equal(2, GameBinding.Inventory.getCount(berry));
+        }
+
+        [Fact]
+        public void FoodEatenByThePlayerFillsTheStomachAndCallsOnEat()
+        {
+            game.EnterWorld();
+            var cake = NelItem.GetById("cl_item_SampleMod.Cake");
+            var stomach = GameBinding.ItemManager.StmNoel;
+            var before = (Field<int>("SampleMod.Cake", "Eaten"), stomach.cost);
+
+            stomach.addEffect(cake.RecipeInfo.Dish, true, true, true);
+
+            Assert.Equal(before.cost + 12, stomach.cost);
+            Assert.Equal(new Vector2(0.4f, 1f), cake.RecipeInfo.Dish.OEffect[RPI_EFFECT.MAXHP]);
+            Assert.Equal(new Vector2(-0.1f, 1f), cake.RecipeInfo.Dish.OEffect[RPI_EFFECT.ATK]);
+            Assert.Equal(before.Item1 + 1, Field<int>("SampleMod.Cake", "Eaten"));
+            var eaten = Field<IFoodEaten>("SampleMod.Cake", "Last");
+            Assert.Equal(("SampleMod.Cake", false), (eaten.ItemId, eaten.Drink));
+        }
+
+        [Fact]
+        public void GrenadeExplodesWithItsKindDamageAndColourAndCallsOnExplodeOnce()
+        {
+            game.EnterWorld();
+            var before = Field<int>("SampleMod.Bomb", "Explosions");
+
+            var mg = M2PrSkill.CreateMagicForItemBomb(GameBinding.Player, NelItem.GetById("cl_item_SampleMod.Bomb"), 2);
+
+            Assert.Equal((MGKIND.BOMB_MAGIC, 200, 10, 3f), (mg.kind, mg.Atk0.hpdmg0, mg.Atk0.mpdmg0, mg.Mn._1.thick));
+            var bomb = new MgItemBomb();
+            var own = bomb.col_stroke_add0;
+            bomb.draw(mg, 1f);
+            Assert.Equal((0xFFFF8000u, own), (bomb.drawn_stroke_add0, bomb.col_stroke_add0));
+            for (var frame = 0; frame < 120; frame++) bomb.run(mg, 1f);
+            Assert.Equal(before + 1, Field<int>("SampleMod.Bomb", "Explosions"));
+            var explosion = Field<IGrenadeExplosion>("SampleMod.Bomb", "Last");
+            Assert.Equal(("SampleMod.Bomb", 2, 3f), (explosion.ItemId, explosion.Grade, explosion.Radius));
+        }
+
+        [Fact]
+        public void EquippedStaffHasItsStatsColourAndLook()
+        {
+            Assert.False(CLAddonsAPI.EquipStaff("sample.berry", 0));
+            game.EnterWorld();
+            // The game gives its default staff its pictures; custom staffs cut theirs from their sheet.
+            var stock = CaneManager.DefaultCane;
+            var picture = new PixelLiner.PxlImage(null, null) { width = 100, height = 40 };
+            stock.AAImg = new[] { new[] { new PixelLiner.PxlLayer(null) { Img = picture } } };
+            stock.attachCaneImage();
+
+            Assert.True(CLAddonsAPI.EquipStaff("sample.wand", 2));
+
+            var equip = GameBinding.Player.Skill.getCurrentCaneEquip();
+            var cane = equip.getSrcCane();
+            Assert.Equal(("cl_item_sample.wand", 2), (cane.key, equip.grade));
+            Assert.Equal(new[] { 1.5f, 2.5f }, cane.near_power);
+            Assert.Equal(new Color32(0x20, 0xC0, 0x40, 0xFF), cane.ColSphere);
+            Assert.Equal(stock.cane_target_x - 6f, cane.cane_target_x);
+            var look = cane.AAImg[0][0].Img;
+            Assert.NotSame(picture, look);
+            Assert.Equal((136, 46), (look.width, look.height));
+        }
+
+        [Fact]
+        public void SkillsAreLearnedTurnedOnTriggeredByTheirKeysAndKeptOutOfTheSkillSave()
+        {
+            game.EnterWorld();
+            Assert.Contains("didn't go through", game.Console("skill SampleMod.Dash On"));
+            Assert.Contains("learned", game.Console("skill SampleMod.Dash Learn"));
+            Assert.Equal("SampleMod.Dash: learned, on, key Z + D", game.Console("skill SampleMod.Dash On"));
+            Assert.Equal(1, Field<int>("SampleMod.Dash", "Enabled"));
+
+            var triggered = Field<int>("SampleMod.Dash", "Triggered");
+            IN.KA.mvZ = IN.KA.mvD = 1f;
+            game.Frames(2);
+            IN.KA.clearPress();
+            game.Frames(1);
+            Assert.Equal(triggered + 1, Field<int>("SampleMod.Dash", "Triggered"));
+
+            UiSkillManageBox.ASelected = new[] { new PrSkill("addon", ushort.MaxValue), new PrSkill("game", 3) };
+            var save = new ByteArray();
+            UiSkillManageBox.writeBinaryTo(save);
+            Assert.Equal((0u, 3u), (save.readUInt(), save.readUInt()));
+            Assert.Equal(ushort.MaxValue, UiSkillManageBox.ASelected[0].id);
+            UiSkillManageBox.ASelected = null;
+        }
+    }
+}
