@@ -110,6 +110,50 @@ namespace CradleLoader.Tests.Ai
         }
 
         [Fact]
+        public void DebugTabShowsRulesFactionsActorsAndTheSelectedActorsLiveTree()
+        {
+            string[] Drawn(string click)
+            {
+                GUI.Click(click);
+                game.Frames(2);
+                return GUI.DrawnLabels.ToArray();
+            }
+            CLAPI.AI.Factions.Define("test.watch");
+            CLAPI.AI.Factions.SetRelation("test.watch", "enemy", AIFactionRelation.Friendly);
+            var enemy = Enemy(30f);
+            using var rule = CLAPI.AI.ReplaceEnemy(enemy.key, "sample.guard", options: new AIReplaceOptions { Priority = 3 });
+            Tests.DevConsole.ConsoleWindowTests.SetConsoleEnabled(true);
+            try
+            {
+                Tests.DevConsole.ConsoleWindowTests.PressHotkey(game);
+                var tab = Drawn("AI");
+                Assert.Contains($"enemy  {enemy.key}  ->  sample.guard  owner=CradleLoader.Tests  priority=3  matched=1", tab);
+                Assert.Contains(tab, l => l.StartsWith("Factions: player, enemy, neutral") && l.Contains("test.watch"));
+                Assert.Contains(tab, l => l == "enemy - test.watch: Friendly" || l == "test.watch - enemy: Friendly");
+                Assert.Contains($"Map: {GameBinding.CurrentMap.key}    Actors on this map: {AIActorRegistry.GetActors(GameBinding.CurrentMap).Count}", tab);
+                Assert.Contains(enemy.key, tab);
+
+                // Clicking the actor's row (the only row here) selects it; its tree shows each node's last status.
+                tab = Drawn("");
+                Assert.Contains("Selected actor", tab);
+                Assert.Contains(tab, l => l.StartsWith("Tick "));
+                Assert.Contains("Sequence  root", tab);
+                Assert.Contains("NativeFindTarget  find", tab);
+                Assert.Contains("R", tab);
+
+                tab = Drawn("Detach");
+                game.Frames(1);
+                Assert.Null(AIActorRegistry.Find(enemy)?.BehaviorId);
+                Assert.Contains("No behavior attached.", GUI.DrawnLabels);
+            }
+            finally
+            {
+                Tests.DevConsole.ConsoleWindowTests.SetConsoleEnabled(false);
+                Remove(enemy);
+            }
+        }
+
+        [Fact]
         public void ReplaceRulesGiveTheHighestPriorityNewestBehaviourAndDisposingHandsOn()
         {
             Func<NelEnemy, bool> ours = e => e.key.Contains("_ai");
