@@ -281,11 +281,13 @@ namespace CradleLoader.Tests.Ai
                 try
                 {
                     Assert.Same(GameBinding.CurrentMap, npc.Character.Mp);
-                    Assert.All(npc.Character.gameObject.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+                    var renderers = npc.Character.gameObject.GetComponentsInChildren<Renderer>(true);
+                    Assert.NotEmpty(renderers);
+                    Assert.All(renderers, r => Assert.False(r.enabled));
                     Assert.Equal(behavior, npc.BehaviorId);
                     Assert.Equal(faction, npc.DefaultFaction);
                     npc.SetVisible(true);
-                    Assert.All(npc.Character.gameObject.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+                    Assert.All(renderers, r => Assert.True(r.enabled));
                 }
                 finally
                 {
