@@ -35,6 +35,7 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void EveryItemKindBecomesAGameItemAndAddonIdsResolve()
         {
+            game.EnterWorld();
             Assert.Equal(new[] { "SampleMod.Bomb", "SampleMod.Cake", "sample.berry", "sample.box", "sample.wand" },
                 CLAddonsAPI.Catalog.Items.Select(i => i.Item.Id).OrderBy(id => id, StringComparer.Ordinal));
             Assert.Contains(ErrorLog.Entries, e => e.Message.Contains("broken.citem of sample was not loaded"));
@@ -49,7 +50,6 @@ namespace CradleLoader.Tests.Addons
             Assert.Equal(NelItem.CATEG.FOOD_EATTABLE, NelItem.GetById("cl_item_SampleMod.Cake").category);
             Assert.Equal(900, NelItem.GetById("cl_item_sample.wand").price);
 
-            game.EnterWorld();
             Assert.Same(berry, CLAPI.Game.Items.Find("sample.berry"));
             Assert.Contains("Got 2×", game.Console("give sample.berry 2"));
             Assert.Equal(2, GameBinding.Inventory.getCount(berry));

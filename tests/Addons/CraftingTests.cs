@@ -22,6 +22,7 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void RecipeTablesInstallWithResolvedIngredientsAndBooks()
         {
+            game.EnterWorld();
             var stew = RCP.Get("sample__stew");
             var broth = RCP.Get("sample__broth");
             Assert.Equal(RP_CATEG.COOK, stew.categ);

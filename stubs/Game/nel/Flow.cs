@@ -29,7 +29,7 @@ namespace nel
             SceneManager.BuildScenes.Add(new KeyValuePair<string, Func<GameObject>>("SceneGame", () => new GameObject("SceneGame", typeof(SceneGame))));
         }
 
-        /// <summary>The game's data, read once the assets are loaded: a few items, a couple of enemies, then the recipe table.</summary>
+        /// <summary>The game's data, read once the assets are loaded: a few items, a couple of enemies, and (the first time) the recipe table.</summary>
         internal static void LoadData()
         {
             int id = 1;
@@ -39,8 +39,10 @@ namespace nel
                 id++;
             }
             foreach (string key in new[] { "slime", "golem" }) if (!NDAT.OData.ContainsKey(key)) NDAT.OData[key] = new NOD.BasicData { key = key };
-            RCP.initScript();
+            if (!recipes_read) { recipes_read = true; RCP.initScript(); }
         }
+
+        private static bool recipes_read;
     }
 
     public partial class SceneGame
