@@ -6,7 +6,7 @@ using CradleLoader.Addons.Runtime;
 
 namespace SampleMod
 {
-    public class Cake
+    public static class Cake
     {
         public static int Eaten;
         public static IFoodEaten Last;
@@ -18,7 +18,7 @@ namespace SampleMod
         }
     }
 
-    public class Bomb
+    public static class Bomb
     {
         public static int Explosions;
         public static IGrenadeExplosion Last;
@@ -30,12 +30,12 @@ namespace SampleMod
         }
     }
 
-    public class Dash
+    public static class Dash
     {
         public static int Enabled, Triggered;
 
-        public void OnEnable() => Enabled++;
+        public static void OnEnable() => Enabled++;
 
-        public void OnTrigger() => Triggered++;
+        public static void OnTrigger() => Triggered++;
     }
 }
