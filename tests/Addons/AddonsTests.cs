@@ -35,6 +35,7 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void EveryItemKindBecomesAGameItemAndAddonIdsResolve()
         {
+            // A world stands on the game's loaded data, add-on items included.
             game.EnterWorld();
             Assert.Equal(new[] { "SampleMod.Bomb", "SampleMod.Cake", "sample.berry", "sample.box", "sample.wand" },
                 CLAddonsAPI.Catalog.Items.Select(i => i.Item.Id).OrderBy(id => id, StringComparer.Ordinal));

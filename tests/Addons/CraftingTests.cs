@@ -22,6 +22,7 @@ namespace CradleLoader.Tests.Addons
         [Fact]
         public void RecipeTablesInstallWithResolvedIngredientsAndBooks()
         {
+            // A world stands on the game's loaded data, recipe table included.
             game.EnterWorld();
             var stew = RCP.Get("sample__stew");
             var broth = RCP.Get("sample__broth");
