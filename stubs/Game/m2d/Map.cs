@@ -99,7 +99,7 @@ namespace m2d
         public void open(GameObject Gob, MAPMODE _mode, M2SubMap SubMap)
         {
             mode = _mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : _mode;
-            getEventContainer();
+            prepareContent();
             prepared = point_prepared = true;
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.initAction(true);
         }
@@ -109,7 +109,7 @@ namespace m2d
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.closeAction(true);
             mode = MAPMODE.DESTRUCTED;
         }
-        public void prepareBodyByteArray(byte[] body) { Abody = body; prepared = true; }
+        public void prepareBodyByteArray(byte[] body) { Abody = body; prepared = true; readBody(body); }
         public float map2ux(float x) => x * CLEN;
         public float map2uy(float y) => -y * CLEN;
         public float ux2effectScreenx(float ux) => ux;
