@@ -159,5 +159,35 @@ namespace CradleLoader.Tests.Map
             Assert.Null(World.readMapEventContent("cave"));
             Home();
         }
+
+        [Fact]
+        public void DebugPageShowsTheRegistrationsReplacementsElementsAndEventsAndTheCEffectTabItsModule()
+        {
+            var replacement = MapReplacement.Add("forest", CmapDocument.Parse(
+                "<cmap version='1' key='forest' width='4' height='4'><layer name='base'><lp key='start' width='28' height='28'/></layer></cmap>"), 2);
+            try
+            {
+                Go("sample_field", "start");
+                var snapshot = CradleLoader.Map.Debugging.MapDebugPage.Capture();
+                Assert.Equal("sample_field", snapshot.CurrentKey);
+                Assert.Equal("playing", snapshot.Activity);
+                Assert.All(snapshot.Registrations, r => Assert.True(r.Installed));
+                Assert.Contains("sample_field/ExitR_east -> sample_meadow/ExitL_east", snapshot.Routes);
+                Assert.Contains(snapshot.SkippedLinks, l => l.Contains("sample_nowhere"));
+                Assert.Contains(snapshot.Replacements, r => r.Key == "forest" && r.State == "wins" && r.Priority == 2);
+                Assert.Contains("Lantern (Sample)", snapshot.ElementKinds);
+                Assert.Contains("Lantern_a: SampleMod.Lantern", snapshot.LiveElements);
+                Assert.Contains(snapshot.ScriptBindings, b => b.Contains("sample_field Check spot (Sample)"));
+                var tab = new CradleLoader.Map.Debugging.MapDebugPage.Tab();
+                tab.Shown();
+                tab.Draw();
+                tab.Hidden();
+            }
+            finally { replacement.Dispose(); }
+            Assert.Contains(CradleLoader.Map.Debugging.MapDebugPage.Capture().Replacements, r => r.Key == "forest" && r.State == "disposed");
+            Assert.True(CradleLoader.Particles.ParticlesModule.Initialized);
+            new CradleLoader.Particles.Debugging.CEffectDebugPage.Tab().Draw();
+            Home();
+        }
     }
 }
