@@ -139,5 +139,73 @@ namespace CradleLoader.Tests.Map
             ((System.Collections.Generic.List<DrawingSurface>)typeof(DrawingSurfaceRegistry)
                 .GetField("surfaces", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
                 .Single(s => s.Nodes.Contains(node));
+
+        private sealed class Tools : CuiViewModel, ICUI
+        {
+            private bool extraShown = true;
+            public bool ExtraShown { get => extraShown; set => Set(ref extraShown, value); }
+            public CuiSearchBar Search;
+            public aBtn First, Second, Extra;
+            public FillBlock Placed;
+            public DsnDataImg Picture;
+
+            public string Name => "cl_tests/tools";
+
+            public nel.UiBoxDesigner GetUIWindow(nel.UiBoxDesignerFamily source)
+                => source.Create("Tools", 0f, 0f, 400f, 300f, -1, 30f, nel.UiBoxDesignerFamily.MASKTYPE.FULL);
+
+            public void BuildUI(nel.UiBoxDesigner designer)
+            {
+                CuiBinder b = CuiBinder.Begin(this, designer);
+                Search = CuiSearchBar.Add(designer, "find");
+                First = designer.addButton(new DsnDataButton { name = "first", title = "first", w = 100, h = 30 });
+                Second = designer.addButton(new DsnDataButton { name = "second", title = "second", w = 100, h = 30 });
+                Extra = designer.addButton(new DsnDataButton { name = "extra", title = "extra", w = 100, h = 30 });
+                b.Description(First, this, nameof(ExtraShown), () => "about first");
+                b.Visible(Extra, this, nameof(ExtraShown), () => ExtraShown);
+                CuiNavigation.Link(First, CuiDirection.Right, Second);
+                CuiCanvas.Begin(designer, "canvas", 200f, 100f);
+                CuiCanvas.At(designer, 10f, 20f);
+                Placed = designer.addP(new DsnDataP { name = "placed", text = "here", swidth = 40f, sheight = 30f });
+                CuiCanvas.End(designer);
+                Picture = new DsnDataImg { name = "picture" };
+                CuiImage.Assign(Picture, new MImage(new Texture2D(256, 128)), 0f, 0f, 0.5f, 1f, 64f, 32f, 1f);
+                b.Complete();
+            }
+        }
+
+        [Fact]
+        public void DialogsSearchBarNavigationVisibilityCanvasDetailPopupAndImagesWorkOnTheDesigner()
+        {
+            if (MTRX.loaded != 7) { MTRX.loaded = 7; game.Frames(1); }
+            bool cancelled = false;
+            CuiDialogHandle dialog = CuiDialog.Confirm("Sure?", () => { }, () => cancelled = true);
+            Assert.True(CuiDialog.AnyOpen);
+            IN.cancel_pd = true;
+            game.Frames(2);
+            Assert.True(cancelled);
+            Assert.False(dialog.IsOpen);
+
+            var tools = new Tools();
+            CUIRuntime runtime = UIAPI.Cui.Register(tools);
+            runtime.Show();
+            Assert.Equal("find", tools.Search.Field.name);
+            Assert.Same(tools.Second, tools.First.ANavi[(int)CuiDirection.Right]);
+            Assert.Same(tools.First, tools.Second.ANavi[(int)CuiDirection.Left]);
+
+            tools.ExtraShown = false;
+            Assert.True(tools.Extra.hidden);
+            runtime.Window.bind();
+            Assert.True(tools.Extra.hidden);
+
+            Assert.Equal((30f, -35f), (tools.Placed.transform.localPosition.x, tools.Placed.transform.localPosition.y));
+            Assert.Equal(new Rect(0f, 0f, 128f, 128f), tools.Picture.UvRect);
+            Assert.Equal(0.25f, tools.Picture.scale);
+
+            tools.First.executeHover();
+            game.Frames(1);
+            Assert.Same(tools.First, CuiDetailPopup.Find(runtime.Window).Current);
+            runtime.Destroy();
+        }
     }
 }

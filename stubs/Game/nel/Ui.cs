@@ -47,7 +47,7 @@ namespace nel
         private readonly HashSet<UiBoxDesigner> NoAutoActivate = new HashSet<UiBoxDesigner>();
         public UiBoxDesigner Create(string name, float x, float y, float w, float h, int aim, float appear_len, MASKTYPE mask = MASKTYPE.FULL)
         {
-            UiBoxDesigner Ds = new GameObject(name).AddComponent<UiBoxDesigner>();
+            UiBoxDesigner Ds = new GameObject(name).AddComponent<UiBoxDesigner>(); Ds.transform.SetParent(transform, false);
             Ds.WH(w, h); Ds.w = w; Ds.swidth = w; Ds.use_h = h; Ds.position(x, y);
             ODesigner[name] = Ds; return Ds;
         }
