@@ -5,8 +5,8 @@
  * stand and check blocks become event items on their %DEFINE_ON_POINT label point, named by the "___ name ___"
  * comment above the block. Once a frame the player stepping into an event item's area runs its stand script,
  * the check key (IN.check_pd) runs its check script, and walking out through an edge exit (ExitL/T/R/B_<name>)
- * asks WholeMapItem.getDepertureRect where it leads and lands on the other map's opposite exit. Stacked scripts
- * are read line by line through NelM2DEventListener.EvtRead. Plain data; nothing is drawn. */
+ * asks WholeMapItem.getDepertureRect where it leads and lands on the other map's opposite exit. The scripts go on
+ * the event stack, which the game scene's frame reads. Plain data; nothing is drawn. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -176,11 +176,9 @@ namespace m2d
         }
     }
 
-    /// <summary>Reads stacked scripts line by line through the game's event listener, once a frame.</summary>
+    /// <summary>Once a frame, the current map's player events and edge exits; scripts go on the event stack.</summary>
     internal static class MapEventRunner
     {
-        private static readonly NelM2DEventListener Listener = new NelM2DEventListener();
-
 #pragma warning disable CA2255 // the game's event pass runs with its frame
         [ModuleInitializer]
 #pragma warning restore CA2255
@@ -201,12 +199,6 @@ namespace m2d
                 M2D.runEdgeExits();
             }
             IN.check_pd = false;
-            for (int i = 0; i < 64 && EV.listenerOpen(); i++)
-            {
-                EvReader R = EV.curEv;
-                while (R.readLine()) Listener.EvtRead(R);
-                EV.evEnd();
-            }
         }
     }
 }
@@ -217,21 +209,5 @@ namespace XX
     {
         /// <summary>The check key pushed down this frame.</summary>
         public static bool check_pd;
-    }
-
-    public partial class CsvReader
-    {
-        /// <summary>Moves to the next non-empty line and splits it into cells; false at the end.</summary>
-        public bool readLine()
-        {
-            while (++cur_line < Alines.Length)
-            {
-                string line = Alines[cur_line].Trim();
-                if (line.Length == 0) continue;
-                Acell = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                return true;
-            }
-            return false;
-        }
     }
 }
