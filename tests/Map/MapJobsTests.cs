@@ -1,6 +1,6 @@
 /*
  * The map jobs on the live game, driven by the sample mod's maps (tests/SampleMod/Maps.cs): the
- * scan at boot accepts the two .cmap maps and reports the one that does not parse, keeps the good
+ * scan at boot accepts the .cmap maps that parse and reports the one that does not, keeps the good
  * links and reports and drops the one to a missing map, and refuses element prefixes that start
  * with Exit or clash with the game's own.
  */
@@ -30,7 +30,7 @@ namespace CradleLoader.Tests.Map
         [Fact]
         public void BootRegistersTheSampleMapsAndReportsTheBrokenOne()
         {
-            Assert.Equal(new[] { "sample_field", "sample_meadow" }, MapRegistry.Maps.Select(m => m.Key).ToArray());
+            Assert.Equal(new[] { "sample_field", "sample_flat", "sample_meadow" }, MapRegistry.Maps.Select(m => m.Key).ToArray());
             Assert.Contains(ContentErrors("Sample"), m => m.Contains("SampleBrokenMap") && m.Contains("does not parse") && m.Contains("<tree>"));
         }
 

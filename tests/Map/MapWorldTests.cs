@@ -1,6 +1,6 @@
 /*
  * The map jobs in a world of the live game: the sample mod's .cmap maps are installed and open
- * with their label points; its edge exit leads to the linked map's opposite exit and its door
+ * with their label points, and one that does not validate is reported; its edge exit leads to the linked map's opposite exit and its door
  * carries goto/jump_at lines; its picture of a mod image is shown under an id kept in
  * map-images.txt; its map events and MapScripts.On handlers run on entering, standing and
  * checking, and a binding to a missing point is warned about; its map element is made for its
@@ -54,7 +54,8 @@ namespace CradleLoader.Tests.Map
             Assert.Equal("TMAP", System.Text.Encoding.ASCII.GetString(field.Abody, 0, 4));
             Assert.Equal("base", field.ALay.Single().name);
             Assert.All(new[] { "start", "spot", "Lantern_a", "ExitR_east", "ExitD_cellar" }, key => Assert.NotNull(field.getPoint(key)));
-            Assert.False(MapRuntime.IsInstalled("sample_broken"));
+            Assert.False(MapRuntime.IsInstalled("sample_flat"));
+            Assert.Contains(MapJobsTests.ContentErrors("Sample"), m => m.Contains("Map 'sample_flat' is not installed") && m.Contains("at least 1x1"));
             Home();
         }
 
@@ -171,7 +172,7 @@ namespace CradleLoader.Tests.Map
                 var snapshot = CradleLoader.Map.Debugging.MapDebugPage.Capture();
                 Assert.Equal("sample_field", snapshot.CurrentKey);
                 Assert.Equal("playing", snapshot.Activity);
-                Assert.All(snapshot.Registrations, r => Assert.True(r.Installed));
+                Assert.Equal(new[] { true, false, true }, snapshot.Registrations.Select(r => r.Installed));
                 Assert.Contains("sample_field/ExitR_east -> sample_meadow/ExitL_east", snapshot.Routes);
                 Assert.Contains(snapshot.SkippedLinks, l => l.Contains("sample_nowhere"));
                 Assert.Contains(snapshot.Replacements, r => r.Key == "forest" && r.State == "wins" && r.Priority == 2);

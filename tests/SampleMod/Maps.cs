@@ -1,7 +1,7 @@
 /*
  * The sample mod's maps and windows: two .cmap maps joined by a .cmapc link file (an edge exit
  * both ways, a door one way, and a link to a map nobody has), a map whose XML does not parse, map
- * events on the field's label points, a map element class with parameters and two whose prefixes
+ * events on the field's label points, a map of no width, a map element class with parameters and two whose prefixes
  * are refused, and a CUI window registered by attribute with a bound label.
  */
 using System;
@@ -49,6 +49,13 @@ namespace SampleMod
     public static class SampleBrokenMap
     {
         public static string Xml => @"<cmap version=""1"" key=""sample_broken"" width=""4"" height=""4""><tree x=""1""/></cmap>";
+    }
+
+    /// <summary>.cmap, but a map of no width: it does not validate.</summary>
+    [CLCmap]
+    public static class SampleFlatMap
+    {
+        public static string Xml => @"<cmap version=""1"" key=""sample_flat"" width=""0"" height=""4""/>";
     }
 
     [CLCmapConnections]
