@@ -1,6 +1,6 @@
 /*
  * The CUI and drawing jobs on the live game: the sample mod's auto-registered window shows,
- * follows its bound view model, rebuilds when the game's language changes, hides and closes; a
+ * follows its bound view model (a list change rebuilding it once a frame), rebuilds when the game's language changes, hides and closes; a
  * drawing surface paints its path, image and text nodes and follows its anchor each LateUpdate;
  * a custom-drawn control draws into its block and hides when its panel scrolls it out of view.
  */
@@ -42,6 +42,12 @@ namespace CradleLoader.Tests.Map
             model.GetType().GetProperty("Greeting").SetValue(model, "bye");
             game.Frames(1);
             Assert.Equal("bye", ((FillBlock)window.GetField("Label").GetValue(null)).text_content);
+            var entries = (System.Collections.ObjectModel.ObservableCollection<string>)model.GetType().GetProperty("Entries").GetValue(model);
+            entries.Add("one");
+            entries.Add("two");
+            game.Frames(1);
+            Assert.Equal(builds + 2, Builds);
+            builds++;
 
             string before = TX.getCurrentFamily()?.key;
             var other = TX.AFamily.FirstOrDefault(f => f.key != before);

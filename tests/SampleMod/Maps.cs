@@ -2,9 +2,10 @@
  * The sample mod's maps and windows: two .cmap maps joined by a .cmapc link file (an edge exit
  * both ways, a door one way, and a link to a map nobody has), a map whose XML does not parse, map
  * events on the field's label points, a map of no width, a map element class with parameters and two whose prefixes
- * are refused, and a CUI window registered by attribute with a bound label.
+ * are refused, and a CUI window registered by attribute with a bound label and list.
  */
 using System;
+using System.Collections.ObjectModel;
 using CradleLoader.Map;
 using CradleLoader.Map.Elements;
 using CradleLoader.Map.Scripts;
@@ -106,6 +107,7 @@ namespace SampleMod
     {
         private string greeting = "hello";
         public string Greeting { get => greeting; set => Set(ref greeting, value); }
+        public ObservableCollection<string> Entries { get; } = new ObservableCollection<string>();
     }
 
     [CUIAutoRegistration]
@@ -126,6 +128,8 @@ namespace SampleMod
             CuiBinder b = CuiBinder.Begin(this, designer);
             Label = designer.addP(new DsnDataP { text = Model.Greeting }, false);
             b.Text(Label, Model, nameof(SampleWindowModel.Greeting), () => Model.Greeting);
+            foreach (string entry in Model.Entries) designer.addP(new DsnDataP { text = entry }, true);
+            b.Items(Model, nameof(SampleWindowModel.Entries), () => Model.Entries);
             b.Complete();
         }
     }
