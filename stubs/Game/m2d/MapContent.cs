@@ -195,6 +195,7 @@ namespace m2d
         {
             if (M2DBase.Instance is M2DBase M2D && M2D.curMap is Map2d Mp && !Mp.closed)
             {
+                M2Physics.Step();
                 Mp.runPlayerEvents(IN.check_pd);
                 M2D.runEdgeExits();
             }

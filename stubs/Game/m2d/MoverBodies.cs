@@ -21,12 +21,8 @@ namespace m2d
 
     internal static class M2Physics
     {
-#pragma warning disable CA2255 // the game steps its physics once a frame, as soon as it runs
-        [ModuleInitializer]
-#pragma warning restore CA2255
-        internal static void Hook() => EngineLoop.GuiPass += Step;
-
-        private static void Step()
+        // Called by the map's frame before its events and exits, so a mover leaves a map from where it moved to.
+        internal static void Step()
         {
             Map2d Mp = M2DBase.Instance?.curMap;
             if (Mp == null || Mp.closed) return;
