@@ -69,7 +69,7 @@ namespace CradleLoader.Tests.LoaderUi
                 CLAPI.MainMenu.AddButton("test_button", () => clicked++, 2);
                 CLAPI.MainMenu.AddWindowButton("test_window", new MainMenuWindow(() => open = true, () => open, () => { cancelled++; open = false; })
                 { OnSubmit = () => submitted++, SubmitLabel = "Go", CancelLabel = "Back" });
-                CradleLoader.UI.UIAPI.MainMenu.AddButton("test_cui", "sample_window");
+                CradleLoader.UI.UIAPI.MainMenu.AddButton("test_cui", "sample_title_window");
             }
             Assert.Throws<InvalidOperationException>(() => CLAPI.MainMenu.AddButton("quit", () => { }));
             // The title builds its menu again when it comes back from a world.
@@ -96,7 +96,7 @@ namespace CradleLoader.Tests.LoaderUi
 
             // A CUI window behind a button added through UIAPI.MainMenu shows, and cancel hides it.
             Select("test_cui");
-            var window = CradleLoader.UI.CUIManager.Get("sample_window");
+            var window = CradleLoader.UI.CUIManager.Get("sample_title_window");
             Assert.Equal(CradleLoader.UI.CUIState.Shown, window.State);
             Cancel();
             Assert.NotEqual(CradleLoader.UI.CUIState.Shown, window.State);
