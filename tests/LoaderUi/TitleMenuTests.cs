@@ -1,18 +1,26 @@
 /*
- * Issue 5, jobs 1, 2, 4 and 6 on the live game's title: buttons added through CLAPI.MainMenu in
- * the title's top menu, the mod manager window behind the "CradleLoader" button (its rows,
- * flipping packages and plugins, search, the restart prompt, Open Mods folder), the command bar
- * of an open window, and the title's version line and the game's previous-run error popup.
+ * Issue 5 on the title and the game menu (jobs 1, 2, 4, 5, 6, 7): buttons added through
+ * CLAPI.MainMenu and UIAPI.MainMenu in the title's top menu and their windows with the command
+ * bar; the mod manager window behind the "CradleLoader" button (rows, search, flips, the restart
+ * prompt, Open Mods folder, the zip install off Windows); the title notices one at a time in their
+ * order with the warning's acknowledgement kept in _cl_notice.cfg (in the live game and across two
+ * starts); the loader's version line and the game's previous-run popup; a pause-menu category
+ * added through CLAPI.Game.Menu with its row, its page and CanEnter.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using CradleLoader.API;
+using CradleLoader.EscMenu;
 using CradleLoader.Loader;
 using CradleLoader.Loader.Packages;
 using CradleLoader.Preloader;
+using CradleLoader.Settings;
 using CradleLoader.Title;
+using nel;
+using nel.gm;
 using nel.title;
 using UnityEngine;
 using Xunit;
@@ -172,6 +180,148 @@ namespace CradleLoader.Tests.LoaderUi
                 File.Delete(toggles);
                 PluginFileRegistry.Load(ModStateFile.Read(ModLayout.StateFile));
             }
+        }
+    }
+
+    [Collection("live game")]
+    public class TitleNoticeTests
+    {
+        private readonly LiveGame game;
+
+        public TitleNoticeTests(LiveGame game)
+        {
+            this.game = game;
+            game.ToTitle();
+        }
+
+        private static aBtn Named(string name) => EngineLoop.Behaviours<aBtn>().SingleOrDefault(b => b.name == name);
+
+        private void Click(aBtn button)
+        {
+            var clicks = (System.Collections.IList)typeof(aBtn).GetField("AFnClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
+            foreach (FnBtnBindings click in clicks.Cast<FnBtnBindings>().ToList()) click(button);
+            game.Frames(2);
+        }
+
+        [Fact]
+        public void NoticesShowOneAtATimeAndTheWarningStaysAcknowledged()
+        {
+            string file = Path.Combine(game.Root, "BepInEx", "config", "CradleLoader", "_cl_notice.cfg");
+            game.Frames(2);
+            CLAPI.Errors.Report(new InvalidOperationException("a test error"), "testing the title notices");
+            game.Frames(2);
+            if (Named("cl_warning_confirm") != null)
+            {
+                // The warning comes first; the error notice waits behind it.
+                Assert.Null(Named("cl_error_notice_confirm"));
+                Assert.True(LiveGame.Title.errorAnnounceBox(false));
+                Assert.Contains("ModEnvironmentWarningAcknowledged = false", File.ReadAllText(file), StringComparison.OrdinalIgnoreCase);
+                Click(Named("cl_warning_confirm"));
+            }
+            Assert.Contains("ModEnvironmentWarningAcknowledged = true", File.ReadAllText(file), StringComparison.OrdinalIgnoreCase);
+            Assert.Null(Named("cl_warning_confirm"));
+            Click(Named("cl_error_notice_confirm"));
+            Assert.Null(Named("cl_error_notice_confirm"));
+            Assert.False(LiveGame.Title.errorAnnounceBox(false));
+        }
+
+        [Fact]
+        public void TheVersionLineAndThePreviousRunPopupFollowTheirSettings()
+        {
+            var title = LiveGame.Title;
+            title.fineTexts();
+            Assert.EndsWith("\n<font size=\"10\">CradleLoader v1.1.0</font>", title.TxVer.text_content);
+            CLSettings.ShowTitleVersionLine = false;
+            try
+            {
+                title.fineTexts();
+                Assert.Equal("ver " + Application.version, title.TxVer.text_content);
+            }
+            finally { CLSettings.ShowTitleVersionLine = true; }
+
+            XX.Logger.error_occur_path = "last.log";
+            XX.Logger.loaded_file_error_flag = (XX.Logger.ERRORFLAG)1;
+            game.Frames(1);
+            Assert.Null(XX.Logger.error_occur_path);
+            CLSettings.BlockVanillaErrorPopup = false;
+            try
+            {
+                XX.Logger.error_occur_path = "last.log";
+                XX.Logger.loaded_file_error_flag = (XX.Logger.ERRORFLAG)1;
+                Assert.True(title.errorAnnounceBox(true));
+            }
+            finally
+            {
+                CLSettings.BlockVanillaErrorPopup = true;
+                XX.Logger.error_occur_path = null;
+                XX.Logger.loaded_file_error_flag = XX.Logger.ERRORFLAG.NONE;
+            }
+        }
+    }
+
+    public class TitleNoticeStartTests
+    {
+        private const string Notices = "get CradleLoader.Title.CLModWarning.Instance.Page\nget CradleLoader.Title.CLModLoadNotice.Instance.Page\n";
+
+        [Fact]
+        public void NoticesFollowEachOtherAndTheWarningShowsOnce()
+        {
+            using var folder = new GameFolder();
+            folder.Pack("needy", new System.Collections.Generic.Dictionary<string, byte[]>
+            {
+                ["About/About.xml"] = System.Text.Encoding.UTF8.GetBytes(GameFolder.About("needy", "1.0.0", null, ("absent", null))),
+            });
+            string output = folder.Start(Notices
+                + "call CradleLoader.Title.CLModWarning.Instance.Confirm\n" + Notices
+                + "set CradleLoader.Title.CLModLoadNotice.Instance.acknowledged true\nset CradleLoader.Infra.UpdateCheck.Available true\n"
+                + "get CradleLoader.Title.CLUpdateNotice.Instance.Page\n");
+            Assert.Contains("| \"-cl_mod_warning\" (Designer)\n| null\n| (done)\n| null\n| \"-cl_mod_load_notice\" (Designer)\n", output.Replace("\r", ""));
+            Assert.Contains("| \"-cl_update_notice\" (Designer)", output);
+            Assert.Contains("ModEnvironmentWarningAcknowledged = true", File.ReadAllText(Path.Combine(folder.Root, "BepInEx", "config", "CradleLoader", "_cl_notice.cfg")), System.StringComparison.OrdinalIgnoreCase);
+
+            output = folder.Start(Notices);
+            Assert.Contains("| null\n| \"-cl_mod_load_notice\" (Designer)\n", output.Replace("\r", ""));
+        }
+    }
+
+    [Collection("live game")]
+    public class GameMenuTests
+    {
+        private readonly LiveGame game;
+
+        public GameMenuTests(LiveGame game) => this.game = game;
+
+        [Fact]
+        public void AnAddedCategoryBuildsItsPageAndAsksBeforeEntering()
+        {
+            var built = new List<UiBoxDesigner>();
+            bool canEnter = false;
+            int value = CLAPI.Game.Menu.AddCategory("Sample page", built.Add, () => canEnter);
+            Assert.True(value >= (int)CATEG._MAX);
+            game.EnterWorld();
+            var menu = GameBinding.NelM2D.GM;
+            GameBinding.NelM2D.menu_open = NelM2DBase.MENU_OPEN.GAMEOPEN;
+            game.Frames(2);
+            Assert.True(menu.isActive());
+            try
+            {
+                // The category has its row in the menu's category list; the cursor on it shows it.
+                var row = System.Linq.Enumerable.Single(UnityEngine.EngineLoop.Behaviours<XX.aBtn>(), b => b.name == "categ_" + value);
+                Assert.Equal("Sample page", row.skin_title);
+                row.Select();
+                game.Frames(1);
+                Assert.Equal((CATEG)value, menu.appear_categ);
+                var page = Assert.IsType<GameMenuCategoryController>(menu.AppearC);
+                Assert.Equal(new[] { menu.BxR }, built);
+                Assert.False(page.canInitEdit());
+                canEnter = true;
+                Assert.True(page.canInitEdit());
+                menu.appearCategory(CATEG.ITEM);
+                menu.appearCategory((CATEG)value);
+                Assert.Same(page, menu.AppearC);
+                Assert.Equal(2, built.Count);
+            }
+            finally { menu.deactivate(); }
         }
     }
 }
