@@ -44,6 +44,11 @@ namespace evt
         public static bool isActive(bool including_stack = false) => curEv != null || (including_stack && AStack.Count > 0);
         public static bool isStacked(EvReader R) => AStack.Contains(R);
         public static bool isStoppingGameHandle() => curEv != null;
-        public static void initWaitFn(IEventWaitListener L, int t = 0) => L?.EvtWait(true);
+        private static IEventWaitListener WaitFn;
+        /// <summary>The listener holds the current event while it answers true: asked at once, then once a frame (pollWait).</summary>
+        public static void initWaitFn(IEventWaitListener L, int t = 0) => WaitFn = L != null && L.EvtWait(true) ? L : null;
+        internal static bool isWaiting => WaitFn != null;
+        /// <summary>The frame's poll of the wait listener; true while it still holds the event.</summary>
+        internal static bool pollWait() { if (WaitFn != null && !WaitFn.EvtWait(false)) WaitFn = null; return WaitFn != null; }
     }
 }

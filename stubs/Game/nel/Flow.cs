@@ -59,17 +59,18 @@ namespace nel
         }
 
         /// <summary>The world's frame: the game menu opens on request and closes on cancel; the next stacked event opens
-        /// and the listener reads its script line by line, then it ends; the BGM runs.</summary>
+        /// and the listener reads its script line by line (a wait listener pauses it until a frame's poll lets go), then
+        /// it ends; the BGM runs.</summary>
         public void Update()
         {
             if (M2D == null || M2DBase.Instance != M2D) return;
             if (M2D.menu_open_ == NelM2DBase.MENU_OPEN.GAMEOPEN) { M2D.menu_open_ = NelM2DBase.MENU_OPEN.NONE; if (!M2D.GM.isActive()) M2D.GM.activate(); }
             else if (M2D.GM.isActive() && IN.isCancelPD()) M2D.GM.deactivate();
-            if (EV.curEv != null || EV.listenerOpen())
+            if ((EV.curEv != null || EV.listenerOpen()) && !EV.pollWait())
             {
                 EvReader R = EV.curEv;
-                while (R.read()) M2D.EvListener.EvtRead(R);
-                EV.evEnd();
+                while (!EV.isWaiting && R.read()) M2D.EvListener.EvtRead(R);
+                if (!EV.isWaiting) EV.evEnd();
             }
             BGM.runBGM(1f);
         }
