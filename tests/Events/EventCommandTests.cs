@@ -54,6 +54,7 @@ namespace CradleLoader.Tests.Events
         [Fact]
         public void TxLoadPicLoadAndRecipeUnlockDoTheirWork()
         {
+            game.ToTitle();
             game.EnterWorld();
             if (TX.TxCon == null) TX.AFamily.Add(TX.TxCon = new TX.TXFamily("en"));
             TX.getTX("cl_test_sign").setContent("Old sign");

@@ -111,11 +111,12 @@ namespace nel
             LoadAfter();
         }
 
-        /// <summary>A new game: full player, empty storages and coins, day, no quest, the first map.</summary>
+        /// <summary>A new game: full player, empty storages and coins, cleared named flags, day, no quest, the first map.</summary>
         internal void newGame()
         {
             PlayerNoel.maxhp = PlayerNoel.hp = 150; PlayerNoel.maxmp = PlayerNoel.mp = 100;
             PlayerNoel.newGame();
+            GF.initNamed();
             IMNG.getInventory().clearAllItems(32); IMNG.getInventoryPrecious().clearAllItems(999); IMNG.getInventoryEnhancer().clearAllItems(999);
             CoinStorage.newGame();
             NightCon.clear();
