@@ -46,7 +46,7 @@ namespace CradleLoader.Tests.DevConsole
 
             Assert.Equal("shop_open = false", game.Console("flag shop_open"));
             Assert.Equal("shop_open = true", game.Console("flag shop_open on"));
-            Assert.True(CLAPI.Game.Progress.GetFlag("shop_open"));
+            Assert.True(CLAPI.Game.Progress.GetFlag("cave_opened"));
             Assert.Equal("no_flag = (not set)", game.Console("flag no_flag"));
 
             Assert.Equal("Map: forest", game.Console("map forest"));

@@ -1,7 +1,8 @@
 /* Stand-in for the game's own flow: its scenes (SceneTitle with the title SceneTitleTemp, SceneGame), the title moving from
- * its logo (while the assets load) to its top menu, a new game or a saved one building the world (NelM2DBase with three
- * maps joined by exits, the player, a couple of enemies, storages, night, quests, the game menu), map changes, the save
- * file in the game folder, the world's frame (game menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
+ * its logo (while the assets load) to its top menu, the game's tables (items, enemies, enhancers, skills, a store), a new
+ * game or a saved one building the world (NelM2DBase with three maps joined by exits, the player, a couple of enemies,
+ * storages, night, quests, flags, the game menu), map changes, the save file in the game folder, the world's frame (game
+ * menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +20,7 @@ using evt;
 
 namespace nel
 {
-    internal static class GameScenes
+    internal static partial class GameScenes
     {
 #pragma warning disable CA2255 // the game lists its scenes in the player's build as soon as it loads
         [ModuleInitializer]
@@ -34,7 +35,7 @@ namespace nel
         internal static void LoadData()
         {
             int id = 1;
-            foreach (string key in new[] { "fruit_apple", "fruit_mushroom", "mtr_water", "tool_bomb", "Recipe_cl_food_apple", "Enhancer_hp" })
+            foreach (string key in new[] { "fruit_apple", "fruit_mushroom", "mtr_water", "tool_bomb", "Recipe_cl_food_apple", "Enhancer_hp", "Enhancer_atk", "enhancer_slot" })
             {
                 if (NelItem.GetById(key) == null) NelItem.CreateItemEntry(key, new NelItem(key, 10, 20, 99) { category = key.StartsWith("fruit_") ? NelItem.CATEG.FOOD_EATTABLE : NelItem.CATEG.ETC }, id, false);
                 id++;
@@ -46,6 +47,7 @@ namespace nel
 
     public partial class SceneGame
     {
+
         private NelM2DBase M2D;
 
         /// <summary>Builds the world: a new game, or the save the title chose (COOK.load_file).</summary>
@@ -73,6 +75,19 @@ namespace nel
                 if (!EV.isWaiting) EV.evEnd();
             }
             BGM.runBGM(1f);
+        }
+    }
+
+    internal static partial class GameScenes
+    {
+        /// <summary>The game's tables beside its items, read once: enhancers, skills and a store.</summary>
+        internal static void LoadTables()
+        {
+            if (ENHA.AEh.Count > 0) return;
+            ENHA.AEh.Add(new ENHA.Enhancer("hp", 1));
+            ENHA.AEh.Add(new ENHA.Enhancer("atk", 2));
+            SkillManager.define(new PrSkill("dash", 1), new PrSkill("slide", 2));
+            StoreManager.Get("town_store");
         }
     }
 
@@ -105,18 +120,23 @@ namespace nel
                     Mp.addPoint(Lp);
                 }
             }
+            QUEST.OQuest["q_mushroom"] = new QuestTracker.Quest("q_mushroom", 2);
+            QUEST.OQuest["q_cave"] = new QuestTracker.Quest("q_cave", 3);
             PlayerNoel = new GameObject("noel").AddComponent<PRNoel>();
             PlayerNoel.key = "noel";
             GM = new GameObject("UiGameMenu").AddComponent<UiGameMenu>();
             LoadAfter();
         }
 
-        /// <summary>A new game: full player, empty storages and coins, cleared named flags, day, no quest, the first map.</summary>
+        /// <summary>A new game: full player, empty storages and coins, day, no quest, the flags at their start, the first map.</summary>
         internal void newGame()
         {
+            GF.initted = true;
+            GF.Onamed_b["cave_opened"] = false;
+            GF.Onamed_c["slimes_defeated"] = 0;
+            GF.pvv = 0;
             PlayerNoel.maxhp = PlayerNoel.hp = 150; PlayerNoel.maxmp = PlayerNoel.mp = 100;
             PlayerNoel.newGame();
-            GF.initNamed();
             IMNG.getInventory().clearAllItems(32); IMNG.getInventoryPrecious().clearAllItems(999); IMNG.getInventoryEnhancer().clearAllItems(999);
             CoinStorage.newGame();
             NightCon.clear();
@@ -183,6 +203,8 @@ namespace nel
             return true;
         }
     }
+
+    public partial class SkillManager { internal static void define(params PrSkill[] ASk) { foreach (PrSkill S in ASk) OSkill[S.key] = S; } }
 
     public partial class CoinStorage { internal static void newGame() { foreach (CoinEntry E in AEntry) E.newGame(); } }
 
@@ -266,15 +288,17 @@ namespace nel.title
         public MeshDrawer MdLogo;
         public string[] Atop_categ_keys = { "&&btn_new_game", "&&btn_continue", "&&btn_option", "&&btn_quit" };
         public BtnContainerRadio<aBtn> RTopCateg;
-        public void Start() { initTitleLogo(); BGM.load("title", "bgm_title"); BGM.replace(0f, 0f); }
+        /// <summary>The logo shows while the game loads its assets (its three asset groups, MTRX.loaded bits).</summary>
+        public void Start() { initTitleLogo(); MTRX.loaded = 7; BGM.load("title", "bgm_title"); BGM.replace(0f, 0f); }
 
-        /// <summary>The logo stays while the assets load; then the title shows its top menu.</summary>
+        /// <summary>Once the assets are loaded, the title reads the game's data and shows its top menu.</summary>
         public void Update()
         {
             if (state == STATE.LOGO)
             {
-                if (!MTRX.prepared) { MTRX.loaded = MTRX.loaded * 2 + 1; return; }
+                if (!MTRX.prepared) return;
                 GameScenes.LoadData();
+                GameScenes.LoadTables();
                 changeState(STATE.TITLE);
             }
             if (state == STATE.TITLE) { initTopCateg(); fineTexts(); changeState(STATE.TOP); }
@@ -289,16 +313,23 @@ namespace nel.title
             if (st == STATE.GAME && state != STATE.WAIT_FOR_START_GAME_DESTROY) SceneManager.LoadScene("SceneGame", LoadSceneMode.Additive);
             state = st == STATE.GAME ? STATE.WAIT_FOR_START_GAME_DESTROY : st;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() => MdLogo = new MeshDrawer();
+        [MethodImpl(MethodImplOptions.NoInlining)] public void initTitleLogo() { MdLogo = new MeshDrawer(); writeVersion(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initTopCateg()
         {
             RTopCateg = new BtnContainerRadio<aBtn>();
-            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.title = key; RTopCateg.Add(B); }
+            foreach (string key in Atop_categ_keys) { aBtn B = new GameObject(key).AddComponent<aBtn>(); B.transform.SetParent(transform); B.title = key; RTopCateg.Add(B); }
             RTopCateg.addChangedFn(fnChangedTopCateg);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void fineTexts() { (TxVer ??= new GameObject("TxVer").AddComponent<TextRenderer>()).Txt("ver " + Application.version); }
+        public void fineTexts() => writeVersion();
+
+        /// <summary>The logo and each text refresh write the version line.</summary>
+        private void writeVersion()
+        {
+            if (TxVer == null) { TxVer = new GameObject("TxVer").AddComponent<TextRenderer>(); TxVer.transform.SetParent(transform); }
+            TxVer.Txt("ver " + Application.version);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void languageShift() => fineTexts();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool errorAnnounceBox(bool switch_to_top_state)
