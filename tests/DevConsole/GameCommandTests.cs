@@ -44,8 +44,8 @@ namespace CradleLoader.Tests.DevConsole
             Assert.Equal($"Gold: {gold + 50}", game.Console("money 50"));
             Assert.Equal($"Gold: {gold + 30}", game.Console("money -20"));
 
-            Assert.Equal("shop_open = false", game.Console("flag shop_open"));
-            Assert.Equal("shop_open = true", game.Console("flag shop_open on"));
+            Assert.Equal("cave_opened = false", game.Console("flag cave_opened off"));
+            Assert.Equal("cave_opened = true", game.Console("flag cave_opened on"));
             Assert.True(CLAPI.Game.Progress.GetFlag("cave_opened"));
             Assert.Equal("no_flag = (not set)", game.Console("flag no_flag"));
 
