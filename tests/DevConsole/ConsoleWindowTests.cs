@@ -70,6 +70,11 @@ namespace CradleLoader.Tests.DevConsole
                 Assert.Equal("> echo typed line\ntyped line", Keys((KeyCode.UpArrow, '\0'), (KeyCode.Return, '\0')));
                 UnityEngine.Event.EnqueueText("ech");
                 Assert.StartsWith("> echo", Keys((KeyCode.Tab, '\0'), (KeyCode.Return, '\0')));
+                // An argument completes from the command's own list, a path from the game's types.
+                UnityEngine.Event.EnqueueText("skill SampleMod.D");
+                Assert.StartsWith("> skill SampleMod.Dash\nSampleMod.Dash: ", Keys((KeyCode.Tab, '\0'), (KeyCode.Return, '\0')));
+                UnityEngine.Event.EnqueueText("get XX.LabeledInputField.focus_exist_");
+                Assert.StartsWith("> get XX.LabeledInputField.focus_exist_t\n", Keys((KeyCode.Tab, '\0'), (KeyCode.Return, '\0')));
 
                 // While open, what the game reads from the keys is cleared every frame.
                 XX.IN.KA.mvZ = 1f;
