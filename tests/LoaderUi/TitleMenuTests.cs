@@ -273,7 +273,7 @@ namespace CradleLoader.Tests.LoaderUi
             });
             string output = folder.Start(Notices
                 + "call CradleLoader.Title.CLModWarning.Instance.Confirm\n" + Notices
-                + "set CradleLoader.Title.CLModLoadNotice.Instance.acknowledged true\nset CradleLoader.Infra.UpdateCheck.Available true\n"
+                + "set CradleLoader.Title.CLModLoadNotice.Instance.acknowledged true\nset CradleLoader.Settings.CLSettings.ShowErrorNotice false\nset CradleLoader.Infra.UpdateCheck.Available true\n"
                 + "get CradleLoader.Title.CLUpdateNotice.Instance.Page\n");
             Assert.Contains("| \"-cl_mod_warning\" (Designer)\n| null\n| (done)\n| null\n| \"-cl_mod_load_notice\" (Designer)\n", output.Replace("\r", ""));
             Assert.Contains("| \"-cl_update_notice\" (Designer)", output);
