@@ -81,8 +81,7 @@ namespace CradleLoader.Tests
         /// <summary>The state the preloader wrote in this folder.</summary>
         public ModsState State()
         {
-            Paths.SetGameRoot(Root);
-            return ModStateFile.Read(ModLayout.StateFile);
+            return ModStateFile.Read(Path.Combine(StateDir, "mods-state.xml"));
         }
 
         public ModPackageRecord Package(string id) => State().Packages.Single(p => p.Id == id);
