@@ -66,6 +66,8 @@ namespace CradleLoader.Tests
         public string Start(string input = "", params string[] arguments)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            // The update check's server is pointed at a closed port of this machine: it fails at once, off the network.
+            start.Environment["UNITY_WEBREQUEST_HOSTS"] = Environment.GetEnvironmentVariable("UNITY_WEBREQUEST_HOSTS") ?? "cradleloader.example=127.0.0.1:9";
             start.ArgumentList.Add(HostDll);
             start.ArgumentList.Add(Root);
             foreach (var argument in arguments) start.ArgumentList.Add(argument);

@@ -25,6 +25,8 @@ namespace CradleLoader.Tests
         public LiveGame()
         {
             folder.PackSampleMod();
+            // The update check's server is pointed at a closed port of this machine: it fails at once, off the network.
+            UnityEngine.Networking.UnityWebRequest.HostOverrides.TryAdd("cradleloader.example", "127.0.0.1:9");
             Host = new Host.Game(folder.Root);
             Host.Boot();
             Frames(3);
