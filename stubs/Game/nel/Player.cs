@@ -141,7 +141,7 @@ namespace nel
         public bool manip_multi;
         public PrSkill(string _key, ushort _id) { key = _key; id = _id; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Obtain(bool no_enable = false) { obtained = visible = true; if (!no_enable) enabled = true; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ReleaseObtain() { obtained = enabled = false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ReleaseObtain() { obtained = visible = enabled = false; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Show() => visible = true;
     }
 
