@@ -89,6 +89,16 @@ namespace CradleLoader.Tests.Api
             foreach (var after in new[] { "Harmony patch classes", "[CradleLoader] Mod packages:", "[CLSaveData]", "Update check", "data loaded" })
                 Assert.DoesNotContain(after, log);
         }
+    }
+
+    /// <summary>
+    /// The update check. In the live game's collection, so the setting that sends the manifest's
+    /// host to this machine never reaches the live game's own start.
+    /// </summary>
+    [Collection("live game")]
+    public class UpdateCheckTests
+    {
+        public UpdateCheckTests(LiveGame game) { }
 
         [Fact]
         public void NewerManifestIsAvailableWithItsPageAndTheNotesForTheLocale()
@@ -155,18 +165,11 @@ namespace CradleLoader.Tests.Api
 
             public void Dispose() => listener.Close();
         }
-    }
-
-    /// <summary>The update check's refusals, run in the live game: each leaves Available false.</summary>
-    [Collection("live game")]
-    public class UpdateCheckTests
-    {
-        public UpdateCheckTests(LiveGame game) { }
 
         [Fact]
         public void OlderMalformedOrUnreachableManifestOrTheCheckOffLeavesNoUpdate()
         {
-            using var server = new LoaderJobsTests.ManifestServer("{\"version\":\"1.0.9\"}");
+            using var server = new ManifestServer("{\"version\":\"1.0.9\"}");
             try
             {
                 UnityWebRequest.HostOverrides["cradleloader.example"] = server.Address;
@@ -176,7 +179,7 @@ namespace CradleLoader.Tests.Api
                 CLSettings.CheckForUpdates = false;
                 Check();
                 CLSettings.CheckForUpdates = true;
-                UnityWebRequest.HostOverrides["cradleloader.example"] = "127.0.0.1:" + LoaderJobsTests.ManifestServer.FreePort();
+                UnityWebRequest.HostOverrides["cradleloader.example"] = "127.0.0.1:" + ManifestServer.FreePort();
                 Check();
             }
             finally
