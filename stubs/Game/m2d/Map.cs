@@ -1,6 +1,7 @@
 /* Stand-in for the game's m2d map types: the map base M2DBase (maps by key, current map), maps (Map2d)
  * holding movers, label points and an event container, layers, label points, chip images and their
- * atlas, drawing binders. Plain data; open/close switch modes, nothing is rendered. */
+ * atlas, drawing binders. Plain data; open/close switch modes, a map change carries the player over,
+ * nothing is rendered. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -99,7 +100,7 @@ namespace m2d
         public void open(GameObject Gob, MAPMODE _mode, M2SubMap SubMap)
         {
             mode = _mode == MAPMODE.DESTRUCTED ? MAPMODE.NORMAL : _mode;
-            getEventContainer();
+            prepareContent();
             prepared = point_prepared = true;
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.initAction(true);
         }
@@ -109,7 +110,7 @@ namespace m2d
             foreach (M2LabelPoint Lp in ALp.ToArray()) Lp.closeAction(true);
             mode = MAPMODE.DESTRUCTED;
         }
-        public void prepareBodyByteArray(byte[] body) { Abody = body; prepared = true; }
+        public void prepareBodyByteArray(byte[] body) { Abody = body; prepared = true; readBody(body); }
         public float map2ux(float x) => x * CLEN;
         public float map2uy(float y) => -y * CLEN;
         public float ux2effectScreenx(float ux) => ux;

@@ -20,7 +20,8 @@ namespace nel
         public readonly List<MagicItem> AMg = new List<MagicItem>();
         public MagicItem setMagic(M2MagicCaster Caster, MGKIND kind, MGHIT hit)
         {
-            MagicItem Mg = new MagicItem { Caster = Caster, kind = kind, hittype = hit, id = AMg.Count + 1 };
+            // A bomb kind gets its bomb's memory, which the thrower fills with the item.
+            MagicItem Mg = new MagicItem { Caster = Caster, kind = kind, hittype = hit, id = AMg.Count + 1, Other = kind >= MGKIND.BOMB_SIMPLE && kind <= MGKIND.BOMB_MONEY ? new MgItemBomb.MgBombMem() : null };
             AMg.Add(Mg); return Mg;
         }
     }
@@ -49,7 +50,7 @@ namespace nel
         public void destruct(bool destroy_obj)
         {
             if (curMap != null) { mapClosing(curMap); curMap.close(); curMap = null; }
-            foreach (Component C in new Component[] { PlayerNoel, GM }) if (C != null) UnityEngine.Object.Destroy(C.gameObject);
+            foreach (Component C in new Component[] { PlayerNoel, GM, GM?.BxR }) if (C != null) UnityEngine.Object.Destroy(C.gameObject);
             if (Instance == this) Instance = null;
         }
         public void quitGame(string scene_name) { transferring_game_stopping = true; destruct(true); UnityEngine.SceneManagement.SceneManager.LoadScene(scene_name); }
