@@ -89,13 +89,13 @@ namespace CradleLoader.Tests.Api
             game.ToTitle();
             Expect(rec, "WorldEnded", "MapActionClosed", "MapClosed", "BgmChanged");
             Continue();
-            Assert.Equal(new[] { "MapChanged", "BgmChanged", "MapActionInitialized", "WorldStarted", "PlayerMapReady" }, rec.Names);
+            Rebuilt(rec);
             Assert.True(rec.Last<WorldStartedEventArgs>("WorldStarted").FromSave);
             Assert.Equal(70u, CLAPI.Game.Economy.GetAmount(GameCurrency.Gold));
             game.ToTitle();
             rec.Raised.Clear();
             game.EnterWorld();
-            Assert.Equal(new[] { "MapChanged", "BgmChanged", "MapActionInitialized", "WorldStarted", "PlayerMapReady" }, rec.Names);
+            Rebuilt(rec);
             Assert.Equal(0u, CLAPI.Game.Economy.GetAmount(GameCurrency.Gold));
 
             File.WriteAllText(SaveFile, "not a save");
@@ -103,6 +103,13 @@ namespace CradleLoader.Tests.Api
             rec.Raised.Clear();
             Continue();
             Assert.Equal(0, rec.Last<SaveFailedEventArgs>("SaveFailed").Slot);
+        }
+
+        // Up to WorldStarted only the first map is told (mods may act on the world once it started).
+        private static void Rebuilt(Recorder rec)
+        {
+            Assert.Equal(new[] { "MapChanged", "BgmChanged", "MapActionInitialized", "WorldStarted" }, rec.Names.Take(4));
+            Assert.DoesNotContain(rec.Names, n => n is "MoneyChanged" or "StorageCleared" or "ItemRemoved" or "QuestRemoved" or "SkillChanged" or "EnhancerChanged");
         }
 
         private string SaveFile => Path.Combine(game.Root, "save", "save00.dat");
