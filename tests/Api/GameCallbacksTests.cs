@@ -68,6 +68,7 @@ namespace CradleLoader.Tests.Api
         [Fact]
         public void MapSaveAndWorldCallbacksFollowTheWorldAndARebuildRaisesNothingElse()
         {
+            game.ToTitle();
             game.EnterWorld();
             using var rec = new Recorder();
             var town = CLAPI.Game.World.CurrentMap;
@@ -98,10 +99,12 @@ namespace CradleLoader.Tests.Api
             Rebuilt(rec);
             Assert.Equal(0u, CLAPI.Game.Economy.GetAmount(GameCurrency.Gold));
 
+            var save = File.ReadAllBytes(SaveFile);
             File.WriteAllText(SaveFile, "not a save");
             game.ToTitle();
             rec.Raised.Clear();
             Continue();
+            File.WriteAllBytes(SaveFile, save);
             Assert.Equal(0, rec.Last<SaveFailedEventArgs>("SaveFailed").Slot);
         }
 
