@@ -78,12 +78,8 @@ namespace CradleLoader.Tests
             return Output;
         }
 
-        /// <summary>The state the preloader wrote in this folder.</summary>
-        public ModsState State()
-        {
-            Paths.SetGameRoot(Root);
-            return ModStateFile.Read(ModLayout.StateFile);
-        }
+        /// <summary>The state the preloader wrote in this folder (read without moving this process's game root, which the live game uses).</summary>
+        public ModsState State() => ModStateFile.Read(Path.Combine(StateDir, Path.GetFileName(ModLayout.StateFile)));
 
         public ModPackageRecord Package(string id) => State().Packages.Single(p => p.Id == id);
 
