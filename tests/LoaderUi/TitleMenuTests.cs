@@ -275,12 +275,18 @@ namespace CradleLoader.Tests.LoaderUi
                 + "call CradleLoader.Title.CLModWarning.Instance.Confirm\n" + Notices
                 + "set CradleLoader.Title.CLModLoadNotice.Instance.acknowledged true\nset CradleLoader.Settings.CLSettings.ShowErrorNotice false\nset CradleLoader.Infra.UpdateCheck.Available true\n"
                 + "get CradleLoader.Title.CLUpdateNotice.Instance.Page\n");
-            Assert.Contains("| \"-cl_mod_warning\" (Designer)\n| null\n| (done)\n| null\n| \"-cl_mod_load_notice\" (Designer)\n", output.Replace("\r", ""));
+            Assert.Contains("| \"-cl_mod_warning\" (Designer)\n| null\n| (done)\n| null\n| \"-cl_mod_load_notice\" (Designer)\n", ConsoleOf(output));
             Assert.Contains("| \"-cl_update_notice\" (Designer)", output);
             Assert.Contains("ModEnvironmentWarningAcknowledged = true", File.ReadAllText(Path.Combine(folder.Root, "BepInEx", "config", "CradleLoader", "_cl_notice.cfg")), System.StringComparison.OrdinalIgnoreCase);
 
             output = folder.Start(Notices);
-            Assert.Contains("| null\n| \"-cl_mod_load_notice\" (Designer)\n", output.Replace("\r", ""));
+            Assert.Contains("| null\n| \"-cl_mod_load_notice\" (Designer)\n", ConsoleOf(output));
+        }
+
+        // The console's lines alone: log lines of the start may fall between them.
+        private static string ConsoleOf(string output)
+        {
+            return string.Concat(output.Replace("\r", "").Split('\n').Where(l => l.StartsWith("| ")).Select(l => l + "\n"));
         }
     }
 
