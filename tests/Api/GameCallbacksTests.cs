@@ -188,6 +188,7 @@ namespace CradleLoader.Tests.Api
             XX.IN.cancel_pd = false;
             Expect(rec, "GameMenuOpened", "GameMenuClosed");
 
+            var language = XX.TX.TxCon;
             foreach (var family in new[] { "en", "ja" })
                 if (XX.TX.getFamilyByName(family) == null) XX.TX.AFamily.Add(new XX.TX.TXFamily(family));
             XX.TX.changeFamily("en");
@@ -195,6 +196,8 @@ namespace CradleLoader.Tests.Api
             XX.TX.changeFamily("ja");
             Assert.Equal(("en", "ja"), (rec.Last<LocaleChangedEventArgs>("LocaleChanged").Previous, rec.Last<LocaleChangedEventArgs>("LocaleChanged").Current));
             Expect(rec, "LocaleChanged");
+            // The shared game goes back to the language it had.
+            XX.TX.TxCon = language;
 
             XX.IN.KA.mvLA = 1f;
             XX.IN.KA.updatePressing();

@@ -158,8 +158,9 @@ namespace CradleLoader.Tests.Api
                     catch (Exception) { return; }
                     lock (Requested) Requested.Add(context.Request.Url.AbsolutePath);
                     var body = Encoding.UTF8.GetBytes(Manifest);
-                    context.Response.OutputStream.Write(body);
-                    context.Response.Close();
+                    // A client that has gone (a start that already quit) must not end the test run.
+                    try { context.Response.OutputStream.Write(body); context.Response.Close(); }
+                    catch (Exception) { }
                 }
             }
 

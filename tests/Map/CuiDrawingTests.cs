@@ -29,6 +29,7 @@ namespace CradleLoader.Tests.Map
             if (MTRX.loaded != 7) { MTRX.loaded = 7; game.Frames(1); }
             foreach (string key in new[] { "ja", "en" })
                 if (TX.getFamilyByName(key) == null) TX.AFamily.Add(new TX.TXFamily(key));
+            var language = TX.TxCon;
             if (TX.getCurrentFamily() == null) { TX.changeFamily("ja"); game.Frames(1); }
             var window = MapJobsTests.Sample("SampleWindow");
             Assert.True(UIAPI.Cui.IsRegistered("sample_window"));
@@ -65,6 +66,8 @@ namespace CradleLoader.Tests.Map
             Assert.Equal(CUIState.Destroyed, runtime.State);
             Assert.False(UIAPI.Cui.IsRegistered("sample_window"));
             model.GetType().GetProperty("Greeting").SetValue(model, "hello");
+            // The shared game goes back to the language it had.
+            TX.TxCon = language;
         }
 
         [Fact]
