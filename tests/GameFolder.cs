@@ -62,13 +62,16 @@ namespace CradleLoader.Tests
             return Pack("sample.cmod", files);
         }
 
+        /// <summary>The host this folder's starts run: the repository's build unless a test gives another.</summary>
+        public string Host { get; init; } = HostDll;
+
         /// <summary>Starts the game, feeds it the lines, and returns everything it printed once it quits.</summary>
         public string Start(string input = "", params string[] arguments)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             // The update check's server is pointed at a closed port of this machine: it fails at once, off the network.
             start.Environment["UNITY_WEBREQUEST_HOSTS"] = Environment.GetEnvironmentVariable("UNITY_WEBREQUEST_HOSTS") ?? "cradleloader.example=127.0.0.1:9";
-            start.ArgumentList.Add(HostDll);
+            start.ArgumentList.Add(Host);
             start.ArgumentList.Add(Root);
             foreach (var argument in arguments) start.ArgumentList.Add(argument);
             using var process = Process.Start(start);

@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -88,6 +89,46 @@ namespace CradleLoader.Tests.Api
             Assert.Contains("| false\n| (done)\n| true", log.Replace("\r", ""));
             foreach (var after in new[] { "Harmony patch classes", "[CradleLoader] Mod packages:", "[CLSaveData]", "Update check", "data loaded" })
                 Assert.DoesNotContain(after, log);
+        }
+
+        [Fact]
+        public void AnUnstampedBuildWarnsAndLoads()
+        {
+            // The loader built without its game-version stamp, from a copy of the sources, so this
+            // tree's own build stays as it is.
+            var copy = Directory.CreateTempSubdirectory("cl-unstamped-").FullName;
+            try
+            {
+                foreach (var part in new[] { "001_CradleLoader", "002_CradleLoader", "stubs" })
+                    CopySources(Path.Combine(GameFolder.Repo, part), Path.Combine(copy, part));
+                File.Copy(Path.Combine(GameFolder.Repo, "Directory.Build.props"), Path.Combine(copy, "Directory.Build.props"));
+                var build = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+                foreach (var argument in new[] { "build", Path.Combine(copy, "stubs", "Host", "Host.csproj"), "-p:StampGameVersion=false" }) build.ArgumentList.Add(argument);
+                using (var process = Process.Start(build))
+                {
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    Assert.True(process.ExitCode == 0, output);
+                }
+                var here = new DirectoryInfo(AppContext.BaseDirectory);
+                using var game = new GameFolder { Host = Path.Combine(copy, "stubs", "Host", "bin", "Debug", here.Name, "Host.dll") };
+                game.PackSampleMod();
+
+                var log = game.Start("mods\n");
+
+                Assert.Contains("[CradleLoader] Could not verify the game version (built for ?, running 0.31a).", log);
+                Assert.Contains("Harmony patch classes, 0 failed.", log);
+                Assert.Contains("|   sample 1.0.0  Sample  [Loaded]", log);
+            }
+            finally { Directory.Delete(copy, true); }
+        }
+
+        private static void CopySources(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from))
+                if (Path.GetFileName(dir) is not ("bin" or "obj")) CopySources(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
     }
 
