@@ -1,7 +1,8 @@
 /*
  * The CUI and drawing jobs on the live game: the sample mod's auto-registered window shows,
  * follows its bound view model (a list change rebuilding it once a frame), rebuilds when the game's language changes, hides and closes; a
- * drawing surface paints its path, image and text nodes and follows its anchor each LateUpdate;
+ * drawing surface paints its path, image and text nodes and follows its anchor each LateUpdate,
+ * and a node hides, fades, moves and draws another part of its image in what it submits;
  * a custom-drawn control draws into its block and hides when its panel scrolls it out of view.
  */
 using System.Linq;
@@ -102,6 +103,34 @@ namespace CradleLoader.Tests.Map
             Object.Destroy(anchor);
             game.Frames(2);
             Assert.True(surface.IsDisposed);
+        }
+
+        [Fact]
+        public void NodeHidesFadesMovesAndSwitchesItsImageSourceInWhatItSubmitsAndTheSurfaceCountsIt()
+        {
+            var surface = DrawingAPI.CreateSurface(new DrawingSurfaceOptions { Space = DrawSpace.Screen, Plane = DrawPlane.Hud, DebugName = "moves" });
+            surface.Add(c => c.Path(new[] { new DrawPoint(0, 0), new DrawPoint(10, 0) }, 1f, 0xFFFFFFFF));
+            DrawNode node = surface.Add(c =>
+            {
+                c.Image(new DrawImage(new Texture2D(256, 128)), new DrawRect(0, 8, 8, 0));
+                c.Text("hi", new DrawPoint(0, 0));
+            });
+            game.Frames(1);
+            Assert.Equal((8, 4, 1), surface.Stats);
+
+            GameObject gob = ((ScreenImageSlot)node.Render.Images[0]).Gob;
+            Mesh mesh = gob.GetComponent<MeshFilter>().sharedMesh;
+            node.SetVisible(false);
+            Assert.False(gob.activeSelf);
+            node.SetOpacity(0.5f);
+            Assert.Equal(127, mesh.colors32[0].a);
+            Assert.Equal(0.5f, node.Render.Texts[0].Entry.Renderer.alpha);
+            node.SetTransform(new DrawTransform(new DrawPoint(DrawNodeGeometry.PixelsPerUnit, 0), 0f, 2f, 2f));
+            Assert.Equal((1f, 2f), (gob.transform.localPosition.x, gob.transform.localScale.x));
+            Assert.True(node.SetImageSource(0, new DrawRect(64, 64, 128, 0)));
+            Assert.Equal((0.25f, 0.5f), (mesh.uv[0].x, mesh.uv[1].y));
+            Assert.False(node.SetImageSource(1, new DrawRect(0, 1, 1, 0)));
+            surface.Dispose();
         }
 
         private sealed class Box : ICuiCustomControl

@@ -4,7 +4,7 @@
  * its depth just in front of that transform so it shows over the window it sits in. LateUpdate,
  * called by the registry, first follows, then repaints the nodes invalidated since the last frame
  * and relayouts the backend once when any was repainted. A followed transform that is destroyed
- * disposes the surface.
+ * disposes the surface. Stats sums what the nodes hold since their last paint.
  */
 using System;
 using System.Collections.Generic;
@@ -56,6 +56,21 @@ namespace CradleLoader.Drawing {
         /// <summary>The nodes back to front: the order they were added in.</summary>
         public IReadOnlyList<DrawNode> DrawOrder {
             get { return nodes; }
+        }
+
+        /// <summary>
+        /// The vertices and triangles of the nodes' shapes and image quads, and their texts.
+        /// </summary>
+        public (int Vertices, int Triangles, int Texts) Stats {
+            get {
+                int vertices = 0;
+                int triangles = 0;
+                int texts = 0;
+                foreach (DrawNode node in nodes) {
+                    node.Render.AddStats(ref vertices, ref triangles, ref texts);
+                }
+                return (vertices, triangles, texts);
+            }
         }
 
         /// <summary>Whether the surface's depth was pinned by following a transform.</summary>

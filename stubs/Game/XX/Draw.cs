@@ -1,4 +1,6 @@
-/* Stand-in for the game's XX drawing types: MeshDrawer (vertex/triangle counts and colours), C32 colour
+/* Stand-in for the game's XX drawing types: MeshDrawer (vertex/triangle counts, the vertices' positions, uvs and
+ * colours, which updateForMeshRenderer writes into the mesh it was made with; a copied drawer's colours are
+ * multiplied by Col), C32 colour
  * helper, MImage, fonts, text and mesh renderer components, effect items, the electric trace drawer.
  * They keep state and draw nothing. */
 using System;
@@ -36,18 +38,35 @@ namespace XX
         public bool draw_gl_only;
         public Material Mtr;
         private int vertices, tris;
-        public MeshDrawer(Mesh Ms = null, int vertex_max = 4, int tri_max = 6) { }
+        private readonly Mesh Ms;
+        private readonly List<Vector3> APos = new List<Vector3>();
+        private readonly List<Vector2> AUv = new List<Vector2>();
+        private readonly List<Color32> ACol = new List<Color32>();
+        public MeshDrawer(Mesh Ms = null, int vertex_max = 4, int tri_max = 6) { this.Ms = Ms; }
         public bool exist_content => vertices > 0;
         public int getVertexMax() => vertices;
         public int getTriMax() => tris;
-        public MeshDrawer clear(bool clear_color = true) { vertices = tris = 0; return this; }
+        public MeshDrawer clear(bool clear_color = true) { vertices = tris = 0; APos.Clear(); AUv.Clear(); ACol.Clear(); return this; }
         public MeshDrawer Identity() => this;
-        public MeshDrawer Pos(float x, float y, C32 C = null) { vertices++; return this; }
-        public MeshDrawer PosUv(float x, float y, float u, float v, C32 C = null) { vertices++; return this; }
+        public MeshDrawer Pos(float x, float y, C32 C = null) => PosUv(x, y, 0f, 0f, C);
+        public MeshDrawer PosUv(float x, float y, float u, float v, C32 C = null)
+        {
+            vertices++; APos.Add(new Vector3(x, y, base_z)); AUv.Add(new Vector2(u, v)); ACol.Add(C != null ? C.C : Col);
+            return this;
+        }
         public MeshDrawer Tri(int a, int b, int c, bool fix_index = false, bool no_reverse = false) { tris += 3; return this; }
         public MeshDrawer RotaTempMeshDrawer(float x, float y, float sx, float sy, float rot, MeshDrawer Src, bool a, bool b, int v0, int v1, int t0, int t1)
         {
-            if (Src != null) { vertices += Src.vertices; tris += Src.tris; }
+            if (Src == null) return this;
+            float cos = Mathf.Cos(rot), sin = Mathf.Sin(rot);
+            Color32 K = Col;
+            for (int i = 0; i < Src.APos.Count; i++)
+            {
+                Vector3 P = Src.APos[i]; Color32 C = Src.ACol[i];
+                Col = new Color32((byte)(C.r * K.r / 255), (byte)(C.g * K.g / 255), (byte)(C.b * K.b / 255), (byte)(C.a * K.a / 255));
+                PosUv(x + (P.x * cos - P.y * sin) * sx, y + (P.x * sin + P.y * cos) * sy, Src.AUv[i].x, Src.AUv[i].y);
+            }
+            Col = K; tris += Src.tris;
             return this;
         }
         public MeshDrawer RotaPF(float x, float y, float sx, float sy, float rot, PxlFrame F, bool flip = false, bool a = false, bool b = false, uint mask = uint.MaxValue)
@@ -56,7 +75,10 @@ namespace XX
             return this;
         }
         public void setMaterial(Material M, bool b = false) => Mtr = M;
-        public void updateForMeshRenderer(bool b = false) { }
+        public void updateForMeshRenderer(bool b = false)
+        {
+            if (Ms != null) { Ms.vertices = APos.ToArray(); Ms.uv = AUv.ToArray(); Ms.colors32 = ACol.ToArray(); }
+        }
         public void destruct() => clear();
     }
 
@@ -92,8 +114,9 @@ namespace XX
         public void BaseZ(float z) => base_z = z;
         public MeshDrawer Make(Material M)
         {
-            MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M);
+            Mesh Ms = new Mesh(); MeshDrawer Md = new MeshDrawer(Ms); Md.setMaterial(M);
             GameObject g = new GameObject("mesh" + Gobs.Count); g.transform.SetParent(transform, false);
+            g.AddComponent<MeshFilter>().sharedMesh = Ms;
             Gobs[Md] = g;
             return Md;
         }
