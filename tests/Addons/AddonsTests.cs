@@ -1,7 +1,8 @@
 /*
  * The sample mod's add-on documents (Package/Data/Addons/*.citem, *.cskill) in the booted game:
- * each item kind a game item with its icon, price, stack limit and category; a food eaten, a
- * grenade thrown and a staff equipped through the game's own calls reach the mod's callbacks;
+ * each item kind a game item with its name, icon, price, stack limit and category; a food eaten, a
+ * grenade thrown and a staff equipped through the game's own calls reach the mod's callbacks; a
+ * chest used gives a prize drawn by weight and a plain item used heals and calls OnUse;
  * add-on ids resolve in "give" and Game.Items.Find; skills learned, turned on and triggered by
  * their keys, and kept out of the game's skill save.
  */
@@ -37,7 +38,7 @@ namespace CradleLoader.Tests.Addons
         {
             // A world stands on the game's loaded data, add-on items included.
             game.EnterWorld();
-            Assert.Equal(new[] { "SampleMod.Bomb", "SampleMod.Cake", "sample.berry", "sample.box", "sample.wand" },
+            Assert.Equal(new[] { "SampleMod.Bomb", "SampleMod.Cake", "SampleMod.Potion", "sample.berry", "sample.box", "sample.crate", "sample.wand" },
                 CLAddonsAPI.Catalog.Items.Select(i => i.Item.Id).OrderBy(id => id, StringComparer.Ordinal));
             Assert.Contains(ErrorLog.Entries, e => e.Message.Contains("broken.citem of sample was not loaded"));
 
@@ -91,6 +92,48 @@ namespace CradleLoader.Tests.Addons
             Assert.Equal(before + 1, Field<int>("SampleMod.Bomb", "Explosions"));
             var explosion = Field<IGrenadeExplosion>("SampleMod.Bomb", "Last");
             Assert.Equal(("SampleMod.Bomb", 2, 3f), (explosion.ItemId, explosion.Grade, explosion.Radius));
+        }
+
+        [Fact]
+        public void PlainItemUsedHealsByItsGradeAndCallsOnUse()
+        {
+            game.EnterWorld();
+            var player = GameBinding.Player;
+            var used = Field<int>("SampleMod.Potion", "Used");
+            Assert.Contains("SampleMod.Potion  (cl_item_SampleMod.Potion)  Sample potion", game.Console("items potion"));
+            (player.hp, player.mp) = (50, 50);
+
+            // The game turns down a use of an item the player has none of: no effect, no callback.
+            Assert.Equal("Use cl_item_SampleMod.Potion → 0 (nothing happened / rejected)", game.Console("use SampleMod.Potion 2"));
+            Assert.Equal((50, 50, used), (player.hp, player.mp, Field<int>("SampleMod.Potion", "Used")));
+            game.Console("give SampleMod.Potion 1 2");
+            Assert.Equal("Use cl_item_SampleMod.Potion → 1", game.Console("use SampleMod.Potion 2"));
+
+            // Grade 2 of GradeMultiplier 2 is 1.5 times HP 40 and MP 10.
+            Assert.Equal((110, 65, used + 1), (player.hp, player.mp, Field<int>("SampleMod.Potion", "Used")));
+            Assert.Equal(("SampleMod.Potion", 2), (Field<IItemUsed>("SampleMod.Potion", "Last").ItemId, Field<IItemUsed>("SampleMod.Potion", "Last").Grade));
+            player.cureFull(false);
+        }
+
+        [Fact]
+        public void ChestUsedUpGivesOnePrizeDrawnByWeight()
+        {
+            game.EnterWorld();
+            var inventory = GameBinding.Inventory;
+            var (berry, apple, potion) = (NelItem.GetById("cl_item_sample.berry"), NelItem.GetById("fruit_apple"), NelItem.GetById("cl_item_SampleMod.Potion"));
+            var crate = NelItem.GetById("cl_item_sample.crate");
+            Assert.Equal(new Color32(0x80, 0x40, 0xC0, 0xFF), crate.SpecificColor);
+            Assert.Contains(ErrorLog.Entries, e => e.Message.Contains("Chest sample.crate of sample has a prize naming no item: 'sample.nothing'"));
+            game.Console("take sample.berry 99; take fruit_apple 99; take SampleMod.Potion 99; give sample.box; give sample.crate 200");
+
+            game.Console("use sample.box");
+            Assert.Equal(3, inventory.getCount(berry));
+            game.Console(string.Join("; ", Enumerable.Repeat("use sample.crate", 200)));
+
+            // Apples weigh 3 against the potion's 1; each draw gives two apples of grade 1 or one potion.
+            var (apples, potions) = (inventory.getCount(apple, 1) / 2, inventory.getCount(potion));
+            Assert.Equal((0, 0, 200), (inventory.getCount(crate), inventory.getCount(NelItem.GetById("cl_item_sample.box")), apples + potions));
+            Assert.InRange(potions, 25, 75);
         }
 
         [Fact]

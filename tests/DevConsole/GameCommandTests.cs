@@ -27,8 +27,8 @@ namespace CradleLoader.Tests.DevConsole
             Assert.Equal("The player has no fruit_mushroom.", game.Console("take fruit_mushroom"));
 
             // An Addons id names its game item.
-            Assert.Equal("Got 1× cl_item_sample.berry (cl_item_sample.berry)", game.Console("give sample.berry"));
-            Assert.Contains("  sample.berry  (cl_item_sample.berry)  cl_item_sample.berry  ×", game.Console("items berry"));
+            Assert.Equal("Got 1× Sample berry (cl_item_sample.berry)", game.Console("give sample.berry"));
+            Assert.Contains("  sample.berry  (cl_item_sample.berry)  Sample berry  ×", game.Console("items berry"));
         }
 
         [Fact]
@@ -59,7 +59,7 @@ namespace CradleLoader.Tests.DevConsole
         {
             game.EnterWorld();
             var addons = game.Console("addons");
-            Assert.Contains("Items:\n  sample.berry  cl_item_sample.berry", addons);
+            Assert.Contains("Items:\n  sample.berry  Sample berry", addons);
             Assert.Contains("Skills:\n  SampleMod.Dash  from sample.berry (ConsumeOwnerItem)", addons);
 
             Assert.Equal("SampleMod.Dash: not learned, key Z + D", game.Console("skill SampleMod.Dash Forget"));

@@ -30,6 +30,18 @@ namespace SampleMod
         }
     }
 
+    public static class Potion
+    {
+        public static int Used;
+        public static IItemUsed Last;
+
+        public static void OnUse(IItemUsed used)
+        {
+            Used++;
+            Last = used;
+        }
+    }
+
     public static class Dash
     {
         public static int Enabled, Triggered;

@@ -7,7 +7,7 @@
  * the document's Id; the callback is that type's method of the callback's name.
  * The game items are made later, just before the game builds its recipe table (RCP.initScript), by
  * when its item table exists and recipes can name add-on items: each item gets its game entry,
- * icon, and the food, grenade or staff adapter of its kind.
+ * name and description, icon, and the food, grenade, staff, chest or plain item adapter of its kind.
  */
 using System;
 using System.Collections.Generic;
@@ -91,7 +91,7 @@ namespace CradleLoader.Addons
         }
 
         /// <summary>
-        /// Makes or finds the game item of every add-on item, sets its category, colour and icon,
+        /// Makes or finds the game item of every add-on item, sets its texts, category, colour and icon,
         /// and hands it to the adapter of its kind. Does nothing before the catalog or the game's
         /// item table exists; one item's failure is reported and the rest go on.
         /// </summary>
@@ -112,6 +112,10 @@ namespace CradleLoader.Addons
             string key = registration.NativeKey;
             NelItem item = NelItem.GetById(key, true)
                 ?? NelItem.CreateItemEntry(key, new NelItem(key, 0, definition.Price, definition.StackLimit), 65535, false);
+            // The texts of NameKey and DescriptionKey, read when shown as the game reads its own
+            // items' texts; a key without a text shows as written, and no name shows the key.
+            item.FnGetName = (Itm, grade, count) => TextOf(definition.NameKey) ?? Itm.key;
+            item.FnGetDesc = (Itm, grade, count) => TextOf(definition.DescriptionKey) ?? "";
             // Category is a NelItem.CATEG name in any case; another name keeps the game's default.
             if (FEnum<NelItem.CATEG>.TryParse(definition.Category, out NelItem.CATEG category, true, false))
                 item.category = category;
@@ -130,7 +134,18 @@ namespace CradleLoader.Addons
                 case AddonItemKind.Staff:
                     AliceStaffAdapter.Register(item, definition);
                     break;
+                case AddonItemKind.Chest:
+                    AliceChestAdapter.Register(item, definition);
+                    break;
+                case AddonItemKind.Item:
+                    AliceItemUseAdapter.Register(item, definition);
+                    break;
             }
+        }
+
+        private static string TextOf(string key)
+        {
+            return string.IsNullOrEmpty(key) ? null : CLAPI.Localization.Get(key) ?? key;
         }
 
         private static void Claim(HashSet<string> ids, string id)

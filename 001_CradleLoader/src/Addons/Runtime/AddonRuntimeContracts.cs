@@ -1,7 +1,7 @@
 /*
  * The contracts between the add-on runtime and the game adapters: the obtained and enabled state
- * of plugins and skills, what a food's eat and a grenade's explosion report to the mod's callback,
- * and the operations a stat modifier may apply.
+ * of plugins and skills, what a food's eat, a grenade's explosion and an item's use report to the
+ * mod's callback, and the operations a stat modifier may apply.
  */
 namespace CradleLoader.Addons.Runtime;
 
@@ -46,6 +46,14 @@ public interface IGrenadeExplosion
     float Y { get; }
 
     float Radius { get; }
+}
+
+/// <summary>One use of an add-on plain item or chest by the player.</summary>
+public interface IItemUsed
+{
+    string ItemId { get; }
+
+    int Grade { get; }
 }
 
 /// <summary>
