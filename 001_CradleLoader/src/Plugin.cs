@@ -132,6 +132,7 @@ public class Plugin : BaseUnityPlugin {
         Step(API.GameSessionRuntime.Pump, "GameSessionRuntime.Pump");
         Step(Magic.MagicModule.Update, "Magic.Update");
         Step(Map.MapModule.Update, "Map.Update");
+        Step(Res.Runtime.ResRuntime.Pump, "Res.Pump");
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 /*
  * Res and Magic as the booted plugin serves them: the sample package's textures through CLAPI.Res
- * (a path leaving the mount refused, a missing file reported), a Pxls character's frames written
+ * (a path leaving the mount refused, a missing file reported), its .pxls character read over frames
+ * (and a missing, an outside and a broken one faulting), a Pxls character's frames written
  * into the game's frame table and put back, magic names the AI casts by, and scripted waits the
  * per-frame Magic step settles.
  */
@@ -12,6 +13,7 @@ using CradleLoader.Magic;
 using CradleLoader.Magic.Game;
 using CradleLoader.Magic.Runtime;
 using CradleLoader.Res.Pxls;
+using CradleLoader.Settings;
 using PixelLiner;
 using Xunit;
 
@@ -38,6 +40,39 @@ namespace CradleLoader.Tests.Addons
             Assert.Throws<UnauthorizedAccessException>(() => resources.Texture("../About/About.xml"));
             var missing = Assert.Throws<FileNotFoundException>(() => resources.Texture("icons/none.png"));
             Assert.Contains("sample:icons/none.png", missing.Message);
+        }
+
+        [Fact]
+        public void ModPxlsLoadsOverFramesWithinTheBudgetOrFaultsWithItsCause()
+        {
+            var package = CLAPI.Modules.Packages.Single(p => p.Id == "sample");
+            var resources = CLAPI.Res.For("sample").Mount(package.ResDirectory, 0);
+            float budget = CLSettings.ResFrameBudgetMilliseconds;
+            // Under no budget the pump takes one step a frame: the file, then one record a frame.
+            CLSettings.ResFrameBudgetMilliseconds = 0f;
+            try
+            {
+                var golem = resources.Pxls("chars/golem.pxls", FrameNamePolicy.Prefixed, "t_");
+                var faults = new[] { "chars/none.pxls", "../About/About.xml", "chars/broken.pxls" }.Select(p => resources.Pxls(p, FrameNamePolicy.None)).ToArray();
+                game.Frames(3);
+                Assert.False(golem.IsReady);
+                game.Until(() => golem.IsReady && faults.All(f => f.Error != null), "the pxls loads");
+                PxlPose wave = golem.GetPose("wave");
+                Assert.Equal(2, wave.getSequence(0).getFrame(0).ALay.Length);
+                Assert.Equal(32, golem.Image.width);
+                Assert.Same(golem.GetPose("stand").getSequence(0).getFrame(1), XX.MTRX.getPF("t_stand.1"));
+                Assert.Same(wave.getSequence(0).getFrame(0), XX.MTRX.getPF("t_wave0"));
+                golem.Release();
+                Assert.Null(XX.MTRX.getPF("t_wave0"));
+
+                Assert.Contains("sample:chars/none.pxls", Assert.IsType<FileNotFoundException>(faults[0].Error).Message);
+                Assert.IsType<UnauthorizedAccessException>(faults[1].Error);
+                Assert.Contains("line 3: a frame outside a sequence", Assert.IsType<InvalidDataException>(faults[2].Error).Message);
+            }
+            finally
+            {
+                CLSettings.ResFrameBudgetMilliseconds = budget;
+            }
         }
 
         [Fact]

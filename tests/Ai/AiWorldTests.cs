@@ -288,6 +288,9 @@ namespace CradleLoader.Tests.Ai
                     Assert.Equal(faction, npc.DefaultFaction);
                     npc.SetVisible(true);
                     Assert.All(renderers, r => Assert.True(r.enabled));
+                    // A mod's body carries the character its .pxls loads into.
+                    if (npc.Character is CLCnpcBody body)
+                        game.Until(() => body.CharacterResource.GetPose("stand") != null, id + "'s character");
                 }
                 finally
                 {

@@ -4,7 +4,7 @@
  * carries goto/jump_at lines; its picture of a mod image is shown under an id kept in
  * map-images.txt; its map events and MapScripts.On handlers run on entering, standing and
  * checking, and a binding to a missing point is warned about; its map element is made for its
- * point with its parameters and hooks; a map replacement is what the game reads, the highest
+ * point with its parameters and hooks, and plays and draws a pose of the mod's .pxls; a map replacement is what the game reads, the highest
  * priority winning, until disposed.
  */
 using System;
@@ -128,6 +128,20 @@ namespace CradleLoader.Tests.Map
             Assert.Equal(left + 1, Count("Left"));
             Go("sample_field", "start");
             Assert.Equal(entered + 1, Count("Entered"));
+            Home();
+        }
+
+        [Fact]
+        public void MapElementPlaysAndDrawsAPoseOfItsModsPxls()
+        {
+            Map2d field = Go("sample_field", "start");
+            var element = (CradleLoader.Map.Elements.MapElement)MapJobsTests.Sample("Lantern").GetField("Last").GetValue(null);
+            game.Until(() => element.IsPoseFinished, "the lantern's wave pose played");
+            var effect = new EffectItem();
+            ((M2LabelPointEffect)field.getPoint("Lantern_a")).fnDrawOnEffect(effect, new M2DrawBinder());
+            MeshDrawer mesh = effect.AMesh.Single();
+            Assert.Equal(32, mesh.Mtr.mainTexture.width);
+            Assert.Equal(8, mesh.getVertexMax());
             Home();
         }
 

@@ -1,10 +1,9 @@
 /*
  * The sample mod's custom NPCs: a [CnpcAutoRegistration] class declaring one NPC that runs the
  * mod's embedded behaviour (Ai/sample.guard.cai) in a faction of its own, and one under an id the
- * loader keeps for itself.
+ * loader keeps for itself, both with the golem character of the package's Res/.
  */
-using System;
-using System.Reflection;
+using CradleLoader;
 using CradleLoader.AI.Registration;
 using CradleLoader.Res.Pxls;
 
@@ -19,9 +18,11 @@ namespace SampleMod
             context.Register(new CnpcDefinition("shadow.noel"), Golem);
         }
 
-        // The loader hands mods no way to make a character handle yet, so the sample makes its own.
-        private static PxlsCharacterHandle Golem() =>
-            (PxlsCharacterHandle)Activator.CreateInstance(typeof(PxlsCharacterHandle), BindingFlags.Instance | BindingFlags.NonPublic,
-                null, new object[] { new ResourceId("sample", "chars/golem.pxls") }, null);
+        private static PxlsCharacterHandle golem;
+
+        // One handle for every golem body and the lantern: the package's Res/chars/golem.pxls, its
+        // frames in the game's table as sample_<frame>.
+        internal static PxlsCharacterHandle Golem() => golem ??= CLAPI.Res.For("sample")
+            .Mount(CLAPI.Paths.DefaultResRootOf(typeof(SampleNpcs).Assembly), 0).Pxls("chars/golem.pxls", FrameNamePolicy.Prefixed, "sample_");
     }
 }

@@ -2,7 +2,7 @@
  * The sample mod's maps and windows: two .cmap maps joined by a .cmapc link file (an edge exit
  * both ways, a door one way, and a link to a map nobody has), a map whose XML does not parse, map
  * events on the field's label points, a map of no width, a map element class with parameters and two whose prefixes
- * are refused, and a CUI window registered by attribute with a bound label and list.
+ * are refused (the first shows the golem's wave pose), and a CUI window registered by attribute with a bound label and list.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -92,7 +92,7 @@ namespace SampleMod
         [CLElementParam("color")] public string Color { get; set; }
         [CLElementParam("level")] public int Level { get; set; }
 
-        protected override void OnEnter() { Entered++; Last = this; }
+        protected override void OnEnter() { Entered++; Last = this; SetAppearance(SampleNpcs.Golem(), "wave", false); }
         protected override void OnLeave() => Left++;
         protected override void OnPlayerEnter() => PlayerEntered++;
     }

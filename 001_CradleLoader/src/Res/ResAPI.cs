@@ -2,13 +2,16 @@
  * The mod-facing entry of Res. For names the owner of a set of mounts; Mount adds a folder to it
  * and returns it, and Texture looks a path up through the mounts, highest priority first, loading
  * the first file found. Every path is checked with PathSandbox against its mount root, so a path
- * that leaves the root is refused rather than read. Failures throw; nothing is read on a later
- * frame.
+ * that leaves the root is refused rather than read. Texture loads at once and throws on failure;
+ * Pxls returns a handle at once and loads the character on later frames through ResRuntime's pump,
+ * settling the handle with its failure or its frames.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using CradleLoader.Res.Mounts;
+using CradleLoader.Res.Pxls;
+using CradleLoader.Res.Runtime;
 using UnityEngine;
 
 namespace CradleLoader.Res
@@ -70,23 +73,46 @@ namespace CradleLoader.Res
         public IResourceLease<Texture2D> Texture(string path)
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException("A path is required.", nameof(path));
-            var id = new Pxls.ResourceId(Owner, path);
+            var id = new ResourceId(Owner, path);
+            string full = Locate(id);
+            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false) { name = id.ToString() };
+            if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(full)))
+            {
+                UnityEngine.Object.Destroy(texture);
+                throw new InvalidDataException(id + ": " + full + " is not a PNG or JPEG image.");
+            }
+            return new Lease<Texture2D>(texture, UnityEngine.Object.Destroy);
+        }
+
+        /// <summary>
+        /// A handle to the .pxls character at <paramref name="path"/>, read on the frames after this
+        /// call by the game's own loader; once read, its frames go into the game's frame table
+        /// under <paramref name="policy"/> and <paramref name="prefix"/>. The handle faults, with
+        /// the cause, when the path leaves a root, when no mount holds the file, or when the file
+        /// does not parse.
+        /// </summary>
+        public PxlsCharacterHandle Pxls(string path, FrameNamePolicy policy, string prefix = "")
+        {
+            if (string.IsNullOrEmpty(path)) throw new ArgumentException("A path is required.", nameof(path));
+            var handle = new PxlsCharacterHandle(new ResourceId(Owner, path));
+            ResRuntime.Enqueue(new PxlsLoad(this, handle, policy, prefix).Step);
+            return handle;
+        }
+
+        /// <summary>
+        /// The full path of the first mount holding <paramref name="id"/>'s file. Throws when the
+        /// path leaves a root or when no mount holds the file.
+        /// </summary>
+        internal string Locate(ResourceId id)
+        {
             foreach (KeyValuePair<string, int> mount in mounts)
             {
-                string full = PathSandbox.Sanitize(mount.Key, Path.Combine(mount.Key, path));
+                string full = PathSandbox.Sanitize(mount.Key, Path.Combine(mount.Key, id.Path));
                 if (full == null)
                     throw new UnauthorizedAccessException(id + ": the path leaves the mounted folder " + mount.Key + ".");
-                if (!File.Exists(full)) continue;
-
-                var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false, false) { name = id.ToString() };
-                if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(full)))
-                {
-                    UnityEngine.Object.Destroy(texture);
-                    throw new InvalidDataException(id + ": " + full + " is not a PNG or JPEG image.");
-                }
-                return new Lease<Texture2D>(texture, UnityEngine.Object.Destroy);
+                if (File.Exists(full)) return full;
             }
-            throw new FileNotFoundException(id + ": no mounted folder holds this file (" + mounts.Count + " mounted).", path);
+            throw new FileNotFoundException(id + ": no mounted folder holds this file (" + mounts.Count + " mounted).", id.Path);
         }
     }
 

@@ -1,6 +1,6 @@
 /* Stand-in for the game's XX drawing types: MeshDrawer (vertex/triangle counts and colours), C32 colour
- * helper, MImage, fonts, text and mesh renderer components, effect items, the electric trace drawer.
- * They keep state and draw nothing. */
+ * helper, MImage, fonts, text and mesh renderer components, effect items (with the meshes they gave),
+ * the electric trace drawer. They keep state and draw nothing. */
 using System;
 using System.Collections.Generic;
 using PixelLiner;
@@ -105,7 +105,8 @@ namespace XX
     {
         public float x, y, af;
         public EffectHandler EF = new EffectHandler();
-        public MeshDrawer GetMesh(string name, Material M, bool bottom = false) { MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M); return Md; }
+        public readonly List<MeshDrawer> AMesh = new List<MeshDrawer>();
+        public MeshDrawer GetMesh(string name, Material M, bool bottom = false) { MeshDrawer Md = new MeshDrawer(); Md.setMaterial(M); AMesh.Add(Md); return Md; }
     }
 
     public partial class EffectHandler
