@@ -1,8 +1,8 @@
 /*
  * Res and Magic as the booted plugin serves them: the sample package's textures through CLAPI.Res
  * (a path leaving the mount refused, a missing file reported), a Pxls character's frames written
- * into the game's frame table and put back, magic names the AI casts by, and scripted waits the
- * per-frame Magic step settles.
+ * into the game's frame table and put back, magic names the AI casts by, scripted waits the
+ * per-frame Magic step settles, and the sample's custom magic cast from an AI tree and the game.
  */
 using System;
 using System.IO;
@@ -10,7 +10,13 @@ using System.Linq;
 using System.Threading;
 using CradleLoader.Magic;
 using CradleLoader.Magic.Game;
+using CradleLoader.AI;
+using CradleLoader.API;
+using CradleLoader.Errors;
 using CradleLoader.Magic.Runtime;
+using CradleLoader.Tests.Ai;
+using CradleLoader.Tests.Map;
+using nel;
 using CradleLoader.Res.Pxls;
 using PixelLiner;
 using Xunit;
@@ -91,7 +97,6 @@ namespace CradleLoader.Tests.Addons
         public void MagicNamesResolveToTheGameNumbersAndWaitsSettleFrameByFrame()
         {
             Assert.True(MagicRegistry.IsReady);
-            Assert.Empty(MagicRegistry.All);
             Assert.Equal((int)nel.MGKIND.BOMB_MAGIC, MagicAPI.GetNumericId("bomb_magic"));
             Assert.Equal(0, MagicAPI.GetNumericId("no_such_magic"));
             Assert.Equal(0, MagicAPI.GetNumericId("2"));
@@ -110,6 +115,58 @@ namespace CradleLoader.Tests.Addons
             Assert.True(cancelled.Task.IsCanceled);
             game.Frames(2);
             Assert.True(frames.Task.IsCompletedSuccessfully);
+        }
+
+        [Fact]
+        public void ModMagicGetsAKeptNumberShowsInTheTabAndAnAiTreesCastHitsAfterItsWait()
+        {
+            var spark = MagicRegistry.All.Single(r => r.Definition.Id == "sample.spark");
+            Assert.Equal((int)spark.Kind, MagicAPI.GetNumericId("sample.spark"));
+            Assert.Contains($"sample.spark={(int)spark.Kind}", File.ReadAllLines(Path.Combine(CLAPI.Paths.StateDir, "enums", "nel.MGKIND.txt")));
+            Tests.DevConsole.ConsoleWindowTests.SetConsoleEnabled(true);
+            try
+            {
+                Tests.DevConsole.ConsoleWindowTests.PressHotkey(game);
+                UnityEngine.GUI.Click("Magic");
+                game.Frames(2);
+                Assert.Contains("Custom magic: 2 registered", UnityEngine.GUI.DrawnLabels);
+                Assert.Contains(((int)spark.Kind).ToString(), UnityEngine.GUI.DrawnLabels);
+            }
+            finally { Tests.DevConsole.ConsoleWindowTests.SetConsoleEnabled(false); }
+
+            game.EnterWorld();
+            NelEnemy caster = AiWorldTests.Enemy(40f), target = AiWorldTests.Enemy(43f);
+            try
+            {
+                Assert.True(AIActorRegistry.Attach(caster).AttachBehavior("sample.spark", null));
+                game.Until(() => GameBinding.NelM2D.MGC.AMg.Any(m => m.Caster == caster && m.kind == spark.Kind), "the spark's cast");
+                game.Frames(2);
+                Assert.Equal(30, target.hp);
+                game.Until(() => target.hp < 30, "the spark's hit");
+                Assert.Equal(25, target.hp);
+            }
+            finally { AiWorldTests.Remove(caster, target); }
+        }
+
+        [Fact]
+        public void AThrowingSpellAndABadIdAreReportedToTheirModAndAnEndedCastStopsItsScript()
+        {
+            Assert.Contains(MapJobsTests.ContentErrors("Sample"), m => m.Contains("'9 lives'"));
+            game.EnterWorld();
+            var magic = GameBinding.NelM2D.MGC;
+            var fizzle = magic.setMagic(GameBinding.Player, (MGKIND)MagicAPI.GetNumericId("sample.fizzle"), MGHIT.EN);
+            game.Frames(2);
+            Assert.Contains(ErrorLog.Entries, e => e.Owner == "Sample" && e.Message == "sample fizzle");
+            Assert.True(fizzle.killed);
+
+            NelEnemy caster = AiWorldTests.Enemy(40f), target = AiWorldTests.Enemy(43f);
+            try
+            {
+                magic.setMagic(caster, (MGKIND)MagicAPI.GetNumericId("sample.spark"), MGHIT.EN).killed = true;
+                game.Frames(5);
+                Assert.Equal(30, target.hp);
+            }
+            finally { AiWorldTests.Remove(caster, target); }
         }
     }
 }

@@ -30,7 +30,7 @@ namespace CradleLoader.Tests.Ai
         private static PR Player => GameBinding.Player;
 
         /// <summary>An enemy appearing on the current map as the game's own map opening makes them, dx from the player.</summary>
-        private static NelEnemy Enemy(float dx, string kind = "slime")
+        internal static NelEnemy Enemy(float dx, string kind = "slime")
         {
             var map = GameBinding.CurrentMap;
             var enemy = NDAT.createByKey(map, kind, "_ai" + ++made);
@@ -40,7 +40,7 @@ namespace CradleLoader.Tests.Ai
             return enemy;
         }
 
-        private static void Remove(params M2Mover[] movers)
+        internal static void Remove(params M2Mover[] movers)
         {
             foreach (var mover in movers)
             {

@@ -18,7 +18,7 @@ namespace nel
     public partial class MGContainer
     {
         public readonly List<MagicItem> AMg = new List<MagicItem>();
-        public MagicItem setMagic(M2MagicCaster Caster, MGKIND kind, MGHIT hit)
+        [MethodImpl(MethodImplOptions.NoInlining)] public MagicItem setMagic(M2MagicCaster Caster, MGKIND kind, MGHIT hit)
         {
             // A bomb kind gets its bomb's memory, which the thrower fills with the item.
             MagicItem Mg = new MagicItem { Caster = Caster, kind = kind, hittype = hit, id = AMg.Count + 1, Other = kind >= MGKIND.BOMB_SIMPLE && kind <= MGKIND.BOMB_MONEY ? new MgItemBomb.MgBombMem() : null };
