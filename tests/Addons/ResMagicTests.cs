@@ -156,7 +156,7 @@ namespace CradleLoader.Tests.Addons
             var magic = GameBinding.NelM2D.MGC;
             var fizzle = magic.setMagic(GameBinding.Player, (MGKIND)MagicAPI.GetNumericId("sample.fizzle"), MGHIT.EN);
             game.Frames(2);
-            Assert.Contains(ErrorLog.Entries, e => e.Owner == "Sample" && e.Message == "sample fizzle");
+            Assert.Contains(ErrorLog.Entries, e => e.Owner == "Sample" && e.Type == nameof(MagicResourceException) && e.Message.Contains("'magic/fizzle.png'"));
             Assert.True(fizzle.killed);
 
             NelEnemy caster = AiWorldTests.Enemy(40f), target = AiWorldTests.Enemy(43f);

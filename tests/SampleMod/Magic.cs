@@ -1,9 +1,8 @@
 /*
  * The sample mod's custom magic: a spark whose script waits three frames and then hits the enemy
- * nearest its caster (the sample.spark behaviour casts it), a fizzle whose script throws, and one
- * under an id the loader refuses.
+ * nearest its caster (the sample.spark behaviour casts it), a fizzle whose script throws as it
+ * names an image its Res/ lacks, and one under an id the loader refuses.
  */
-using System;
 using System.Linq;
 using System.Threading.Tasks;
 using CradleLoader.Magic;
@@ -34,7 +33,7 @@ namespace SampleMod
         public static async Task Cast(MagicCast cast)
         {
             await cast.NextTick();
-            throw new InvalidOperationException("sample fizzle");
+            using var sparkle = cast.Texture("magic/fizzle.png");
         }
     }
 

@@ -36,7 +36,7 @@ namespace CradleLoader.Magic
 		/// </summary>
 		internal static async void Run(MagicRegistration registration, MagicItem item)
 		{
-			var cast = new MagicCast(registration.Definition, item, unchecked(XX.IN.totalframe * 397 ^ item.id));
+			var cast = new MagicCast(registration.Definition, item, unchecked(XX.IN.totalframe * 397 ^ item.id), registration.Resources);
 			casts.Add(cast);
 			try { await registration.Script(cast); }
 			catch (OperationCanceledException) when (cast.Cancellation.IsCancellationRequested) { }

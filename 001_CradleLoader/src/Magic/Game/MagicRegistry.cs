@@ -14,6 +14,7 @@ using CradleLoader.Enums;
 using CradleLoader.Errors;
 using CradleLoader.Magic.Definitions;
 using CradleLoader.Magic.Runtime;
+using CradleLoader.Res;
 using nel;
 
 namespace CradleLoader.Magic.Game
@@ -79,19 +80,21 @@ namespace CradleLoader.Magic.Game
 
 			EnumExtension<MGKIND> kind = CLAPI.Enums.For<MGKIND>(EnumAllocation.Persistent(FirstKind)).Add(id);
 			registrations.Add(new MagicRegistration(kind.Value, new MagicDefinition(id, attribute.Name), source,
-				(Func<MagicCast, Task>)cast.CreateDelegate(typeof(Func<MagicCast, Task>))));
+				(Func<MagicCast, Task>)cast.CreateDelegate(typeof(Func<MagicCast, Task>)),
+				CLAPI.Res.For(source).Mount(CLAPI.Paths.DefaultResRootOf(type.Assembly), 0)));
 		}
 	}
 
-	/// <summary>A custom magic, the MGKIND number the game knows it by, its mod and its spell script.</summary>
+	/// <summary>A custom magic, the MGKIND number the game knows it by, its mod, its spell script and its mod's Res/.</summary>
 	internal sealed class MagicRegistration
 	{
-		internal MagicRegistration(MGKIND kind, MagicDefinition definition, string owner, Func<MagicCast, Task> script)
+		internal MagicRegistration(MGKIND kind, MagicDefinition definition, string owner, Func<MagicCast, Task> script, ModResources resources)
 		{
 			Kind = kind;
 			Definition = definition;
 			Owner = owner;
 			Script = script;
+			Resources = resources;
 		}
 
 		internal MGKIND Kind { get; }
@@ -101,5 +104,7 @@ namespace CradleLoader.Magic.Game
 		internal string Owner { get; }
 
 		internal Func<MagicCast, Task> Script { get; }
+
+		internal ModResources Resources { get; }
 	}
 }
