@@ -139,7 +139,7 @@ namespace CradleLoader.Tests.Addons
             try
             {
                 Assert.True(AIActorRegistry.Attach(caster).AttachBehavior("sample.spark", null));
-                game.Until(() => GameBinding.NelM2D.MGC.AMg.Any(m => m.Caster == caster && m.kind == spark.Kind), "the spark's cast");
+                game.Until(() => GameBinding.NelM2D.MGC.AMg.Any(m => m.Caster == (M2MagicCaster)caster && m.kind == spark.Kind), "the spark's cast");
                 game.Frames(2);
                 Assert.Equal(30, target.hp);
                 game.Until(() => target.hp < 30, "the spark's hit");

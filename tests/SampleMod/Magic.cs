@@ -20,7 +20,7 @@ namespace SampleMod
         {
             await cast.Frames(3);
             Vector2 from = cast.Caster.getCenter();
-            NelEnemy target = cast.World.Enemies.Where(e => e != cast.Caster)
+            NelEnemy target = cast.World.Enemies.Where(e => (object)e != cast.Caster)
                 .OrderBy(e => Vector2.Distance(e.getCenter(), from)).FirstOrDefault();
             HITTYPE hittype = HITTYPE.UNKNOWN;
             target?.applyDamage(new NelAttackInfo { AttackFrom = cast.Caster as M2Attackable, hpdmg0 = 5 }, ref hittype, false);
