@@ -57,6 +57,8 @@ namespace CradleLoader.Localization
                     int equals = trimmed.IndexOf('=');
                     if (trimmed.Length == 0 || trimmed[0] == '#' || equals <= 0) continue;
                     string key = trimmed.Substring(0, equals).Trim();
+                    // Grouped by the bare key, so "&&k" in one file and "k" in another are one text.
+                    if (LocalizedString.TryGetKey(key, out string bare)) key = bare;
                     string text = Unescape(trimmed.Substring(equals + 1).Trim());
                     if (!texts.TryGetValue(key, out var entry))
                         entry = (null, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
