@@ -62,6 +62,13 @@ namespace CradleLoader.Tests.Events
             MTRX.assignPxlImages("cl_test_frame", frame);
             Assert.False(CLAPI.Crafting.IsUnlocked("sample__broth"));
 
+            // A mod's own text takes TX_LOAD's text as a game text does, and keeps it through a text reload.
+            Play("cl_test_mod_text", "TX_LOAD sample_hello Hi there\n");
+            game.Frames(1);
+            Assert.Equal("Hi there", TX.Get("sample_hello"));
+            TX.reloadTx();
+            Assert.Equal("Hi there", CLAPI.Localization.Text("&&sample_hello"));
+
             Play("cl_test_builtins", "TX_LOAD cl_test_sign Fresh paint\nPIC_LOAD cl_test_pic cl_test_frame\nCL_RECIPE_UNLOCK sample__broth\n");
             game.Frames(1);
             Assert.Equal("Fresh paint", TX.getTX("cl_test_sign").text);
@@ -72,6 +79,7 @@ namespace CradleLoader.Tests.Events
             game.ToTitle();
             game.EnterWorld();
             Assert.Equal("Old sign", TX.getTX("cl_test_sign").text);
+            Assert.Equal("Hello from a package", TX.Get("sample_hello"));
         }
     }
 }

@@ -57,6 +57,9 @@ internal static class TxLoadCommand
         tx.setContent(CLAPI.Localization.Text(text));
     }
 
+    /// <summary>Whether TX_LOAD holds an override of the text key.</summary>
+    internal static bool Overrides(string key) => overrides.ContainsKey(key);
+
     /// <summary>Puts every override back into the entries the reload rebuilt.</summary>
     internal static void ReapplyAll()
     {

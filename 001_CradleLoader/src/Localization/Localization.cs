@@ -447,8 +447,9 @@ namespace CradleLoader.Localization
                         entries.Add(title, tx);
                     }
                     // The content is rewritten on every call, so a language switch takes effect on
-                    // the next lookup of a cached entry.
-                    tx.setContent(value);
+                    // the next lookup of a cached entry; a TX_LOAD override of the key stands until
+                    // TX_LOAD forgets it.
+                    if (!Events.TxLoadCommand.Overrides(title)) tx.setContent(value);
                     __result = tx;
                 }
                 return false;
