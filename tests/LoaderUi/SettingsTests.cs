@@ -105,6 +105,8 @@ namespace CradleLoader.Tests.LoaderUi
                 TX.TxCon = new TX.TXFamily("ja");
                 Assert.Equal("neutral", loc.Text("&&test_loc_key"));
                 Assert.Equal("パッケージからこんにちは", TX.getTX("sample_hello", true, true).text);
+                // "&&sample_glow_desc" in sample.clang and "sample_glow_desc" in sample.ja.clang are one text.
+                Assert.Equal("よく光る", loc.Text("&&sample_glow_desc"));
                 Assert.Equal("Hello from a package", loc.Builtin("&&sample_hello", "en"));
 
                 // A key the game's own tables hold stays the game's.
@@ -124,22 +126,19 @@ namespace CradleLoader.Tests.LoaderUi
 
         public SettingsScreenTests(LiveGame game) => this.game = game;
 
-        /// <summary>The game's settings screen, as the title opens it.</summary>
-        private static UiCFG OpenScreen()
+        /// <summary>The game's settings screen, opened by the title's options button.</summary>
+        private UiCFG OpenScreen()
         {
-            var family = new GameObject("UiCFG").AddComponent<UiBoxDesignerFamily>();
-            var box = family.Create("main", 0f, 0f, 860f, 520f, 0, 30f);
-            var desc = family.Create("desc", 0f, -300f, 860f, 120f, 0, 30f);
-            var submit = new GameObject("submit").AddComponent<Designer>();
-            var cfg = new UiCFG(family, box, desc, submit, true, false, null);
-            family.activate();
-            return cfg;
+            game.ToTitle();
+            var menu = LiveGame.Title.RTopCateg;
+            menu.setValue(Enumerable.Range(0, menu.Length).First(i => menu.Get(i).title == "&&btn_option"));
+            game.Frames(1);
+            return LiveGame.Title.Cfg;
         }
 
         private void Click(aBtn button)
         {
-            var clicks = (System.Collections.IList)typeof(aBtn).GetField("AFnClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
-            foreach (FnBtnBindings click in clicks.Cast<FnBtnBindings>().ToList()) click(button);
+            button.executeClick();
             game.Frames(1);
         }
 
@@ -185,8 +184,10 @@ namespace CradleLoader.Tests.LoaderUi
             finally
             {
                 CLAPI.Settings.Groups.Single(g => g.ModId == "cl").Settings.Single(d => d.Id == "ResFrameBudgetMilliseconds").BoxedValue = 2f;
-                cfg.deactivateDesigner();
-                cfg.destruct();
+                // Cancel leaves the options screen.
+                IN.cancel_pd = true;
+                game.Frames(1);
+                IN.cancel_pd = false;
             }
         }
     }

@@ -50,8 +50,7 @@ namespace CradleLoader.Tests.LoaderUi
         /// <summary>Clicks a button: runs its click functions, as the game does on submit.</summary>
         private void Click(aBtn button, bool frame = true)
         {
-            var clicks = (System.Collections.IList)typeof(aBtn).GetField("AFnClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
-            foreach (FnBtnBindings click in clicks.Cast<FnBtnBindings>().ToList()) click(button);
+            button.executeClick();
             if (frame) game.Frames(1);
         }
 
@@ -198,8 +197,7 @@ namespace CradleLoader.Tests.LoaderUi
 
         private void Click(aBtn button)
         {
-            var clicks = (System.Collections.IList)typeof(aBtn).GetField("AFnClick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button);
-            foreach (FnBtnBindings click in clicks.Cast<FnBtnBindings>().ToList()) click(button);
+            button.executeClick();
             game.Frames(2);
         }
 
@@ -284,7 +282,7 @@ namespace CradleLoader.Tests.LoaderUi
         }
 
         // The console's lines alone: log lines of the start may fall between them.
-        private static string ConsoleOf(string output)
+        internal static string ConsoleOf(string output)
         {
             return string.Concat(output.Replace("\r", "").Split('\n').Where(l => l.StartsWith("| ")).Select(l => l + "\n"));
         }

@@ -1,7 +1,8 @@
 /* Stand-in for the game's core XX types: text tables (TX), input (IN, KEY), sound state (SND, SndPlayer,
  * BGM), resources (MTRX), helpers (X, FEnum, NDic, Flagger, STB), script rows (StringHolder, CsvReader),
  * the error logger and shared enums. Plain state, no device. Once a frame (after LateUpdate) the game
- * loop counts the frame, updates key presses and steps the current map's movers. */
+ * loop counts the frame, updates key presses and steps the current map's movers. The text tables (four
+ * languages, English current) are read as the game starts and again on a text reload. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -93,8 +94,35 @@ namespace XX
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void changeFamily(string key) { TxCon = getFamilyByName(key) ?? TxCon; }
+
+        /// <summary>The game's text tables: its own few keys, with a text for each language family (English, Simplified and
+        /// Traditional Chinese, and Japanese, the default family).</summary>
+        private static readonly string[] AFamilyKeys = { "en", "zh-cn", "zh-tc", "ja" };
+        private static readonly (string title, string[] texts)[] ATable =
+        {
+            ("btn_new_game", new[] { "New Game", "新游戏", "新遊戲", "はじめから" }),
+            ("btn_continue", new[] { "Continue", "继续游戏", "繼續遊戲", "つづきから" }),
+            ("btn_option", new[] { "Options", "设置", "設定", "オプション" }),
+            ("btn_quit", new[] { "Quit", "退出", "離開", "おわる" }),
+        };
+#pragma warning disable CA2255 // the game reads its text tables as it starts
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void readTables() => reloadTx();
+
+        /// <summary>Reads the text tables again into their families (made on the first read, English current): each entry
+        /// holds its table text again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void reloadTx() { }
+        public static void reloadTx()
+        {
+            for (int i = 0; i < AFamilyKeys.Length; i++)
+            {
+                TXFamily fam = getFamilyByName(AFamilyKeys[i]);
+                if (fam == null) AFamily.Add(fam = new TXFamily(AFamilyKeys[i]));
+                foreach (var (title, texts) in ATable) (fam.Get(title) ?? (fam.O[title] = new TX(title))).setContent(texts[i]);
+            }
+            TxConDef ??= getFamilyByName("ja"); TxConEng ??= getFamilyByName("en"); TxCon ??= TxConEng;
+        }
     }
 
     public partial class KEY

@@ -1,6 +1,6 @@
 /* Stand-in for the game's XX UI types: the layout Designer with its rows and data records (DsnData*),
  * blocks (FillBlock, aBtn, LabeledInputField, ScrollBox, CtSetter), button skins, button containers and
- * column rows. Blocks are kept in lists; nothing is drawn. */
+ * column rows. Blocks are kept in lists; nothing is drawn. A button's press (executeClick) runs its click functions. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -218,6 +218,13 @@ namespace XX
         public void addClickFn(FnBtnBindings Fn) => AFnClick.Add(Fn);
         public void addHoverFn(FnBtnBindings Fn) => AFnHover.Add(Fn);
         public void executeHover() { foreach (FnBtnBindings f in AFnHover.ToArray()) f(this); }
+        /// <summary>The game's press (submit on the button): its click functions run, unless it is locked without locked_click.</summary>
+        public bool executeClick()
+        {
+            if (locked && !locked_click) return false;
+            foreach (FnBtnBindings f in AFnClick.ToArray()) f(this);
+            return true;
+        }
         public aBtn Select(bool force = false) { PreSelected = this; executeHover(); return this; }
         public void hide() => hidden = true;
         public void bind() => hidden = false;

@@ -2,7 +2,8 @@
  * its logo (while the assets load) to its top menu, the game's tables (items, enemies, enhancers, skills, a store), a new
  * game or a saved one building the world (NelM2DBase with three maps joined by exits, the player, a couple of enemies,
  * storages, night, quests, flags, the game menu), map changes, the save file in the game folder, the world's frame (game
- * menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. */
+ * menu, events, BGM) and the quit back to the title. Plain data; the scenes lay out their objects as Unity would. The
+ * title's options open the settings screen (UiCFG) and its language button steps to the next text family. */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -307,6 +308,8 @@ namespace nel.title
             }
             if (state == STATE.TITLE) { initTopCateg(); fineTexts(); changeState(STATE.TOP); }
             else if (state == STATE.QUIT) IN.quitGame();
+            // The options screen ends its edit on cancel: its settings are kept and it closes.
+            if (Cfg != null && !Cfg.runBoxDesignerEdit()) { Cfg.submitData(); Cfg.destruct(); Destroy(Cfg.DsFamily.gameObject); Cfg = null; }
             runIRD();
             BGM.runBGM(1f);
         }
@@ -334,7 +337,15 @@ namespace nel.title
             if (TxVer == null) { TxVer = new GameObject("TxVer").AddComponent<TextRenderer>(); TxVer.transform.SetParent(transform); }
             TxVer.Txt("ver " + Application.version);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void languageShift() => fineTexts();
+        /// <summary>The language button: the next language family becomes current, the texts are read again and the title's
+        /// texts refreshed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void languageShift()
+        {
+            TX.changeFamily(TX.AFamily[(TX.AFamily.IndexOf(TX.TxCon) + 1) % TX.AFamily.Count].key);
+            TX.reloadTx();
+            fineTexts();
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool errorAnnounceBox(bool switch_to_top_state)
         {
@@ -344,7 +355,7 @@ namespace nel.title
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public void runIRD() { if (state == STATE.TOP) errorAnnounceBox(false); }
 
-        /// <summary>A top menu button chosen: new game, continue (slot 0), or quit; other keys are the loader's.</summary>
+        /// <summary>A top menu button chosen: new game, continue (slot 0), options, or quit; other keys are the loader's.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool fnChangedTopCateg(BtnContainerRadio<aBtn> _B, int pre_value, int cur_value)
         {
@@ -355,7 +366,18 @@ namespace nel.title
                 changeState(STATE.GAME);
             }
             else if (key == "&&btn_quit") changeState(STATE.QUIT);
+            else if (key == "&&btn_option" && Cfg == null) openOptions();
             return true;
+        }
+
+        /// <summary>The options screen: the game's settings (UiCFG) in a box family of their own, run each frame while open.</summary>
+        public UiCFG Cfg;
+        private void openOptions()
+        {
+            UiBoxDesignerFamily Fam = IN.CreateGob(gameObject, "UiCFG").AddComponent<UiBoxDesignerFamily>();
+            Cfg = new UiCFG(Fam, Fam.Create("main", 0f, 0f, 860f, 520f, 0, 30f), Fam.Create("desc", 0f, -300f, 860f, 120f, 0, 30f),
+                IN.CreateGob(Fam.gameObject, "submit").AddComponent<Designer>(), true, false, null);
+            Fam.activate();
         }
     }
 }

@@ -136,7 +136,7 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)] public void resume() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void revertData() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void submitData() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool runBoxDesignerEdit() => true;
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool runBoxDesignerEdit() => !IN.isCancelPD();
         [MethodImpl(MethodImplOptions.NoInlining)] public bool changeConfigValue(aBtn B) => true;
         public void fineEnable() { }
         public void saveCurrentSelectingOnTab() { }
