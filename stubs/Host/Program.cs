@@ -87,6 +87,13 @@ namespace Host
             {
                 Directory.CreateDirectory(dir);
             }
+            // The game's own core library, as mods reference it: System.Runtime and the assembly it forwards System.Object to.
+            var core = typeof(object).Assembly.Location;
+            foreach (var file in new[] { Path.Combine(Path.GetDirectoryName(core), "System.Runtime.dll"), core })
+            {
+                var target = Path.Combine(Paths.ManagedPath, Path.GetFileName(file));
+                if (!File.Exists(target)) File.Copy(file, target);
+            }
             // Unity keeps the player version among the binary settings of globalgamemanagers.
             var settings = Path.Combine(Paths.GameDataPath, "globalgamemanagers");
             var bytes = new byte[] { 0, 0, 0, 0x16, 0, 0, 0, 0 }.Concat(System.Text.Encoding.ASCII.GetBytes(UnityEngine.Application.version + "\0")).ToArray();

@@ -44,18 +44,21 @@ namespace CradleLoader.Tests.Preloader
             using var game = new GameFolder();
             game.Pack("alpha.cmod", GameFolder.About("alpha"), "AlphaLib");
             var beta = game.Pack("beta.cmod", GameFolder.About("beta"));
+            // A compiled mod: its classes derive from System.Object of the game's core library.
+            game.PackSampleMod();
             game.Start();
             var generated = Path.Combine(game.Plugins, "CradleLoader.Mods", "alpha", "cmod.alpha.dll");
             var written = File.GetLastWriteTimeUtc(generated);
 
             game.Start();
-            Assert.Contains("Mod packages: 2 ready (0 installed or updated this time, 2 unchanged)", game.Output);
+            Assert.Contains("Mod packages: 3 ready (0 installed or updated this time, 3 unchanged)", game.Output);
+            Assert.DoesNotContain("cannot find System.Object", game.Output);
             Assert.Equal(written, File.GetLastWriteTimeUtc(generated));
 
             game.Pack("alpha.cmod", GameFolder.About("alpha", "1.1.0"), "AlphaLib");
             File.Delete(beta);
             game.Start();
-            Assert.Contains("Mod packages: 1 ready (1 installed or updated this time, 0 unchanged)", game.Output);
+            Assert.Contains("Mod packages: 2 ready (1 installed or updated this time, 1 unchanged)", game.Output);
             Assert.Equal("1.1.0", game.Package("alpha").Version);
             Assert.False(Directory.Exists(Path.Combine(game.Plugins, "CradleLoader.Mods", "beta")));
             Assert.False(Directory.Exists(Path.Combine(game.StateDir, "content", "Res", "beta")));
