@@ -72,7 +72,8 @@ namespace CradleLoader.Tests.Api
                 Assert.False(CLAPI.Game.World.SetWeather((GameWeather)3));
                 Assert.True(CLAPI.Game.World.HasWeather((GameWeather)2));
             }
-            Assert.False(CLAPI.Game.World.HasWeather((GameWeather)2));
+            // The weather the scope replaced is back.
+            Assert.Equal((false, true), (CLAPI.Game.World.HasWeather((GameWeather)2), CLAPI.Game.World.HasWeather((GameWeather)1)));
             Assert.True(CLAPI.Game.World.SetWeather((GameWeather)1));
             Assert.True(CLAPI.Game.World.ClearWeather());
             Assert.False(CLAPI.Game.World.HasWeather((GameWeather)1));

@@ -121,7 +121,8 @@ namespace nel
     public partial class NightController
     {
         public int night_level, current_weather_bit, additional_danger;
-        private readonly Dictionary<string, int> OTempWeather = new Dictionary<string, int>();
+        private readonly List<KeyValuePair<string, int>> ATempWeather = new List<KeyValuePair<string, int>>();
+        private int base_weather_bit;
         public bool isNight() => night_level > 0;
         public bool hasWeather(WeatherItem.WEATHER w) => (current_weather_bit & (1 << (int)w)) != 0;
         public float getDangerLevel() => night_level + additional_danger;
@@ -136,8 +137,12 @@ namespace nel
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void initTemporaryWeather(string key, int weather_bit)
         {
-            if (weather_bit < 0) { OTempWeather.Remove(key); return; }
-            OTempWeather[key] = weather_bit; current_weather_bit = weather_bit;
+            // The world's own weather stays below the temporary ones: the key laid last with a weather shows, -1 takes a key's away.
+            if (ATempWeather.Count == 0) base_weather_bit = current_weather_bit;
+            ATempWeather.RemoveAll(P => P.Key == key);
+            if (weather_bit >= 0) ATempWeather.Add(new KeyValuePair<string, int>(key, weather_bit));
+            int top = ATempWeather.FindLastIndex(P => P.Value != 0);
+            current_weather_bit = top >= 0 ? ATempWeather[top].Value : base_weather_bit;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void applyWeatherDebug(string s)
