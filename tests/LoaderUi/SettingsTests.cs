@@ -176,9 +176,8 @@ namespace CradleLoader.Tests.LoaderUi
                 cfg.initResetPrompt();
                 Assert.Equal(4, cfg.BConResetChecks.Length);
                 cfg.BConResetChecks.Get(3).SetChecked(true);
-                var reset = new GameObject("&&Reset").AddComponent<aBtn>();
-                reset.title = "&&Reset";
-                cfg.fnClickResetPrompt(reset);
+                // The prompt's own confirm button.
+                cfg.fnClickResetPrompt(cfg.BConResetU.Get(0));
                 Assert.Equal(3, Sample("Count"));
                 Assert.Equal(4f, CradleLoader.Settings.CLSettings.ResFrameBudgetMilliseconds);
             }

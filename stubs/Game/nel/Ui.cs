@@ -118,7 +118,7 @@ namespace nel
             D.keys = new string[] { "Config_reset_all", "Config_reset_keys" };
             float h = 270f;
             BConResetChecks = MakeButtons(D.keys);
-            BConResetU = MakeButtons(new string[] { "&&Submit", "&&Cancel" });
+            BConResetU = MakeButtons(new string[] { "&&Reset", "&&Cancel" });
             BConResetTab = MakeButtons(new string[] { "reset_tab_0", "reset_tab_1" });
             BxDesc?.WH(BxDesc.use_w, h);
             ui_state = STATE.RESET;
