@@ -114,8 +114,13 @@ namespace CradleLoader.Tests.Api
             Assert.Same(GameBinding.Menu, CLAPI.Game.Menu.Current);
             XX.IN.cancel_pd = true;
             game.Frames(1);
-            XX.IN.cancel_pd = false;
             Assert.False(CLAPI.Game.Menu.IsOpen);
+            // One cancel closes one window: the menu opened next stays open until a cancel of its own.
+            Assert.True(CLAPI.Game.Menu.Open());
+            game.Frames(2);
+            Assert.True(CLAPI.Game.Menu.IsOpen);
+            XX.IN.cancel_pd = true;
+            game.Frames(1);
             var reader = CLAPI.Game.Events.Start("cl_event");
             Assert.True(reader.isActive());
             game.Frames(1);

@@ -1,7 +1,7 @@
 /* Stand-in for the game's core XX types: text tables (TX), input (IN, KEY), sound state (SND, SndPlayer,
  * BGM), resources (MTRX), helpers (X, FEnum, NDic, Flagger, STB), script rows (StringHolder, CsvReader),
  * the error logger and shared enums. Plain state, no device. Once a frame (after LateUpdate) the game
- * loop counts the frame, updates key presses and steps the current map's movers. */
+ * loop counts the frame, updates key presses, steps the current map's movers and lets go of the cancel push-down. */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -32,6 +32,8 @@ namespace XX
             IN.totalframe++;
             IN.KA.updatePressing();
             m2d.M2DBase.Instance?.runFrame();
+            // A push-down lasts the frame it came in.
+            IN.cancel_pd = false;
         }
     }
 
