@@ -82,8 +82,12 @@ namespace CradleLoader.Tests.Map
             string picture = field.Achip_image.Single(i => i.StartsWith("cl_img_"));
             string id = picture.Substring(7, picture.IndexOf('/') - 7);
             Assert.Equal("cl_img_" + id + "/image.png#" + id, picture);
-            Assert.Contains("SampleMod:maps/sign.png=" + id, File.ReadAllLines(Path.Combine(CLAPI.Paths.StateDir, "map-images.txt")));
+            Assert.Contains("SampleMod:Maps/Sign.png=" + id, File.ReadAllLines(Path.Combine(CLAPI.Paths.StateDir, "map-images.txt")));
             Assert.Contains(World.IMGS.Atlas.APxcEntry, e => e.dir.StartsWith("cl_img_" + id));
+            // A world that asks for the id before its map is built reads the file by the path the document wrote, capitals kept.
+            MapCustomImages.OnWorldDestructing(World);
+            World.IMGS.Atlas.prepareChipImageDirectory("cl_img_" + id + "/");
+            Assert.Equal(2, World.IMGS.Atlas.APxcEntry.Count(e => e.dir.StartsWith("cl_img_" + id)));
             Home();
         }
 

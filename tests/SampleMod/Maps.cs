@@ -22,7 +22,7 @@ namespace SampleMod
   <comment>The sample mod's field.</comment>
   <layer name=""base"" key=""true"">
     <chip image=""grass"" x=""0"" y=""7"" id=""1""/>
-    <picture image=""res:maps/sign.png"" x=""2"" y=""5""/>
+    <picture image=""res:Maps/Sign.png"" x=""2"" y=""5""/>
     <lp key=""start"" x=""28"" y=""168"" width=""28"" height=""28""/>
     <lp key=""spot"" x=""112"" y=""168"" width=""28"" height=""28""/>
     <lp key=""Lantern_a"" x=""168"" y=""168"" width=""28"" height=""28"" comment=""color red&#10;level 3""/>

@@ -120,7 +120,7 @@ namespace CradleLoader.Map.Internal
             if (!CmapImageSource.TryGetModPath(image, out path, out error)) return null;
             BeginWorld(m2d);
             LoadTable();
-            string key = owner.GetName().Name + ":" + path.ToLowerInvariant();
+            string key = owner.GetName().Name + ":" + path;
             uint id;
             Registration existing;
             if (ids.TryGetValue(key, out id) && registered.TryGetValue(id, out existing))
