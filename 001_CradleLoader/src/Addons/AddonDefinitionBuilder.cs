@@ -1,5 +1,5 @@
 /*
- * Turns parsed <CItem> and <CSkill> documents into the immutable definition records. Text fields
+ * Turns parsed <CItem>, <CSkill> and <CPlugin> documents into the immutable definition records. Text fields
  * that the documents keep as written (colours, grade numbers, stat values, effect and prize lists)
  * are parsed here into their values, and a bad one throws AddonFormatException. Only the detail
  * record of the item's own kind is built, and Use and Cooking only for plain items, as ToXml
@@ -61,6 +61,14 @@ namespace CradleLoader.Addons
         {
             var definition = new SkillDefinition(document.Id, document.ItemId, document.TitleKey, document.DescriptionKey,
                 document.Icon, document.Unlock, document.Tab, document.TriggerKey, behaviorType, provider);
+            definition.IconImage = ImageOf(resources, document.Icon, owner);
+            return definition;
+        }
+
+        internal static PluginDefinition Plugin(PluginDefinitionDocument document, Type behaviorType, Assembly provider, ModResources resources, string owner)
+        {
+            var definition = new PluginDefinition(document.Id, document.ItemId, document.TitleKey, document.DescriptionKey,
+                document.Icon, document.Cost, behaviorType, provider);
             definition.IconImage = ImageOf(resources, document.Icon, owner);
             return definition;
         }

@@ -1,13 +1,14 @@
 /*
  * Start-up of Addons. Initialize reads every loaded mod package's add-on documents, *.citem for
- * items and *.cskill for skills, from the package's Addons data folder (Data/Addons/ in the
+ * items, *.cskill for skills and *.cplugin for plugins, from the package's Addons data folder (Data/Addons/ in the
  * package, installed to content/Addons/<id>), builds the one catalog from them, and registers the
  * trigger keys of its skills. A document that cannot be read is reported against its mod and left out;
  * the rest load. When a document sets its callback, the mod must have a type whose full name is
  * the document's Id; the callback is that type's method of the callback's name.
  * The game items are made later, just before the game builds its recipe table (RCP.initScript), by
  * when its item table exists and recipes can name add-on items: each item gets its game entry,
- * icon, and the food, grenade or staff adapter of its kind.
+ * icon, and the food, grenade or staff adapter of its kind; each plugin gets its game enhancer
+ * (key cl_plugin_<id>, costing its Cost in slots), that enhancer's item Enhancer_<key> and its icon.
  */
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,10 @@ namespace CradleLoader.Addons
         internal const string DataModule = "Addons";
         internal const string ItemExtension = ".citem";
         internal const string SkillExtension = ".cskill";
+        internal const string PluginExtension = ".cplugin";
+
+        /// <summary>Prefix of every add-on plugin's key in the game's enhancer table.</summary>
+        internal const string EnhancerKeyPrefix = "cl_plugin_";
 
         private const string Tag = "[CradleLoader.Addons]";
 
@@ -41,6 +46,7 @@ namespace CradleLoader.Addons
         {
             var items = new List<ItemRegistration>();
             var skills = new List<SkillDefinition>();
+            var plugins = new List<PluginDefinition>();
             var callbacks = new Dictionary<AddonDefinition, string>();
             // Item and skill ids share one space, so "give", "skill" and completions never meet
             // two records under one id.
@@ -54,7 +60,8 @@ namespace CradleLoader.Addons
                 {
                     string extension = Path.GetExtension(file);
                     bool item = string.Equals(extension, ItemExtension, StringComparison.OrdinalIgnoreCase);
-                    if (!item && !string.Equals(extension, SkillExtension, StringComparison.OrdinalIgnoreCase)) continue;
+                    bool plugin = string.Equals(extension, PluginExtension, StringComparison.OrdinalIgnoreCase);
+                    if (!item && !plugin && !string.Equals(extension, SkillExtension, StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
                         if (item)
@@ -64,6 +71,15 @@ namespace CradleLoader.Addons
                             Type behavior = document.HasCallback ? BehaviorTypeOf(package, document.Id, true) : null;
                             ItemDefinition definition = AddonDefinitionBuilder.Item(document, behavior, ProviderOf(package, behavior), resources, package.Id);
                             items.Add(new ItemRegistration(definition, AliceItemCatalogAdapter.KeyPrefix + document.Id));
+                            if (document.HasCallback) callbacks[definition] = document.CallbackName;
+                        }
+                        else if (plugin)
+                        {
+                            PluginDefinitionDocument document = PluginDefinitionDocument.Parse(File.ReadAllText(file));
+                            Claim(ids, document.Id);
+                            Type behavior = document.HasCallback ? BehaviorTypeOf(package, document.Id, true) : null;
+                            PluginDefinition definition = AddonDefinitionBuilder.Plugin(document, behavior, ProviderOf(package, behavior), resources, package.Id);
+                            plugins.Add(definition);
                             if (document.HasCallback) callbacks[definition] = document.CallbackName;
                         }
                         else
@@ -86,8 +102,10 @@ namespace CradleLoader.Addons
                 }
             }
 
-            AddonRuntime.Catalog = new AddonCatalog(items, Array.Empty<PluginDefinition>(), skills, callbacks);
-            Plugin.Logger.LogInfo($"{Tag} Read {items.Count} item(s) and {skills.Count} skill(s).");
+            AddonRuntime.Catalog = new AddonCatalog(items, plugins, skills, callbacks);
+            // The state is registered as save data now, so the first save read already holds it.
+            Save.SaveRuntime.Get<Runtime.AddonSaveData>();
+            Plugin.Logger.LogInfo($"{Tag} Read {items.Count} item(s), {plugins.Count} plugin(s) and {skills.Count} skill(s).");
         }
 
         /// <summary>
@@ -103,6 +121,28 @@ namespace CradleLoader.Addons
             {
                 try { Install(registration); }
                 catch (Exception e) { AddonDiagnostics.Report(e, "installing Addons item " + registration.Item.Id); }
+            }
+        }
+
+        /// <summary>
+        /// Makes or finds the game enhancer of every add-on plugin and its item, and places its
+        /// icon. Does nothing before the catalog or the game's item table exists.
+        /// </summary>
+        internal static void InstallPlugins()
+        {
+            AddonCatalog catalog = AddonRuntime.Catalog;
+            if (catalog == null || NelItem.OData == null) return;
+            foreach (PluginDefinition plugin in catalog.Plugins)
+            {
+                try
+                {
+                    string key = EnhancerKeyPrefix + plugin.Id, itemKey = "Enhancer_" + key;
+                    if (NelItem.GetById(itemKey, true) == null)
+                        NelItem.CreateItemEntry(itemKey, new NelItem(itemKey, 0, 0, 1), 65535, false);
+                    if (ENHA.Get(key) == null) ENHA.AEh.Add(new ENHA.Enhancer(key, plugin.Cost));
+                    AliceIconAtlas.EnhancerFrame(plugin.Id, plugin.IconImage);
+                }
+                catch (Exception e) { AddonDiagnostics.Report(e, "installing Addons plugin " + plugin.Id); }
             }
         }
 
@@ -164,6 +204,7 @@ namespace CradleLoader.Addons
         private static void Prefix()
         {
             CLAPI.Errors.Guard(AddonsModule.InstallItems, "installing Addons items");
+            CLAPI.Errors.Guard(AddonsModule.InstallPlugins, "installing Addons plugins");
         }
     }
 }

@@ -182,11 +182,13 @@ namespace nel
             foreach (M2Mover Mv in Mp.getVectorMover()) if (Mv is NelEnemy) { Mv.destruct(); UnityEngine.Object.Destroy(Mv.gameObject); }
         }
 
-        /// <summary>The world's save content: the current map, gold and the story flags, one "key=value" a line.</summary>
+        /// <summary>The world's save content: the current map, gold, the story flags and the precious items (enhancer slots,
+        /// recipe books), one "key=value" a line.</summary>
         internal byte[] writeSave()
         {
             StringBuilder Sb = new StringBuilder().Append("map=").Append(curMap?.key).Append('\n').Append("gold=").Append(CoinStorage.getCount()).Append('\n');
             foreach (var kv in COOK.Osf) Sb.Append("sf.").Append(kv.Key).Append('=').Append(kv.Value).Append('\n');
+            foreach (var kv in IMNG.getInventoryPrecious().getWholeInfoDictionary()) Sb.Append("precious.").Append(kv.Key).Append('=').Append(kv.Value.total).Append('\n');
             return Encoding.UTF8.GetBytes(Sb.ToString());
         }
 
@@ -203,6 +205,7 @@ namespace nel
                 if (key == "map") COOK.first_map_key = value;
                 else if (key == "gold") CoinStorage.addCount(int.Parse(value), CoinStorage.CTYPE.GOLD, false);
                 else if (key.StartsWith("sf.")) COOK.Osf[key.Substring(3)] = int.Parse(value);
+                else if (key.StartsWith("precious.")) IMNG.getInventoryPrecious().Add(NelItem.GetById(key.Substring(9)), int.Parse(value));
             }
             return true;
         }

@@ -146,7 +146,7 @@ namespace nel
         public ItemStorage getInventory() => StInventory;
         public ItemStorage getInventoryPrecious() => StPrecious;
         public ItemStorage getInventoryEnhancer() => StEnhancer;
-        public ItemStorage getStorageFor(NelItem Itm) => Itm == null ? null : Itm.key.StartsWith("Enhancer_") ? StEnhancer : Itm.key.StartsWith("Recipe_") ? StPrecious : StInventory;
+        public ItemStorage getStorageFor(NelItem Itm) => Itm == null ? null : Itm.key.StartsWith("Enhancer_") ? StEnhancer : Itm.key.StartsWith("Recipe_") || Itm.key == "enhancer_slot" ? StPrecious : StInventory;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int getItem(NelItem Itm, int count, int grade = 0, bool show_log = true, bool no_drop = false, bool precious_only = false, bool fine_rows = true)
             => getStorageFor(Itm)?.Add(Itm, count, grade) ?? 0;

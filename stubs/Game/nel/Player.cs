@@ -192,16 +192,18 @@ namespace nel
         public static List<Enhancer> AEh = new List<Enhancer>();
         public static PxlSequence SqImgIcon;
         public static int max_slot = 4, using_slot;
-        public static Enhancer Get(string key) => AEh?.Find(E => E.key == key);
+        /// <summary>By the enhancer's key or its item's key (Enhancer_&lt;key&gt;, how the enhancer storage keys its entries).</summary>
+        public static Enhancer Get(string key) => AEh?.Find(E => E.key == key || "Enhancer_" + E.key == key);
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool attachEnhancer(Enhancer E, bool attach) => E != null;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void fineEnhancerStorage(ItemStorage StPrecious, ItemStorage StEnhancer)
         {
             using_slot = 0;
+            max_slot = StPrecious.getCount(NelItem.GetById("enhancer_slot"));
             foreach (KeyValuePair<string, ItemStorage.ObtainInfo> kv in StEnhancer.getWholeInfoDictionary())
                 if ((kv.Value.top_grade & 2) != 0) using_slot += Get(kv.Key.StartsWith("Enhancer_") ? kv.Key.Substring(9) : kv.Key)?.cost ?? 0;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame() => using_slot = 0;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame() => using_slot = max_slot = 0;
     }
 
     public partial class EpManager { public readonly PR Pr; public EpManager(PR _Pr) { Pr = _Pr; } public void newGame() { } }

@@ -1,6 +1,6 @@
 /*
- * Shared base of the <CItem> and <CSkill> documents: the fields every document has (Id, Version
- * and the callback flag) and the small XML helpers both use. The readers throw
+ * Shared base of the <CItem>, <CSkill> and <CPlugin> documents: the fields every document has (Id, Version
+ * and the callback flag) and the small XML helpers all use. The readers throw
  * AddonFormatException for text that is not well-formed, a wrong root element, or an attribute
  * value of the wrong form; an absent attribute takes the caller's fallback. The writers build one
  * element with its attributes in the order given and return it as text.

@@ -13,6 +13,8 @@ public enum AddonDocumentKind
     Item,
     /// <summary>A &lt;CSkill&gt; document.</summary>
     Skill,
+    /// <summary>A &lt;CPlugin&gt; document.</summary>
+    Plugin,
 }
 
 /// <summary>

@@ -46,7 +46,6 @@ public sealed class AddonCatalog
 
     public IReadOnlyList<ItemRegistration> Items { get; }
 
-    /// <summary>Always empty for now: no document describes a plugin.</summary>
     public IReadOnlyList<PluginDefinition> Plugins { get; }
 
     public IReadOnlyList<SkillDefinition> Skills { get; }
