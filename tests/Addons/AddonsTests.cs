@@ -3,7 +3,9 @@
  * each item kind a game item with its icon, price, stack limit and category; a food eaten, a
  * grenade thrown and a staff equipped through the game's own calls reach the mod's callbacks;
  * add-on ids resolve in "give" and Game.Items.Find; skills learned, turned on and triggered by
- * their keys, and kept out of the game's skill save.
+ * their keys, and kept out of the game's skill save; plugins (*.cplugin) are enhancers taking
+ * their Cost in slots; using up a skill's owner item learns it as a game skill; the add-on state
+ * is cleared by a new game and comes back with its save.
  */
 using System;
 using System.Linq;
@@ -139,6 +141,72 @@ namespace CradleLoader.Tests.Addons
             Assert.Equal((0u, 3u), (save.readUInt(), save.readUInt()));
             Assert.Equal(ushort.MaxValue, UiSkillManageBox.ASelected[0].id);
             UiSkillManageBox.ASelected = null;
+        }
+   
+        [Fact]
+        public void PluginsAreEnhancersWhoseCostTakesSlotsAndOneThatDoesNotFitIsRefused()
+        {
+            game.ToTitle();
+            game.EnterWorld();
+            game.Console("give enhancer_slot 2");
+            Assert.Equal("SampleMod.Charm: obtained  (slots 0/0)", game.Console("plugin SampleMod.Charm Get"));
+            Assert.Equal(1, GameBinding.EnhancerStorage.getCount(NelItem.GetById("Enhancer_cl_plugin_SampleMod.Charm")));
+            Assert.NotNull(ENHA.SqImgIcon.getFrameByName("cradleloader_SampleMod.Charm"));
+            var enabled = Field<int>("SampleMod.Charm", "Enabled");
+            Assert.Equal("SampleMod.Charm: obtained, equipped  (slots 2/2)", game.Console("plugin SampleMod.Charm On"));
+            Assert.Equal(enabled + 1, Field<int>("SampleMod.Charm", "Enabled"));
+
+            game.Console("plugin sample.ring Get");
+            Assert.StartsWith("On didn't go through: not enough free enhancer slots", game.Console("plugin sample.ring On"));
+            var addons = game.Console("addons");
+            Assert.Contains("  SampleMod.Charm  from sample.berry  obtained, equipped\n", addons);
+            Assert.Contains("  sample.ring  from   obtained\n", addons);
+            Assert.Equal("SampleMod.Charm: obtained  (slots 0/2)", game.Console("plugin SampleMod.Charm Off"));
+            Assert.Equal("sample.ring: obtained, equipped  (slots 1/2)", game.Console("plugin sample.ring On"));
+            game.ToTitle();
+        }
+
+        [Fact]
+        public void UsingUpASkillsOwnerItemLearnsItAsAGameSkill()
+        {
+            game.ToTitle();
+            game.EnterWorld();
+            var berry = NelItem.GetById("cl_item_sample.berry");
+            game.Console("give sample.berry 1");
+
+            Assert.Equal("Use cl_item_sample.berry → 1", game.Console("use sample.berry"));
+
+            Assert.Equal(0, GameBinding.Inventory.getCount(berry));
+            Assert.True(CLAddonsAPI.State.IsObtained("SampleMod.Dash"));
+            var skill = SkillManager.Get("SampleMod.Dash");
+            Assert.Equal((ushort.MaxValue, true), (skill.id, skill.visible));
+            Assert.NotNull(SkillManager.PPose.getSequence(0).getFrameByName("SampleMod.Dash"));
+            game.ToTitle();
+        }
+
+        [Fact]
+        public void AddonStateIsClearedByANewGameAndComesBackWithItsSave()
+        {
+            game.ToTitle();
+            game.EnterWorld();
+            game.Console("give enhancer_slot 1");
+            game.Console("plugin sample.ring Get");
+            game.Console("plugin sample.ring On");
+            game.Console("skill SampleMod.Dash Learn");
+            Assert.True(CLAPI.Game.Save.RequestAutosave(GameAutosaveMode.Force));
+            bool[] State() => new[] { CLAddonsAPI.State.IsEnabled("sample.ring"), CLAddonsAPI.State.IsObtained("SampleMod.Dash"),
+                CLAPI.Game.Enhancers.IsActive(ENHA.Get("cl_plugin_sample.ring")), SkillManager.Get("SampleMod.Dash").visible };
+
+            game.ToTitle();
+            game.EnterWorld();
+            Assert.Equal(new[] { false, false, false, false }, State());
+
+            game.ToTitle();
+            var menu = LiveGame.Title.RTopCateg;
+            menu.setValue(Enumerable.Range(0, menu.Length).First(i => menu.Get(i).title == "&&btn_continue"));
+            game.Until(() => GameSessionRuntime.IsWorldActive && GameBinding.NelM2D != null, "the saved world");
+            Assert.Equal(new[] { true, true, true, true }, State());
+            game.ToTitle();
         }
     }
 }

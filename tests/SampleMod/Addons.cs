@@ -38,4 +38,11 @@ namespace SampleMod
 
         public static void OnTrigger() => Triggered++;
     }
+
+    public static class Charm
+    {
+        public static int Enabled;
+
+        public static void OnEnable() => Enabled++;
+    }
 }

@@ -7,20 +7,26 @@ namespace nel
 {
     public partial class MTR
     {
-        static MTR()
+        static MTR() => AItemIcon = IconSheet.Sequence("item_icons", "itemrow", "itemrow_category.0", 16);
+    }
+
+    internal static class IconSheet
+    {
+        /// <summary>The first sequence of a pose whose one frame shows a size x size image at the corner of its own atlas.</summary>
+        internal static PxlSequence Sequence(string title, string pose, string frame, int size)
         {
-            PxlCharacter Pc = new PxlCharacter("item_icons");
+            PxlCharacter Pc = new PxlCharacter(title);
             PxlsImgAtlas Atlas = new PxlsImgAtlas(Pc) { input_width = 128, input_height = 128, Image = new Texture2D(128, 128, TextureFormat.RGBA32, false) };
-            Atlas.Apos = new[] { new PxlsImgAtlasUv { x = 0, y = 0, width = 16, height = 16 } };
-            PxlPose Pose = new PxlPose(Pc) { title = "itemrow" };
-            PxlSequence Sq = new PxlSequence(Pose, 0, null);
-            PxlFrame F = new PxlFrame(Sq, null) { name = "itemrow_category.0" };
+            Atlas.Apos = new[] { new PxlsImgAtlasUv { x = 0, y = 0, width = size, height = size } };
+            PxlPose Pose = new PxlPose(Pc) { title = pose };
+            PxlSequence Sq = Pose.ASq[0] = new PxlSequence(Pose, 0, null);
+            PxlFrame F = new PxlFrame(Sq, null) { name = frame };
             PxlImage Img = new PxlImage(Pc, null);
-            Img.set_I(Atlas, new Rect(0f, 0f, 16f, 16f));
+            Img.set_I(Atlas, new Rect(0f, 0f, size, size));
             Pc.assignImage(Img);
             F.ALay = new[] { new PxlLayer(F) { Img = Img } };
             Sq.replaceFrameArray(new[] { F });
-            AItemIcon = Sq;
+            return Sq;
         }
     }
 }

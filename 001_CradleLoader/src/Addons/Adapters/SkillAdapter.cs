@@ -2,9 +2,12 @@
  * Entries with id ushort.MaxValue are blanked out of UiSkillManageBox.ASelected just before
  * writeBinaryTo runs. A finalizer then copies the prefix's clone back, so the array is restored
  * even when the write throws. SkillSerializationState separately snapshots a skill's two
- * visibility flags so they can be written back later.
+ * visibility flags so they can be written back later: the add-on skills of the game's skill table
+ * are hidden while writeBinaryTo runs, so the game's skill save shows none of them, and shown again
+ * after it.
  */
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using nel;
 
@@ -63,6 +66,35 @@ static class Patch_UiSkillManageBox_WriteBinaryTo_Addons
             Array.Copy(__state, selected, Math.Min(__state.Length, selected.Length));
         // Returning the incoming exception leaves a failure of writeBinaryTo as it was, and null
         // when it completed normally.
+        return __exception;
+    }
+}
+
+[HarmonyPatch(typeof(UiSkillManageBox), nameof(UiSkillManageBox.writeBinaryTo))]
+static class Patch_UiSkillManageBox_WriteBinaryTo_AddonVisibility
+{
+    [HarmonyPrefix]
+    static void Prefix(out List<SkillSerializationState> __state)
+    {
+        __state = new List<SkillSerializationState>();
+        var skills = SkillManager.getSkillDictionary();
+        if (skills == null)
+            return;
+        foreach (PrSkill skill in skills.Values)
+        {
+            if (skill == null || skill.id != ushort.MaxValue)
+                continue;
+            __state.Add(new SkillSerializationState(skill));
+            skill.visible = skill.first_visible = false;
+        }
+    }
+
+    [HarmonyFinalizer]
+    static Exception Finalizer(Exception __exception, List<SkillSerializationState> __state)
+    {
+        if (__state != null)
+            foreach (SkillSerializationState state in __state)
+                state.Restore();
         return __exception;
     }
 }
