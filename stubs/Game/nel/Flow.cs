@@ -205,10 +205,16 @@ namespace nel
                 if (key == "map") COOK.first_map_key = value;
                 else if (key == "gold") CoinStorage.addCount(int.Parse(value), CoinStorage.CTYPE.GOLD, false);
                 else if (key.StartsWith("sf.")) COOK.Osf[key.Substring(3)] = int.Parse(value);
-                else if (key.StartsWith("precious.")) IMNG.getInventoryPrecious().Add(NelItem.GetById(key.Substring(9)), int.Parse(value));
+                else if (key.StartsWith("precious.")) IMNG.getInventoryPrecious().readSaved(NelItem.GetById(key.Substring(9)), int.Parse(value));
             }
             return true;
         }
+    }
+
+    public partial class ItemStorage
+    {
+        /// <summary>An item read back with a save: in the storage again, not added (no gain of the player's).</summary>
+        internal void readSaved(NelItem Itm, int count) { if (Itm == null) return; (OInfo[Itm] = new ObtainInfo()).Agrade[0] = count; ARow.Add(new Row { Data = Itm }); }
     }
 
     public partial class SkillManager { internal static void define(params PrSkill[] ASk) { foreach (PrSkill S in ASk) OSkill[S.key] = S; } }
