@@ -17,7 +17,7 @@ namespace CradleLoader.Addons
         /// <summary>False for an unknown plugin or without a loaded game.</summary>
         public static bool SetPluginObtained(string id, bool obtained) => AddonRuntime.SetPluginObtained(id, obtained);
 
-        /// <summary>Also false when turning on a plugin that is not obtained.</summary>
+        /// <summary>Also false when turning on a plugin that is not obtained or whose Cost is more than the free enhancer slots.</summary>
         public static bool SetPluginEnabled(string id, bool enabled) => AddonRuntime.SetPluginEnabled(id, enabled);
 
         public static bool SetSkillObtained(string id, bool obtained) => AddonRuntime.SetSkillObtained(id, obtained);
