@@ -183,11 +183,13 @@ namespace nel
             foreach (M2Mover Mv in Mp.getVectorMover()) if (Mv is NelEnemy) { Mv.destruct(); UnityEngine.Object.Destroy(Mv.gameObject); }
         }
 
-        /// <summary>The world's save content: the current map, gold and the story flags, one "key=value" a line.</summary>
+        /// <summary>The world's save content: the current map, gold, the story flags and the precious items (enhancer slots,
+        /// recipe books), one "key=value" a line.</summary>
         internal byte[] writeSave()
         {
             StringBuilder Sb = new StringBuilder().Append("map=").Append(curMap?.key).Append('\n').Append("gold=").Append(CoinStorage.getCount()).Append('\n');
             foreach (var kv in COOK.Osf) Sb.Append("sf.").Append(kv.Key).Append('=').Append(kv.Value).Append('\n');
+            foreach (var kv in IMNG.getInventoryPrecious().getWholeInfoDictionary()) Sb.Append("precious.").Append(kv.Key).Append('=').Append(kv.Value.total).Append('\n');
             return Encoding.UTF8.GetBytes(Sb.ToString());
         }
 
@@ -204,9 +206,16 @@ namespace nel
                 if (key == "map") COOK.first_map_key = value;
                 else if (key == "gold") CoinStorage.addCount(int.Parse(value), CoinStorage.CTYPE.GOLD, false);
                 else if (key.StartsWith("sf.")) COOK.Osf[key.Substring(3)] = int.Parse(value);
+                else if (key.StartsWith("precious.")) IMNG.getInventoryPrecious().readSaved(NelItem.GetById(key.Substring(9)), int.Parse(value));
             }
             return true;
         }
+    }
+
+    public partial class ItemStorage
+    {
+        /// <summary>An item read back with a save: in the storage again, not added (no gain of the player's).</summary>
+        internal void readSaved(NelItem Itm, int count) { if (Itm == null) return; (OInfo[Itm] = new ObtainInfo()).Agrade[0] = count; ARow.Add(new Row { Data = Itm }); }
     }
 
     public partial class SkillManager { internal static void define(params PrSkill[] ASk) { foreach (PrSkill S in ASk) OSkill[S.key] = S; } }
