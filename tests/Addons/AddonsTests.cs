@@ -104,6 +104,7 @@ namespace CradleLoader.Tests.Addons
             var used = Field<int>("SampleMod.Potion", "Used");
             Assert.Contains("SampleMod.Potion  (cl_item_SampleMod.Potion)  Sample potion", game.Console("items potion"));
             (player.hp, player.mp) = (50, 50);
+            player.Ser.Add(m2d.SER.POISON);
 
             // The game turns down a use of an item the player has none of: no effect, no callback.
             Assert.Equal("Use cl_item_SampleMod.Potion → 0 (nothing happened / rejected)", game.Console("use SampleMod.Potion 2"));
@@ -114,6 +115,9 @@ namespace CradleLoader.Tests.Addons
             // Grade 2 of GradeMultiplier 2 is 1.5 times HP 40 and MP 10.
             Assert.Equal((110, 65, used + 1), (player.hp, player.mp, Field<int>("SampleMod.Potion", "Used")));
             Assert.Equal(("SampleMod.Potion", 2), (Field<IItemUsed>("SampleMod.Potion", "Last").ItemId, Field<IItemUsed>("SampleMod.Potion", "Last").Grade));
+            // Its Cure takes the poison off and its Apply puts the slow on.
+            Assert.Equal((false, true), (player.Ser.has(m2d.SER.POISON), player.Ser.has(m2d.SER.SLOW)));
+            player.Ser.removeBit(m2d.SER.SLOW);
             player.cureFull(false);
         }
 

@@ -12,7 +12,7 @@ namespace m2d
     [Flags] public enum HITTYPE { UNKNOWN = 0, EN = 1, PN = 2, EX = 4, ALL = 7 }
     [Flags] public enum RAYHIT { NONE = 0, HIT = 1 }
     public enum FOCTYPE { NONE }
-    public enum SER { NONE }
+    public enum SER { NONE, POISON, SLOW }
     public enum DRAW_ORDER { CHARACTER }
 
     public interface IM2RayHitAble

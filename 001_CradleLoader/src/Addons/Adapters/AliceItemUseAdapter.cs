@@ -2,7 +2,8 @@
  * Keeps a table of add-on plain items by item key and joins them to the game item's use. When the
  * game's use of such an item goes through (it used one up), the Use patch applies the item's Use
  * effect to the player, HP and MP through the game's cure calls and EP lowered, each scaled by the
- * grade, then runs the add-on's OnUse handler. Chests run their OnUse through NotifyUsed too.
+ * grade, the statuses named in Cure taken off and those in Apply put on, then runs the add-on's
+ * OnUse handler. Chests run their OnUse through NotifyUsed too.
  */
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using CradleLoader.Addons.Catalog;
 using CradleLoader.Addons.Definitions;
 using CradleLoader.Addons.Runtime;
 using HarmonyLib;
+using m2d;
 using nel;
 
 namespace CradleLoader.Addons.Adapters;
@@ -49,6 +51,9 @@ internal static class AliceItemUseAdapter
         if (use.Hp is { } hp) player.cureHp((int)(hp * scale));
         if (use.Mp is { } mp) player.cureMp((int)(mp * scale));
         if (use.Ep is { } ep) player.ep = Math.Max(0f, player.ep - ep * scale);
+        // Status names are the game's SER names in any case; a name it doesn't know is passed over.
+        foreach (var name in use.Cure) if (Enum.TryParse(name, true, out SER ser)) player.Ser.removeBit(ser);
+        foreach (var name in use.Apply) if (Enum.TryParse(name, true, out SER ser)) player.Ser.Add(ser);
     }
 
     /// <summary>A failing behavior is reported and the use stands.</summary>
