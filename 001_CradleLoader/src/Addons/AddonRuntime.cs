@@ -50,11 +50,7 @@ namespace CradleLoader.Addons
             if (CLAPI.Game.Enhancers.IsActive(enhancer) != enabled) return false;
             bool was = State.IsEnabled(id);
             State.SetEnabled(id, enabled);
-            if (enabled && !was)
-            {
-                try { (Catalog.CreateBehavior(Catalog.GetPlugin(id)) as AddonBehavior)?.Run(id); }
-                catch (Exception e) { AddonDiagnostics.Report(e, "running OnEnable of Addons plugin " + id); }
-            }
+            if (enabled && !was) RunOnEnable(Catalog.GetPlugin(id), "plugin " + id);
             return true;
         }
 
@@ -79,12 +75,15 @@ namespace CradleLoader.Addons
             PrSkill game = GameSkillOf(skill);
             if (game != null) CLAPI.Game.Skills.SetEnabled(game, enabled);
             // The callback runs only on the change from off to on.
-            if (enabled && !was)
-            {
-                try { (Catalog.CreateBehavior(skill) as AddonBehavior)?.Run(id); }
-                catch (Exception e) { AddonDiagnostics.Report(e, "running OnEnable of Addons skill " + id); }
-            }
+            if (enabled && !was) RunOnEnable(skill, "skill " + id);
             return true;
+        }
+
+        /// <summary>Runs the document's OnEnable with the id; a throw is reported.</summary>
+        private static void RunOnEnable(AddonDefinition definition, string what)
+        {
+            try { (Catalog.CreateBehavior(definition) as AddonBehavior)?.Run(definition.Id); }
+            catch (Exception e) { AddonDiagnostics.Report(e, "running OnEnable of Addons " + what); }
         }
 
         /// <summary>
