@@ -201,7 +201,7 @@ namespace nel
             using_slot = 0;
             max_slot = StPrecious.getCount(NelItem.GetById("enhancer_slot"));
             foreach (KeyValuePair<string, ItemStorage.ObtainInfo> kv in StEnhancer.getWholeInfoDictionary())
-                if ((kv.Value.top_grade & 2) != 0) using_slot += Get(kv.Key.StartsWith("Enhancer_") ? kv.Key.Substring(9) : kv.Key)?.cost ?? 0;
+                if ((kv.Value.top_grade & 2) != 0) using_slot += Get(kv.Key)?.cost ?? 0;
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void newGame() => using_slot = max_slot = 0;
     }
