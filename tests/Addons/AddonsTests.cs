@@ -106,10 +106,9 @@ namespace CradleLoader.Tests.Addons
             (player.hp, player.mp) = (50, 50);
             player.Ser.Add(m2d.SER.POISON);
 
-            // The game turns down a use of an item the player has none of: no effect, no callback.
-            Assert.Equal("Use cl_item_SampleMod.Potion → 0 (nothing happened / rejected)", game.Console("use SampleMod.Potion 2"));
+            // A use the game turns down (no one to use it on) has no effect and no callback.
+            Assert.Equal(0, NelItem.GetById("cl_item_SampleMod.Potion").Use(null, GameBinding.Inventory, 2, null));
             Assert.Equal((50, 50, used), (player.hp, player.mp, Field<int>("SampleMod.Potion", "Used")));
-            game.Console("give SampleMod.Potion 1 2");
             Assert.Equal("Use cl_item_SampleMod.Potion → 1", game.Console("use SampleMod.Potion 2"));
 
             // Grade 2 of GradeMultiplier 2 is 1.5 times HP 40 and MP 10.
@@ -122,7 +121,7 @@ namespace CradleLoader.Tests.Addons
         }
 
         [Fact]
-        public void ChestUsedUpGivesOnePrizeDrawnByWeight()
+        public void ChestUseGivesOnePrizeDrawnByWeight()
         {
             game.EnterWorld();
             var inventory = GameBinding.Inventory;
@@ -130,7 +129,7 @@ namespace CradleLoader.Tests.Addons
             var crate = NelItem.GetById("cl_item_sample.crate");
             Assert.Equal(new Color32(0x80, 0x40, 0xC0, 0xFF), crate.SpecificColor);
             Assert.Contains(ErrorLog.Entries, e => e.Message.Contains("Chest sample.crate of sample has a prize naming no item: 'sample.nothing'"));
-            game.Console("take sample.berry 99; take fruit_apple 99; take SampleMod.Potion 99; give sample.box; give sample.crate 200");
+            game.Console("take sample.berry 99; take fruit_apple 99; take SampleMod.Potion 99");
 
             game.Console("use sample.box");
             Assert.Equal(3, inventory.getCount(berry));
@@ -138,7 +137,7 @@ namespace CradleLoader.Tests.Addons
 
             // Apples weigh 3 against the potion's 1; each draw gives two apples of grade 1 or one potion.
             var (apples, potions) = (inventory.getCount(apple, 1) / 2, inventory.getCount(potion));
-            Assert.Equal((0, 0, 200), (inventory.getCount(crate), inventory.getCount(NelItem.GetById("cl_item_sample.box")), apples + potions));
+            Assert.Equal(200, apples + potions);
             Assert.InRange(potions, 25, 75);
         }
 
@@ -199,6 +198,8 @@ namespace CradleLoader.Tests.Addons
             Assert.Equal("SampleMod.Charm: obtained  (slots 0/0)", game.Console("plugin SampleMod.Charm Get"));
             Assert.Equal(1, GameBinding.EnhancerStorage.getCount(NelItem.GetById("Enhancer_cl_plugin_SampleMod.Charm")));
             Assert.NotNull(ENHA.SqImgIcon.getFrameByName("cradleloader_SampleMod.Charm"));
+            // The enhancer item is named by the plugin's TitleKey.
+            Assert.Contains("  Enhancer_cl_plugin_SampleMod.Charm  Sample charm", game.Console("items cl_plugin_SampleMod"));
             var enabled = Field<int>("SampleMod.Charm", "Enabled");
             Assert.Equal("SampleMod.Charm: obtained, equipped  (slots 2/2)", game.Console("plugin SampleMod.Charm On"));
             Assert.Equal(enabled + 1, Field<int>("SampleMod.Charm", "Enabled"));

@@ -68,7 +68,7 @@ namespace CradleLoader.Tests.Addons
                 Assert.Equal(32, golem.Image.width);
                 Assert.Same(golem.GetPose("stand").getSequence(0).getFrame(1), XX.MTRX.getPF("t_stand.1"));
                 Assert.Same(wave.getSequence(0).getFrame(0), XX.MTRX.getPF("t_wave0"));
-                golem.Release();
+                golem.Dispose();
                 Assert.Null(XX.MTRX.getPF("t_wave0"));
 
                 Assert.Contains("sample:chars/none.pxls", Assert.IsType<FileNotFoundException>(faults[0].Error).Message);
@@ -102,9 +102,9 @@ namespace CradleLoader.Tests.Addons
             // b writes over a; releasing a first must not wipe b's frame, and b's release then
             // restores the game's own.
             b.Complete(second.Character, null, FrameNamePolicy.Prefixed, "s_");
-            a.Release();
+            a.Dispose();
             Assert.Same(second.Frames[0], XX.MTRX.getPF("s_walk0"));
-            b.Release();
+            b.Dispose();
             Assert.Same(original, XX.MTRX.getPF("s_walk0"));
             Assert.Null(XX.MTRX.getPF("s_walk.1"));
 
@@ -191,7 +191,7 @@ namespace CradleLoader.Tests.Addons
             var magic = GameBinding.NelM2D.MGC;
             var fizzle = magic.setMagic(GameBinding.Player, (MGKIND)MagicAPI.GetNumericId("sample.fizzle"), MGHIT.EN);
             game.Frames(2);
-            Assert.Contains(ErrorLog.Entries, e => e.Owner == "Sample" && e.Type == nameof(MagicResourceException) && e.Message.Contains("'magic/fizzle.png'"));
+            Assert.Contains(ErrorLog.Entries, e => e.Owner == "Sample" && e.Type == nameof(MagicResourceException) && e.Message.Contains("'magic/fizzle.png'") && e.Message.Contains("sample:magic/fizzle.png"));
             Assert.True(fizzle.killed);
 
             NelEnemy caster = AiWorldTests.Enemy(40f), target = AiWorldTests.Enemy(43f);

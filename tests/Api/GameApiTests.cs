@@ -139,10 +139,10 @@ namespace CradleLoader.Tests.Api
             CLAPI.Game.Assets.WhenReady(() => ran++);
             Assert.Equal((true, 1), (CLAPI.Game.Assets.IsReady, ran));
             var language = XX.TX.TxCon;
-            foreach (var family in new[] { "en", "ja" })
+            foreach (var family in new[] { "en", "_" })
                 if (XX.TX.getFamilyByName(family) == null) XX.TX.AFamily.Add(new XX.TX.TXFamily(family));
-            XX.TX.changeFamily("ja");
-            Assert.Equal("ja", CLAPI.Game.Localization.CurrentLocale);
+            XX.TX.changeFamily("_");
+            Assert.Equal("_", CLAPI.Game.Localization.CurrentLocale);
             // The shared game goes back to the language it had.
             XX.TX.TxCon = language;
         }

@@ -146,7 +146,7 @@ namespace CradleLoader.Tests.Api
             GameBinding.ItemManager.dropManual(apple, 1, 0, 3f, 4f);
             Expect(rec, "DropCreated");
             apple.Use(GameBinding.Player, inventory, 2, GameBinding.Player);
-            Expect(rec, "ItemRemoved", "ItemUsed");
+            Expect(rec, "ItemUsed");
             var box = new ItemStorage("box", 8);
             inventory.tranferItems(box);
             Assert.Same(box, rec.Last<ItemsTransferredEventArgs>("ItemsTransferred").Destination);
@@ -189,12 +189,12 @@ namespace CradleLoader.Tests.Api
             Expect(rec, "GameMenuOpened", "GameMenuClosed");
 
             var language = XX.TX.TxCon;
-            foreach (var family in new[] { "en", "ja" })
+            foreach (var family in new[] { "en", "_" })
                 if (XX.TX.getFamilyByName(family) == null) XX.TX.AFamily.Add(new XX.TX.TXFamily(family));
             XX.TX.changeFamily("en");
             rec.Raised.Clear();
-            XX.TX.changeFamily("ja");
-            Assert.Equal(("en", "ja"), (rec.Last<LocaleChangedEventArgs>("LocaleChanged").Previous, rec.Last<LocaleChangedEventArgs>("LocaleChanged").Current));
+            XX.TX.changeFamily("_");
+            Assert.Equal(("en", "_"), (rec.Last<LocaleChangedEventArgs>("LocaleChanged").Previous, rec.Last<LocaleChangedEventArgs>("LocaleChanged").Current));
             Expect(rec, "LocaleChanged");
             // The shared game goes back to the language it had.
             XX.TX.TxCon = language;

@@ -23,7 +23,7 @@ namespace CradleLoader.Tests.DevConsole
             Assert.Equal("Got 3× fruit_mushroom (fruit_mushroom)", game.Console("give fruit_mushroom 3"));
             Assert.Contains("  fruit_mushroom  fruit_mushroom  ×3", game.Console("items mush"));
             Assert.Equal("Use fruit_mushroom → 1", game.Console("use fruit_mushroom"));
-            Assert.Equal("Removed 2× fruit_mushroom; 0 left.", game.Console("take fruit_mushroom 5"));
+            Assert.Equal("Removed 3× fruit_mushroom; 0 left.", game.Console("take fruit_mushroom 5"));
             Assert.Equal("The player has no fruit_mushroom.", game.Console("take fruit_mushroom"));
 
             // An Addons id names its game item.

@@ -102,7 +102,7 @@ namespace CradleLoader.Tests.LoaderUi
             {
                 TX.TxCon = new TX.TXFamily("zh-tc");
                 Assert.Equal("中文", loc.Text("&&test_loc_key"));
-                TX.TxCon = new TX.TXFamily("ja");
+                TX.TxCon = new TX.TXFamily("_");
                 Assert.Equal("neutral", loc.Text("&&test_loc_key"));
                 Assert.Equal("パッケージからこんにちは", TX.getTX("sample_hello", true, true).text);
                 // "&&sample_glow_desc" in sample.clang and "sample_glow_desc" in sample.ja.clang are one text.
@@ -176,7 +176,7 @@ namespace CradleLoader.Tests.LoaderUi
                 Assert.Equal(4, cfg.BConResetChecks.Length);
                 cfg.BConResetChecks.Get(3).SetChecked(true);
                 // The prompt's own confirm button.
-                cfg.fnClickResetPrompt(cfg.BConResetU.Get(0));
+                Assert.True(cfg.BConResetU.Get(0).executeClick());
                 Assert.Equal(3, Sample("Count"));
                 Assert.Equal(4f, CradleLoader.Settings.CLSettings.ResFrameBudgetMilliseconds);
             }

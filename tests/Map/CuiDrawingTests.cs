@@ -28,10 +28,10 @@ namespace CradleLoader.Tests.Map
         public void AutoRegisteredWindowShowsFollowsItsBindingRebuildsOnLanguageChangeHidesAndCloses()
         {
             if (MTRX.loaded != 7) { MTRX.loaded = 7; game.Frames(1); }
-            foreach (string key in new[] { "ja", "en" })
+            foreach (string key in new[] { "_", "en" })
                 if (TX.getFamilyByName(key) == null) TX.AFamily.Add(new TX.TXFamily(key));
             var language = TX.TxCon;
-            if (TX.getCurrentFamily() == null) { TX.changeFamily("ja"); game.Frames(1); }
+            if (TX.getCurrentFamily() == null) { TX.changeFamily("_"); game.Frames(1); }
             var window = MapJobsTests.Sample("SampleWindow");
             Assert.True(UIAPI.Cui.IsRegistered("sample_window"));
 

@@ -14,7 +14,7 @@ namespace SampleMod
     {
         public void Register(CnpcRegistrationContext context)
         {
-            context.Register(new CnpcDefinition("sample.golem") { MaxHp = 40, DefaultBehavior = "sample.guard", Faction = "neutral" }, Golem);
+            context.Register(new CnpcDefinition("sample.golem") { MaxHp = 40, DefaultBehavior = "sample.guard" }, Golem);
             context.Register(new CnpcDefinition("shadow.noel"), Golem);
         }
 

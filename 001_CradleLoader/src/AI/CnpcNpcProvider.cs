@@ -50,7 +50,7 @@ namespace CradleLoader.AI
             // SetVisible instead of plain renderer toggling.
             NpcBodyVisibility.Set(body, false);
             return new NpcSpawnResult(body, body.destruct, visible => body.SetVisible(visible),
-                sub.Declaration.DefaultBehavior, sub.Declaration.Faction);
+                sub.Declaration.DefaultBehavior, sub.Declaration.Faction ?? AiFactions.Neutral);
         }
     }
 }

@@ -99,8 +99,8 @@ namespace XX
         public static void changeFamily(string key) { TxCon = getFamilyByName(key) ?? TxCon; }
 
         /// <summary>The game's text tables: its own few keys, with a text for each language family (English, Simplified and
-        /// Traditional Chinese, and Japanese, the default family).</summary>
-        private static readonly string[] AFamilyKeys = { "en", "zh-cn", "zh-tc", "ja" };
+        /// Traditional Chinese, and Japanese, the default family, keyed "_").</summary>
+        private static readonly string[] AFamilyKeys = { "en", "zh-cn", "zh-tc", "_" };
         private static readonly (string title, string[] texts)[] ATable =
         {
             ("btn_new_game", new[] { "New Game", "新游戏", "新遊戲", "はじめから" }),
@@ -124,7 +124,7 @@ namespace XX
                 if (fam == null) AFamily.Add(fam = new TXFamily(AFamilyKeys[i]));
                 foreach (var (title, texts) in ATable) (fam.Get(title) ?? (fam.O[title] = new TX(title))).setContent(texts[i]);
             }
-            TxConDef ??= getFamilyByName("ja"); TxConEng ??= getFamilyByName("en"); TxCon ??= TxConEng;
+            TxConDef ??= getFamilyByName("_"); TxConEng ??= getFamilyByName("en"); TxCon ??= TxConEng;
         }
     }
 

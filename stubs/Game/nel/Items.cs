@@ -47,8 +47,10 @@ namespace nel
         public static string fnGetDescRecipe(NelItem Itm, int grade, int count) => "";
         public static string fnGetDetailRecipe(NelItem Itm, int grade, int count) => "";
         public string getLocalizedName(int grade) => FnGetName != null ? FnGetName(this, grade, 1) : key;
+        /// <summary>Applies the item to its user, neither checking nor taking from the storage: 1, or 0 where nothing happened
+        /// (no one to use it on).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int Use(PR Pr, ItemStorage Storage, int grade, IItemUser Usr) => Storage != null ? Storage.Reduce(this, 1, grade) : 0;
+        public int Use(PR Pr, ItemStorage Storage, int grade, IItemUser Usr) => Pr != null ? 1 : 0;
     }
 
     public partial class ItemStorage

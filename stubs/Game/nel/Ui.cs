@@ -119,6 +119,7 @@ namespace nel
             float h = 270f;
             BConResetChecks = MakeButtons(D.keys);
             BConResetU = MakeButtons(new string[] { "&&Reset", "&&Cancel" });
+            foreach (aBtn B in BConResetU.ABtn) B.addClickFn(fnClickResetPrompt);
             BConResetTab = MakeButtons(new string[] { "reset_tab_0", "reset_tab_1" });
             BxDesc?.WH(BxDesc.use_w, h);
             ui_state = STATE.RESET;

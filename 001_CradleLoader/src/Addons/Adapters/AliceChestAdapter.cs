@@ -2,7 +2,7 @@
  * Keeps each add-on chest's prize table by item key, resolved when the chest is installed: a prize
  * names an add-on id or a game item key, as the recipe tables resolve them, and one naming neither
  * is reported against the chest's mod and left out. The chest's colour becomes the game item's.
- * When the game's use of a chest goes through (it used the chest up), the Use patch draws one prize
+ * When the game's use of a chest goes through (a non-zero result), the Use patch draws one prize
  * by weight with the game's random numbers, gives it to the player and runs the chest's OnUse.
  */
 using System;
@@ -68,7 +68,7 @@ internal static class AliceChestAdapter
         [HarmonyPostfix]
         private static void Postfix(NelItem __instance, PR Pr, int grade, int __result)
         {
-            // A use the game turned down (the chest not used up) gives nothing.
+            // A use the game turned down (a result of 0) gives nothing.
             if (__result == 0 || Pr == null || !chests.TryGetValue(__instance.key, out var chest)) return;
             var prize = Draw(chest.Prizes);
             if (prize != null) Pr.NM2D?.IMNG?.getItem(NelItem.GetById(prize.Item, true), prize.Count, prize.Grade);

@@ -1,6 +1,6 @@
 /*
  * Keeps a table of add-on plain items by item key and joins them to the game item's use. When the
- * game's use of such an item goes through (it used one up), the Use patch applies the item's Use
+ * game's use of such an item goes through (a non-zero result), the Use patch applies the item's Use
  * effect to the player, HP and MP through the game's cure calls and EP lowered, each scaled by the
  * grade, the statuses named in Cure taken off and those in Apply put on, then runs the add-on's
  * OnUse handler. Chests run their OnUse through NotifyUsed too.
@@ -70,7 +70,7 @@ internal static class AliceItemUseAdapter
         [HarmonyPostfix]
         private static void Postfix(NelItem __instance, PR Pr, int grade, int __result)
         {
-            // A use the game turned down (nothing used up) does nothing here either.
+            // A use the game turned down (a result of 0) does nothing here either.
             if (__result == 0 || Pr == null || !items.TryGetValue(__instance.key, out var definition)) return;
             if (definition.UseEffect != null) Apply(Pr, definition.UseEffect, grade);
             NotifyUsed(definition, grade);

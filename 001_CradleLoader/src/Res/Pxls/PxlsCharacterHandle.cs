@@ -2,7 +2,8 @@
  * A Pxls character that may still be loading. Its owner settles it once: Complete writes the
  * character's frames into the game's frame table through PxlsRegistration and raises Ready; Fail
  * keeps the error and raises Faulted. A handler added after the handle has settled is called at
- * once, so a subscriber that arrives late still hears of it. Release takes the frames back out.
+ * once, so a subscriber that arrives late still hears of it. Dispose, the mod's release, takes the
+ * frames back out, and a handle disposed while still loading writes none.
  */
 using System;
 using System.Collections.Generic;
@@ -10,11 +11,12 @@ using PixelLiner;
 
 namespace CradleLoader.Res.Pxls
 {
-    public sealed class PxlsCharacterHandle
+    public sealed class PxlsCharacterHandle : IDisposable
     {
         private Action<PxlsCharacterHandle> ready;
         private Action<PxlsCharacterHandle> faulted;
         private bool failed;
+        private bool released;
         private PxlCharacter character;
         private List<FrameWrite> writes;
 
@@ -64,7 +66,7 @@ namespace CradleLoader.Res.Pxls
 
         internal void Complete(PxlCharacter loaded, XX.MImage image, FrameNamePolicy policy, string prefix)
         {
-            if (IsReady || failed) return;
+            if (IsReady || failed || released) return;
             writes = PxlsRegistration.Register(loaded, policy, prefix);
             PxlsRegistration.WarnIfOverwritten(writes, Id);
             character = loaded;
@@ -88,8 +90,9 @@ namespace CradleLoader.Res.Pxls
         }
 
         /// <summary>Puts back the frames this character replaced in the game's frame table.</summary>
-        internal void Release()
+        public void Dispose()
         {
+            released = true;
             PxlsRegistration.Unregister(writes);
             writes = null;
         }
