@@ -138,7 +138,8 @@ namespace CradleLoader.Addons
                 try
                 {
                     string key = EnhancerKeyPrefix + plugin.Id, itemKey = "Enhancer_" + key;
-                    NelItem item = NelItem.GetById(itemKey, true) ?? NelItem.CreateItemEntry(itemKey, new NelItem(itemKey, 0, 0, 1), 65535, false);
+                    NelItem item = NelItem.GetById(itemKey, true)
+                        ?? NelItem.CreateItemEntry(itemKey, new NelItem(itemKey, 0, 0, 1), 65535, false);
                     // Named by TitleKey and DescriptionKey, as add-on items are by theirs.
                     item.FnGetName = (Itm, grade, count) => TextOf(plugin.TitleKey) ?? Itm.key;
                     item.FnGetDesc = (Itm, grade, count) => TextOf(plugin.DescriptionKey) ?? "";

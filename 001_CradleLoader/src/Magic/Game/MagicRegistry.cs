@@ -81,7 +81,8 @@ namespace CradleLoader.Magic.Game
 			EnumExtension<MGKIND> kind = CLAPI.Enums.For<MGKIND>(EnumAllocation.Persistent(FirstKind)).Add(id);
 			registrations.Add(new MagicRegistration(kind.Value, new MagicDefinition(id, attribute.Name), source,
 				(Func<MagicCast, Task>)cast.CreateDelegate(typeof(Func<MagicCast, Task>)),
-				CLAPI.Res.For(CradleLoader.Loader.ModulesAPI.ModIdOf(type.Assembly) ?? type.Assembly.GetName().Name).Mount(CLAPI.Paths.DefaultResRootOf(type.Assembly), 0)));
+				CLAPI.Res.For(CradleLoader.Loader.ModulesAPI.ModIdOf(type.Assembly) ?? type.Assembly.GetName().Name)
+					.Mount(CLAPI.Paths.DefaultResRootOf(type.Assembly), 0)));
 		}
 	}
 
