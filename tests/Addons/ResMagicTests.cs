@@ -107,6 +107,11 @@ namespace CradleLoader.Tests.Addons
             b.Dispose();
             Assert.Same(original, XX.MTRX.getPF("s_walk0"));
             Assert.Null(XX.MTRX.getPF("s_walk.1"));
+            // A handle released while still loading writes nothing when its load ends.
+            var late = new PxlsCharacterHandle(new ResourceId("sample", "chars/d.pxls"));
+            late.Dispose();
+            late.Complete(first.Character, null, FrameNamePolicy.Prefixed, "s_");
+            Assert.Same(original, XX.MTRX.getPF("s_walk0"));
 
             var failed = new PxlsCharacterHandle(new ResourceId("sample", "chars/c.pxls"));
             failed.Fail(new InvalidDataException("bad"));
