@@ -141,8 +141,7 @@ namespace CradleLoader.Addons
                     NelItem item = NelItem.GetById(itemKey, true)
                         ?? NelItem.CreateItemEntry(itemKey, new NelItem(itemKey, 0, 0, 1), 65535, false);
                     // Named by TitleKey and DescriptionKey, as add-on items are by theirs.
-                    item.FnGetName = (Itm, grade, count) => TextOf(plugin.TitleKey) ?? Itm.key;
-                    item.FnGetDesc = (Itm, grade, count) => TextOf(plugin.DescriptionKey) ?? "";
+                    Name(item, plugin.TitleKey, plugin.DescriptionKey);
                     if (ENHA.Get(key) == null) ENHA.AEh.Add(new ENHA.Enhancer(key, plugin.Cost));
                     AliceIconAtlas.EnhancerFrame(plugin.Id, plugin.IconImage);
                 }
@@ -156,10 +155,7 @@ namespace CradleLoader.Addons
             string key = registration.NativeKey;
             NelItem item = NelItem.GetById(key, true)
                 ?? NelItem.CreateItemEntry(key, new NelItem(key, 0, definition.Price, definition.StackLimit), 65535, false);
-            // The texts of NameKey and DescriptionKey, read when shown as the game reads its own
-            // items' texts; a key without a text shows as written, and no name shows the key.
-            item.FnGetName = (Itm, grade, count) => TextOf(definition.NameKey) ?? Itm.key;
-            item.FnGetDesc = (Itm, grade, count) => TextOf(definition.DescriptionKey) ?? "";
+            Name(item, definition.NameKey, definition.DescriptionKey);
             // Category is a NelItem.CATEG name in any case; another name keeps the game's default.
             if (FEnum<NelItem.CATEG>.TryParse(definition.Category, out NelItem.CATEG category, true, false))
                 item.category = category;
@@ -185,6 +181,17 @@ namespace CradleLoader.Addons
                     AliceItemUseAdapter.Register(item, definition);
                     break;
             }
+        }
+
+        /// <summary>
+        /// Gives a game item the texts of its name and description keys, read when shown as the game
+        /// reads its own items' texts; a key without a text shows as written, and no name shows the
+        /// item's key.
+        /// </summary>
+        private static void Name(NelItem item, string nameKey, string descriptionKey)
+        {
+            item.FnGetName = (Itm, grade, count) => TextOf(nameKey) ?? Itm.key;
+            item.FnGetDesc = (Itm, grade, count) => TextOf(descriptionKey) ?? "";
         }
 
         private static string TextOf(string key)
