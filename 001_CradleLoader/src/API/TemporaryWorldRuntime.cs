@@ -49,7 +49,7 @@ namespace CradleLoader.API
             catch { End(); throw; }
             // Returning here lets the game open ASyncLoader and switch to LOADING_GAME.
             if (title.state == SceneTitleTemp.STATE.WAIT_FOR_START_GAME_DESTROY)
-            { returnRequested = true; return true; }
+                return true;
             End();  // Vanilla declined to begin loading.
             return false;
         }
