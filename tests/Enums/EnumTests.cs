@@ -45,14 +45,16 @@ namespace CradleLoader.Tests.Enums
             // What an earlier start wrote for this enum.
             var file = Path.Combine(game.Root, "BepInEx", "CradleLoader", "enums", "XX.ALIGNY.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "# earlier start\r\nkept=40\r\n");
+            File.WriteAllText(file, "# earlier start\r\nkept=40\r\n#tag=41\r\n spaced =42\r\n");
 
             var aligny = CLAPI.Enums.For<ALIGNY>(EnumAllocation.Persistent(20));
-            Assert.Equal(41, (int)aligny.Add("fresh").Value);
+            Assert.Equal(43, (int)aligny.Add("fresh").Value);
             Assert.Equal(40, (int)aligny.Add("kept").Value);
+            // Keys are read back as they were written, a leading '#' and spaces included.
+            Assert.Equal((41, 42), ((int)aligny.Add("#tag").Value, (int)aligny.Add(" spaced ").Value));
             Assert.True(FEnum<ALIGNY>.TryParse("fresh", out var parsed));
-            Assert.Equal(41, (int)parsed);
-            Assert.Contains("kept=40\r\nfresh=41\r\n", File.ReadAllText(file));
+            Assert.Equal(43, (int)parsed);
+            Assert.Contains("kept=40\r\n#tag=41\r\n spaced =42\r\nfresh=43\r\n", File.ReadAllText(file));
         }
     }
 }

@@ -236,16 +236,16 @@ namespace CradleLoader.Enums
             foreach (string raw in File.ReadAllLines(persistPath, Encoding.UTF8))
             {
                 string line = raw.Trim();
-                if (line.Length == 0 || line[0] == '#') continue;
 
-                int split = line.LastIndexOf('=');
-                if (split <= 0 || !long.TryParse(line.Substring(split + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long number))
+                int split = raw.LastIndexOf('=');
+                if (split <= 0 || !long.TryParse(raw.Substring(split + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long number))
                 {
+                    if (line.Length == 0 || line[0] == '#') continue;
                     Plugin.Logger.LogWarning("[CradleLoader.Enums] Skipping a malformed line in " + persistPath + ": " + line);
                     continue;
                 }
 
-                string key = line.Substring(0, split).Trim();
+                string key = raw.Substring(0, split);
                 if (persisted.ContainsKey(key))
                 {
                     Plugin.Logger.LogWarning("[CradleLoader.Enums] '" + key + "' appears twice in " + persistPath + "; keeping the first.");
