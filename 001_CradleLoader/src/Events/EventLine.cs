@@ -43,10 +43,10 @@ internal static class EventLine
         {
             string evtName = (reader as evt.EvReader)?.name;
             int? line = (reader as CsvReader)?.cur_line + 1;
-            string evt = evtName != null ? $"event '{evtName}'" : null;
+            string evtDesc = evtName != null ? $"event '{evtName}'" : null;
             string at = line != null ? $"line {line}" : null;
-            if (evt == null) return at;
-            return at == null ? evt : $"{evt}, {at}";
+            if (evtDesc == null) return at;
+            return at == null ? evtDesc : $"{evtDesc}, {at}";
         }
         catch
         {
