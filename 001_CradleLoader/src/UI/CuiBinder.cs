@@ -390,7 +390,12 @@ public sealed class CuiBinder {
                 if (!disposed) {
                     // The delayed callback writes changed.text; the model's resulting
                     // PropertyChanged reaches the echo check above.
-                    Run(() => set(changed.text));
+                    Run(() => {
+                        set(changed.text);
+                        // The source may reject or normalise it: present what it kept.
+                        shown = get() ?? "";
+                        if (changed.text != shown) changed.setValue(shown, false, false);
+                    });
                 }
                 return true;
             }));
