@@ -55,9 +55,9 @@ namespace CradleLoader.Preloader
 
             owned.Add(assembly);
 
-            // The first assembly read under a name keeps the cache slot. A later one with the same
-            // simple name is still owned and returned, but Resolve never hands it out.
-            if (!cache.ContainsKey(assembly.Name.Name))
+            // The first assembly read under a name keeps the cache slot, replacing a cached miss. A
+            // later one with the same simple name is still owned and returned, but Resolve never hands it out.
+            if (!cache.TryGetValue(assembly.Name.Name, out AssemblyDefinition held) || held == null)
             {
                 cache[assembly.Name.Name] = assembly;
             }
