@@ -99,7 +99,7 @@ namespace CradleLoader.Tests.Api
             var copy = Directory.CreateTempSubdirectory("cl-unstamped-").FullName;
             try
             {
-                foreach (var part in new[] { "001_CradleLoader", "002_CradleLoader", "stubs" })
+                foreach (var part in new[] { "CradleLoader", "CradleLoader.Preloader", "stubs" })
                     CopySources(Path.Combine(GameFolder.Repo, part), Path.Combine(copy, part));
                 File.Copy(Path.Combine(GameFolder.Repo, "Directory.Build.props"), Path.Combine(copy, "Directory.Build.props"));
                 var build = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
