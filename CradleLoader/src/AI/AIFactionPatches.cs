@@ -284,10 +284,9 @@ namespace CradleLoader.AI
         private static void AfterSearchPlayerDefault(NelEnemy En, float fix_awake_length, float nearcheck_thresh, float mpf_front,
             float len_add_switching, float len_add_switching_od, ref M2Attackable __result)
         {
-            string ownFaction;
             // Only enemies without a faction search here, because TryGetFaction returning true
             // exits at once. When no factions are registered, the native result stands.
-            if (!AiFactions.HasEntries || En == null || En.Mp == null || AiFactions.TryGetFaction(En, out ownFaction))
+            if (!AiFactions.HasEntries || En == null || En.Mp == null || AiFactions.TryGetFaction(En, out _))
             {
                 return;
             }

@@ -303,8 +303,8 @@ namespace CradleLoader.AI
 
         private static bool Prefix(M2MoverPr __instance, MethodBase __originalMethod, ref bool __result)
         {
-            ScriptedNoel script = __instance as ScriptedNoel;
-            if (script == null)
+            ScriptedNoel noel = __instance as ScriptedNoel;
+            if (noel == null)
             {
                 // Any mover other than ScriptedNoel runs the native input read.
                 return true;
@@ -316,8 +316,8 @@ namespace CradleLoader.AI
             {
                 // Selects PressedInput, ReleasedInput or HeldInput according to the edge the query
                 // checks.
-                ScriptedNoelInput recent = entry.edge == Edge.Pressed ? script.PressedInput
-                    : (entry.edge == Edge.Released ? script.ReleasedInput : script.HeldInput);
+                ScriptedNoelInput recent = entry.edge == Edge.Pressed ? noel.PressedInput
+                    : (entry.edge == Edge.Released ? noel.ReleasedInput : noel.HeldInput);
                 // Example: for isActionPD with PressedInput equal to Evade, Evade &
                 // (Attack|Evade|Magic) is non-zero, so the result is true.
                 __result = (recent & entry.wanted) != 0;

@@ -10,8 +10,8 @@ internal static class AiMagic
 {
     internal static nel.MagicItem Cast(m2d.M2Attackable caster, string magicId)
     {
-        var authority = caster as nel.M2MagicCaster;
-        if (authority == null || caster.destructed || !caster.is_alive) { return null; }
+        var magicCaster = caster as nel.M2MagicCaster;
+        if (magicCaster == null || caster.destructed || !caster.is_alive) { return null; }
         if (string.IsNullOrEmpty(magicId)) { return null; }
 
         int numericId = CradleLoader.Magic.MagicAPI.GetNumericId(magicId);
@@ -24,12 +24,12 @@ internal static class AiMagic
         if (HasExplicitFaction(caster)) { side = (nel.MGHIT)AiFactions.SideBits(AiFactions.Of(caster)); }
         else
         {
-            side = caster is nel.NelEnemy npc ? npc.mg_hit
+            side = caster is nel.NelEnemy enemy ? enemy.mg_hit
                 : caster is m2d.M2AttackableP ? nel.MGHIT.HIT_PLAYER
                 : nel.MGHIT.HIT_ENEMY;
         }
         // CRADLE_TARGETED is always added to the chosen side.
-        return core.MGC.setMagic(authority, (nel.MGKIND)numericId, side | nel.MGHIT.CRADLE_TARGETED);
+        return core.MGC.setMagic(magicCaster, (nel.MGKIND)numericId, side | nel.MGHIT.CRADLE_TARGETED);
     }
     private static bool HasExplicitFaction(m2d.M2Attackable caster)
     {

@@ -90,7 +90,7 @@ internal static class BehaviorRepository
             SourceIds[path] = compiled.Id;
             // DependentsOf includes the id itself. Every tree that uses it, directly or through
             // other SubTrees, is passed to ReloadBehavior.
-            foreach (var npc in DependentsOf(compiled.Id)) { AIActorRegistry.ReloadBehavior(npc); }
+            foreach (var dependentId in DependentsOf(compiled.Id)) { AIActorRegistry.ReloadBehavior(dependentId); }
             return null;
         }
         catch (System.Exception ex)

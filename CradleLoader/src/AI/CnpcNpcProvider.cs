@@ -18,14 +18,14 @@ namespace CradleLoader.AI
 
         public NpcSpawnResult Create(NpcBodyDefinition definition, M2Mover reuse)
         {
-            if (!CnpcRegistry.TryGet(definition.Id, out var sub)) return null;
+            if (!CnpcRegistry.TryGet(definition.Id, out var entry)) return null;
             // A stale generation or any other kind yields null rather than a body.
-            if (sub.Generation != definition.Generation || sub.Kind != NpcBodyKind.NonPlayer) return null;
+            if (entry.Generation != definition.Generation || entry.Kind != NpcBodyKind.NonPlayer) return null;
 
             RegistrationState state;
             if (reuse == null)
             {
-                if (!NpcScenarioFactRegistry.TryFreezeBody(sub.BodySpecification, out state))
+                if (!NpcScenarioFactRegistry.TryFreezeBody(entry.BodySpecification, out state))
                 {
                     Plugin.Logger.LogWarning($"[NPC] CNPC {definition.Id} declaration did not freeze.");
                     return null;
@@ -37,7 +37,7 @@ namespace CradleLoader.AI
                 // spawns.
                 state = CustomNpcProvider.Owned;
             }
-            var body = new CLCnpcBody(sub, reuse as CLCnpcBody);
+            var body = new CLCnpcBody(entry, reuse as CLCnpcBody);
             if (body.BuildFailedPublic)
             {
                 if (reuse == null)
@@ -50,7 +50,7 @@ namespace CradleLoader.AI
             // SetVisible instead of plain renderer toggling.
             NpcBodyVisibility.Set(body, false);
             return new NpcSpawnResult(body, body.destruct, visible => body.SetVisible(visible),
-                sub.Declaration.DefaultBehavior, sub.Declaration.Faction ?? AiFactions.Neutral);
+                entry.Declaration.DefaultBehavior, entry.Declaration.Faction ?? AiFactions.Neutral);
         }
     }
 }

@@ -252,10 +252,9 @@ namespace CradleLoader.AI.Debugging
             Rect rect = GUILayoutUtility.GetRect(0f, RowHeight, GUILayout.ExpandWidth(true));
             if (GUI.Button(rect, GUIContent.none, ReferenceEquals(actor, this.selected) ? this.selectedRowStyle : this.rowStyle))
             {
-                AIActor clicked = actor;
                 // The selection change is deferred so that `selected` does not change between the
                 // passes of this frame.
-                DebugWindow.Later(() => this.Select(clicked));
+                DebugWindow.Later(() => this.Select(actor));
             }
 
             // A null key shows "(unnamed)" and a null behavior id shows "-", both here and in the
@@ -337,12 +336,12 @@ namespace CradleLoader.AI.Debugging
             {
                 // The toggle reads IsBehaviorEnabled again when it runs, so it flips the state at
                 // that moment, not the one shown on the label.
-                Queue(actor, (target) => target.SetBehaviorEnabled(!target.IsBehaviorEnabled));
+                Queue(actor, (queued) => queued.SetBehaviorEnabled(!queued.IsBehaviorEnabled));
             }
 
             if (GUILayout.Button("Detach"))
             {
-                Queue(actor, (target) => target.DetachBehavior());
+                Queue(actor, (queued) => queued.DetachBehavior());
             }
 
             if (GUILayout.Button("Reload"))
@@ -357,7 +356,7 @@ namespace CradleLoader.AI.Debugging
             GUI.enabled = enabled && actor.Target != null;
             if (GUILayout.Button("Clear target"))
             {
-                Queue(actor, (target) => target.ClearTarget());
+                Queue(actor, (queued) => queued.ClearTarget());
             }
 
             // Target player is clickable only while a player exists; TargetPlayer checks again

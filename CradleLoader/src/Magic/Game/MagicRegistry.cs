@@ -71,8 +71,8 @@ namespace CradleLoader.Magic.Game
 				ErrorLog.ReportContent(source, Tag + " " + who + " is rejected: the id '" + id + "' is already registered by " + held.Owner + ".");
 				return;
 			}
-			MethodInfo cast = type.GetMethod("Cast", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(MagicCast) }, null);
-			if (cast == null || cast.ReturnType != typeof(Task))
+			MethodInfo castMethod = type.GetMethod("Cast", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(MagicCast) }, null);
+			if (castMethod == null || castMethod.ReturnType != typeof(Task))
 			{
 				ErrorLog.ReportContent(source, Tag + " " + who + " is rejected: it needs a static Task Cast(MagicCast) method.");
 				return;
@@ -80,7 +80,7 @@ namespace CradleLoader.Magic.Game
 
 			EnumExtension<MGKIND> kind = CLAPI.Enums.For<MGKIND>(EnumAllocation.Persistent(FirstKind)).Add(id);
 			registrations.Add(new MagicRegistration(kind.Value, new MagicDefinition(id, attribute.Name), source,
-				(Func<MagicCast, Task>)cast.CreateDelegate(typeof(Func<MagicCast, Task>)),
+				(Func<MagicCast, Task>)castMethod.CreateDelegate(typeof(Func<MagicCast, Task>)),
 				CLAPI.Res.For(CradleLoader.Loader.ModulesAPI.ModIdOf(type.Assembly) ?? type.Assembly.GetName().Name)
 					.Mount(CLAPI.Paths.DefaultResRootOf(type.Assembly), 0)));
 		}
