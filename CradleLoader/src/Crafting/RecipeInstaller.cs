@@ -65,25 +65,25 @@ namespace CradleLoader.Crafting
                 }
             }
             List<Live> live = new List<Live>();
-            foreach (CraftEntry entry2 in CraftRegistry.Entries.Where((CraftEntry e) => !e.Rejected))
+            foreach (CraftEntry entry in CraftRegistry.Entries.Where((CraftEntry e) => !e.Rejected))
             {
                 // Recipes are added to the table as the loop goes, so if two mods use the same
                 // key, the later entry fails here.
-                string clash = KeyTaken(entry2, table);
+                string clash = KeyTaken(entry, table);
                 if (clash != null)
                 {
                     // The recipe is not in the table yet, so there is nothing to remove.
-                    Fail(entry2, clash, table, null);
+                    Fail(entry, clash, table, null);
                     continue;
                 }
-                Recipe recipe = new Recipe(entry2.Key, CategOf(entry2.Recipe.Kind));
-                ApplyProperties(recipe, entry2.Recipe);
-                if (entry2.Recipe.Kind == CctRecipeKind.Alchemy)
+                Recipe recipe = new Recipe(entry.Key, CategOf(entry.Recipe.Kind));
+                ApplyProperties(recipe, entry.Recipe);
+                if (entry.Recipe.Kind == CctRecipeKind.Alchemy)
                 {
-                    NelItem item = FindItemByKeyOrAddonId(entry2.Recipe.ResultItem);
+                    NelItem item = FindItemByKeyOrAddonId(entry.Recipe.ResultItem);
                     if (item == null)
                     {
-                        Fail(entry2, "the result item '" + entry2.Recipe.ResultItem + "' does not exist", table, null);
+                        Fail(entry, "the result item '" + entry.Recipe.ResultItem + "' does not exist", table, null);
                         continue;
                     }
                     recipe.Completion = item;
@@ -93,7 +93,7 @@ namespace CradleLoader.Crafting
                 table.Add(recipe);
                 live.Add(new Live
                 {
-                    Entry = entry2,
+                    Entry = entry,
                     Recipe = recipe
                 });
             }
@@ -107,37 +107,37 @@ namespace CradleLoader.Crafting
                 // Walking backwards lets RemoveAt(i) run without skipping the next element.
                 for (int i = live.Count - 1; i >= 0; i--)
                 {
-                    Live item2 = live[i];
-                    CraftIngredients<NelItem, Recipe, RPI_CATEG, NelItem.CATEG> built = RecipeIngredientBuilder.Build<NelItem, Recipe, RPI_CATEG, NelItem.CATEG>(item2.Entry.Recipe, item2.Entry.ModId, resolver);
+                    Live placed = live[i];
+                    CraftIngredients<NelItem, Recipe, RPI_CATEG, NelItem.CATEG> built = RecipeIngredientBuilder.Build<NelItem, Recipe, RPI_CATEG, NelItem.CATEG>(placed.Entry.Recipe, placed.Entry.ModId, resolver);
                     if (!built.Ok)
                     {
-                        Fail(item2.Entry, string.Join("; ", built.Errors), table, item2.Recipe);
+                        Fail(placed.Entry, string.Join("; ", built.Errors), table, placed.Recipe);
                         live.RemoveAt(i);
                         removed = true;
                         continue;
                     }
                     // Each pass replaces the ingredient list rather than appending to it, so a
                     // rebuild leaves no duplicates.
-                    item2.Recipe.AIng = new List<RecipeIngredient>();
+                    placed.Recipe.AIng = new List<RecipeIngredient>();
                     foreach (CraftIngredient<NelItem, Recipe, RPI_CATEG, NelItem.CATEG> ingredient in built.Ingredients)
                     {
-                        item2.Recipe.AIng.Add(new RecipeIngredient(ingredient.Item, ingredient.Recipe, ingredient.Category, ingredient.ItemCategory, ingredient.Power, ingredient.Need, ingredient.Max, ingredient.Grade, ingredient.Index, ingredient.NameId, ingredient.AllocOverQuantity));
+                        placed.Recipe.AIng.Add(new RecipeIngredient(ingredient.Item, ingredient.Recipe, ingredient.Category, ingredient.ItemCategory, ingredient.Power, ingredient.Need, ingredient.Max, ingredient.Grade, ingredient.Index, ingredient.NameId, ingredient.AllocOverQuantity));
                     }
-                    item2.Recipe.Aor_splitter = built.OrSplitters.ToArray();
+                    placed.Recipe.Aor_splitter = built.OrSplitters.ToArray();
                 }
             }
             while (removed);
-            foreach (Live item3 in live)
+            foreach (Live placed in live)
             {
                 // CreateBook returns null when the game refuses the item. The recipe is then
                 // removed from the table, even though its ingredients were built.
-                if (CreateBook(item3.Entry) == null)
+                if (CreateBook(placed.Entry) == null)
                 {
-                    Fail(item3.Entry, "the game rejected the recipe book item 'Recipe_" + item3.Entry.Key + "'", table, item3.Recipe);
+                    Fail(placed.Entry, "the game rejected the recipe book item 'Recipe_" + placed.Entry.Key + "'", table, placed.Recipe);
                     continue;
                 }
-                RegisterTexts(item3.Entry);
-                item3.Entry.State = CraftState.Installed;
+                RegisterTexts(placed.Entry);
+                placed.Entry.State = CraftState.Installed;
             }
             // This counts entries across the whole registry, but the reset above limits Installed
             // to entries from this run, apart from rejected ones.

@@ -248,9 +248,9 @@ internal static class AliceFoodAdapter
             Ba.position = __state;
             // Re-reads the first uint of the record, which is the id that the recipe_id getter
             // reported when saving, then restores the position so later reads are unaffected.
-            var key = Ba.readUInt();
+            var reservedId = Ba.readUInt();
             Ba.position = endPosition;
-            if (TryGetById(key, out var entry))
+            if (TryGetById(reservedId, out var entry))
             {
                 // Dh has no public setter, so it is set by reflection, and referred is raised for
                 // the new reference from this stomach entry.

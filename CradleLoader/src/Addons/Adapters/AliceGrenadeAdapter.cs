@@ -187,10 +187,10 @@ internal static class AliceGrenadeAdapter
             if (!__state || Mg.phase % 100 != 96 || !TryGetFromBomb(Mg, out var definition)) return;
             var mem = (MgItemBomb.MgBombMem)Mg.Other;
             // The radius reported is the thick value set at creation from the interpolated radius.
-            var x = new Explosion(definition.Id, mem.grade, Mg.sx, Mg.sy, Mg.Mn._1.thick);
+            var explosion = new Explosion(definition.Id, mem.grade, Mg.sx, Mg.sy, Mg.Mn._1.thick);
             Explosions++;
             if (definition.BehaviorType == null) return;
-            try { (AddonRuntime.Catalog?.CreateBehavior(definition) as IGrenadeBehavior)?.OnExplode(x); }
+            try { (AddonRuntime.Catalog?.CreateBehavior(definition) as IGrenadeBehavior)?.OnExplode(explosion); }
             catch (Exception e) { AddonDiagnostics.Report(e, "running OnExplode of Addons grenade " + definition.Id); }
         }
     }

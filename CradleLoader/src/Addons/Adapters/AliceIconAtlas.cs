@@ -410,9 +410,9 @@ namespace CradleLoader.Addons.Adapters
 			int width = 0, height = 0;
 			// Frames or layers with no image are skipped; an empty set gives (0, 0), which the
 			// sizing methods treat as no limit.
-			for (int i = reference.countFrames(), k = 0; k < i; k++)
+			for (int count = reference.countFrames(), i = 0; i < count; i++)
 			{
-				var img = reference.getFrame(k)?.getLayer(0)?.Img;
+				var img = reference.getFrame(i)?.getLayer(0)?.Img;
 				if (img == null)
 					continue;
 				width = Math.Max(width, img.width);

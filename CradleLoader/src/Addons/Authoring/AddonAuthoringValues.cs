@@ -57,19 +57,19 @@ public static class AddonSkillKeys
 
         // Every token seen so far. It is used only to reject a repeated token such as "z+z", and
         // matching is case-sensitive.
-        List<string> buttons = new();
+        List<string> seenTokens = new();
         List<string> foundButtons = new();
         List<string> foundKeys = new();
         AddonKeyModifiers foundModifiers = AddonKeyModifiers.None;
         foreach (string part in text.Split('+'))
         {
             string token = part.Trim();
-            if (token.Length == 0 || buttons.Contains(token))
+            if (token.Length == 0 || seenTokens.Contains(token))
             {
                 return false;
             }
 
-            buttons.Add(token);
+            seenTokens.Add(token);
             // Modifier names must match case exactly. "ctrl" falls through and fails because it is
             // neither a button nor a key.
             AddonKeyModifiers modifier = token switch
@@ -204,7 +204,7 @@ public static class AddonSkillKeys
         // fold into modifiers. LeftShift and Q give "Shift+Q", and LeftShift, Z and Q give
         // "Shift+Q+Z".
         AddonKeyModifiers modifiers = AddonKeyModifiers.None;
-        List<string> gameKeys = new();
+        List<string> keyboardKeys = new();
         foreach (string key in keys)
         {
             switch (key)
@@ -227,19 +227,19 @@ public static class AddonSkillKeys
                         error = KeyLabel(key) + " can't be used in a trigger.";
                         return false;
                     }
-                    gameKeys.Add(key);
+                    keyboardKeys.Add(key);
                     break;
             }
         }
 
         // Only modifiers were pressed, which Compose would drop, so this case is reported as an
         // error.
-        if (gameKeys.Count == 0)
+        if (keyboardKeys.Count == 0)
         {
             error = "Ctrl, Shift and Alt need another key with them.";
             return false;
         }
-        spec = Compose(Array.Empty<string>(), modifiers, gameKeys);
+        spec = Compose(Array.Empty<string>(), modifiers, keyboardKeys);
         return true;
     }
 

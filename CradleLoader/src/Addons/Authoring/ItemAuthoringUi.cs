@@ -46,7 +46,7 @@ public sealed class ItemStaffDocument
     /// Ordinal comparison makes stat-name lookups case-sensitive.
     /// </summary>
     public Dictionary<string, string> Stats { get; } = new Dictionary<string, string>(StringComparer.Ordinal);
-    public string Color { get; set; } = "#BAF4FF";
+    public string Color { get; set; } = AddonStaffStats.DefaultColor;
     public string GlowPath { get; set; } = string.Empty;
     public string Look { get; set; } = string.Empty;
     public float HeadX { get; set; }
@@ -79,7 +79,7 @@ public sealed class ItemGrenadeDocument
 public sealed class ItemChestDocument
 {
     public bool Rare { get; set; }
-    public string Color { get; set; } = "#C8A060";
+    public string Color { get; set; } = AddonChestPrizes.DefaultColor;
     public string Prizes { get; set; } = string.Empty;
 }
 

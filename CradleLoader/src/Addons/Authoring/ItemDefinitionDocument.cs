@@ -210,7 +210,7 @@ namespace CradleLoader.Addons.Authoring
             if (element == null) return ItemStaffDocument.CreateDefault();
             ItemStaffDocument staff = new ItemStaffDocument
             {
-                Color = Attribute(element, "Color", "#BAF4FF"), HeadX = StaffNumber(element, "HeadX"),
+                Color = Attribute(element, "Color", AddonStaffStats.DefaultColor), HeadX = StaffNumber(element, "HeadX"),
                 HeadY = StaffNumber(element, "HeadY"), GlowPath = Attribute(element, "GlowPath", ""),
                 Look = Attribute(element, "Look", "")
             };
@@ -219,8 +219,7 @@ namespace CradleLoader.Addons.Authoring
                 string name = attribute.Name.LocalName;
                 if (Array.IndexOf(StaffFields, name) >= 0) continue;
                 if (AddonStaffStats.Find(name) == null) throw new AddonFormatException("Unknown attribute '" + name + "' on <Staff>.");
-                float[] unused;
-                if (!AddonStaffStats.TryParseValue(attribute.Value, out unused))
+                if (!AddonStaffStats.TryParseValue(attribute.Value, out _))
                     throw new AddonFormatException("Attribute '" + name + "' on <Staff> must be one or two numbers.");
                 staff.Stats[name] = attribute.Value;
             }
@@ -305,10 +304,10 @@ namespace CradleLoader.Addons.Authoring
         {
             if (element == null) return new ItemChestDocument();
             RejectUnknownAttributes(element, ChestFields);
-            string prizes = Attribute(element, "Prizes", ""); string error; List<AddonChestPrize> list;
-            if (!AddonChestPrizes.TryParse(prizes, out list, out error)) throw new AddonFormatException("Attribute 'Prizes' on <Chest> is invalid. " + error);
-            string color = Attribute(element, "Color", "#C8A060"); uint unused;
-            if (!AddonColor.TryParse(color, out unused)) throw new AddonFormatException("Attribute 'Color' on <Chest> must be #RRGGBB or #AARRGGBB.");
+            string prizes = Attribute(element, "Prizes", ""); string error;
+            if (!AddonChestPrizes.TryParse(prizes, out _, out error)) throw new AddonFormatException("Attribute 'Prizes' on <Chest> is invalid. " + error);
+            string color = Attribute(element, "Color", AddonChestPrizes.DefaultColor);
+            if (!AddonColor.TryParse(color, out _)) throw new AddonFormatException("Attribute 'Color' on <Chest> must be #RRGGBB or #AARRGGBB.");
             return new ItemChestDocument { Rare = BoolAttribute(element, "Rare"), Color = color, Prizes = prizes };
         }
         private static List<KeyValuePair<string, string>> ChestAttributes(ItemChestDocument chest)
@@ -326,8 +325,8 @@ namespace CradleLoader.Addons.Authoring
             RejectUnknownAttributes(element, FoodFields);
             int fullness = IntAttribute(element, "Fullness", false, new ItemFoodDocument().Fullness);
             if (fullness < 1 || fullness > 28) throw new AddonFormatException("Attribute 'Fullness' on <Food> must be an integer from 1 to " + 28 + ".");
-            string effects = Attribute(element, "Effects", ""); string error; List<KeyValuePair<string, int>> unused;
-            if (!AddonFoodEffects.TryParse(effects, out unused, out error)) throw new AddonFormatException("Attribute 'Effects' on <Food> is invalid. " + error);
+            string effects = Attribute(element, "Effects", ""); string error;
+            if (!AddonFoodEffects.TryParse(effects, out _, out error)) throw new AddonFormatException("Attribute 'Effects' on <Food> is invalid. " + error);
             return new ItemFoodDocument { Fullness = fullness, Effects = effects, Drink = BoolAttribute(element, "Drink"), EdibleInBattle = BoolAttribute(element, "EdibleInBattle"), Rots = BoolAttribute(element, "Rots"), DigestRate = DigestRateAttribute(element) };
         }
         /// <summary>

@@ -128,8 +128,7 @@ public sealed class CctDocument
         }
         // XDocument.ToString leaves out the declaration, so it is prefixed by hand; the text ends
         // with a newline.
-        string document = new XDocument(new XDeclaration("1.0", "utf-8", null), root).Declaration + "\n" + root + "\n";
-        return document;
+        return new XDocument(new XDeclaration("1.0", "utf-8", null), root).Declaration + "\n" + root + "\n";
     }
 
     private static XElement IngredientXml(CctIngredient ingredient)
