@@ -307,7 +307,7 @@ namespace CradleLoader.Preloader
                     // claimed by any package, and that resolve into the game's managed folder or
                     // the BepInEx core folder.
                     var entry = ModEntryFinder.Find(definitions,
-                        name => !modAssemblies.Contains(name) && !owners.ContainsKey(name) && IsGameOrBepInEx(external, name), package.Id, out bool same);
+                        name => !modAssemblies.Contains(name) && !owners.ContainsKey(name) && IsGameOrBepInEx(external, name), package.Id, out bool unresolvedBase);
                     // Null when no entry class was found; then the skip check is bypassed and
                     // Generate receives null.
                     string entryAssemblyName = entry?.Module.Assembly.Name.Name;
@@ -342,7 +342,7 @@ namespace CradleLoader.Preloader
 
                     // With Hash null, Run's equality test against the next non-null computed hash
                     // fails, so this package is installed again on the following run.
-                    if (same) install.Hash = null;
+                    if (unresolvedBase) install.Hash = null;
                 }
                 finally { resolver.Dispose(); }
 
@@ -390,7 +390,7 @@ namespace CradleLoader.Preloader
             bool removed = false;
             // With |=, every directory is attempted; the result is true if at least one was
             // deleted.
-            foreach (var link in install.Directories) removed |= DeleteOwnedDirectory(ModLayout.FromStatePath(link));
+            foreach (var directory in install.Directories) removed |= DeleteOwnedDirectory(ModLayout.FromStatePath(directory));
             if (removed && !quiet) ModPreloader.Logger.LogInfo($"Removed the installed files of mod package '{id}'.");
         }
 

@@ -231,7 +231,7 @@ internal sealed class CLModWarning : TitleNotice
 
         // The page is already dismissed for the session before this save, so a failed save only
         // loses persistence. A null entry from ResolveEntry skips the save without logging.
-        try { var e = ResolveEntry(); if (e != null) { e.Value = true; e.ConfigFile.Save(); } }
+        try { var entry = ResolveEntry(); if (entry != null) { entry.Value = true; entry.ConfigFile.Save(); } }
         catch (Exception e) { Plugin.Logger.LogWarning($"[CradleLoader] Could not save the acknowledged state of the mod warning page: {e.Message}"); }
     }
 

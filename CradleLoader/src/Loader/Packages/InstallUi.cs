@@ -98,7 +98,7 @@ namespace CradleLoader.Loader.Packages {
 		/// <summary>Packages that could not be installed, with the reason.</summary>
 		internal readonly List<(ZipPackage Package, string Error)> Failed = new List<(ZipPackage Package, string Error)> ();
 		/// <summary>Files that could not be removed, with the reason.</summary>
-		internal readonly List<(string FileName, string Error)> NotRemoved = new List<(string FileName, string Error)> ();
+		internal readonly List<(string Path, string Error)> NotRemoved = new List<(string Path, string Error)> ();
 	}
 
 	/// <summary>

@@ -77,8 +77,8 @@ internal static class ModPackageLoader
         // plugin, or whose plugin instance is not a CLMod, is skipped.
         foreach (ModPackage package in ModPackageRegistry.Loaded)
         {
-            if (package.Plugin?.Instance is CLMod settings)
-                CLAPI.Errors.Guard(settings.InvokeDataLoaded, $"running OnDataLoaded of mod package {package.Id}");
+            if (package.Plugin?.Instance is CLMod mod)
+                CLAPI.Errors.Guard(mod.InvokeDataLoaded, $"running OnDataLoaded of mod package {package.Id}");
         }
     }
 
