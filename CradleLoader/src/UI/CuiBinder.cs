@@ -123,11 +123,10 @@ public sealed class CuiBinder {
         completing = new HashSet<Designer>();
         foreach (var apply in pending) Run(apply);
         // One row pass per Designer, not per element.
-        foreach (var hud in completing) {
-            var overlay = hud;
+        foreach (var touched in completing) {
             // Runs after every queued apply has set row_remake_flag, so each Designer is laid out
             // once.
-            Run(() => overlay.rowRemakeCheck(false));
+            Run(() => touched.rowRemakeCheck(false));
         }
         completing = null;
     }
@@ -267,7 +266,7 @@ public sealed class CuiBinder {
             if (!disposed) Run(refresh);
         };
         On(source, property, () => {
-            var next = get() as ICommand;
+            var next = get();
             // The handler moves only when the getter returns a different instance, so it is
             // attached to at most one command at a time.
             if (!ReferenceEquals(next, current)) {
@@ -307,11 +306,11 @@ public sealed class CuiBinder {
         // is flagged for a row remake, remembered for Dispose, and collected while Complete runs.
         Action apply = () => {
             if (designer == null) return;
-            Designer layer = CuiBlockVisibility.Set(block, get(), designer);
-            if (layer == null) return;
-            layer.row_remake_flag = true;
-            visibilityOwners.Add(layer);
-            completing?.Add(layer);
+            Designer blockOwner = CuiBlockVisibility.Set(block, get(), designer);
+            if (blockOwner == null) return;
+            blockOwner.row_remake_flag = true;
+            visibilityOwners.Add(blockOwner);
+            completing?.Add(blockOwner);
         };
         // The initial value takes the same path as later changes: queued before Complete, applied
         // at once after it.

@@ -170,8 +170,8 @@ namespace CradleLoader.UI
             }
 
             // Begin inside the innermost open tab, so canvases nest.
-            Designer root = Innermost(designer);
-            Designer canvas = root.addTab(name, width, height, width, height, scroll);
+            Designer innermost = Innermost(designer);
+            Designer canvas = innermost.addTab(name, width, height, width, height, scroll);
             // Zero margins leave no gap between the canvas edge and the coordinates passed to At.
             canvas.margin_in_lr = 0;
             canvas.margin_in_tb = 0;
@@ -262,8 +262,8 @@ namespace CradleLoader.UI
                 );
             }
 
-            Designer root = Innermost(designer);
-            Designer panel = root.addTab(name, width, height, width, height, scroll);
+            Designer innermost = Innermost(designer);
+            Designer panel = innermost.addTab(name, width, height, width, height, scroll);
             panel.margin_in_lr = 0;
             panel.margin_in_tb = 0;
             // Panels keep gaps between items because, having no canvas state, their blocks flow
@@ -369,8 +369,8 @@ namespace CradleLoader.UI
             // Compares world z values after the block's depth was set. GetComponentsInChildren
             // includes the transform itself and inactive children, so the result is 0 when no
             // child has a smaller z.
-            float top = transform.position.z;
-            float behind = top;
+            float ownZ = transform.position.z;
+            float behind = ownZ;
             foreach (UnityEngine.Transform child in transform.GetComponentsInChildren<UnityEngine.Transform>(
                 true
             ))
@@ -378,7 +378,7 @@ namespace CradleLoader.UI
                 behind = System.Math.Min(behind, child.position.z);
             }
 
-            return behind - top;
+            return behind - ownZ;
         }
 
         public static void At(

@@ -110,7 +110,7 @@ namespace CradleLoader.UI
                     // Example: a slider at 2.5 gives 3, at -2.5 gives -3 and at 2.4 gives 2.
                     // ChangeType then range-checks the result, so 300 into a byte slot overflows
                     // and keeps current.
-                    value = Math.Round((double)magnitude, MidpointRounding.AwayFromZero);
+                    value = Math.Round(magnitude, MidpointRounding.AwayFromZero);
                 }
 
                 // Integer slots given text are parsed by the target type here, so "3.7" into an

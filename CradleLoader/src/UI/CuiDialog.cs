@@ -12,6 +12,7 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using CradleLoader;
+using CradleLoader.Infra;
 using nel;
 using XX;
 
@@ -109,7 +110,7 @@ public static class CuiDialog
         // If Init has not run there is no Root, and the host stays at the top level of the scene.
         if (CUIManager.Root != null) host.transform.SetParent(CUIManager.Root.transform, false);
         Vector3 pos = host.transform.localPosition;
-        pos.z = -0.25f;
+        pos.z = -UiDepth.CuiDialogLift;
         host.transform.localPosition = pos;
         // Creating the handle adds to the open count, so any failure from here on must close it;
         // the catch below does that.
@@ -388,7 +389,7 @@ internal static class CUIManager
 
         // The root survives scene loads, and dialog hosts are parented under it.
         Root = new GameObject("CradleLoader.UI.Root");
-        IN.setZ(Root.transform, -.5f);
+        IN.setZ(Root.transform, UiDepth.Window);
         UnityEngine.Object.DontDestroyOnLoad(Root);
 
         // A locale change refreshes text in every CUI runtime, and a message is logged only when

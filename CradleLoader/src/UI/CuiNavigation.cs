@@ -250,21 +250,21 @@ public static class CuiNavigation
         // the horizontal one; for a vertical move the two swap.
         bool horizontal = direction == CuiDirection.Left || direction == CuiDirection.Right;
         aBtn best = null;
-        float bestLong = float.MaxValue;
-        float bestShort = float.MaxValue;
+        float bestAcross = float.MaxValue;
+        float bestAlong = float.MaxValue;
         foreach (Node candidate in candidates)
         {
             Vector3 delta = candidate.Position - node.Position;
-            float travel = Math.Abs(horizontal ? delta.y : delta.x);
-            float across = Math.Abs(horizontal ? delta.x : delta.y);
+            float offsetAcross = Math.Abs(horizontal ? delta.y : delta.x);
+            float distanceAlong = Math.Abs(horizontal ? delta.x : delta.y);
             // A candidate wins when its first key is smaller by more than EdgeTolerance, or is
             // within tolerance and closer on the second key. An empty candidate list returns null.
-            if (travel < bestLong - EdgeTolerance
-                || (Math.Abs(travel - bestLong) <= EdgeTolerance && across < bestShort))
+            if (offsetAcross < bestAcross - EdgeTolerance
+                || (Math.Abs(offsetAcross - bestAcross) <= EdgeTolerance && distanceAlong < bestAlong))
             {
                 best = candidate.Button;
-                bestLong = travel;
-                bestShort = across;
+                bestAcross = offsetAcross;
+                bestAlong = distanceAlong;
             }
         }
         return best;

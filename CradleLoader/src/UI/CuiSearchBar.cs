@@ -78,7 +78,7 @@ public sealed class CuiSearchBar
         // mid-row; use_w is read after this break.
         designer.Br();
         designer.CurrentAttachTarget.alignx = (ALIGN)(-1);
-        float unit = designer.use_w;
+        float rowWidth = designer.use_w;
         // Parts are only named where the caller gave a name.
         bool named = !string.IsNullOrEmpty(name);
         FillBlock label = designer.addP(new DsnDataP(CLAPI.Localization.Text("&&cl_search_label"), false)
@@ -95,16 +95,16 @@ public sealed class CuiSearchBar
         float gap = CuiCanvas.ItemGap(designer);
         // Example: use_w 500 and a gap of 4 give 500-58-132-8-10-1 = 291; use_w 300 would give 91,
         // which is raised to 120.
-        float field = fieldWidth > 0f
+        float inputWidth = fieldWidth > 0f
             ? fieldWidth
-            : Math.Max(MinFieldWidth, unit - LabelWidth - StatusWidth - gap * 2f - 10f - 1f);
+            : Math.Max(MinFieldWidth, rowWidth - LabelWidth - StatusWidth - gap * 2f - 10f - 1f);
         // A null name gives the input an empty name, just as the label and status stay unnamed.
         LabeledInputField input = designer.addInput(new DsnDataInput
         {
             name = name ?? "",
             label = "",
             def = "",
-            w = field,
+            w = inputWidth,
             h = FieldHeight,
             size = 14,
             changed_delay_maxt = ChangedDelay,

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using CradleLoader.Infra;
 using UnityEngine;
 using XX;
 
@@ -32,7 +33,7 @@ namespace CradleLoader.Drawing.Internal {
         /// <summary>
         /// Depth of the band the surface's visible nodes are spread across.
         /// </summary>
-        private float bandDepth = 0.001f;
+        private float bandDepth = UiDepth.PinnedSurfaceDepth;
 
         internal ScreenDrawingBackend(DrawingSurface surface)
             : base(surface) {
@@ -86,7 +87,7 @@ namespace CradleLoader.Drawing.Internal {
             DepthPinned = true;
             // The flag is set first, so every later AssignDepthBand call returns early; the band
             // depth goes back to the default, and PinDepth itself can still move the back.
-            SetDepthBand(back, 0.001f);
+            SetDepthBand(back, UiDepth.PinnedSurfaceDepth);
         }
 
         private void SetDepthBand(float back, float depth) {

@@ -116,7 +116,7 @@ namespace CradleLoader.Map.Elements
             // The key is built before the range check, so an empty name or an element off a map
             // throws before a bad value is reported; 255 is accepted and 256 throws.
             string key = FlagKey(name);
-            if (value < 0 || value > 255)
+            if (value < 0 || value > byte.MaxValue)
                 throw new ArgumentOutOfRangeException(nameof(value), value,
                     "Story flags are stored as bytes; the value must be 0 to 255.");
             COOK.setSF(key, value);

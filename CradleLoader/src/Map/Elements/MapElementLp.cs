@@ -327,19 +327,19 @@ namespace CradleLoader.Map.Elements
 
             // An event item already held under this label's unique key is reused; a new one is
             // created only when none exists.
-            M2EventItem container = events.Get(this.unique_key, true, true);
-            if (container == null)
-                container = events.CreateAndAssignT<M2EventItem>(this.unique_key, false);
+            M2EventItem checkItem = events.Get(this.unique_key, true, true);
+            if (checkItem == null)
+                checkItem = events.CreateAndAssignT<M2EventItem>(this.unique_key, false);
 
-            container.setToArea(this);
+            checkItem.setToArea(this);
             // The CHECK script carries this instance's id, which HandleCheck later turns back into
             // this label point through Find.
-            container.assign("CHECK", "CL_MAP_ELEMENT_CHECK " + id, true);
+            checkItem.assign("CHECK", "CL_MAP_ELEMENT_CHECK " + id, true);
 
             // Null when CheckDescription throws.
-            container.check_desc_name = this.CallText("CheckDescription", () => element.InvokeCheckDescription());
+            checkItem.check_desc_name = this.CallText("CheckDescription", () => element.InvokeCheckDescription());
 
-            this.checkEvent = container;
+            this.checkEvent = checkItem;
         }
 
         /// <summary>
