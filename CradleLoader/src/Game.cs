@@ -1813,12 +1813,12 @@ namespace CradleLoader
                         throw new ArgumentException(
                             string.Format("Unknown autosave mode: {0}.", mode), "mode");
                     }
-                    NelM2DBase willSave = GameBinding.NelM2D;
+                    NelM2DBase runtime = GameBinding.NelM2D;
                     // The mode becomes two native flags: Bench gives (true, false), Force gives
                     // (false, true) and Normal gives (false, false). Success means autoSave
                     // returned a non-null result.
-                    return willSave != null && COOK.autoSave(
-                        willSave, mode == GameAutosaveMode.Bench,
+                    return runtime != null && COOK.autoSave(
+                        runtime, mode == GameAutosaveMode.Bench,
                         mode == GameAutosaveMode.Force) != null;
                 }
             }

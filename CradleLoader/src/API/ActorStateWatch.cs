@@ -547,13 +547,13 @@ namespace CradleLoader.API
 				return;
 			}
 			WeatherOverrideRuntime.Pump();
-			nel.NelM2DBase content = GameBinding.NelM2D;
-			m2d.Map2d map = content?.curMap;
+			nel.NelM2DBase game = GameBinding.NelM2D;
+			m2d.Map2d map = game?.curMap;
 			// The player's map is ready only when no transfer is stopping the game, the map is
 			// prepared and needs no init or re-entry, and the bound player is not destructed and
 			// stands on that map.
 			bool mapReady = map != null
-				&& !content.transferring_game_stopping
+				&& !game.transferring_game_stopping
 				&& map.point_prepared
 				&& !map.need_init_action
 				&& !map.need_reentry_flag
@@ -570,8 +570,8 @@ namespace CradleLoader.API
 			// The second argument rechecks curMap and transfer state after PlayerMapReady
 			// subscribers ran, since they may have changed either.
 			TemporaryWorldRuntime.Pump(
-				content,
-				mapReady && ReferenceEquals(content.curMap, map) && !content.transferring_game_stopping);
+				game,
+				mapReady && ReferenceEquals(game.curMap, map) && !game.transferring_game_stopping);
 		}
 
 		internal static void ResetPlayerMapReady()

@@ -106,8 +106,8 @@ namespace CradleLoader.DevConsole
 
             // The outer enabled state is saved and restored below, so a window that is already
             // disabled stays disabled, and nothing after the tables inherits the game check.
-            var gameCanChange = GUI.enabled;
-            GUI.enabled = gameCanChange && hasGame;
+            var wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && hasGame;
 
             GUILayout.Space(4f);
             GUILayout.Label($"Items ({catalog.Items.Count})");
@@ -196,7 +196,7 @@ namespace CradleLoader.DevConsole
                 GUILayout.EndHorizontal();
             }
 
-            GUI.enabled = gameCanChange;
+            GUI.enabled = wasEnabled;
 
             // Drawn with empty text rather than skipped, so this line keeps its place whether or
             // not the list was truncated.

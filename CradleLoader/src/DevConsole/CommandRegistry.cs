@@ -150,7 +150,7 @@ internal static class CommandRegistry
             // Bind calls MethodInfo.Invoke, which wraps whatever the command throws in
             // TargetInvocationException; unwrapping shows the command's own exception and lets a
             // ConsoleUsageException thrown inside the command get the short usage report.
-            var cause = ex is TargetInvocationException tie && ex.InnerException != null ? ex.InnerException : ex;
+            var cause = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
 
             // Usage errors print the message plus the usage line when there is one; any other
             // exception prints its type, message and a dimmed stack trace.

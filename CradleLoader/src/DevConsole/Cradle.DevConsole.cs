@@ -70,7 +70,7 @@ internal static class ConsoleValues
 		Type nullable = Nullable.GetUnderlyingType(type);
 		if (nullable != null)
 		{
-			return string.Equals(text, "null", StringComparison.OrdinalIgnoreCase) ? (object)null : ConvertCore(text, nullable);
+			return string.Equals(text, "null", StringComparison.OrdinalIgnoreCase) ? null : ConvertCore(text, nullable);
 		}
 		// string and object take the text verbatim, so for these types "null" stays a four-letter
 		// string rather than becoming null.
@@ -261,21 +261,21 @@ internal static class ConsoleValues
 			return TypeName(value.GetType()) + " (" + tally + ")" + entries;
 		}
 
-		string text2;
+		string valueText;
 		// ToString can throw on an object that is only partly built, so the failure is printed in
 		// place of the text.
 		try
 		{
-			text2 = value.ToString();
+			valueText = value.ToString();
 		}
 		catch (Exception ex)
 		{
-			text2 = "<ToString threw " + ex.GetType().Name + ">";
+			valueText = "<ToString threw " + ex.GetType().Name + ">";
 		}
 		string typeName = TypeName(value.GetType());
 		// When ToString only returns the type name, just {type} is printed; otherwise the text is
 		// followed by its type.
-		return text2 == value.GetType().FullName || text2 == value.GetType().ToString() ? "{" + typeName + "}" : text2 + "  {" + typeName + "}";
+		return valueText == value.GetType().FullName || valueText == value.GetType().ToString() ? "{" + typeName + "}" : valueText + "  {" + typeName + "}";
 	}
 
 	/// <summary>One entry of a tally: scalars as themselves, anything big folded to {its type}.</summary>

@@ -116,7 +116,7 @@ namespace CradleLoader.DevConsole
         {
             // Addon ids come before native keys; with no item data loaded, only addon ids remain.
             var dataKeys = nel.NelItem.OData != null ? (ICollection<string>)nel.NelItem.OData.Keys : null;
-            IEnumerable<string> keys = dataKeys != null ? (IEnumerable<string>)dataKeys : new string[0];
+            IEnumerable<string> keys = dataKeys != null ? dataKeys : new string[0];
             return Completions("addon").Concat(keys);
         }
 

@@ -90,12 +90,12 @@ namespace CradleLoader.DevConsole {
 			var have = storage.getCount(item);
 			// This removes no more than is held: asking for 5 with 3 held removes 3. When nothing
 			// is held, the reply says so without touching the storage.
-			var dropped = Math.Min(count, have);
-			if (dropped <= 0)
+			var removed = Math.Min(count, have);
+			if (removed <= 0)
 				return "The player has no " + Name(item) + ".";
-			storage.Reduce(item, dropped, -1, takeout_max: true, substitute: false);
+			storage.Reduce(item, removed, -1, takeout_max: true, substitute: false);
 			// The remaining count is read after Reduce, so it reflects the removal.
-			return "Removed " + dropped + "× " + Name(item) + "; " + storage.getCount(item) + " left.";
+			return "Removed " + removed + "× " + Name(item) + "; " + storage.getCount(item) + " left.";
 		}
 
 		[CLCommand("use", Description = "Use an item as the player would: its effects apply (it doesn't need to be in the inventory and isn't used up).")]

@@ -75,9 +75,9 @@ namespace CradleLoader.DevConsole
             Row("FPS", Num(fps, "0.0"));
             Row("Time scale", Num(Time.timeScale, "0.00"));
 
-            bool clickable = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             GUILayout.BeginHorizontal();
-            GUI.enabled = clickable && player != null;
+            GUI.enabled = wasEnabled && player != null;
             if (GUILayout.Button("Heal", GUILayout.Width(90f)))
                 DebugWindow.Later(() => CLAPI.DevConsole.Execute("heal"));
 
@@ -90,7 +90,7 @@ namespace CradleLoader.DevConsole
                 DebugWindow.Later(() => GUIUtility.systemCopyBuffer = position);
             }
 
-            GUI.enabled = clickable;
+            GUI.enabled = wasEnabled;
             GUILayout.EndHorizontal();
 
             // The enemy list is a field that is emptied and refilled on every Draw call; without a

@@ -56,11 +56,11 @@ namespace CradleLoader.DevConsole
 
             foreach (MagicRegistration registration in all)
             {
-                MagicDefinition item = registration.Definition;
+                MagicDefinition definition = registration.Definition;
                 GUILayout.BeginHorizontal();
-                GUILayout.Label(item.Id, GUILayout.Width(IdWidth));
+                GUILayout.Label(definition.Id, GUILayout.Width(IdWidth));
                 // A missing name shows as blank.
-                GUILayout.Label(item.Name ?? string.Empty, GUILayout.ExpandWidth(true));
+                GUILayout.Label(definition.Name ?? string.Empty, GUILayout.ExpandWidth(true));
                 // The kind is printed as its integer value, the same value the rows are sorted by.
                 GUILayout.Label(((int)registration.Kind).ToString(), GUILayout.Width(KindWidth));
                 GUILayout.EndHorizontal();

@@ -859,23 +859,23 @@ internal static class ObjectPaths
             return exact;
         }
 
-        if (allowShortName == false || byName.TryGetValue(name, out var short_) == false)
+        if (allowShortName == false || byName.TryGetValue(name, out var sameShortName) == false)
         {
             return null;
         }
 
-        if (short_.Count == 1)
+        if (sameShortName.Count == 1)
         {
-            return short_[0];
+            return sameShortName[0];
         }
 
         // game and mod types first.
-        var preferred = short_.OrderBy(Rank).First();
+        var preferred = sameShortName.OrderBy(Rank).First();
         // When several types share a short name, the lowest Rank wins; if another type has the
         // same rank, the name is refused and up to eight full names are listed.
-        if (short_.Count(t => Rank(t) == Rank(preferred)) > 1)
+        if (sameShortName.Count(t => Rank(t) == Rank(preferred)) > 1)
         {
-            throw new ConsoleUsageException($"'{name}' could be {string.Join(", ", short_.Select(t => t.FullName).Take(8))}. Write the full name.");
+            throw new ConsoleUsageException($"'{name}' could be {string.Join(", ", sameShortName.Select(t => t.FullName).Take(8))}. Write the full name.");
         }
 
         return preferred;

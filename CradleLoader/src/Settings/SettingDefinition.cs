@@ -167,7 +167,7 @@ namespace CradleLoader.Settings
             {
                 // NaN is replaced by the default because Math.Max and Math.Min would carry NaN
                 // through. With Min 0.5 and Max 16, 20 becomes 16 and 0.1 becomes 0.5.
-                return float.IsNaN(f) ? DefaultValue : (object)Math.Min(Math.Max(f, Min), Max);
+                return float.IsNaN(f) ? DefaultValue : Math.Min(Math.Max(f, Min), Max);
             }
 
             return value;
@@ -218,7 +218,7 @@ namespace CradleLoader.Settings
             // Clamps the index into the list. With three choices, -1 becomes 0 and 7 becomes 2.
             // With no choices the value is left as it is.
             return value is int i && Choices != null && Choices.Length > 0
-                ? (object)Math.Min(Math.Max(i, 0), Choices.Length - 1)
+                ? Math.Min(Math.Max(i, 0), Choices.Length - 1)
                 : value;
         }
 

@@ -44,7 +44,7 @@ namespace CradleLoader.Settings
                 .ToList();
 
             var declared = new List<(FieldInfo Field, SettingDefinition Setting, MethodInfo OnChanged)>();
-            CLAPI.Settings.Declare(group.ModId, group.DisplayName, group.Order, type.Assembly, settings =>
+            CLAPI.Settings.Declare(group.ModId, group.DisplayName, group.Order, type.Assembly, settingGroup =>
             {
                 foreach (var (field, attribute) in fields)
                 {
@@ -57,7 +57,7 @@ namespace CradleLoader.Settings
                     setting.Description = attribute.Description;
                     setting.Comment = attribute.Comment;
                     setting.RowKey = group.ModId + "." + setting.Id;
-                    settings.Settings.Add(setting);
+                    settingGroup.Settings.Add(setting);
                     declared.Add((field, setting, Hook(type, attribute.OnChanged)));
                 }
                 return declared.Count;

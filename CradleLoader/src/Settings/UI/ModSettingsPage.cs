@@ -296,7 +296,7 @@ internal static class ModSettingsPage
 		family = host.AddComponent<UiBoxDesignerFamily>();
 		// As tall as the settings window, so the two columns line up.
 		window = family.Create(ListWindowName,
-			0f, 0f, listWidth, settings.h, -1, 30f);
+			0f, 0f, listWidth, settings.h, -1, AppearLen);
 
 		// The settings window's own frame.
 		window.getBox().frametype = settings.getBox().frametype;
@@ -551,7 +551,7 @@ internal static class ModSettingsPage
 		family!.activate();
 
 		// The two columns, centred as a pair in the window's old place.
-		window.positionD(savedX - (savedW / 2f) + (listWidth / 2f), savedY, 0, 30f);
+		window.positionD(savedX - (savedW / 2f) + (listWidth / 2f), savedY, AppearDir, AppearLen);
 
 		// The first mod the search has not filtered away, with its row selected.
 		var mod = Preferred();

@@ -368,21 +368,21 @@ namespace CradleLoader.Settings.UI
 
             foreach (var item in tab.Items)
             {
-                // go is true when the item must be struck: a query is live, none of its texts
+                // strike is true when the item must be struck: a query is live, none of its texts
                 // match, and its matcher is missing or does not return true. With query "vol", an
                 // item with texts "Volume" and "" is kept if SearchQuery matches "Volume".
-                var go = filtering && !SearchQuery.MatchesAny(tokens, item.Haystacks)
+                var strike = filtering && !SearchQuery.MatchesAny(tokens, item.Haystacks)
                     && item.Matcher?.Invoke(tokens) != true;
 
-                anyMatched |= !go;
+                anyMatched |= !strike;
                 // Only live-query hits on setting items are counted; buttons count toward the
                 // tab's match but not toward MatchCount.
-                if (!go && filtering && item.IsSetting)
+                if (!strike && filtering && item.IsSetting)
                 {
                     matched++;
                 }
 
-                item.View?.Set(go);
+                item.View?.Set(strike);
             }
 
             // A matching tab title makes every group on the tab match, so all its rows stay live.
@@ -397,19 +397,19 @@ namespace CradleLoader.Settings.UI
                 foreach (var row in group.Rows)
                 {
                     var setting = row.Setting;
-                    // Here go means the row matched, the reverse of the item loop, so the view
-                    // below receives its negation.
-                    var go = groupMatched || SearchQuery.MatchesAny(tokens, setting.DisplayLabel, setting.DisplayDescription);
+                    // rowMatches is the reverse of the item loop's strike, so the view below receives
+                    // its negation.
+                    var rowMatches = groupMatched || SearchQuery.MatchesAny(tokens, setting.DisplayLabel, setting.DisplayDescription);
 
-                    rowMatched |= go;
+                    rowMatched |= rowMatches;
                     // The same row is counted only while filtering, so MatchCount stays 0 with no
                     // query.
-                    if (go && filtering)
+                    if (rowMatches && filtering)
                     {
                         matched++;
                     }
 
-                    row.View?.Set(!go);
+                    row.View?.Set(!rowMatches);
                 }
 
                 // A group title stays live when either the title itself or any of its rows

@@ -147,7 +147,7 @@ internal static class Patch_UiCFG_MainBoxRelink
     }
 }
 
-// (#) Reset
+// Reset
 
 [HarmonyPatch(typeof(UiCFG), nameof(UiCFG.initResetPrompt))]
 internal static class Patch_UiCFG_initResetPrompt
@@ -272,7 +272,7 @@ internal static class Patch_UiCFG_runBoxDesignerEdit
     }
 }
 
-// (#) Submitting commits the edited settings.
+// Submitting commits the edited settings.
 [HarmonyPatch(typeof(UiCFG), nameof(UiCFG.submitData))]
 internal static class Patch_UiCFG_submitData
 {
@@ -282,7 +282,7 @@ internal static class Patch_UiCFG_submitData
     }
 }
 
-// (#) Each created settings tab is registered for search.
+// Each created settings tab is registered for search.
 [HarmonyPatch(typeof(UiCFG), nameof(UiCFG.createBoxDesignerContentMain))]
 internal static class Patch_UiCFG_createBoxDesignerContentMain
 {
@@ -295,7 +295,7 @@ internal static class Patch_UiCFG_createBoxDesignerContentMain
     }
 }
 
-// (#) Settings columns: SettingsTabs may adjust the scroll step or refuse it.
+// Settings columns: SettingsTabs may adjust the scroll step or refuse it.
 [HarmonyPatch(typeof(ColumnRow), nameof(ColumnRow.fnSlided))]
 internal static class Patch_ColumnRow_fnSlided
 {
