@@ -116,5 +116,5 @@ namespace BepInEx.Core.Logging.Interpolation
 {
     // The namespace of BepInEx's interpolated-string log handlers. The stand-in's log methods take
     // plain objects, so an interpolated string is formatted before it is logged.
-    public static class InterpolationInfo { }
+    public class BepInExLogInterpolatedStringHandler { }
 }

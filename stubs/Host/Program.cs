@@ -149,8 +149,8 @@ namespace Host
         // Prints the console's new lines (CradleLoader.DevConsole.ConsoleLog, read as its panel reads it).
         private void ShowConsole()
         {
-            var log = Loader?.GetType("CradleLoader.DevConsole.ConsoleLog");
-            var read = log?.GetMethod("ReadFrom", BindingFlags.NonPublic | BindingFlags.Static);
+            var consoleLogType = Loader?.GetType("CradleLoader.DevConsole.ConsoleLog");
+            var read = consoleLogType?.GetMethod("ReadFrom", BindingFlags.NonPublic | BindingFlags.Static);
             if (read == null) return;
             var args = new object[] { consoleShown, 0L, 0 };
             foreach (var line in (Array)read.Invoke(null, args))

@@ -1,5 +1,5 @@
 /*
- * Issue 12, item 6: the title's language button (SceneTitleTemp.languageShift, the game's own
+ * The title's language button (SceneTitleTemp.languageShift, the game's own
  * switch to its next text family) changes the loader's texts and the update notes' language, in a
  * game started from the host once the first-run warning is confirmed through its button.
  */

@@ -1,5 +1,5 @@
 /*
- * Issue 5, jobs 3, 8 and 9: the sample mod's [CLSettingGroup] fields and the loader's own
+ * The sample mod's [CLSettingGroup] fields and the loader's own
  * CLSettings as stored settings that follow the game settings screen (save, revert, the Mod
  * settings page, search, the reset prompt); the localization registry (built-in texts, the sample
  * package's .clang files, TX.getTX, locales); installing packages from an archive (the plan, the

@@ -1,5 +1,5 @@
 /*
- * Issue 5 on the title and the game menu (jobs 1, 2, 4, 5, 6, 7): buttons added through
+ * The title and the game menu: buttons added through
  * CLAPI.MainMenu and UIAPI.MainMenu in the title's top menu and their windows with the command
  * bar; the mod manager window behind the "CradleLoader" button (rows, search, flips, the restart
  * prompt, Open Mods folder, the zip install off Windows); the title notices one at a time in their

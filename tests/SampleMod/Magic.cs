@@ -33,7 +33,7 @@ namespace SampleMod
         public static async Task Cast(MagicCast cast)
         {
             await cast.NextTick();
-            using var sparkle = cast.Texture("magic/fizzle.png");
+            using var texture = cast.Texture("magic/fizzle.png");
         }
     }
 

@@ -128,8 +128,7 @@ namespace XX
         public bool isContainElement(IDesignerBlock Blk) => Blk != null && (Row.getBlockMemory(Blk) != null || (CurTab != null && CurTab.isContainElement(Blk)));
         protected T Put<T>(T Blk, float w, float h) where T : IDesignerBlock
         {
-            Designer at = CurrentAttachTarget;
-            at.Row.Add(Blk, w, h);
+            CurrentAttachTarget.Row.Add(Blk, w, h);
             return Blk;
         }
         private T Make<T>(string name) where T : Component

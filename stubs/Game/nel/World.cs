@@ -164,8 +164,7 @@ namespace nel
         public Quest Get(string key, bool no_error = false) => key != null && OQuest.TryGetValue(key, out Quest Q) ? Q : null;
         public QuestProgress getProgressObject(Quest Q, bool consider_finished)
         {
-            QuestProgress P = AProg.Find(p => p.Q == Q);
-            return P ?? (consider_finished ? AProgFinished.Find(p => p.Q == Q) : null);
+            return AProg.Find(p => p.Q == Q) ?? (consider_finished ? AProgFinished.Find(p => p.Q == Q) : null);
         }
         public QuestProgress getHeadQuest() => Focused ?? (AProg.Count > 0 ? AProg[0] : null);
         [MethodImpl(MethodImplOptions.NoInlining)] public void newGame() { AProg.Clear(); AProgFinished.Clear(); Focused = null; }
